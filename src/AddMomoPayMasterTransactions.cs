@@ -1,0 +1,17 @@
+using Common.Constants;
+using Common.DbPropertyLayer;
+using Common.Exceptions;
+using Common.Message.Framework.core;
+using Framework.Definitions;
+using Framework.Manager;
+using Newtonsoft.Json;
+using SOLRANEX.DBHelper;
+
+namespace Framework.Core
+{
+    public class AddMomoPayMasterTransactions : AddMomoPayMasterTransactions<AddMomoPayMasterTransactionsServiceReq, AddMomoPayMasterTransactionsServiceRes>
+    {
+        public AddMomoPayMasterTransactions()
+        { }
+    }
+}

@@ -1,0 +1,167 @@
+namespace Framework.Core
+{
+    using Common.DbPropertyLayer;
+    using Common.Message.MoMoPayManagement;
+    using Newtonsoft.Json;
+    using PBL.DBHelper;
+    using PBL.HostsCommunicatorEngine;
+    using PBL.Utilities;
+    using System;
+    using System.Linq;
+    using System.Net;
+    using MOMOPay = Common.Message.IntegrationMessages.MOMOPay;
+
+    public class ChkTransferCommissionAmtStatus<T, R> : PBLOperationBase<T, R>
+        where T : MomoPayCheckTransferCommissionAmountStatusReq, new()
+        where R : MomoPayCheckTransferCommissionAmountStatusRes, new()
+    {
+        private long currCommunicationLogId = 0;
+        
+        public override R ExecuteOperation(T requestParameter)
+        {
+            var response = new R();
+            try
+            {
+                InternalRequest = JsonConvert.SerializeObject(requestParameter);
+                var callBackRequest = MomoPayCallBackRequestDBHelper.GetMomoPayCallBackRequest(requestParameter.ReferenceId);
+                if (callBackRequest != null 
+                    && callBackRequest.CallBackType == (int)MomoPayCallBackTypes.TransferCommissionAmountStatus 
+                    && callBackRequest.CallBackStatus == (int)MomoPayCallbackStatues.Pending)
+                {
+                    var hostCommunicator = MWServer.Instance.HostsFactory.HostsList.FirstOrDefault(x => x.HostRefId == callBackRequest.HostRefId);
+                    if (hostCommunicator != null)
+                    {
+                        this.MessageFormatId = (int)hostCommunicator.MessageFormat;
+                        this.MessageTypeId = (int)hostCommunicator.MessageType;
+
+                        var additionalProperties = new MOMOPayConfigurations
+                        {
+                            TransactionType = Common.Constants.MOMOPayConstants.MOMOPayTransactionType.GetTransferStatus,
+                            RequestReferenceId = requestParameter.ReferenceId.ToString()
+                        };
+                        this.ExternalRequest = JsonConvert.SerializeObject(additionalProperties);
+                        var signOnRes = (MOMOPay.MOMOPayExternalRes)hostCommunicator.SendMessage(null, additionalProperties);
+
+                        MOMOPay.GetTransferStatusRes getBalanceResp = null;
+                        if (signOnRes != null)
+                        {
+                            if (signOnRes != null && !string.IsNullOrWhiteSpace(signOnRes.ResponseStr))
+                            {
+                                getBalanceResp = JsonConvert.DeserializeObject<MOMOPay.GetTransferStatusRes>(signOnRes.ResponseStr);
+                            }
+                        }
+                        this.ExternalResponse = JsonConvert.SerializeObject(getBalanceResp);
+                        if (signOnRes == null || signOnRes.ResponseStr == null || signOnRes.ResponseCode != HttpStatusCode.OK || getBalanceResp == null || getBalanceResp.status != "SUCCESSFUL")
+                        {
+                            callBackRequest.IsProcessing = false;
+                            callBackRequest.ResponseStr = signOnRes?.ResponseStr;
+                            if (signOnRes != null && (signOnRes.ResponseCode == HttpStatusCode.InternalServerError
+                                || signOnRes.ResponseCode == HttpStatusCode.BadRequest
+                                || signOnRes.ResponseCode == HttpStatusCode.NotFound))
+                            {
+                                callBackRequest.CallBackStatus = (int)MomoPayCallbackStatues.Failed;
+                                MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
+                                MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest removed);
+                            }
+                            else
+                            {
+                                callBackRequest.CallBackStatus = (int)MomoPayCallbackStatues.Pending;
+                                MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
+                                MoMoPayCallBackManager.ToReRunAgain(requestParameter.ReferenceId, (int)MomoPayCallBackTypes.TransferCommissionAmountStatus);
+                            }
+                            InternalResponse = JsonConvert.SerializeObject(response);
+                            this.SaveCommunicationLogsAndExceptionLogs(this.FillCommunicationLogObj(requestParameter), out this.currCommunicationLogId);
+                            return response;
+                        }
+
+                        var payment = MomoPaySettelmentAfterDeliveryDbHelper.GetByTxnIdAndMerchantRefId(requestParameter.TransactionId, requestParameter.MerchantRefId);
+                        payment.IsSettled = true;
+                        MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(payment);
+                        var subMemrchantAmount = MomoPaySettelmentAfterDeliveryDbHelper.GetSubMerchantDataByDeliveryOriginalId(null, payment.Id, null);
+                        if (subMemrchantAmount != null && subMemrchantAmount.IsSettled == false)
+                        {
+                            var subMerchant = MomoPayTransferAfterDeliveryStatusDbHelper.GetByTxnId(subMemrchantAmount.TransactionId);
+                            subMerchant.IsSettled = true;
+                            MomoPayTransferAfterDeliveryStatusDbHelper.SaveMomoPayTransfetAfterDeliveryStatus(subMerchant);
+                        }
+
+                        var amsDetails = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(payment.TransactionId ?? 0);
+
+                        if (amsDetails.IsSettled)
+                        {
+                            return response;
+                        }
+                        amsDetails.IsSettled = true;
+                        AMSTransactionsDBHelper.SaveAMSTransaction(amsDetails);
+                        var paymentSettelmentAmsLogId = AMSTransactionsDBHelper.SaveAMSTransaction(new AMSTransactions
+                        {
+                            TxnId = amsDetails.TxnId,
+                            TransactionTypeId = (int)HostTransactionTypes.TransferDeliveryAmount_Settlement,
+                            Amount = amsDetails.Amount * -1,
+                            CRDRType = 0,
+                            MDRCalcValue = 0,
+                            ConvFees = 0,
+                            Tips = 0,
+                            AcqFees = 0,
+                            NetAmount = amsDetails.NetAmount * -1,
+                            CreateDateTime = DateTime.Now,
+                            UpdateDateTime = DateTime.Now,
+                            ConsumerAmount = 0,
+                            MerchantRefID = amsDetails.MerchantRefID,
+                            IsSettled = true,
+                            IsWithdrawal = true,
+                            IsSuspect = false,
+                            ExternalReferenceId = getBalanceResp?.financialTransactionId
+
+                        });
+                        var allMasterTransactionSubMerchants = MomoPaySettelmentAfterDeliveryDbHelper.GetAllMasterTransactionSubMerchantsData(payment.MasterTransactionId).Where(x => x.IsRefund == false);
+                        var isMasterTxnNeedToBeCompleted = !allMasterTransactionSubMerchants.Any(x => x.IsSettled == false);
+                        var amsMasterTxnDetail = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(payment.MasterTransactionId);
+                        if (isMasterTxnNeedToBeCompleted && amsMasterTxnDetail.IsSettled == false)
+                        {
+                            amsMasterTxnDetail.IsSettled = true;
+                            amsMasterTxnDetail.UpdateDateTime = DateTime.Now;
+                            AMSTransactionsDBHelper.SaveAMSTransaction(amsMasterTxnDetail);
+                            var amsLogId = AMSTransactionsDBHelper.SaveAMSTransaction(new AMSTransactions
+                            {
+                                TxnId = payment.MasterTransactionId,
+                                TransactionTypeId = (int)HostTransactionTypes.TransferDeliveryAmount_Settlement,
+                                Amount = amsMasterTxnDetail.Amount * -1,
+                                CRDRType = 0,
+                                MDRCalcValue = 0,
+                                ConvFees = 0,
+                                Tips = 0,
+                                AcqFees = 0,
+                                NetAmount = amsMasterTxnDetail.NetAmount * -1,
+                                CreateDateTime = DateTime.Now,
+                                UpdateDateTime = DateTime.Now,
+                                ConsumerAmount = 0,
+                                MerchantRefID = amsMasterTxnDetail?.MerchantRefID,
+                                IsSettled = true,
+                                IsWithdrawal = true,
+                                IsSuspect = false
+                            });
+                        }
+
+                        callBackRequest.CallBackStatus = (int)MomoPayCallbackStatues.Completed;
+                        callBackRequest.ResponseStr = signOnRes.ResponseStr;
+                        callBackRequest.TransactionId = requestParameter.TransactionId;
+                        callBackRequest.IsProcessing = false;
+                        MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
+                        MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest removed2);
+                    }
+                }
+                InternalResponse = JsonConvert.SerializeObject(response);
+                this.SaveCommunicationLogsAndExceptionLogs(this.FillCommunicationLogObj(requestParameter), out currCommunicationLogId);
+                return response;
+            }
+            catch (Exception e)
+            {
+                InternalResponse = JsonConvert.SerializeObject(response);
+                this.ListExceptionDetails.Add(new ExceptionDetails(e));
+                this.SaveCommunicationLogsAndExceptionLogs(this.FillCommunicationLogObj(requestParameter), out currCommunicationLogId);
+                throw;
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using Common.Constants;
+using Common.DbPropertyLayer;
+using Common.Exceptions;
+using Common.Message.CubeMessages;
+using Common.Message.Framework.core;
+using Framework.Definitions;
+using Framework.Manager;
+using SOLRANEX.DBHelper;
+using SOLRANEX.HostsCommunicatorEngine;
+using System.Timers;
+
+namespace Framework.Core
+{
+    public class ReversalTransaction : ReversalTransaction<ReversalTransactionReq, ReversalTransactionRes>
+    {
+    }
+}

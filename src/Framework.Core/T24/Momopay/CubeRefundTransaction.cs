@@ -1,0 +1,8 @@
+using Common.Message.MoMoPayManagement;
+
+namespace Framework.Core
+{
+    public class CubeRefundTransaction : CubeRefundTransaction<CubeRefundReq, CubeRefundRes>
+    {
+    }
+}

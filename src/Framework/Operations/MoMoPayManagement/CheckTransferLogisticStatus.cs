@@ -1,0 +1,9 @@
+using Common.Message.MoMoPayManagement;
+
+namespace Framework.Core
+{
+    public class CheckTransferLogisticStatus : CheckTransferLogisticStatus<CheckTransferLogisticReq, CheckTransferLogisticRes>
+    {
+
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using Framework.Interfaces;
+using Framework.Manager;
+using Twilio;
+using Twilio.Rest.Api.V2010.Account;
+using Twilio.Types;
+using Framework.Definitions;
+using Common.Constants;
+using Common.Exceptions;
+using Common.Message.BankNotificationManagement;
+
+namespace Framework.Core
+{
+    internal class TwilioSmsManager : ISms
+    {
+        private static long? BankId { get; set; }
+        private static string TwilioAccountSID => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.TwilioAccountSID, BankId);
+        private static string TwilioAuthToken => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.TwilioAuthToken, BankId);
+        private static string TwilioFromNumber => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.TwilioFromNumber, BankId);
+
+        public bool SendSms(string toMobileNumber, string smsMessage, string logMessage, long communicationLogId = 0, long? bankId = null, BankNotificationModel bankNotificationModel = null)
+        {
+            BankId = SOLRANEXOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
+
+            if (string.IsNullOrWhiteSpace(TwilioAccountSID) || string.IsNullOrWhiteSpace(TwilioAuthToken) ||
+                string.IsNullOrWhiteSpace(TwilioFromNumber) || string.IsNullOrWhiteSpace(toMobileNumber) || string.IsNullOrWhiteSpace(smsMessage))
+            {
+                return false;
+            }
+
+            long smsLogId = 0L;
+
+            try
+            {
+                toMobileNumber = toMobileNumber.TrimStart('+');
+                toMobileNumber = string.Format((!toMobileNumber.StartsWith("01")) ? "+{0}" : "+2{0}",
+                    toMobileNumber);
+                TwilioClient.Init(TwilioAccountSID, TwilioAuthToken);
+                smsLogId = LogManager.LogSMS(SMSAPIType.Twilio, toMobileNumber, logMessage, null, 0, bankId);
+                var to = new PhoneNumber(toMobileNumber);
+                var @from = new PhoneNumber(TwilioFromNumber);
+                var body = smsMessage;
+
+                var messageResource = MessageResource.Create(
+                    to: to,
+                    from: @from,
+                    body: body
+                    );
+
+                if (messageResource != null)
+                {
+                    LogManager.LogSMS(SMSAPIType.Twilio,null, null, messageResource.Status.ToString(), smsLogId);
+
+                    if (messageResource.ErrorCode.HasValue)
+                    {
+                        var msg = string.Format(MwServerConstants.TwilioSMSErrorFormat, messageResource.ErrorCode, messageResource.Status.ToString(), messageResource.ErrorMessage);
+                        throw new SOLRANEXSystemException(msg);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogManager.LogSMS(SMSAPIType.Twilio, null, null, SMSAPIStatus.Error.ToString(), smsLogId);
+                LogManager.LogException(ex, communicationLogId);
+                return false;
+            }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using Common.Constants;
+using Framework.Manager;
+using System;
+using System.Linq;
+
+namespace Framework.Core
+{
+    public class CurrencyManagement
+    {
+        public static int GetDecimalFraction(int? currencyId)
+        {
+            if (CacheManager.Instance.CurrencyList == null)
+                CacheManager.Instance.Init();
+            return currencyId != null ? CacheManager.Instance.CurrencyList.FirstOrDefault(s => s.Id == currencyId)?.DecimalPlace ?? 2 : CacheManager.Instance.CurrencyList.FirstOrDefault(s => s.Id == Convert.ToInt32(SOLRANEXConstants.EGPCurrencyCode))?.DecimalPlace ?? 2;
+        }
+    }
+}
