@@ -5,7 +5,7 @@ using Common.Message.Framework.core;
 using Framework.Definitions;
 using Framework.Manager;
 using Newtonsoft.Json;
-using SOLRANEX.DBHelper;
+using PBL.DBHelper;
 
 namespace Framework.Core
 {

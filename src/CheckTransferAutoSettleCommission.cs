@@ -8,13 +8,13 @@ using Common.Message.MoMoPayManagement;
 using Framework.Definitions;
 using Framework.Manager;
 using Newtonsoft.Json;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Utilities;
+using PBL.HostsCommunicatorEngine;
+using PBL.Utilities;
 using Common.Message.IntegrationMessages.MOMOPay;
 using System.Net;
 using Common.Message.IntegrationMessages;
 using Framework.Core;
-using SOLRANEX.DBHelper;
+using PBL.DBHelper;
 namespace Framework.core
 {
     public class CheckTransferAutoSettleCommission : CheckTransferAutoSettleCommission<CheckTransferAutoSettlementCommissionStatusReq, CheckTransferAutoSettlementCommissionStatusRes>
@@ -23,7 +23,7 @@ namespace Framework.core
         { }
     }
 
-    public class CheckTransferAutoSettleCommission<T, R> : SOLRANEXOperationBase<T, R> where T : CheckTransferAutoSettlementCommissionStatusReq, new()
+    public class CheckTransferAutoSettleCommission<T, R> : PBLOperationBase<T, R> where T : CheckTransferAutoSettlementCommissionStatusReq, new()
                                                       where R : CheckTransferAutoSettlementCommissionStatusRes, new()
     {
         long currCommunicationLogId = 0;

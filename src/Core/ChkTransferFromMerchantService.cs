@@ -9,9 +9,9 @@ using Common.Message.MoMoPayManagement;
 using Framework.Definitions;
 using Framework.Manager;
 using Newtonsoft.Json;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Security;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +21,7 @@ using Transaction = Common.DbPropertyLayer.Transaction;
 
 namespace Framework.Core
 {
-    public class ChkTransferFromMerchantService<T, R> : SOLRANEXOperationBase<T, R>
+    public class ChkTransferFromMerchantService<T, R> : PBLOperationBase<T, R>
            where T : ChkTransferFromMerchantReq, new()
            where R : ChkTransferFromMerchantRes, new()
     {
@@ -286,7 +286,7 @@ namespace Framework.Core
         private Transaction StoreTransaction(Merchant merchant, Terminal terminal, long amountTxn, int currencyCode,string merchantReference,HostsCommunicator host)
         {
             DateTime currentDateTime;
-            if (EnvironmentName.AMSEnvironment.ToString() != SOLRANEX_App_GlobalResources.EnvironmentName)
+            if (EnvironmentName.AMSEnvironment.ToString() != PBL_App_GlobalResources.EnvironmentName)
             {
                 currentDateTime = DateTime.Now;
             }

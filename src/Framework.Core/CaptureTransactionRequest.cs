@@ -10,13 +10,13 @@ using Common.Message.IntegrationMessages.Tokenization;
 using Framework.Core;
 using Framework.Definitions;
 using Framework.Manager;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Security;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Security;
 
 namespace Framework.Core
 {
-    public class CaptureTransactionBase<T, R> : SOLRANEXOperationBase<T, R>
+    public class CaptureTransactionBase<T, R> : PBLOperationBase<T, R>
         where T : Common.Message.Framework.core.CaptureTransactionBaseReq, new()
         where R : Common.Message.Framework.core.CaptureTransactionBaseRes, new()
     {
@@ -43,7 +43,7 @@ namespace Framework.Core
                 {
 
                     response.Message = MwServerConstants.InvalidRequest;
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidRequest);
+                    throw new PBLBusinessException(MwServerConstants.InvalidRequest);
                 }
 
                 #endregion
@@ -54,7 +54,7 @@ namespace Framework.Core
                 if (txn.TxnTypeId != 23 && txn.TxnTypeId != 33)
                 {
                     response.Message = MwServerConstants.InvalidCapterRequestForOriginalTransaction;
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidCapterRequestForOriginalTransaction);
+                    throw new PBLBusinessException(MwServerConstants.InvalidCapterRequestForOriginalTransaction);
                 }
 
                 Decimal countCaptured = TransactionDBHelper.GetCountCapturedOfTransaction(txn.ID);
@@ -62,7 +62,7 @@ namespace Framework.Core
                 if (countCaptured > 0)
                 {
                     response.Message = MwServerConstants.TransactionAlreadyCaptured;
-                    throw new SOLRANEXBusinessException(MwServerConstants.TransactionAlreadyCaptured);
+                    throw new PBLBusinessException(MwServerConstants.TransactionAlreadyCaptured);
                 }
 
                 Decimal txnMaxAmount =
@@ -71,7 +71,7 @@ namespace Framework.Core
                 if (txnMaxAmount < requestParameter.Amount)
                 {
                     response.Message = MwServerConstants.InvalidTransactionCaptureAmount;
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidTransactionCaptureAmount);
+                    throw new PBLBusinessException(MwServerConstants.InvalidTransactionCaptureAmount);
                 }
 
                 #endregion
@@ -85,7 +85,7 @@ namespace Framework.Core
                 if (terminal == null)
                 {
                     response.Message = MwServerConstants.InvalidTerminal;
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidTerminal);
+                    throw new PBLBusinessException(MwServerConstants.InvalidTerminal);
                 }
 
                 int transactionChannel = CacheManager.Instance.TransactionTypesList
@@ -104,7 +104,7 @@ namespace Framework.Core
                 if (!checkActivityMerchantAndTerminalRes.IsValid)
                 {
                     response.Message = MwServerConstants.InActiveMerchantOrTerminal;
-                    throw new SOLRANEXBusinessException(GetErrorMessage(ErrorMessagesEnum.InActiveMerchantOrTerminal,
+                    throw new PBLBusinessException(GetErrorMessage(ErrorMessagesEnum.InActiveMerchantOrTerminal,
                         CUBELang.ar));
                 }
 
@@ -160,7 +160,7 @@ namespace Framework.Core
                     if (communicator.MessageFormat == MessageFormat.MPGSWebService)
                     {
                         MPGSTransaction mpgsTransaction =
-                            SOLRANEX.DBHelper.MPGSTransactionDBHelper.GetMPGSTransactionByOriginalTrxn(
+                            PBL.DBHelper.MPGSTransactionDBHelper.GetMPGSTransactionByOriginalTrxn(
                                 txn.ID);
                         if (mpgsTransaction != null)
                         {
@@ -198,29 +198,29 @@ namespace Framework.Core
                             string SecureHash = string.Empty;
                             try
                             {
-                                SecureHash = SOLRANEX.Security.SecureHash.GenerateSecureHash(stringForHashing,
+                                SecureHash = PBL.Security.SecureHash.GenerateSecureHash(stringForHashing,
                                     MwServerConstants.TokenizationSecretKey);
                             }
                             catch (Exception)
                             {
                                 response.Message = MwServerConstants.ErrorWhileGenerateSecureHash;
-                                throw new SOLRANEXSystemException(MwServerConstants.ErrorWhileGenerateSecureHash);
+                                throw new PBLSystemException(MwServerConstants.ErrorWhileGenerateSecureHash);
                             }
 
-                            TransactionsToken token = SOLRANEX.DBHelper.TransactionsTokenDBHelper.GetTransactionsToken(txn.ID);
+                            TransactionsToken token = PBL.DBHelper.TransactionsTokenDBHelper.GetTransactionsToken(txn.ID);
                             if (token == null)
                             {
                                 if (txn.OriginalTxnId.HasValue && txn.OriginalTxnId.GetValueOrDefault() > 0)
                                 {
                                     token =
-                                        SOLRANEX.DBHelper.TransactionsTokenDBHelper.GetTransactionsToken(txn
+                                        PBL.DBHelper.TransactionsTokenDBHelper.GetTransactionsToken(txn
                                             .OriginalTxnId.GetValueOrDefault());
                                 }
 
                                 if (token == null)
                                 {
                                     response.Message = MwServerConstants.RequestTokenNotFound;
-                                    throw new SOLRANEXSystemException(MwServerConstants.RequestTokenNotFound);
+                                    throw new PBLSystemException(MwServerConstants.RequestTokenNotFound);
                                 }
                             }
 
@@ -237,7 +237,7 @@ namespace Framework.Core
                                 !response1.PaymentTokenList.Any(x => x.Token == token.Token))
                             {
                                 response.Message = MwServerConstants.RequestError;
-                                throw new SOLRANEXSystemException(MwServerConstants.RequestError);
+                                throw new PBLSystemException(MwServerConstants.RequestError);
                             }
 
                             cardToken = response1.PaymentTokenList
@@ -253,7 +253,7 @@ namespace Framework.Core
                         catch (Exception ex)
                         {
                             response.Message = ex.Message;
-                            throw new SOLRANEXSystemException(ex.Message);
+                            throw new PBLSystemException(ex.Message);
                         }
                     }
                 }
@@ -266,14 +266,14 @@ namespace Framework.Core
                     response.Message = MwServerConstants.ServerConnectionError;
                     response.Success = SuccessEnum.Failed;
                     response.ErrorTicket = "";
-                    throw new SOLRANEXBusinessException(MwServerConstants.ServerConnectionError);
+                    throw new PBLBusinessException(MwServerConstants.ServerConnectionError);
                 }
 
                 if (!string.IsNullOrWhiteSpace(executeTransactionRes.MWActionCode))
                 {
                     response.Message = executeTransactionRes.MWMessage;
                     response.Success = SuccessEnum.hasError;
-                    throw new SOLRANEXBusinessException(executeTransactionRes.MWMessage);
+                    throw new PBLBusinessException(executeTransactionRes.MWMessage);
                 }
 
                 if (executeTransactionRes.ActionCode != "00")
@@ -286,7 +286,7 @@ namespace Framework.Core
                     }
 
                     response.Message = message;
-                    throw new SOLRANEXBusinessException(message);
+                    throw new PBLBusinessException(message);
                 }
 
                 if (executeTransactionRes.ActionCode == "00" && txn != null)

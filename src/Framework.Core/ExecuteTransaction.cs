@@ -8,17 +8,17 @@ using Common.Message.Framework.Logging;
 using Common.Message.TransactionMessages;
 using Framework.Definitions;
 using Framework.Manager;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Utilities;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using System.Transactions;
-using static Common.Constants.Resources.SOLRANEX_App_GlobalResources;
-using SOLRANEXExtensions = SOLRANEX.Utilities.SOLRANEXExtensions;
+using static Common.Constants.Resources.PBL_App_GlobalResources;
+using PBLExtensions = PBL.Utilities.PBLExtensions;
 
 namespace Framework.Core
 {
@@ -67,7 +67,7 @@ namespace Framework.Core
                 int.TryParse(transaction.MotoFlag, out motoFlag);
                 if (motoFlag < 0 || motoFlag > 4)
                 {
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidMotoFlag);
+                    throw new PBLBusinessException(MwServerConstants.InvalidMotoFlag);
                 }
             }
         }
@@ -76,11 +76,11 @@ namespace Framework.Core
         {
             if (NPSCommunicator.Instance.IsLogoff)
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.IssuerInoperative);
+                throw new PBLBusinessException(MwServerConstants.IssuerInoperative);
             }
             if (!NPSCommunicator.Instance.Isconnected || !NPSCommunicator.Instance.IsLoggedIn)
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.NPSNotConnect);
+                throw new PBLBusinessException(MwServerConstants.NPSNotConnect);
             }
         }
 

@@ -5,8 +5,8 @@ using Common.Message.CubeMessages;
 using Common.Message.Framework.core;
 using Framework.Definitions;
 using Framework.Manager;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
 using System.Timers;
 
 namespace Framework.Core

@@ -8,7 +8,7 @@ using Common.Message.BankNotificationManagement;
 using Common.Message.TransactionMessages;
 using Framework.Definitions;
 using Framework.Manager;
-using SOLRANEX.Utilities;
+using PBL.Utilities;
 
 namespace Framework.Core
 {
@@ -17,7 +17,7 @@ namespace Framework.Core
         
     }
 
-    public class SendReceipt<T, R> : SOLRANEXOperationBase<T, R>
+    public class SendReceipt<T, R> : PBLOperationBase<T, R>
         where T : SendtransactionReceiptReq, new()
         where R : SendtransactionReceiptRes, new()
     {
@@ -31,7 +31,7 @@ namespace Framework.Core
             //Send Receipt with email
             if (!match.Success)
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.InvalidEmailTo);
+                throw new PBLBusinessException(MwServerConstants.InvalidEmailTo);
             }
             
             FetchCustomerReceipt fetchCustomerReceiptOperation = new FetchCustomerReceipt();
@@ -49,12 +49,12 @@ namespace Framework.Core
             if (receiptResponse.Success != SuccessEnum.Success
                 && receiptResponse.Errors != null)
             {
-                throw new SOLRANEXBusinessException(string.Join(",", receiptResponse.Errors.ToArray()));
+                throw new PBLBusinessException(string.Join(",", receiptResponse.Errors.ToArray()));
             }
             
             if(receiptResponse.ResponseCode == null || receiptResponse.ResponseCode != 0)
             {
-                throw new SOLRANEXBusinessException("Transaction is not approved, Can't send transaction receipt.");
+                throw new PBLBusinessException("Transaction is not approved, Can't send transaction receipt.");
             }
 
             MailDocument emailAttatchment = new MailDocument();

@@ -4,15 +4,15 @@ using Common.Message.BalanceManagement;
 using Common.Message.Framework.core;
 using Framework.Manager;
 using Hangfire;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 
 namespace Framework.Core
 {
-    public class ValidateShadowBalance<T, R> : SOLRANEXOperationBase<T, R>
+    public class ValidateShadowBalance<T, R> : PBLOperationBase<T, R>
        where T : ValidateShadowBalanceReq, new()
        where R : ValidateShadowBalanceRes, new()
     {

@@ -6,13 +6,13 @@ using Common.Message.BalanceManagement;
 using Common.Message.Framework.core;
 using Common.Message.UserManagement;
 using Common.DbPropertyLayer;
-using SOLRANEX.DBHelper;
+using PBL.DBHelper;
 using Common.Constants;
-using Utilities = SOLRANEX.Utilities;
+using Utilities = PBL.Utilities;
 
 namespace Framework.Core
 {
-    public class BalanceManagement<T, R> : SOLRANEXOperationBase<T, R> where T : ShadowBalanceReq, new() where R : ShadowBalanceRes, new()
+    public class BalanceManagement<T, R> : PBLOperationBase<T, R> where T : ShadowBalanceReq, new() where R : ShadowBalanceRes, new()
     {
         public override R ExecuteOperation(T requestParameter)
         {
@@ -27,7 +27,7 @@ namespace Framework.Core
                 if (shadowBalance.TransactionLimitStatus == 0)
                     responseParameter.MWMessage = MwServerConstants.MerchantMaxBalanceLimitExceeded;
                 else
-                    responseParameter.MWMessage = GetErrorMessage(ErrorMessagesEnum.InsufficientBalance);
+                    responseParameter.MWMessage = GetErrorMessage(ErrorMessagesEnum.InsufficientBalance, CUBELang.EN);
             }
             else
             {

@@ -6,11 +6,11 @@ using Common.Exceptions;
 using Common.Message.BalanceManagement;
 using Common.Message.CubeMessages.PayLink;
 using Common.Message.IntegrationMessages.Invoice;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
 using Common.DbPropertyLayer;
 using Common.Constants;
-using SOLRANEX.Utilities;
+using PBL.Utilities;
 
 namespace Framework.Core
 {
@@ -24,7 +24,7 @@ namespace Framework.Core
         {
             if (string.IsNullOrWhiteSpace(requestParameter.ExtraInfo))
             {
-                throw new SOLRANEXSystemException(MwServerConstants.InvalidRequest);
+                throw new PBLSystemException(MwServerConstants.InvalidRequest);
             }
             if (!string.IsNullOrWhiteSpace(requestParameter.MerchantId))
                 transactionMerchant = MerchantDBHelper.GetMerchantByMerchantId(Convert.ToDecimal(requestParameter.MerchantId));

@@ -13,12 +13,12 @@ using Framework.Definitions.BaseService;
 using Framework.Definitions.Communicators;
 using Framework.Interfaces.Adapters;
 using Framework.Manager;
-using SOLRANEX.HostsCommunicatorEngine;
+using PBL.HostsCommunicatorEngine;
 using Newtonsoft.Json;
-using SOLRANEX.DBHelper;
+using PBL.DBHelper;
 using Common.DbPropertyLayer;
-using SOLRANEX.Utilities;
-using static SOLRANEX.Adapters.MessagesAdapter;
+using PBL.Utilities;
+using static PBL.Adapters.MessagesAdapter;
 
 namespace Framework.Core
 {
@@ -76,7 +76,7 @@ namespace Framework.Core
 
             if (hostConfiguration.MessageFormat != Common.Constants.MessageFormat.TO_RENMETEC_TouchPoints)
             {
-                throw new SOLRANEXSystemException(MwServerConstants.InValidHostForPoint);
+                throw new PBLSystemException(MwServerConstants.InValidHostForPoint);
             }
             string subMerchantId = null;
             string subMerchantName = null;
@@ -88,10 +88,10 @@ namespace Framework.Core
             }
             if (string.IsNullOrWhiteSpace(subMerchantId) || string.IsNullOrWhiteSpace(subMerchantName))
             {
-                throw new SOLRANEXSystemException(MwServerConstants.InValidHostForPoint);
+                throw new PBLSystemException(MwServerConstants.InValidHostForPoint);
             }
             responseParameter.HostID = hostConfiguration.HostID;
-            var msgAdapter = SOLRANEX.Adapters.MessagesAdapter.CreateAdapter(hostConfiguration.MessageType, hostConfiguration.MessageFormat);
+            var msgAdapter = PBL.Adapters.MessagesAdapter.CreateAdapter(hostConfiguration.MessageType, hostConfiguration.MessageFormat);
             msgAdapter.IsWebRequest = true;
             msgAdapter.TransactionMerchant = requestMerchant;
             msgAdapter.TransactionTerminal = requestTerminal;
@@ -102,7 +102,7 @@ namespace Framework.Core
             msgAdapter.StoreId = hostConfiguration.TPEncryptionKey;
             var externalReq = msgAdapter.ConvertToExternalRequest(new ExecuteTransactionReq() { PAN = requestParameter.PAN, DateExpiration = requestParameter.DateExpiration, CardHolderName = requestParameter.CardHolderName }, hostConfiguration.MessageFormat);
             ExternalRequest = externalReq.ToString();
-            SOLRANEX.HostsCommunicatorEngine.RENMETECTouchPointsConfigurations configurations = new SOLRANEX.HostsCommunicatorEngine.RENMETECTouchPointsConfigurations() { RENMETECTouchPointsTransactionType = RENMETECTouchPointConstants.TrasnactionType.BALANCE };
+            PBL.HostsCommunicatorEngine.RENMETECTouchPointsConfigurations configurations = new PBL.HostsCommunicatorEngine.RENMETECTouchPointsConfigurations() { RENMETECTouchPointsTransactionType = RENMETECTouchPointConstants.TrasnactionType.BALANCE };
             configurations.IsWebRequest = true;
             configurations.SubMerchantId = subMerchantId;
             configurations.SubMerchantName = subMerchantName;
@@ -118,7 +118,7 @@ namespace Framework.Core
             {
                 if (AllowAnonymous)
                 {
-                    throw new SOLRANEXSystemException(MwServerConstants.ErrorInReadingMessageFromServer);
+                    throw new PBLSystemException(MwServerConstants.ErrorInReadingMessageFromServer);
                 }
                 responseParameter.Success = true;
             }
@@ -179,7 +179,7 @@ namespace Framework.Core
             {
                 if (AllowAnonymous)
                 {
-                    throw new SOLRANEXSystemException(balanceRes.response.errorDesc);
+                    throw new PBLSystemException(balanceRes.response.errorDesc);
                 }
                 responseParameter.Success = true;
             }

@@ -7,9 +7,9 @@ using Common.Message.IntegrationMessages;
 using Common.Message.IntegrationMessages.Tokenization;
 using Framework.Manager;
 using Newtonsoft.Json;
-using SOLRANEX.DBHelper;
-using SOLRANEX.Security;
-using SOLRANEX.Utilities;
+using PBL.DBHelper;
+using PBL.Security;
+using PBL.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,14 +62,14 @@ namespace Framework.Core
                     responseParameter.BatchID = transactionBatch.BatchId.ToString("0");
                     responseParameter.BatchStatus = transactionBatch.Status.ToString();
                 }
-                throw new SOLRANEXBusinessException(MwServerConstants.InvalidBatch);
+                throw new PBLBusinessException(MwServerConstants.InvalidBatch);
             }
 
             Transaction transaction = TransactionDBHelper.GetTransactionByBatchNodeMerchant(decimal.Parse(requestParameter.BatchID), transactionBatch.NodeId, transactionBatch.MerchantRefId);
 
             if (transaction == null && requestParameter.MessageTypeID == MT0500 && requestParameter.ProcessingCode == PC920000)
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.NoBatchTransactions);
+                throw new PBLBusinessException(MwServerConstants.NoBatchTransactions);
             }
         }
 
@@ -262,7 +262,7 @@ namespace Framework.Core
             TerminalMerchantBatchDBHelper.SaveTerminalMerchantBatch(transactionBatch);
         }
 
-        private void UpdateStanForResponse(ExecuteTransactionReq transaction, ExecuteTransactionRes txResponse, SOLRANEX.HostsCommunicatorEngine.HostsCommunicator dstHost)
+        private void UpdateStanForResponse(ExecuteTransactionReq transaction, ExecuteTransactionRes txResponse, PBL.HostsCommunicatorEngine.HostsCommunicator dstHost)
         {
             if (isAutoBatch)
             {
@@ -270,7 +270,7 @@ namespace Framework.Core
             }
         }
 
-        private void CheckStanWithIncrement(ExecuteTransactionReq transaction, SOLRANEX.HostsCommunicatorEngine.HostsCommunicator dstHost)
+        private void CheckStanWithIncrement(ExecuteTransactionReq transaction, PBL.HostsCommunicatorEngine.HostsCommunicator dstHost)
         {
             if (isAutoBatch && transaction.MessageTypeID == MT0200)
             {
@@ -280,13 +280,13 @@ namespace Framework.Core
                 {
                     if (string.IsNullOrWhiteSpace(transaction.SystemTraceNr))
                     {
-                        throw new SOLRANEXBusinessException(MwServerConstants.InvalidSTAN);
+                        throw new PBLBusinessException(MwServerConstants.InvalidSTAN);
                     }
                     string lastSTAN = TransactionDBHelper.GetLastStanForTransaction(transactionMerchant.MerchantRefId, transactionTerminal.NodeId, Convert.ToInt32(transaction.BatchID), transaction.SystemTraceNr);
 
                     if (!string.IsNullOrWhiteSpace(lastSTAN))
                     {
-                        throw new SOLRANEXBusinessException(MwServerConstants.InvalidSTAN);
+                        throw new PBLBusinessException(MwServerConstants.InvalidSTAN);
                     }
 
                     StanForAutoBatch = transaction.SystemTraceNr;
@@ -458,7 +458,7 @@ namespace Framework.Core
             responseParameter.MWActionCode = Convert.ToString((int)MWActionCodes.SETTLEMENT_PENDING);
         }
 
-        private bool IsLogTransaction(T requestParameter, SOLRANEX.HostsCommunicatorEngine.HostsCommunicator currentHost)
+        private bool IsLogTransaction(T requestParameter, PBL.HostsCommunicatorEngine.HostsCommunicator currentHost)
         {
             if ((requestParameter.MessageTypeID == MT0904 && requestParameter.ProcessingCode == PC970000) ||
                 requestParameter.MessageTypeID == MT0320)
@@ -555,7 +555,7 @@ namespace Framework.Core
             isRequestValid = checkActivityMerchantAndTerminalRes.IsValid;
             if (!checkActivityMerchantAndTerminalRes.IsValid)
             {
-                throw new SOLRANEXBusinessException(GetErrorMessage(ErrorMessagesEnum.MERCHANT_TERMINAL_INACTIVE));
+                throw new PBLBusinessException(GetErrorMessage(ErrorMessagesEnum.MERCHANT_TERMINAL_INACTIVE));
             }
         }
         #endregion

@@ -8,9 +8,9 @@ using Framework.Definitions.YallaBill;
 using Framework.Manager;
 using KellermanSoftware.CompareNetObjects;
 using Newtonsoft.Json;
-using SOLRANEX.DBHelper;
-using SOLRANEX.Security;
-using SOLRANEX.Utilities;
+using PBL.DBHelper;
+using PBL.Security;
+using PBL.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,7 +21,7 @@ using System.Threading;
 
 namespace Framework.Core
 {
-    public abstract class YallaBillExtBase<T, R> : SOLRANEXOperationBase<T, R>
+    public abstract class YallaBillExtBase<T, R> : PBLOperationBase<T, R>
         where T : YallaBillExtRequestBase, new()
         where R : YallaBillExtResponseBase, new()
     {
@@ -124,7 +124,7 @@ namespace Framework.Core
                     }
                     else
                     {
-                        throw new SOLRANEXBusinessException(MwServerConstants.NoAnyChangeInRequest);
+                        throw new PBLBusinessException(MwServerConstants.NoAnyChangeInRequest);
                     }
 
 
@@ -135,19 +135,19 @@ namespace Framework.Core
                     SaveAuditLogData(request, profile, response.PipelineId, false);
                 }
             }
-            catch (SOLRANEXNotAuthorizedException ex)
+            catch (PBLNotAuthorizedException ex)
             {
                 LogManager.LogException(ex);
                 response.Success = false;
                 response.Message = ex.Message;
             }
-            catch (SOLRANEXBusinessException ex)
+            catch (PBLBusinessException ex)
             {
                 LogManager.LogException(ex);
                 response.Success = false;
                 response.Message = ex.Message;
             }
-            catch (SOLRANEXSystemException ex)
+            catch (PBLSystemException ex)
             {
                 LogManager.LogException(ex);
                 response.Success = false;
@@ -201,23 +201,23 @@ namespace Framework.Core
             int auditId = 0;
             if (!string.IsNullOrWhiteSpace(userAuditSessionId))
             {
-                AuditactionLog termLogAction = SOLRANEX.DBHelper.AuditsDBHelper.GetAuditActionsBySessionIdSelectOne(userAuditSessionId);
+                AuditactionLog termLogAction = PBL.DBHelper.AuditsDBHelper.GetAuditActionsBySessionIdSelectOne(userAuditSessionId);
                 if (termLogAction != null)
                 {
                     auditId = termLogAction.AuditId;
                 }
                 else
                 {
-                    auditId = SOLRANEX.DBHelper.AuditsDBHelper.SaveAudit(userAudit);
+                    auditId = PBL.DBHelper.AuditsDBHelper.SaveAudit(userAudit);
                 }
             }
             else
             {
-                auditId = SOLRANEX.DBHelper.AuditsDBHelper.SaveAudit(userAudit);
+                auditId = PBL.DBHelper.AuditsDBHelper.SaveAudit(userAudit);
             }
 
             userAction.AuditId = auditId;
-            SOLRANEX.DBHelper.AuditActionLogDBHelper.SaveAuditActionLog(userAction);
+            PBL.DBHelper.AuditActionLogDBHelper.SaveAuditActionLog(userAction);
 
         }
 
@@ -239,7 +239,7 @@ namespace Framework.Core
             {
                 string emailBody = string.Empty;
                 string emailSubject = string.Empty;
-                string systemName = SOLRANEX_App_GlobalResources.SystemNameForEmailTemplate;
+                string systemName = PBL_App_GlobalResources.SystemNameForEmailTemplate;
                 NotificationObject objNotification = new NotificationObject
                 {
                     FullName = fullName,
@@ -331,7 +331,7 @@ namespace Framework.Core
 
         public long SaveApprovalPipeline(T request, UserProfile profile)
         {
-            return SOLRANEX.DBHelper.ApprovalPipelineDBHelper.SaveApprovalPipeline(new ApprovalPipeline()
+            return PBL.DBHelper.ApprovalPipelineDBHelper.SaveApprovalPipeline(new ApprovalPipeline()
             {
                 BankId = profile.BankId.GetValueOrDefault(),
                 MakerId = profile.UserId,
@@ -350,7 +350,7 @@ namespace Framework.Core
             bool result = false;
             if (currentUser.UserType == SystemUserType.Master.ToString() || currentUser.UserType == SystemUserType.Super.ToString())
             {
-                var approvalAccess = SOLRANEX.DBHelper.ApprovalModuleAccessDBHelper.GetApprovalModuleAccessByUserId(currentUser.UserId);
+                var approvalAccess = PBL.DBHelper.ApprovalModuleAccessDBHelper.GetApprovalModuleAccessByUserId(currentUser.UserId);
                 if (approvalAccess != null && approvalAccess.Any())
                 {
                     result = approvalAccess.Any(s => s.PipelineOperation == (int)PermisionForApproved);

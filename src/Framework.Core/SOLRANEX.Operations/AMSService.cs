@@ -5,19 +5,19 @@ using System.Linq;
 using System.Web;
 using Common.Constants;
 using Common.Message.Framework.core;
-using SOLRANEX.Operations;
+using PBL.Operations;
 using Common.Message;
 using Common.DbPropertyLayer;
-using SOLRANEX.Utilities;
+using PBL.Utilities;
 using Framework.Definitions;
 using Framework.Manager;
 using Framework.Interfaces;
-using SOLRANEX.DBHelper;
-using SOLRANEX.Security;
+using PBL.DBHelper;
+using PBL.Security;
 
 namespace Framework.Core
 {
-    public class AMSService<T, R> : SOLRANEXOperationBase<T, R>
+    public class AMSService<T, R> : PBLOperationBase<T, R>
         where T : AMSReq, new()
         where R : AMSRes, new()
     {

@@ -136,7 +136,7 @@ namespace Framework.Core
                     _AMSTxn.MerchantRefID = requestParameter.Merchant.MerchantRefId;
                     _AMSTxn.TxnId = requestParameter.OriginalTrxnId;
                     _AMSTxn.TransactionTypeId = requestParameter.TransactionTypeId;
-                    _AMSTxn.CreateDateTime = GetDateTimeZone(merchantTimeZone: null,
+                    _AMSTxn.CreateDateTime = GetDateTimeZone(merchantId: null,
                                      requestParameter.Merchant.BankId);
                     _AMSTxn.CRDRType = trxnType.IsRefund ? 0 : 1;
                     _AMSTxn.Amount = _AMSTxn.CRDRType == 1 ? requestParameter.AmountTrxn : requestParameter.AmountTrxn * (-1);
@@ -148,7 +148,7 @@ namespace Framework.Core
                 {
                     _AMSTxn.IsWithdrawal = requestParameter.IsWithdrawal;
                 }
-                _AMSTxn.UpdateDateTime = GetDateTimeZone(merchantTimeZone: null,
+                _AMSTxn.UpdateDateTime = GetDateTimeZone(merchantId: null,
                                     requestParameter.Merchant.BankId);
 
                 if (!_AMSTxn.IsSettled)
@@ -203,7 +203,7 @@ namespace Framework.Core
                 AggAMSTransaction _AMSTxn = new AggAMSTransaction();
                 _AMSTxn.IsSettled = true;
                 _AMSTxn.CRDRType = 0;
-                _AMSTxn.UpdateDateTime = GetDateTimeZone(merchantTimeZone: null,
+                _AMSTxn.UpdateDateTime = GetDateTimeZone(merchantId: null,
                                     requestParameter.Merchant.BankId);
                 _AMSTxn.CreateDateTime = requestParameter.SettlementDate.GetValueOrDefault().AddDays(1).AddSeconds(-1);
                 _AMSTxn.Amount = requestParameter.AMSTransactionNetAmount.GetValueOrDefault();

@@ -11,7 +11,7 @@ namespace Framework.Core
         {
             if (CacheManager.Instance.CurrencyList == null)
                 CacheManager.Instance.Init();
-            return currencyId != null ? CacheManager.Instance.CurrencyList.FirstOrDefault(s => s.Id == currencyId)?.DecimalPlace ?? 2 : CacheManager.Instance.CurrencyList.FirstOrDefault(s => s.Id == Convert.ToInt32(SOLRANEXConstants.EGPCurrencyCode))?.DecimalPlace ?? 2;
+            return currencyId != null ? CacheManager.Instance.CurrencyList.FirstOrDefault(s => s.Id == currencyId)?.DecimalPlace ?? 2 : CacheManager.Instance.CurrencyList.FirstOrDefault(s => s.Id == Convert.ToInt32(PBLConstants.EGPCurrencyCode))?.DecimalPlace ?? 2;
         }
     }
 }

@@ -7,10 +7,10 @@ using Common.Message.Framework.core;
 using Common.Message.IntegrationMessages;
 using Framework.Manager;
 using Newtonsoft.Json;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Security;
-using SOLRANEX.Utilities;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Security;
+using PBL.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +19,7 @@ using Transaction = Common.DbPropertyLayer.Transaction;
 
 namespace Framework.Core
 {
-    public class AddMomoPayMasterTransactions<T, R> : SOLRANEXOperationBase<T, R> where T : AddMomoPayMasterTransactionsServiceReq, new() where R : AddMomoPayMasterTransactionsServiceRes, new()
+    public class AddMomoPayMasterTransactions<T, R> : PBLOperationBase<T, R> where T : AddMomoPayMasterTransactionsServiceReq, new() where R : AddMomoPayMasterTransactionsServiceRes, new()
     {
         public HostsCommunicator host { get; set; }
         private int decimalFraction { get; set; }
@@ -40,7 +40,7 @@ namespace Framework.Core
 
                 if (request?.MomoPaySubMerchantsData?.SubMerchantsData.Any() != true)
                 {
-                    throw new SOLRANEXSystemException(MwServerConstants.InvalidRequest);
+                    throw new PBLSystemException(MwServerConstants.InvalidRequest);
                 }
 
                 if (requestParameter.HostRefId != null)
@@ -317,7 +317,7 @@ namespace Framework.Core
 
         private Transaction StoreTransaction(Merchant merchant, Terminal terminal, long amountTxn, int currencyCode, string merchantReference, decimal? rrn, string externalReceiptNo)
         {
-            DateTime txnDate = (Resources.SOLRANEX_App_GlobalResources.EnvironmentName == EnvironmentName.Development.ToString()) ? GetDateTimeZone(null, merchant.BankId) : DateTime.Now;
+            DateTime txnDate = (Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Development.ToString()) ? GetDateTimeZone(null, merchant.BankId) : DateTime.Now;
             long txnId = 0;
             Transaction txn = null;
 

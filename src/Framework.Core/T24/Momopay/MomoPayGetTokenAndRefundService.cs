@@ -5,9 +5,9 @@ using Common.Message.IntegrationMessages.MOMOPay;
 using Common.Message.MoMoPayManagement;
 using Framework.Manager;
 using Newtonsoft.Json;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Utilities;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Utilities;
 using System;
 using System.Linq;
 using System.Net;
@@ -18,7 +18,7 @@ namespace Framework.Core
     {
     }
 
-    public class MomoPayGetTokenAndRefundService<T, R> : SOLRANEXOperationBase<T, R>
+    public class MomoPayGetTokenAndRefundService<T, R> : PBLOperationBase<T, R>
       where T : MomoPayGetTokenAndRefundReq, new()
       where R : MomoPayGetTokenAndRefundRes, new()
     {
@@ -116,7 +116,7 @@ namespace Framework.Core
                                         };
                                         MomoPayRefundTxnDetailsDbHelper.SaveMomoPayRefundTxnDetails(requestRefundTxnDetail);
 
-                                        throw new SOLRANEXSystemException(string.Format(MwServerConstants.MomoPayRefundError));
+                                        throw new PBLSystemException(string.Format(MwServerConstants.MomoPayRefundError));
                                     }
 
                                     resGetToken = (MOMOPayExternalRes)refundResponse;

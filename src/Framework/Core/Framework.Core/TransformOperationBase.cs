@@ -18,11 +18,11 @@ using Framework.Manager;
 using Framework.Utility.Management.Implementations.SubSystems;
 using Hangfire;
 using Newtonsoft.Json;
-using SOLRANEX.Adapters;
-using SOLRANEX.DBHelper;
-using SOLRANEX.EntityDBHelper;
-using SOLRANEX.Security;
-using SOLRANEX.Utilities;
+using PBL.Adapters;
+using PBL.DBHelper;
+using PBL.EntityDBHelper;
+using PBL.Security;
+using PBL.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -37,7 +37,7 @@ using System.Web.UI;
 
 namespace Framework.Core
 {
-    public abstract class TransformOperationBase<T, R> : SOLRANEXOperationBase<T, R>
+    public abstract class TransformOperationBase<T, R> : PBLOperationBase<T, R>
         where T : TransformRequestBase, new()
         where R : TransformResponseBase, new ()
     {
@@ -100,7 +100,7 @@ namespace Framework.Core
             bool flag;
             if (param != null && !IgnoreCheckMaintenanceMode && bool.TryParse(param.ParamValue, out flag) && flag)
             {
-                throw new SOLRANEXSystemException("System currently in Maintenance mode.");
+                throw new PBLSystemException("System currently in Maintenance mode.");
             }
         }
 
@@ -135,7 +135,7 @@ namespace Framework.Core
                     //validate user
                     if (profile == null)
                     {
-                        throw new SOLRANEXNotAuthorizedException(UserModuleConstants.UserNotAuthorizes);
+                        throw new PBLNotAuthorizedException(UserModuleConstants.UserNotAuthorizes);
                     }
 
                     if (!IsBackgroundTask)
@@ -143,14 +143,14 @@ namespace Framework.Core
                         //check the session
                         if (profile.CurrentSessionId == null)
                         {
-                            throw new SOLRANEXNotAuthorizedException(UserModuleConstants.SessionTerminated);
+                            throw new PBLNotAuthorizedException(UserModuleConstants.SessionTerminated);
                         }
 
                         //if logged in from another session, then reject the request.
                         //the last session will alaways the valid session
                         if (!profile.CurrentSessionId.Equals(request.SessionId))
                         {
-                            throw new SOLRANEXNotAuthorizedException(UserModuleConstants.AnotherSessionLogin);
+                            throw new PBLNotAuthorizedException(UserModuleConstants.AnotherSessionLogin);
                         }
 
                         //read the logout timeout from the configuration
@@ -158,7 +158,7 @@ namespace Framework.Core
                         int.TryParse(SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.LogOutTimeOut), out timeoutValue);
                         if (profile.LastActivityDate.HasValue && profile.LastActivityDate.Value.AddMinutes(timeoutValue) < DateTime.Now)
                         {
-                            throw new SOLRANEXNotAuthorizedException(UserModuleConstants.SessionTerminated);
+                            throw new PBLNotAuthorizedException(UserModuleConstants.SessionTerminated);
                         }
 
                         //update the user activity
@@ -176,7 +176,7 @@ namespace Framework.Core
                         //validate user
                         if (profile == null)
                         {
-                            throw new SOLRANEXNotAuthorizedException(UserModuleConstants.UserNotAuthorizes);
+                            throw new PBLNotAuthorizedException(UserModuleConstants.UserNotAuthorizes);
                         }
                     }
 
@@ -240,7 +240,7 @@ namespace Framework.Core
                     }
                     else
                     {
-                        throw new SOLRANEXBusinessException(MwServerConstants.NoAnyChangeInRequest);
+                        throw new PBLBusinessException(MwServerConstants.NoAnyChangeInRequest);
                     }
                 }
 
@@ -250,21 +250,21 @@ namespace Framework.Core
                     SaveAuditLogData(request, profile, response.PipelineId, false, PipelineMagicField);
                 }
             }
-            catch (SOLRANEXNotAuthorizedException solranexNotAuthorizedExp)
+            catch (PBLNotAuthorizedException solranexNotAuthorizedExp)
             {
                 var errortecket = LogManager.LogException(solranexNotAuthorizedExp, 0, clientIpAddress);
                 response.Success = SuccessEnum.NotAuthorizes;
                 response.Errors = new List<string>() { solranexNotAuthorizedExp.Message };
                 response.ErrorTicket = string.Format(MwServerConstants.ErrorTicketFormat, errortecket);
             }
-            catch (SOLRANEXBusinessException solranexBusinessExp)
+            catch (PBLBusinessException solranexBusinessExp)
             {
                 var errortecket = LogManager.LogException(solranexBusinessExp, 0, clientIpAddress);
                 response.Success = SuccessEnum.Failed;
                 response.Errors = new List<string>() { solranexBusinessExp.Message };
                 response.ErrorTicket = string.Format(MwServerConstants.ErrorTicketFormat, errortecket);
             }
-            catch (SOLRANEXSystemException solranexSystemExp)
+            catch (PBLSystemException solranexSystemExp)
             {
                 var errortecket = LogManager.LogException(solranexSystemExp, 0, clientIpAddress);
                 response.Success = SuccessEnum.SystemError;
@@ -294,7 +294,7 @@ namespace Framework.Core
 
                 if (headerKey != KeyAuthConstants.KeyAuthValue)
                 {
-                    throw new SOLRANEXNotAuthorizedException(UserModuleConstants.UserNotAuthorizes);
+                    throw new PBLNotAuthorizedException(UserModuleConstants.UserNotAuthorizes);
                 }
             }
         }
@@ -575,7 +575,7 @@ namespace Framework.Core
             {
                 string emailBody = string.Empty;
                 string emailSubject = string.Empty;
-                string systemName = Resources.SOLRANEX_App_GlobalResources.SystemNameForEmailTemplate;
+                string systemName = Resources.PBL_App_GlobalResources.SystemNameForEmailTemplate;
 
                 //set the notification object
                 var notificationObject = new NotificationObject()
@@ -599,7 +599,7 @@ namespace Framework.Core
                                                                                 || roleName == SystemUserType.BackEndUser.ToString()
                                                                                 || roleName == SystemUserType.Support.ToString());
 
-                    if (Resources.SOLRANEX_App_GlobalResources.EnvironmentName == EnvironmentName.CUBE.ToString())
+                    if (Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.CUBE.ToString())
                     {
                         //for manage cube
                         emailBody = SysConfigurationManager.GetConfParameterValue(
@@ -716,29 +716,29 @@ namespace Framework.Core
 
                 // the email receipients from the bank configuration
                 var emailTo = bankConfiguration.SupportTicketEmail;
-                string body = isHandled ? Resources.SOLRANEX_App_GlobalResources.SupportTicketSendEmailBodyClosed : Resources.SOLRANEX_App_GlobalResources.SupportTicketSendEmailBodyDefault;
+                string body = isHandled ? Resources.PBL_App_GlobalResources.SupportTicketSendEmailBodyClosed : Resources.PBL_App_GlobalResources.SupportTicketSendEmailBodyDefault;
                 string subject = string.Empty;
                 string bodyMessage = string.Empty;
 
-                subject = string.Format(Resources.SOLRANEX_App_GlobalResources.SupportTicketSendEmailSubject, isFromMerchantApp ? "Merchant App" : Resources.SOLRANEX_App_GlobalResources.EnvironmentName, ticketNumber);
+                subject = string.Format(Resources.PBL_App_GlobalResources.SupportTicketSendEmailSubject, isFromMerchantApp ? "Merchant App" : Resources.PBL_App_GlobalResources.EnvironmentName, ticketNumber);
 
                 string terminalIdStr = string.Empty;
                 if (!isFromMerchantApp && !string.IsNullOrWhiteSpace(terminalId))
                 {
-                    terminalIdStr = string.Format("{0}:{1}", Resources.SOLRANEX_App_GlobalResources.TerminalID, terminalId);
+                    terminalIdStr = string.Format("{0}:{1}", Resources.PBL_App_GlobalResources.TerminalID, terminalId);
                 }
 
                 string merchantIdStr = string.Empty;
 
                 if (!string.IsNullOrWhiteSpace(merchantId))
                 {
-                    merchantIdStr = string.Format("{0}:{1}", Resources.SOLRANEX_App_GlobalResources.MerchantID, merchantId);
+                    merchantIdStr = string.Format("{0}:{1}", Resources.PBL_App_GlobalResources.MerchantID, merchantId);
                 }
 
                 string merchantNameStr = string.Empty;
                 if (!string.IsNullOrWhiteSpace(merchantName))
                 {
-                    merchantNameStr = string.Format("{0}:{1}", Resources.SOLRANEX_App_GlobalResources.MerchantName, merchantName);
+                    merchantNameStr = string.Format("{0}:{1}", Resources.PBL_App_GlobalResources.MerchantName, merchantName);
                 }
 
                 string creatorNameStr = string.Empty;
@@ -756,7 +756,7 @@ namespace Framework.Core
                                        requestTypeName,
                                        creatorNameStr,
                                        message,
-                                       Resources.SOLRANEX_App_GlobalResources.SupportTicketSendEmailSentFrom);
+                                       Resources.PBL_App_GlobalResources.SupportTicketSendEmailSentFrom);
 
                 SendEmailAsync(emailTo, subject, bodyMessage, true, null, string.Empty, bankId, null, false, bankNotificationModel);
             }
@@ -1023,7 +1023,7 @@ namespace Framework.Core
         /// <summary>
         /// Used to fill the adapter
         /// </summary>
-        public void FillAdapterData(T request, MessagesAdapter adapt, SOLRANEX.HostsCommunicatorEngine.HostsCommunicator dstHost)
+        public void FillAdapterData(T request, MessagesAdapter adapt, PBL.HostsCommunicatorEngine.HostsCommunicator dstHost)
         {
             adapt.CommunicationLogId = this.CurrCommunicationLog;
             adapt.Host = dstHost;

@@ -11,9 +11,9 @@ using Framework.Manager;
 using Hangfire;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SOLRANEX.Adapters;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
+using PBL.Adapters;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,7 +35,7 @@ namespace Framework.Core
             }
 
             HostsCommunicatorWithVariables host = MWServer.Instance.HostsFactory.GetHost(transaction.HostID);
-            if (host == null) throw new SOLRANEXBusinessException(MwServerConstants.HostNotExist);
+            if (host == null) throw new PBLBusinessException(MwServerConstants.HostNotExist);
 
             BankConfiguration bankConfiguration = CacheManager.Instance.GetBankConfiguration(bankId.GetValueOrDefault());
 
@@ -225,7 +225,7 @@ namespace Framework.Core
                 {
                     if (transaction.IsWebRequest)
                     {
-                        throw new SOLRANEXBusinessException(GetErrorMessage(ErrorMessagesEnum.RequestTypeNotAllow, RequestLanguage));
+                        throw new PBLBusinessException(GetErrorMessage(ErrorMessagesEnum.RequestTypeNotAllow, RequestLanguage));
                     }
                     txID = CallRefundSaleForNPS(transaction, txID);
                     return txID;
@@ -234,7 +234,7 @@ namespace Framework.Core
                 {
                     if (transaction.IsWebRequest)
                     {
-                        throw new SOLRANEXBusinessException(GetErrorMessage(ErrorMessagesEnum.RequestTypeNotAllow, RequestLanguage));
+                        throw new PBLBusinessException(GetErrorMessage(ErrorMessagesEnum.RequestTypeNotAllow, RequestLanguage));
                     }
                     txID = CallRefundSaleForNPG(transaction, txID);
                     return txID;
@@ -266,7 +266,7 @@ namespace Framework.Core
                 {
                     if (!merchantChannel.CyberSourceAccountId.Any())
                     {
-                        throw new SOLRANEXBusinessException(MwServerConstants.CyberSourceNotExist);
+                        throw new PBLBusinessException(MwServerConstants.CyberSourceNotExist);
                     }
                     if (((TxnTypeId == TransactionType.Sale || TxnTypeId == TransactionType.Auth) && transaction.IsWebRequest && !bankConfiguration.IgnoreDMCardNotPresent)
                         || (!transaction.IsWebRequest && !bankConfiguration.IgnoreDMCardPresent))
@@ -289,13 +289,13 @@ namespace Framework.Core
                         }
                         if (responseDecisionManagerMessage.RoutingResult == RoutingResult.Incorrect)
                         {
-                            throw new SOLRANEXBusinessException(MwServerConstants.CyberSourceInvalidDecisionManager);
+                            throw new PBLBusinessException(MwServerConstants.CyberSourceInvalidDecisionManager);
                         }
                         ExecuteTransactionRes response = new ExecuteTransactionRes();
                         adapter.ConvertFromExternalResponse(responseDecisionManagerMessage, response);
                         if (string.IsNullOrWhiteSpace(response.TxnResponseCode) || response.TxnResponseCode != MiGSConstants.SuccessActionCode)
                         {
-                            throw new SOLRANEXBusinessException(MwServerConstants.RefusedFromDecisionManager);
+                            throw new PBLBusinessException(MwServerConstants.RefusedFromDecisionManager);
                         }
                         cyberSourceConfiguration.TxnTypeId = previousTxn;
                     }
@@ -330,7 +330,7 @@ namespace Framework.Core
                     {
                         if (merchantChannel.MPGSAccountId == null || !merchantChannel.MPGSAccountId.Any())
                         {
-                            throw new SOLRANEXBusinessException(MwServerConstants.MPGSNotExist);
+                            throw new PBLBusinessException(MwServerConstants.MPGSNotExist);
                         }
                         if (mPGSConfigurations != null && mPGSConfigurations.TrxnType == MPGSConstants.TransactionType.AuthorizeTransaction)
                         {
@@ -354,7 +354,7 @@ namespace Framework.Core
                         }
                         else
                         {
-                            throw new SOLRANEXBusinessException(MwServerConstants.HostError);
+                            throw new PBLBusinessException(MwServerConstants.HostError);
                         }
                     }
                     catch (Exception)
@@ -372,7 +372,7 @@ namespace Framework.Core
                 {
                     if (!merchantChannel.CyberSourceAccountId.Any())
                     {
-                        throw new SOLRANEXBusinessException(MwServerConstants.CyberSourceNotExist);
+                        throw new PBLBusinessException(MwServerConstants.CyberSourceNotExist);
                     }
                     dtRes = host.SendMessage(message, configurations);
                     if (dtRes != null)
@@ -458,7 +458,7 @@ namespace Framework.Core
                         }
                         if (!IsEchecked)
                         {
-                            throw new SOLRANEXBusinessException(MwServerConstants.HostError);
+                            throw new PBLBusinessException(MwServerConstants.HostError);
                         }
                     }
                 }//end of cybersource
@@ -466,7 +466,7 @@ namespace Framework.Core
                 {
                     if (!merchantChannel.EPGAccountId.HasValue)
                     {
-                        throw new SOLRANEXBusinessException(MwServerConstants.EPGNotExist);
+                        throw new PBLBusinessException(MwServerConstants.EPGNotExist);
                     }
                     dtRes = host.SendMessage(message, configurations);
                     if (dtRes != null)

@@ -8,10 +8,10 @@ using Common.Message.Util.Util;
 using Framework.Definitions;
 using Framework.Manager;
 using Newtonsoft.Json;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Security;
-using SOLRANEX.Utilities;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Security;
+using PBL.Utilities;
 using System;
 using System.Linq;
 using System.Net;
@@ -19,7 +19,7 @@ using Common.Message.Framework.core;
 
 namespace Framework.Core
 {
-    public class CheckRefundUsingR2pService<T, R> : SOLRANEXOperationBase<T, R>
+    public class CheckRefundUsingR2pService<T, R> : PBLOperationBase<T, R>
       where T : CheckRefundUsingR2pReq, new()
       where R : CheckRefundUsingR2pRes, new()
     {
@@ -191,7 +191,7 @@ namespace Framework.Core
                 if (externalRes is null || externalRes.ResponseCode != HttpStatusCode.Accepted)
                 {
                     response.Success = SuccessEnum.Processing;
-                    throw new SOLRANEXException(MwServerConstants.ErrorInReadingMessageFromServer);
+                    throw new PBLException(MwServerConstants.ErrorInReadingMessageFromServer);
                 }
 
                 MomoPayCallBackRequest toggleMomoPayRequest = new MomoPayCallBackRequest

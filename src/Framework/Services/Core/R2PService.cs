@@ -1,7 +1,7 @@
 using Common.Message.CubeMessages;
 using Common.Message.Framework.core;
-using SOLRANEX.Adapters;
-using SOLRANEX.HostsCommunicatorEngine;
+using PBL.Adapters;
+using PBL.HostsCommunicatorEngine;
 using System.Transactions;
 
 namespace Framework.Core

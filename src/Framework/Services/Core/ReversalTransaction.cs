@@ -7,14 +7,14 @@ using Common.Message.CubeMessages;
 using Common.Message.Framework.core;
 using Common.Message.IntegrationMessages;
 using Common.Message.IntegrationMessages.CyberSource;
-using SOLRANEX.Adapters;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Security;
+using PBL.Adapters;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Security;
 
 namespace Framework.Core
 {
-    public class ReversalTransaction<T, R> : Core.SOLRANEXOperationBase<T, R>
+    public class ReversalTransaction<T, R> : Core.PBLOperationBase<T, R>
         where T : Common.Message.Framework.core.ReversalTransactionReq, new()
         where R : Common.Message.Framework.core.ReversalTransactionRes, new()
     {
@@ -49,12 +49,12 @@ namespace Framework.Core
                         if (requestMessage != null && requestMessage.clientReferenceInformation != null 
                             && (!string.IsNullOrWhiteSpace(requestMessage.clientReferenceInformation.code) || !string.IsNullOrWhiteSpace(requestMessage.clientReferenceInformation.transactionId)))
                         {
-                            var adapter = SOLRANEX.Adapters.MessagesAdapter.CreateAdapter(dstHost.MessageType, dstHost.MessageFormat);
+                            var adapter = PBL.Adapters.MessagesAdapter.CreateAdapter(dstHost.MessageType, dstHost.MessageFormat);
                             adapter.Host = dstHost;
                             adapter.TransactionMerchant = requestParameter.CurrentMerchant;
                             adapter.TransactionTerminal = requestParameter.CurrentTerminal;
 
-                            SOLRANEX.Adapters.FetchMerchantChannel op = new SOLRANEX.Adapters.FetchMerchantChannel();
+                            PBL.Adapters.FetchMerchantChannel op = new PBL.Adapters.FetchMerchantChannel();
                             adapter.MerchantChannel = op.ExecuteOperation(new Common.Message.Framework.core.FetchMerchantChannelReq()
                             {
                                 Merchant = requestParameter.CurrentMerchant

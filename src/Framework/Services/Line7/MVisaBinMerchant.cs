@@ -1,8 +1,8 @@
 using Common.DbPropertyLayer;
 using Common.Exceptions;
 using Common.Message.MerchantMessages;
-using SOLRANEX.DBHelper;
-using SOLRANEX.Security;
+using PBL.DBHelper;
+using PBL.Security;
 using System;
 
 namespace Framework.Core
@@ -21,7 +21,7 @@ namespace Framework.Core
             if (requestParameter == null
                 || requestParameter.BankId < 1)
             {
-                throw new SOLRANEXSystemException(Common.Constants.MwServerConstants.InvalidRequest);
+                throw new PBLSystemException(Common.Constants.MwServerConstants.InvalidRequest);
             }
         }
         static object _look = new Object();
@@ -242,7 +242,7 @@ namespace Framework.Core
                             }
                             else
                             {
-                                throw new SOLRANEXBusinessException("Invalid mVisa Account");
+                                throw new PBLBusinessException("Invalid mVisa Account");
                             }
                             responseParameter.NewId = result;
                             responseParameter.NewmVisaAccountId = mVisaNumber;

@@ -6,8 +6,8 @@ using Common.DbPropertyLayer;
 using Common.Exceptions;
 using Common.Message.Framework.core;
 using Common.Message.CubeMessages;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
 using Newtonsoft.Json;
 using Framework.Manager;
 using Common.Message.BalanceManagement;
@@ -17,7 +17,7 @@ using Transaction = Common.DbPropertyLayer.Transaction;
 
 namespace Framework.Core
 {
-    public class CubeRefundTransaction<T, R> : SOLRANEXOperationBase<T, R>
+    public class CubeRefundTransaction<T, R> : PBLOperationBase<T, R>
         where T : CubeRefundReq, new()
         where R : CubeRefundRes, new()
     {
@@ -42,12 +42,12 @@ namespace Framework.Core
 
                 if (txnDetails == null)
                 {
-                    throw new SOLRANEXSystemException(MwServerConstants.InvalidRequest);
+                    throw new PBLSystemException(MwServerConstants.InvalidRequest);
                 }
 
                 if (txnDetails.ResponseCode == null || txnDetails.ResponseCode != 0)
                 {
-                    throw new SOLRANEXBusinessException(MwServerConstants.TransactionIsNotValidToRefund);
+                    throw new PBLBusinessException(MwServerConstants.TransactionIsNotValidToRefund);
                 }
                 #region Master Merchant and Master Terminal
 
@@ -100,7 +100,7 @@ namespace Framework.Core
 
                 if (!resCheck.IsValid)
                 {
-                    throw new SOLRANEXBusinessException(MwServerConstants.InActiveMerchantOrTerminal);
+                    throw new PBLBusinessException(MwServerConstants.InActiveMerchantOrTerminal);
                 }
 
                 RefundTransactionDetails transactionDetails = new RefundTransactionDetails();
@@ -250,7 +250,7 @@ namespace Framework.Core
 
         private Transaction StoreTransaction(Merchant merchant, Terminal terminal, long amountTxn, int currencyCode, string merchantReference, int hostRefID)
         {
-            DateTime dateTime = Resources.SOLRANEX_App_GlobalResources.EnvironmentName == EnvironmentName.Test.ToString()
+            DateTime dateTime = Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Test.ToString()
                 ? GetDateTimeZone(bankId: merchant.BankId)
                 : DateTime.Now;
 
@@ -271,7 +271,7 @@ namespace Framework.Core
                 newDBTransaction.TerminalNodeId = terminal.NodeId;
                 newDBTransaction.CurrencyId = (short)currencyCode;
                 newDBTransaction.ResponseCode = Convert.ToInt32(MiGSConstants.SuccessActionCode);
-                newDBTransaction.TxnTypeId = (int)SOLRANEXTransactionTypes.CubeRefund;
+                newDBTransaction.TxnTypeId = (int)PBLTransactionTypes.CubeRefund;
                 newDBTransaction.MerchantName = merchant.MerchantName;
                 newDBTransaction.AggregatorId = merchant.AggregatorId;
                 newDBTransaction.IsRefund = true;
@@ -318,7 +318,7 @@ namespace Framework.Core
                 TerminalId = terminal.TerminalId.ToString(),
                 Transaction = transaction,
                 TrxnId = transaction.ID,
-                TxnTypeId = (int)SOLRANEXTransactionTypes.CubeRefund,
+                TxnTypeId = (int)PBLTransactionTypes.CubeRefund,
             }, false, false);
 
             ValidateShadowBalance validateShadowBalance = validateShadowBalanceBfr;
@@ -332,7 +332,7 @@ namespace Framework.Core
                 TerminalId = terminal.TerminalId.ToString(),
                 Transaction = transaction,
                 TrxnId = transaction.ID,
-                TxnTypeId = (int)SOLRANEXTransactionTypes.CubeRefund,
+                TxnTypeId = (int)PBLTransactionTypes.CubeRefund,
                 IsSetNetAmount = true
             }, false);
 

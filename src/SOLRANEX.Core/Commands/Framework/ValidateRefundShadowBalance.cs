@@ -1,7 +1,7 @@
 using System;
 using Common.Exceptions;
 using Common.Message.BalanceManagement;
-using SOLRANEX.DBHelper;
+using PBL.DBHelper;
 using Common.Constants;
 
 using System.Transactions;
@@ -13,7 +13,7 @@ namespace Framework.Core
     {
     }
     public class ValidateRefundShadowBalance<T, R> :
-            SOLRANEXOperationBase<T, R>
+            PBLOperationBase<T, R>
             where T : ValidateRefundShadowBalanceReq, new()
             where R : ValidateRefundShadowBalanceRes, new()
     {
@@ -40,7 +40,7 @@ namespace Framework.Core
             R refundShadowBalanceRes = new R();
             decimal RefundtxnAmount = Convert.ToDecimal(string.IsNullOrEmpty(requestParameter.TxnAmount) ? "0" : requestParameter.TxnAmount);
 
-            var updateRefundShadowBalance = SOLRANEX.DBHelper.RefundShadowBalanceDBHelper.UpdateRefundShadowBalance(new RefundShadowBalanceReq()
+            var updateRefundShadowBalance = PBL.DBHelper.RefundShadowBalanceDBHelper.UpdateRefundShadowBalance(new RefundShadowBalanceReq()
             {
                 MethodId = requestParameter.MessageTypeID,
                 RefundTrxnAmount = RefundtxnAmount,

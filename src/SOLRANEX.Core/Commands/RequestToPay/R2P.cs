@@ -6,10 +6,10 @@ using Common.Message.IntegrationMessages.MOMOPay;
 using Common.Message.IntegrationMessages.PWMS;
 using Framework.Manager;
 using Newtonsoft.Json;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Security;
-using SOLRANEX.Utilities;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Security;
+using PBL.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +20,7 @@ using System.Globalization;
 
 namespace Framework.Core
 {
-    public class R2P<T, R> : SOLRANEXOperationBase<T, R>
+    public class R2P<T, R> : PBLOperationBase<T, R>
             where T : R2PReq, new()
             where R : R2PRes, new()
     {
@@ -42,7 +42,7 @@ namespace Framework.Core
 
             if (requestParameter.Amount <= 0)
             {
-                throw new SOLRANEXSystemException(MwServerConstants.InvalidAmount);
+                throw new PBLSystemException(MwServerConstants.InvalidAmount);
             }
             if (requestParameter.IsMoMoPay && requestParameter.MomoPayAccountId != null)
             {
@@ -54,19 +54,19 @@ namespace Framework.Core
                     int countDistinctMerchants = momoPaySubMerchantsData.Select(x => x.MerchantId).Distinct().Count();
                     if (countDistinctMerchants != momoPaySubMerchantsData.Count)
                     {
-                        throw new SOLRANEXBusinessException(MwServerConstants.RepeatedMerchants);
+                        throw new PBLBusinessException(MwServerConstants.RepeatedMerchants);
                     }
                     MomoPayAccount momoPayAccount = MomoPayAccountDbHelper.GetMomoPayAccount((int)requestParameter.MomoPayAccountId);
                     if (momoPayAccount.IsDelivery || momoPayAccount.IsCommission || momoPayAccount.IsLogisticFees)
                     {
-                        throw new SOLRANEXBusinessException(MwServerConstants.InvalidMomoPayData);
+                        throw new PBLBusinessException(MwServerConstants.InvalidMomoPayData);
                     }
                     foreach (MomoPaySubMerchantData subMerchantData in momoPaySubMerchantsData)
                     {
                         if (!TerminalMerchantDBHelper.MomoPayValidateMerchantWithMasterMerchant(long.Parse(subMerchantData.MerchantId), long.Parse(subMerchantData.TerminalId)
                                 , requestParameter.CurrentUserBankId.GetValueOrDefault()))
                         {
-                            throw new SOLRANEXBusinessException(MwServerConstants.InvalidMomoPayData);
+                            throw new PBLBusinessException(MwServerConstants.InvalidMomoPayData);
                         }
                     }
                 }
@@ -94,8 +94,8 @@ namespace Framework.Core
                 }, false, true);
                 if (!validateTxnAmount.Success)
                 {
-                    throw new SOLRANEXBusinessException(GetErrorMessage(ErrorMessagesEnum.NotEnoughShadowBalance, CUBELang.E),
-                    new SOLRANEXBusinessException(validateTxnAmount.ErrorMessage));
+                    throw new PBLBusinessException(GetErrorMessage(ErrorMessagesEnum.NotEnoughShadowBalance, CUBELang.E),
+                    new PBLBusinessException(validateTxnAmount.ErrorMessage));
                 }
                 Guid requestMomoPayReferenceId = Guid.NewGuid();
                 MOMOPayConfigurations momoPayConfigurations = new MOMOPayConfigurations
@@ -225,7 +225,7 @@ namespace Framework.Core
                 qrDetails = QROrderDBHelper.GetQROrder(requestParameter.TxnId);
                 if (qrDetails == null || qrDetails.PWMSTxnId == null)
                 {
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidTxnId);
+                    throw new PBLBusinessException(MwServerConstants.InvalidTxnId);
                 }
                 response.ISOQR = requestParameter.ISOQR;
                 response.SystemReference = response.TxnId = requestParameter.TxnId;
@@ -235,7 +235,7 @@ namespace Framework.Core
                 var requestAmount = requestParameter.Amount;
                 if (requestAmount <= 0)
                 {
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidAmount);
+                    throw new PBLBusinessException(MwServerConstants.InvalidAmount);
                 }
                 var generateQRService = new GenerateQRService
                 {
@@ -273,7 +273,7 @@ namespace Framework.Core
                 qrDetails = QROrderDBHelper.GetQROrder(generateQRRes.TxnId);
                 if (qrDetails == null || qrDetails.PWMSTxnId == null)
                 {
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidTxnId);
+                    throw new PBLBusinessException(MwServerConstants.InvalidTxnId);
                 }
                 requestParameter.ISOQR = generateQRRes.ISOQR;
 
@@ -305,7 +305,7 @@ namespace Framework.Core
                 (sendRequestToPayReq, PWMSCommunicatorActions.SendRequestToPay, requestParameter.RequestLanguage);
             if (sendRequestToPayRes == null)
             {
-                throw new SOLRANEXSystemException(MwServerConstants.ServerConnectionError);
+                throw new PBLSystemException(MwServerConstants.ServerConnectionError);
             }
 
             response.ExternalResponse = JsonConvert.SerializeObject(sendRequestToPayRes);

@@ -21,7 +21,7 @@ namespace Framework.Core
 
         public bool SendSms(string toMobileNumber, string smsMessage, string logMessage, long communicationLogId = 0, long? bankId = null, BankNotificationModel bankNotificationModel = null)
         {
-            BankId = SOLRANEXOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
+            BankId = PBLOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
 
             if (string.IsNullOrWhiteSpace(Email) || string.IsNullOrWhiteSpace(Password) || string.IsNullOrWhiteSpace(toMobileNumber) || string.IsNullOrWhiteSpace(smsMessage))
             {
@@ -62,7 +62,7 @@ namespace Framework.Core
                 LogManager.LogSMS(SMSAPIType.Ivas,null, null, resp.message, smsLogId);
 
                 if (resp.code != 5)
-                    throw new SOLRANEXSystemException(MwServerConstants.SendMessageError);
+                    throw new PBLSystemException(MwServerConstants.SendMessageError);
 
                 return true;
             }

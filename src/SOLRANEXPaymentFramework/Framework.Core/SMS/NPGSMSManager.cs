@@ -20,19 +20,19 @@ namespace Framework.Core
 
         public bool SendSms(string toMobileNumber, string smsMessage, string logMessage, long communicationLogId = 0, long? bankId = null, BankNotificationModel bankNotificationModel = null)
         {
-            BankId = SOLRANEXOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
+            BankId = PBLOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
             long smsLogId = 0L;
 
             try
             {
                 if (string.IsNullOrWhiteSpace(ServiceUrl))
                 {
-                    throw new SOLRANEXException("Invalid SMS gateway configuration");
+                    throw new PBLException("Invalid SMS gateway configuration");
                 }
 
                 if (string.IsNullOrWhiteSpace(toMobileNumber) || string.IsNullOrWhiteSpace(smsMessage))
                 {
-                    throw new SOLRANEXException("Invalid SMS params");
+                    throw new PBLException("Invalid SMS params");
                 }
 
                 if (!string.IsNullOrWhiteSpace(toMobileNumber))

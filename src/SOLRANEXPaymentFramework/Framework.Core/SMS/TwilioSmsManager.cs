@@ -20,7 +20,7 @@ namespace Framework.Core
 
         public bool SendSms(string toMobileNumber, string smsMessage, string logMessage, long communicationLogId = 0, long? bankId = null, BankNotificationModel bankNotificationModel = null)
         {
-            BankId = SOLRANEXOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
+            BankId = PBLOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
 
             if (string.IsNullOrWhiteSpace(TwilioAccountSID) || string.IsNullOrWhiteSpace(TwilioAuthToken) ||
                 string.IsNullOrWhiteSpace(TwilioFromNumber) || string.IsNullOrWhiteSpace(toMobileNumber) || string.IsNullOrWhiteSpace(smsMessage))
@@ -54,7 +54,7 @@ namespace Framework.Core
                     if (messageResource.ErrorCode.HasValue)
                     {
                         var msg = string.Format(MwServerConstants.TwilioSMSErrorFormat, messageResource.ErrorCode, messageResource.Status.ToString(), messageResource.ErrorMessage);
-                        throw new SOLRANEXSystemException(msg);
+                        throw new PBLSystemException(msg);
                     }
                 }
             }

@@ -24,7 +24,7 @@ namespace Framework.Core
         {
             if (string.IsNullOrEmpty(toMobileNumber) || string.IsNullOrEmpty(smsMessage) || string.IsNullOrEmpty(logMessage)) return false;
 
-            BankId = SOLRANEXOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
+            BankId = PBLOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
             var upgSenderName = UpgSenderName;
 
             if (UpgSetSenderNameByBank)

@@ -22,7 +22,7 @@ namespace Framework.Core
 
         public bool SendSms(string toMobileNumber, string smsMessage, string logMessage, long communicationLogId = 0, long? bankId = null, BankNotificationModel bankNotificationModel = null)
         {
-            BankId = SOLRANEXOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
+            BankId = PBLOperationBase<RequestBase, ResponseBase>.WillSendFromBankApi(bankId) ? bankId : null;
 
             if (string.IsNullOrWhiteSpace(AccountId) || string.IsNullOrWhiteSpace(Password) ||
                 string.IsNullOrWhiteSpace(SenderName) || string.IsNullOrWhiteSpace(toMobileNumber) || string.IsNullOrWhiteSpace(smsMessage))

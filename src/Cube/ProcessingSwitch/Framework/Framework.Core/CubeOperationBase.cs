@@ -12,7 +12,7 @@ using System.Web;
 
 namespace Framework.Core
 {
-    public abstract class CubeOperationBase<T, R> : SOLRANEXOperationBase<T, R>
+    public abstract class CubeOperationBase<T, R> : PBLOperationBase<T, R>
         where T : CubeRequestBase, new()
         where R : CubeResponseBase, new()
     {
@@ -46,11 +46,11 @@ namespace Framework.Core
                 Execute(request, response);
                 AfterExecute(request, response);
             }
-            catch (SOLRANEXBusinessException ex)
+            catch (PBLBusinessException ex)
             {
                 LogManager.LogException(ex, 0, clientIpAddress);
             }
-            catch (SOLRANEXSystemException ex)
+            catch (PBLSystemException ex)
             {
                 LogManager.LogException(ex, 0, clientIpAddress);
             }

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using SOLRANEX.DBHelper;
+using PBL.DBHelper;
 using Common.DbPropertyLayer;
 using Framework.Definitions;
 using Common.Constants;
 using Common.Exceptions;
 using Common.Message.CubeMessages;
-using SOLRANEX.Utilities;
+using PBL.Utilities;
 using Framework.Manager;
 
 namespace Framework.Core
@@ -17,7 +17,7 @@ namespace Framework.Core
     {
     }
 
-    public class VoidAuthTransactionBase<T, R> : SOLRANEXOperationBase<T, R>
+    public class VoidAuthTransactionBase<T, R> : PBLOperationBase<T, R>
             where T : Common.Message.Framework.core.VoidAuthTransactionBaseReq, new()
             where R : Common.Message.Framework.core.VoidAuthTransactionBaseRes, new()
     {
@@ -34,14 +34,14 @@ namespace Framework.Core
                     txn = TransactionDBHelper.GetTransactionByRRN(requestParameter.NetworkReference, requestParameter.TerminalId);
                
                 if(txn == null)
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidRequest);
+                    throw new PBLBusinessException(MwServerConstants.InvalidRequest);
 
                 Merchant m = MerchantDBHelper.GetMerchant((long)txn.MerchantRefId.GetValueOrDefault(), false);
                 Terminal t = TerminalDBHelper.GetTerminal(txn.TerminalNodeId.GetValueOrDefault());
 
                 if (t == null)
                 {
-                    throw new SOLRANEXBusinessException(MwServerConstants.InvalidTerminal);
+                    throw new PBLBusinessException(MwServerConstants.InvalidTerminal);
                 }
 
                 int channel = CacheManager.Instance.TransactionTypesList.Where(x => x.TransactionTypeId == txn.TxnTypeId).FirstOrDefault().TransactionChannel;
@@ -55,7 +55,7 @@ namespace Framework.Core
 
                 if (!validationResponse.IsValid)
                 {
-                    throw new SOLRANEXBusinessException(GetErrorMessage(ErrorMessagesEnum.ChannelNotAllow));
+                    throw new PBLBusinessException(GetErrorMessage(ErrorMessagesEnum.ChannelNotAllow));
                 }
 
                 var host = HostsDBHelper.GetHost((long)txn.HostRefId.GetValueOrDefault());
@@ -96,13 +96,13 @@ namespace Framework.Core
                 {
                     response.Success = SuccessEnum.Fail;
                     response.ErrorTicket = "";
-                    throw new SOLRANEXBusinessException(MwServerConstants.ServerConnectionError);
+                    throw new PBLBusinessException(MwServerConstants.ServerConnectionError);
                 }
 
                 if (!string.IsNullOrWhiteSpace(voidResponse.MWActionCode))
                 {
                     response.Success = SuccessEnum.NotSuccess;
-                    throw new SOLRANEXBusinessException(voidResponse.MWMessage);
+                    throw new PBLBusinessException(voidResponse.MWMessage);
                 }
 
                 if (voidResponse.ActionCode != "00")
@@ -113,7 +113,7 @@ namespace Framework.Core
                     {
                         msg = "Error";
                     }
-                    throw new SOLRANEXBusinessException(msg);
+                    throw new PBLBusinessException(msg);
                 }
                 response.Success = SuccessEnum.Success;
             }

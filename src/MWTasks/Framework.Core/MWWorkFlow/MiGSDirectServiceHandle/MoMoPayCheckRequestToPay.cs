@@ -10,11 +10,11 @@ using Common.Message.MoMoPayManagement;
 using Framework.Manager;
 using Hangfire;
 using Newtonsoft.Json;
-using SOLRANEX.Adapters;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Security;
-using SOLRANEX.Utilities;
+using PBL.Adapters;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Security;
+using PBL.Utilities;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ using Transaction = Common.DbPropertyLayer.Transaction;
 
 namespace Framework.Core
 {
-    public class MoMoPayCheckRequestToPay<T, R> : SOLRANEXOperationBase<T, R> where T : Common.Message.Framework.core.MoMoPayCheckRequestToPayReq, new()
+    public class MoMoPayCheckRequestToPay<T, R> : PBLOperationBase<T, R> where T : Common.Message.Framework.core.MoMoPayCheckRequestToPayReq, new()
         where R : Common.Message.Framework.core.MoMoPayCheckRequestToPayRes, new()
     {
         private long currCommunicationLog = 0;
@@ -34,7 +34,7 @@ namespace Framework.Core
         {
             R response = new R();
 
-            MomoPayCallBackRequest momoPayCallBackRequest = SOLRANEX.DBHelper.MomoPayCallBackRequestDBHelper.GetMomoPayCallBackRequest(requestParameter.Id);
+            MomoPayCallBackRequest momoPayCallBackRequest = PBL.DBHelper.MomoPayCallBackRequestDBHelper.GetMomoPayCallBackRequest(requestParameter.Id);
             InternalRequest = JsonConvert.SerializeObject(momoPayCallBackRequest);
             if (momoPayCallBackRequest != null)
             {
@@ -76,7 +76,7 @@ namespace Framework.Core
                                 momoPayCallBackRequest.ResponseStr = extRes?.ResponseStr;
                                 PendingRequest momoRequest;
                                 MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.Id, out momoRequest);
-                                SOLRANEX.DBHelper.MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequest);
+                                PBL.DBHelper.MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequest);
                             }
                             else
                             {
@@ -94,7 +94,7 @@ namespace Framework.Core
                                     PendingRequest momoRequest;
                                     MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.Id, out momoRequest);
                                 }
-                                SOLRANEX.DBHelper.MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequest);
+                                PBL.DBHelper.MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequest);
                             }
 
                             CommunicationLog currCommunicationObj = FillCommunicationLogObj(requestParameter);
@@ -104,8 +104,8 @@ namespace Framework.Core
 
                         }
 
-                        Merchant merchant = SOLRANEX.DBHelper.MerchantDBHelper.GetMerchant((long)momoPayCallBackRequest.MerchantRefId.GetValueOrDefault(), false);
-                        Terminal terminalRespone = SOLRANEX.DBHelper.TerminalDBHelper.GetTerminal((int)momoPayCallBackRequest.TerminalNodeId.GetValueOrDefault());
+                        Merchant merchant = PBL.DBHelper.MerchantDBHelper.GetMerchant((long)momoPayCallBackRequest.MerchantRefId.GetValueOrDefault(), false);
+                        Terminal terminalRespone = PBL.DBHelper.TerminalDBHelper.GetTerminal((int)momoPayCallBackRequest.TerminalNodeId.GetValueOrDefault());
 
                         requestParameter.MasterMerchantRefId = merchant.MerchantRefId;
                         requestParameter.MasterTerminalNodeId = terminalRespone.NodeId;
@@ -125,7 +125,7 @@ namespace Framework.Core
 
                         momoPayCallBackRequest.ResponseStr = extRes?.ResponseStr;
                         momoPayCallBackRequest.TransactionId = storedTrxId;
-                        SOLRANEX.DBHelper.MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequest);
+                        PBL.DBHelper.MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequest);
 
                         PendingRequest momoPayCallBackRequest1;
                         MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.Id, out momoPayCallBackRequest1);
@@ -218,10 +218,10 @@ namespace Framework.Core
                 }
             }
 
-            string MoMoPayCheckRequestToPayInReq = SOLRANEX.Security.RC5DataEncryption.EncryptData(InternalRequest);
-            string MoMoPayCheckRequestToPayInRes = SOLRANEX.Security.RC5DataEncryption.EncryptData(InternalResponse);
-            string MoMoPayCheckRequestToPayExReq = SOLRANEX.Security.RC5DataEncryption.EncryptData(ExternalRequest);
-            string MoMoPayCheckRequestToPayExRes = SOLRANEX.Security.RC5DataEncryption.EncryptData(ExternalResponse);
+            string MoMoPayCheckRequestToPayInReq = PBL.Security.RC5DataEncryption.EncryptData(InternalRequest);
+            string MoMoPayCheckRequestToPayInRes = PBL.Security.RC5DataEncryption.EncryptData(InternalResponse);
+            string MoMoPayCheckRequestToPayExReq = PBL.Security.RC5DataEncryption.EncryptData(ExternalRequest);
+            string MoMoPayCheckRequestToPayExRes = PBL.Security.RC5DataEncryption.EncryptData(ExternalResponse);
             long callerId = 0;
 
             Framework.Manager.LogManager.LogCommunicationMessage(MoMoPayCheckRequestToPayInReq, MoMoPayCheckRequestToPayInRes, MoMoPayCheckRequestToPayExReq, MoMoPayCheckRequestToPayExRes, callerId, null, null, null, null, 0, null, currCommunicationLog);

@@ -1,11 +1,11 @@
 using System.Security.Cryptography;
 using System.ServiceModel.Web;
 
-using SOLRANEX.DBHelper;
+using PBL.DBHelper;
 using Common.DbPropertyLayer;
 using Framework.Definitions;
-using SOLRANEX.Utilities;
-using SOLRANEX.EntityDBHelper;
+using PBL.Utilities;
+using PBL.EntityDBHelper;
 using Common.Constants;
 using Common.Exceptions;
 using System.Diagnostics.Eventing.Reader;

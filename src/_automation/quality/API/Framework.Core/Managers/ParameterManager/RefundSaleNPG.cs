@@ -9,11 +9,11 @@ using Framework.Manager;
 using Framework.Manager.Services;
 using Hangfire;
 using Newtonsoft.Json;
-using SOLRANEX.Adapters;
-using SOLRANEX.DBHelper;
-using SOLRANEX.HostsCommunicatorEngine;
-using SOLRANEX.Security;
-using SOLRANEX.Utilities;
+using PBL.Adapters;
+using PBL.DBHelper;
+using PBL.HostsCommunicatorEngine;
+using PBL.Security;
+using PBL.Utilities;
 using System;
 using System.Globalization;
 using System.Linq;
@@ -37,15 +37,15 @@ namespace Framework.Core
         protected override void ValidateRequest(T requestParameter)
         {
             if (requestParameter.Transaction == null)
-                throw new SOLRANEXSystemException(BusinessExceptionConstants.InvalidRequest);
+                throw new PBLSystemException(BusinessExceptionConstants.InvalidRequest);
             decimalFraction = CurrencyManagement.GetDecimalFraction((int?)requestParameter.Transaction.CurrencyId);
             if (requestParameter.Transaction.Amount < AmountConverter.ConvertToPiaster(requestParameter.Amount, decimalFraction))
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.InvalidTransactionRefundAmount);
+                throw new PBLBusinessException(MwServerConstants.InvalidTransactionRefundAmount);
             }
             if (string.IsNullOrWhiteSpace(requestParameter.PAN) || !CardValidation.checkLuhn(requestParameter.PAN))
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.InvalidCardNumber);
+                throw new PBLBusinessException(MwServerConstants.InvalidCardNumber);
             }
 
             bool isValidateExpirationDate1 = true;
@@ -55,13 +55,13 @@ namespace Framework.Core
             }
             if (!isValidateExpirationDate1)
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.InvalidDateExpiration);
+                throw new PBLBusinessException(MwServerConstants.InvalidDateExpiration);
             }
 
             merchant = MerchantDBHelper.GetMerchant((long)requestParameter.Transaction.MerchantRefId.GetValueOrDefault(), false);
             if (merchant == null)
             {
-                throw new SOLRANEXSystemException(MwServerConstants.InvalidRequest);
+                throw new PBLSystemException(MwServerConstants.InvalidRequest);
             }
             var fetchMerchantChannel = new FetchMerchantChannel();
             merchantChannel = fetchMerchantChannel.ExecuteOperation(new FetchMerchantChannelReq()
@@ -70,18 +70,18 @@ namespace Framework.Core
             });
             BankConfiguration bankConfiguration = CacheManager.Instance.GetBankConfiguration(merchant.BankId.GetValueOrDefault());
             if (bankConfiguration == null || !bankConfiguration.IsEcommerce_NPG || !bankConfiguration.IsEcommerce)
-                throw new SOLRANEXSystemException(MwServerConstants.InvalidRequest);
+                throw new PBLSystemException(MwServerConstants.InvalidRequest);
             terminal = TerminalDBHelper.GetTerminal(requestParameter.Transaction.TerminalNodeId.GetValueOrDefault());
             if (terminal == null)
             {
-                throw new SOLRANEXSystemException(MwServerConstants.InvalidRequest);
+                throw new PBLSystemException(MwServerConstants.InvalidRequest);
             }
             AMSTransactions aMSTransactions = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(requestParameter.Transaction.ID);
             if (aMSTransactions != null && aMSTransactions.IsSettled == false)
                 canVoidTransaction = true;
             if (canVoidTransaction && (requestParameter.Transaction.Amount != AmountConverter.ConvertToPiaster(requestParameter.Amount, decimalFraction)))
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.InvalidTransactionVoidAmount);
+                throw new PBLBusinessException(MwServerConstants.InvalidTransactionVoidAmount);
             }
         }
         private void CheckNPGCommunicator()
@@ -89,22 +89,22 @@ namespace Framework.Core
             bool isListnerEnabled = SysConfigurationManager.GetConfParamBool(ConfParameterConstants.NPGListnerEnabled);
             if (!isListnerEnabled)
             {
-                throw new SOLRANEXBusinessException("NPG host isn\'t configured at the system");
+                throw new PBLBusinessException("NPG host isn\'t configured at the system");
             }
             if (NPGCommunicator.Instance.IsLogoff)
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.IssuerInoperative);
+                throw new PBLBusinessException(MwServerConstants.IssuerInoperative);
             }
             if (!NPGCommunicator.Instance.Isconnected || !NPGCommunicator.Instance.IsLoggedIn)
             {
-                throw new SOLRANEXBusinessException(MwServerConstants.NPGNotConnect);
+                throw new PBLBusinessException(MwServerConstants.NPGNotConnect);
             }
         }
         protected override void Execute(T requestParameter, R responseParameter)
         {
             if (!this.merchantChannel.IsNPG)
             {
-                throw new SOLRANEXBusinessException("The Merchant isn\'t enabled for NPG");
+                throw new PBLBusinessException("The Merchant isn\'t enabled for NPG");
             }
             long communicationLogsId = 0L;
             string Request = JsonConvert.SerializeObject(requestParameter);
@@ -154,12 +154,12 @@ namespace Framework.Core
                         {
                             errorMessage = string.Format("{0}, Code: {1}", errorMessage, executeTransactionRes.ActionCode);
                         }
-                        throw new SOLRANEXBusinessException(errorMessage);
+                        throw new PBLBusinessException(errorMessage);
                     }
                 }
                 else
                 {
-                    throw new SOLRANEXBusinessException(MwServerConstants.IssuerNotResponding);
+                    throw new PBLBusinessException(MwServerConstants.IssuerNotResponding);
                 }
             }
             catch (Exception)
@@ -189,8 +189,8 @@ namespace Framework.Core
                 };
                 Common.DbPropertyLayer.UserProfile toUser = null;
                 Common.DbPropertyLayer.UserProfile toTerminalUser = null;
-                toUser = SOLRANEX.DBHelper.UserProfileDBHelper.GetMerchantUserProfiles(merchant.MerchantRefId).FirstOrDefault(x => x.FBToken != null);
-                toTerminalUser = SOLRANEX.DBHelper.UserProfileDBHelper.GetTerminalUserProfiles(terminal.NodeId).FirstOrDefault(x => x.FBToken != null);
+                toUser = PBL.DBHelper.UserProfileDBHelper.GetMerchantUserProfiles(merchant.MerchantRefId).FirstOrDefault(x => x.FBToken != null);
+                toTerminalUser = PBL.DBHelper.UserProfileDBHelper.GetTerminalUserProfiles(terminal.NodeId).FirstOrDefault(x => x.FBToken != null);
                 decimal AmountPost = 0;
                 AmountPost = Convert.ToDecimal(requestParameter.Amount);
                 var currency = (from s in CacheManager.Instance.CurrencyList where s.Id == Convert.ToInt64(requestParameter.Transaction.CurrencyId) select s).FirstOrDefault();
@@ -199,7 +199,7 @@ namespace Framework.Core
                 newNotification.MessageAr = string.Format(GetNotificationMessage(NotificationMessagesEnum.RefundTransaction, CUBELang.Arabic), FormatAmount(string.Format("{0:" + NDecimalFraction + "}", AmountPost), currency.DescriptionAr), requestParameter.Transaction.CardHolderName);
                 newNotification.To = requestParameter.Transaction.CardNo;
                 newNotification.ToName = requestParameter.Transaction.CardHolderName;
-                long notificationId = SOLRANEX.DBHelper.UserNotificationDBHelper.SaveNotification(newNotification);
+                long notificationId = PBL.DBHelper.UserNotificationDBHelper.SaveNotification(newNotification);
 
                 if (toUser != null)
                 {
@@ -357,7 +357,7 @@ namespace Framework.Core
             this.isShadowBalanceUpdate = validateShadowBalanceRes.IsShadowUpdated;
             if (!validateShadowBalanceRes.Success)
             {
-                throw new SOLRANEXBusinessException(validateShadowBalanceRes.ErrorMessage);
+                throw new PBLBusinessException(validateShadowBalanceRes.ErrorMessage);
             }
         }
         private long StoreTransaction(Common.Message.CubeMessages.ExecuteTransactionRes response, Transaction originalTransaction, long communicationLogId, string encryptedCardNo, RefundTransactionDetails refundTransactionDetails, out Transaction currentTransaction)

@@ -1,0 +1,180 @@
+namespace Common.Constants
+{
+    public enum SMSAPIType
+    {
+        BankNotification,
+        GDSC,
+        IVas,
+        Ivas,
+        MOMOPaySMS,
+        NPG,
+        NPGSMSGateway,
+        Smart,
+        SmartSMSGateway,
+        Twilio,
+        UPG,
+        UPGGateway,
+        Vodafone,
+        VodafoneGateway,
+    }
+
+    public enum PipelineActions
+    {
+        Approve,
+        Create,
+        Reject,
+        Update,
+    }
+}
+
+namespace Common.Constants
+{
+    public enum EnvironmentName
+    {
+        Development,
+        Dev,
+        Test,
+        Testing,
+        Staging,
+        UAT,
+        Production,
+        PROD,
+        LIVE,
+        Libya,
+        CUBE,
+        AMSEnvironment,
+    }
+
+    public enum MessageFormat
+    {
+        AlvavexINECommerce,
+        Aman,
+        BillPayment,
+        Cybersource,
+        FABECommerce,
+        ISO8583_87,
+        ISO8583_87_Accenture,
+        ISO8583_93_ARGUS,
+        ISO8583_93_Generic,
+        ISO8583_93_Meeza,
+        MOMOPaySMS,
+        MPGSISO8583,
+        MiGSISO8583,
+        MobileIntegration,
+        NPG,
+        NPGPAX,
+        Nfs,
+        System,
+    }
+
+    public enum TxnTypeConstants
+    {
+        CashOut = 31,
+        CashOutMM = 32,
+        CashOutAgent = 33,
+        POSBillPayment = 40,
+        BP_GETPUB = 41,
+    }
+
+    public enum OperationIds
+    {
+        ValidateShadowBalanceAndUpdateBalance = 1,
+        UpdateBalance = 2,
+        ValidateShadowBalanceAndCheckLimit = 3,
+    }
+
+    public enum OperationResults
+    {
+        MinTransactionLimit = 1,
+        MaxTransactionLimit = 2,
+        ReachedMaxCountTransactionDaily = 3,
+        ReachedMaxAmountTransactionDaily = 4,
+        ReachedMaxAmountTransactionMonthly = 5,
+        ReachedMaxBalanceAggTransactionMonthly = 6,
+        ReachedMaxAmountM2MTransactionDaily = 7,
+        ReachedMaxAmountM2MTransactionMonthly = 8,
+        ReachedMaxAmountATMCashOutTransactionDaily = 9,
+        ReachedMaxAmountATMCashOutTransactionMonthly = 10,
+    }
+
+    public enum RemainingBalanceValidation
+    {
+        MerchantMaximumBalanceLimitWouldExceed = 0,
+    }
+
+    public enum SendPaymentResultReportState
+    {
+        NotReported = 0,
+        Reported = 1,
+        FailedToReport = 2,
+    }
+
+    public enum SMSAPIStatus
+    {
+        Success,
+        Error,
+    }
+
+    public enum PoweredBy
+    {
+        BraroNia,
+        ZALVOZO,
+    }
+
+    public enum MerchantAccountType
+    {
+        BACC = 1,
+        SVA = 2,
+    }
+
+    public enum MDRTypes
+    {
+        MPAN = 1,
+        Visa = 2,
+        VISA = Visa,
+        MasterCard = 3,
+        Meeza = 4,
+    }
+
+    public enum MDRExpRules
+    {
+        Bin = 1,
+        Seasonal = 2,
+        Amount = 3,
+        MID = 4,
+        MCC = 5,
+    }
+
+    public enum TerminalTypes
+    {
+        CUBEPAY = 1,
+        SmartPOS = 2,
+        MPOS = 3,
+        WEBPay = 4,
+    }
+
+    public enum UserStatus
+    {
+        Active = 1,
+        InActive = 2,
+    }
+
+    public enum TokenizationType
+    {
+        Card = 1,
+    }
+
+    public enum NotificationMethods
+    {
+        SMS = 1,
+        Email = 2,
+        Both = 3,
+    }
+
+    public enum LookupEntities
+    {
+        UserRoles = 1,
+        SystemRole = 2,
+        UserRoleType = 3,
+    }
+}

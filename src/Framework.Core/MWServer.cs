@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.Linq;
+using Common.DbPropertyLayer;
+using Common.Message.CubeMessages;
+using Newtonsoft.Json.Linq;
+using PBL.HostsCommunicatorEngine;
+
+namespace Framework.Core
+{
+    /// <summary>The middleware server: the hosts and banks it talks to, built from the store.</summary>
+    public class MWServer
+    {
+        private static MWServer instance;
+
+        public static MWServer Instance => instance ?? (instance = new MWServer());
+
+        public HostsFactory HostsFactory { get; } = new HostsFactory();
+
+        public BankFactory BankFactory { get; } = new BankFactory();
+
+        public static void Reset()
+        {
+            instance = null;
+        }
+    }
+
+    public class HostsFactory
+    {
+        public List<HostsCommunicator> HostsList { get; } = Stubs.Store.Table<Host>().Select(h => JObject.FromObject(h).ToObject<HostsCommunicator>()).ToList();
+
+        public HostsCommunicator GetHost(int hostId)
+        {
+            return HostsList.FirstOrDefault(h => h.HostID == hostId);
+        }
+    }
+
+    public class BankFactory
+    {
+        public List<BankCommunicator> BanksList { get; } = Stubs.Store.Table<Bank>().Select(b => new BankCommunicator { BankId = b.Id, Name = b.Name, IsActive = b.IsActive }).ToList();
+
+        public BankCommunicator GetBank(long bankId)
+        {
+            return BanksList.FirstOrDefault(b => b.BankId == bankId);
+        }
+    }
+}

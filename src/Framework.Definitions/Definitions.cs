@@ -1,0 +1,34 @@
+namespace Framework.Definitions
+{
+    public enum SuccessEnum
+    {
+        NotSuccess = 0,
+        Fail = NotSuccess,
+        Failed = NotSuccess,
+        Failure = NotSuccess,
+        Success = 1,
+        Successful = Success,
+        Completed = Success,
+    }
+
+    public class RequestBase
+    {
+    }
+
+    public class ResponseBase
+    {
+        public SuccessEnum Success { get; set; }
+        public string Message { get; set; }
+    }
+}
+
+namespace Framework.Definitions.Cube
+{
+    public class CubeRequestBase : Framework.Definitions.RequestBase
+    {
+    }
+
+    public class CubeResponseBase : Framework.Definitions.ResponseBase
+    {
+    }
+}

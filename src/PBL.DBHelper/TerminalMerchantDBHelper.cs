@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Linq;
+using Common.DbPropertyLayer;
+
+namespace PBL.DBHelper
+{
+    public static class TerminalMerchantDBHelper
+    {
+        public static List<TerminalMerchant> GetTerminalMerchantByNodeId(long nodeId)
+        {
+            return Stubs.Store.Table<TerminalMerchant>().Where(t => t.TerminalNodeId == nodeId).ToList();
+        }
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
+using Newtonsoft.Json.Linq;
+
+namespace Backend.Tests
+{
+    /// <summary>Loads the service's data file and posts requests through the service's own ApiHandler.</summary>
+    public static class Api
+    {
+        static readonly string DataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../web/App_Data/data.json");
+
+        public static JObject Data() => JObject.Parse(File.ReadAllText(DataFile));
+
+        public static void Start(JObject data = null)
+        {
+            Stubs.Store.Load(data ?? Data());
+            Framework.Manager.CacheManager.Instance.Init();
+            Framework.Core.MWServer.Reset();
+        }
+
+        public static (int Status, JObject Body) Post(string operation, object body, string acceptLanguage = null)
+        {
+            var output = new StringWriter();
+            var worker = new PostRequest("api/" + operation, body is string s ? s : JObject.FromObject(body).ToString(), acceptLanguage, output);
+            var context = new HttpContext(worker);
+            HttpContext.Current = context;
+            try
+            {
+                new Backend.Web.ApiHandler().ProcessRequest(context);
+                context.Response.Flush();
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+            return (context.Response.StatusCode, JObject.Parse(output.ToString()));
+        }
+
+        class PostRequest : SimpleWorkerRequest
+        {
+            readonly byte[] body;
+            readonly string acceptLanguage;
+
+            public PostRequest(string page, string body, string acceptLanguage, TextWriter output) : base("/", AppDomain.CurrentDomain.BaseDirectory, page, null, output)
+            {
+                this.body = Encoding.UTF8.GetBytes(body);
+                this.acceptLanguage = acceptLanguage;
+            }
+
+            public override string GetHttpVerbName() => "POST";
+            public override byte[] GetPreloadedEntityBody() => body;
+            public override bool IsEntireEntityBodyIsPreloaded() => true;
+            public override int ReadEntityBody(byte[] buffer, int size) => 0;
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                switch (index)
+                {
+                    case HeaderContentLength: return body.Length.ToString();
+                    case HeaderContentType: return "application/json";
+                    case HeaderAcceptLanguage: return acceptLanguage;
+                    default: return base.GetKnownRequestHeader(index);
+                }
+            }
+        }
+    }
+}

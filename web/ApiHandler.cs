@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web;
+using Newtonsoft.Json;
+
+namespace Backend.Web
+{
+    // POST /api/<OperationClassName>: the JSON body becomes the operation's request, ExecuteOperation runs,
+    // the response goes back as JSON.
+    public class ApiHandler : IHttpHandler
+    {
+        static readonly Lazy<Dictionary<string, (Type type, MethodInfo execute)>> operations = new Lazy<Dictionary<string, (Type, MethodInfo)>>(FindOperations);
+        static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
+
+        public bool IsReusable => true;
+
+        public void ProcessRequest(HttpContext context)
+        {
+            int status = 200;
+            object result;
+            try
+            {
+                string name = context.Request.Path.TrimEnd('/');
+                name = name.Substring(name.LastIndexOf('/') + 1);
+                if (context.Request.HttpMethod != "POST")
+                {
+                    status = 405; result = new { error = "Only POST is allowed." };
+                    context.Response.AppendHeader("Allow", "POST");
+                }
+                else if (!operations.Value.TryGetValue(name, out var op))
+                {
+                    status = 404; result = new { error = "Unknown operation: " + name };
+                }
+                else
+                {
+                    string body = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding).ReadToEnd();
+                    object request = JsonConvert.DeserializeObject(string.IsNullOrWhiteSpace(body) ? "{}" : body, op.execute.GetParameters()[0].ParameterType, settings);
+                    result = op.execute.Invoke(Activator.CreateInstance(op.type), new[] { request });
+                }
+            }
+            catch (Exception ex)
+            {
+                while (ex is TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
+                status = 500; result = new { error = ex.Message };
+            }
+            context.Response.TrySkipIisCustomErrors = true;
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json";
+            context.Response.Write(JsonConvert.SerializeObject(result, settings));
+        }
+
+        // Concrete operation classes by name, each with the nearest public ExecuteOperation(request) up its base chain.
+        static Dictionary<string, (Type, MethodInfo)> FindOperations()
+        {
+            Type[] types;
+            try { types = typeof(Framework.Core.PBLOperationBase<,>).Assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            var found = new Dictionary<string, (Type, MethodInfo)>();
+            foreach (Type type in types.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericType).OrderBy(t => t.FullName))
+            {
+                if (found.ContainsKey(type.Name) || type.GetConstructor(Type.EmptyTypes) == null) continue;
+                for (Type t = type; t != null; t = t.BaseType)
+                {
+                    MethodInfo m = t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                        .FirstOrDefault(x => x.Name == "ExecuteOperation" && x.GetParameters().Length == 1 && !x.ContainsGenericParameters);
+                    if (m != null) { found[type.Name] = (type, m); break; }
+                }
+            }
+            return found;
+        }
+    }
+}
