@@ -2,20 +2,20 @@ namespace Common.Constants
 {
     public enum SMSAPIType
     {
+        IVas = 0,
+        Ivas = IVas,
+        Twilio,
+        Vodafone,
+        VodafoneGateway = Vodafone,
+        Smart,
+        SmartSMSGateway = Smart,
+        UPG,
+        UPGGateway = UPG,
+        NPG,
+        NPGSMSGateway = NPG,
         BankNotification,
         GDSC,
-        IVas,
-        Ivas,
         MOMOPaySMS,
-        NPG,
-        NPGSMSGateway,
-        Smart,
-        SmartSMSGateway,
-        Twilio,
-        UPG,
-        UPGGateway,
-        Vodafone,
-        VodafoneGateway,
     }
 
     public enum PipelineActions
