@@ -49,7 +49,7 @@ namespace Common.Constants
     public static class AMSConstants
     {
         public const string AMSTransactionAuditMessage = "TxnId: {0}, Action: {1}, AMSTransactionId: {2}, TerminalId: {3}, MerchantId: {4}, Account: {5}, TransactionType: {6}, Amount: {7}, MDR: {8}, ConvFees: {9}, AcqFees: {10}, NetAmount: {11}, MerchantRefId: {12}";
-        public const string AMSBalanceAuditMessage = "TxnId: {0}, Action: {1}, AMSTransactionId: {2}, TerminalId: {3}, MerchantId: {4}, Account: {5}, OldBalance: {6}, NetAmount: {7}, NewBalance: {8}, MerchantRefId: {9}";
+        public const string AMSBalanceAuditMessage = "TxnId: {0}, Action: {1}, AMSTransactionId: {2}, TerminalId: {3}, MerchantId: {4}, Account: {5}, TransactionType: {6}, Amount: {7}, MDR: {8}, ConvFees: {9}, AcqFees: {10}, NetAmount: {11}, Old Balance: {12}, New Balance: {13}";
         public const string AMSBalanceLimitAuditMessage = "Action: {0}, MerchantRefId: {1}, Old Max Balance Limit: {2}, New Max Balance Limit: {3}";
     }
 
