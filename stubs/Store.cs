@@ -43,7 +43,13 @@ namespace Stubs
             }
         }
 
-        /// <summary>Adds the row, or keeps it if it is there already; a key of 0 or null gets the next id.
+        /// <summary>A copy of the row, as a database read gives one.</summary>
+        public static T Copy<T>(T row)
+        {
+            return row == null ? row : JObject.FromObject(row).ToObject<T>();
+        }
+
+        /// <summary>Adds the row, or puts it in place of the row with its key; a key of 0 or less gets the next id.
         /// The key is the property named <paramref name="key"/>, else "Id"/"ID", else TypeName + "Id".</summary>
         public static long Save<T>(T row, string key = null)
         {
@@ -52,15 +58,20 @@ namespace Stubs
                 var table = Table<T>();
                 var property = typeof(T).GetProperty(key ?? "Id") ?? typeof(T).GetProperty("ID") ?? typeof(T).GetProperty(typeof(T).Name + "Id");
                 long id = Convert.ToInt64(property.GetValue(row) ?? 0L);
-                if (id == 0)
+                if (id <= 0)
                 {
                     id = table.Select(r => Convert.ToInt64(property.GetValue(r) ?? 0L)).DefaultIfEmpty(0L).Max() + 1;
                     var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
                     property.SetValue(row, Convert.ChangeType(id, type));
                 }
-                if (!table.Contains(row))
+                int index = table.FindIndex(r => Convert.ToInt64(property.GetValue(r) ?? 0L) == id);
+                if (index < 0)
                 {
                     table.Add(row);
+                }
+                else
+                {
+                    table[index] = row;
                 }
                 return id;
             }

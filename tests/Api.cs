@@ -5,6 +5,9 @@ using System.Web;
 using System.Web.Hosting;
 using Newtonsoft.Json.Linq;
 
+// The store is one per process: tests take turns.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Backend.Tests
 {
     /// <summary>Loads the service's data file and posts requests through the service's own ApiHandler.</summary>

@@ -67,3 +67,28 @@ namespace Backend.Tests
         }
     }
 }
+
+namespace Backend.Tests
+{
+    public class ValidateShadowBalanceTests
+    {
+        [Fact]
+        public void CheckLimitMovesMerchantAndAggregatorAndFailTakesItBack()
+        {
+            Api.Start();
+            var cafe = PBL.DBHelper.MerchantDBHelper.GetMerchant(2, false);   // settled by aggregator 1
+            var req = new ValidateShadowBalanceReq { CurrentMerchant = cafe, TxnAmount = "2500", TerminalId = "50000011", TxnTypeId = 1, CurrencyId = 818 };
+
+            var res = new ValidateShadowBalance().ShadowBalanceCheckLimit(req);
+
+            Assert.True(res.Success);
+            Assert.True(res.IsShadowUpdated);
+            decimal Balance(int merchantRefId) => Stubs.Store.Table<ShadowBalance>().Single(b => b.MerchantRefId == merchantRefId).Balance;
+            Assert.Equal(2500m, Balance(2));
+            Assert.Equal(2500m, Balance(1));
+
+            new ValidateShadowBalance().FailBalance(req, cafe.MerchantRefId);   // the job ShadowBalanceFail enqueues
+            Assert.Equal(0m, Balance(2));
+        }
+    }
+}

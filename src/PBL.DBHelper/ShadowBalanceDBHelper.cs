@@ -10,8 +10,9 @@ namespace PBL.DBHelper
     {
         /// <summary>
         /// Checks the merchant's limits and moves its shadow balance: a purchase credits it (running CR and CR count),
-        /// a refund debits it (running DR) and needs the balance to cover it. MethodId UpdateBalance takes back an earlier
-        /// move; ValidateShadowBalanceAndCheckLimit checks without moving. Running totals restart each day.
+        /// a refund debits it (running DR) and needs the balance to cover it. ValidateShadowBalanceAndCheckLimit checks
+        /// without moving. UpdateBalance for a failed transaction (no TrxnId) takes back the earlier move; for a
+        /// successful one (with its TrxnId) the move stands. Running totals restart each day.
         /// </summary>
         public static UpdateShadowBalance UpdateShadowBalance(ShadowBalanceReq request)
         {
@@ -42,7 +43,7 @@ namespace PBL.DBHelper
                 bool isRefund = request.TrxnAction == (int)ProcessingCode.Transaction.Refund;
                 decimal amount = request.TrxnAmount;
 
-                if (request.MethodId == (int)OperationIds.UpdateBalance)
+                if (request.MethodId == (int)OperationIds.UpdateBalance && request.TrxnId == null)
                 {
                     if (isRefund)
                     {
@@ -57,7 +58,7 @@ namespace PBL.DBHelper
                         balance.RunningCRCount = Math.Max(0, balance.RunningCRCount - 1);
                     }
                 }
-                else
+                else if (request.MethodId != (int)OperationIds.UpdateBalance)
                 {
                     result.TransactionLimitStatus = isRefund ? CheckBalance(balance, amount) : CheckLimits(request, balance, amount);
                     result.TrxnStatus = result.TransactionLimitStatus == null;

@@ -7,7 +7,7 @@ namespace PBL.DBHelper
     {
         public static Transaction GetTransaction(long txnId)
         {
-            return Stubs.Store.Table<Transaction>().FirstOrDefault(t => t.ID == txnId);
+            return Stubs.Store.Copy(Stubs.Store.Table<Transaction>().FirstOrDefault(t => t.ID == txnId));
         }
 
         public static long SaveTransaction(Transaction transaction)
@@ -48,6 +48,7 @@ namespace PBL.DBHelper
             if (transaction != null)
             {
                 transaction.ReportedState = reportedState;
+                SaveTransaction(transaction);
             }
         }
     }
