@@ -191,11 +191,9 @@ namespace Common.DbPropertyLayer
         public int NewRunningCRCount { get; set; }
     }
 
-    public class TransactionMDRInformation
+    /// <summary>The MDR rule a transaction was charged by.</summary>
+    public class MDRRule
     {
-        public long TxnId { get; set; }
-        public decimal? MDRCalculateValue { get; set; }
-        public long? MerchantMDRExpTemplateId { get; set; }
         public decimal? MDRValue { get; set; }
         public int? MDRCalculationMethod { get; set; }
         public string BinFrom { get; set; }
@@ -209,6 +207,13 @@ namespace Common.DbPropertyLayer
         public decimal? MDRFlat { get; set; }
         public string TahweelScheme { get; set; }
         public decimal? AcqFees { get; set; }
+    }
+
+    public class TransactionMDRInformation : MDRRule
+    {
+        public long TxnId { get; set; }
+        public decimal? MDRCalculateValue { get; set; }
+        public long? MerchantMDRExpTemplateId { get; set; }
     }
 
     public class MailDocument
@@ -255,24 +260,11 @@ namespace Common.DbPropertyLayer
         public DateTime CreateDate { get; set; }
     }
 
-    public class AggTransactionMDR
+    public class AggTransactionMDR : MDRRule
     {
         public long Id { get; set; }
         public long TransactionId { get; set; }
         public decimal? CalculatedValue { get; set; }
-        public decimal? MDRValue { get; set; }
-        public int? MDRCalculationMethod { get; set; }
-        public string BinFrom { get; set; }
-        public string BinTo { get; set; }
-        public DateTime? DateFrom { get; set; }
-        public DateTime? DateTo { get; set; }
-        public decimal? AmountFrom { get; set; }
-        public decimal? AmountTo { get; set; }
-        public decimal? MaxMDRLimits { get; set; }
-        public decimal? MinMDRLimits { get; set; }
-        public decimal? MDRFlat { get; set; }
-        public string TahweelScheme { get; set; }
-        public decimal? AcqFees { get; set; }
     }
 
     public class UPGAccountData
@@ -455,25 +447,24 @@ namespace Common.DbPropertyLayer
         public string CatName { get; set; }
     }
 
-    public class MiGSAccount
+    /// <summary>A merchant's account with a card acquiring gateway at a bank.</summary>
+    public class GatewayAccount
     {
         public int Id { get; set; }
         public long MerchantRefId { get; set; }
         public long BankId { get; set; }
     }
 
-    public class MPGSAccount
+    public class MiGSAccount : GatewayAccount
     {
-        public int Id { get; set; }
-        public long MerchantRefId { get; set; }
-        public long BankId { get; set; }
     }
 
-    public class CyberSourceAccount
+    public class MPGSAccount : GatewayAccount
     {
-        public int Id { get; set; }
-        public long MerchantRefId { get; set; }
-        public long BankId { get; set; }
+    }
+
+    public class CyberSourceAccount : GatewayAccount
+    {
     }
 }
 

@@ -8,7 +8,7 @@ namespace PBL.DBHelper
     {
         public static List<int> GetMiGSAccountByMerchantRefId(long merchantRefId, long bankId)
         {
-            return Stubs.Store.Table<MiGSAccount>().Where(a => a.MerchantRefId == merchantRefId && a.BankId == bankId).Select(a => a.Id).ToList();
+            return GatewayAccounts.Ids<MiGSAccount>(merchantRefId, bankId);
         }
     }
 
@@ -16,7 +16,7 @@ namespace PBL.DBHelper
     {
         public static List<int> GetMPGSAccountByMerchantRefId(long merchantRefId, long bankId)
         {
-            return Stubs.Store.Table<MPGSAccount>().Where(a => a.MerchantRefId == merchantRefId && a.BankId == bankId).Select(a => a.Id).ToList();
+            return GatewayAccounts.Ids<MPGSAccount>(merchantRefId, bankId);
         }
     }
 
@@ -24,7 +24,15 @@ namespace PBL.DBHelper
     {
         public static List<int> GetCyberSourceAccountByMerchantRefId(long merchantRefId, long bankId)
         {
-            return Stubs.Store.Table<CyberSourceAccount>().Where(a => a.MerchantRefId == merchantRefId && a.BankId == bankId).Select(a => a.Id).ToList();
+            return GatewayAccounts.Ids<CyberSourceAccount>(merchantRefId, bankId);
+        }
+    }
+
+    internal static class GatewayAccounts
+    {
+        public static List<int> Ids<T>(long merchantRefId, long bankId) where T : GatewayAccount
+        {
+            return Stubs.Store.Table<T>().Where(a => a.MerchantRefId == merchantRefId && a.BankId == bankId).Select(a => a.Id).ToList();
         }
     }
 

@@ -45,18 +45,7 @@ namespace PBL.DBHelper
 
                 if (request.MethodId == (int)OperationIds.UpdateBalance && request.TrxnId == null)
                 {
-                    if (isRefund)
-                    {
-                        balance.Balance += amount;
-                        balance.RunningDR -= amount;
-                    }
-                    else
-                    {
-                        balance.Balance -= amount;
-                        balance.RunningCR -= amount;
-                        balance.MonthlyRunningCR -= amount;
-                        balance.RunningCRCount = Math.Max(0, balance.RunningCRCount - 1);
-                    }
+                    Move(balance, isRefund, amount, -1);
                 }
                 else if (request.MethodId != (int)OperationIds.UpdateBalance)
                 {
@@ -64,18 +53,7 @@ namespace PBL.DBHelper
                     result.TrxnStatus = result.TransactionLimitStatus == null;
                     if (result.TrxnStatus && request.MethodId == (int)OperationIds.ValidateShadowBalanceAndUpdateBalance)
                     {
-                        if (isRefund)
-                        {
-                            balance.Balance -= amount;
-                            balance.RunningDR += amount;
-                        }
-                        else
-                        {
-                            balance.Balance += amount;
-                            balance.RunningCR += amount;
-                            balance.MonthlyRunningCR += amount;
-                            balance.RunningCRCount++;
-                        }
+                        Move(balance, isRefund, amount, 1);
                     }
                 }
 
@@ -85,6 +63,24 @@ namespace PBL.DBHelper
                 result.NewRunningDR = balance.RunningDR;
                 result.NewRunningCRCount = balance.RunningCRCount;
                 return result;
+            }
+        }
+
+        /// <summary>Credits a purchase or debits a refund; a sign of -1 takes the move back.</summary>
+        private static void Move(ShadowBalance balance, bool isRefund, decimal amount, int sign)
+        {
+            amount *= sign;
+            if (isRefund)
+            {
+                balance.Balance -= amount;
+                balance.RunningDR += amount;
+            }
+            else
+            {
+                balance.Balance += amount;
+                balance.RunningCR += amount;
+                balance.MonthlyRunningCR += amount;
+                balance.RunningCRCount = Math.Max(0, balance.RunningCRCount + sign);
             }
         }
 
