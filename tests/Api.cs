@@ -3,7 +3,10 @@ using System.IO;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
+using Hangfire;
+using Hangfire.InMemory;
 using Newtonsoft.Json.Linq;
+using Xunit;
 
 // The store is one per process: tests take turns.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -22,6 +25,18 @@ namespace Backend.Tests
             Stubs.Store.Load(data ?? Data());
             Framework.Manager.CacheManager.Instance.Init();
             Framework.Core.MWServer.Reset();
+            JobStorage.Current = new InMemoryStorage();
+        }
+
+        /// <summary>Runs the enqueued background jobs one at a time, in order, as the service's job server does.</summary>
+        public static void RunJobs()
+        {
+            var monitor = JobStorage.Current.GetMonitoringApi();
+            using (new BackgroundJobServer(new BackgroundJobServerOptions { WorkerCount = 1 }))
+            {
+                System.Threading.SpinWait.SpinUntil(() => monitor.EnqueuedCount("default") == 0 && monitor.ProcessingCount() == 0, 10000);
+            }
+            Assert.Equal(0, monitor.FailedCount() + monitor.ScheduledCount());   // a failing job is scheduled for a retry
         }
 
         public static (int Status, JObject Body) Post(string operation, object body, string acceptLanguage = null)

@@ -1,6 +1,7 @@
 using System.Linq;
 using Common.DbPropertyLayer;
 using Common.Message.BalanceManagement;
+using Common.Message.Framework.core;
 using Framework.Core;
 using Xunit;
 
@@ -89,6 +90,61 @@ namespace Backend.Tests
 
             new ValidateShadowBalance().FailBalance(req, cafe.MerchantRefId);   // the job ShadowBalanceFail enqueues
             Assert.Equal(0m, Balance(2));
+        }
+    }
+}
+
+namespace Backend.Tests
+{
+    public class ShadowBalanceSuccessTests
+    {
+        // An operation of the service's own kind, storing a sale as the operations do.
+        class Sale : Framework.Core.PBLOperationBase<ShadowBalanceReq, ShadowBalanceRes>
+        {
+            public override ShadowBalanceRes ExecuteOperation(ShadowBalanceReq requestParameter) => null;
+
+            public long Store(long amount, Merchant merchant, Terminal terminal) =>
+                StoreCashTransaction(amount, merchant, terminal, transactionType: PBL.Utilities.TransactionTypeLookup.Purchase);
+        }
+
+        [Fact]
+        public void SaleUnderAnAggregatorStoresBothAMSRowsAndMovesBothBalances()
+        {
+            Api.Start();
+            var cafe = PBL.DBHelper.MerchantDBHelper.GetMerchant(2, false);   // 1% MDR, settled by aggregator 1 (1.5%)
+            var txnId = new Sale().Store(10000, cafe, PBL.DBHelper.TerminalDBHelper.GetTerminalByTerminalId(50000011));
+
+            System.Threading.SpinWait.SpinUntil(() => PBL.DBHelper.AMSTransactionsDBHelper.GetAMSTransactionByTxnId(txnId) != null, 10000);   // StoreAMS runs as a task
+            Api.RunJobs();   // SuccessBalance, SuccessAggBalance, StoreAggAms
+
+            decimal Shadow(int merchantRefId) => Stubs.Store.Table<ShadowBalance>().Single(b => b.MerchantRefId == merchantRefId).Balance;
+            decimal Ams(int merchantRefId) => Stubs.Store.Table<AMSBalance>().Single(b => b.MerchantRefID == merchantRefId).Balance;
+            Assert.Equal(10000m, Shadow(2));
+            Assert.Equal(10000m, Shadow(1));
+
+            var cafeRow = PBL.DBHelper.AMSTransactionsDBHelper.GetAMSTransactionByTxnId(txnId);
+            Assert.Equal(-150m, cafeRow.MDRCalcValue);   // the aggregator's MDR on the cafe
+            Assert.Equal(9800m, cafeRow.NetAmount);
+            Assert.Equal(9850m, Ams(2));                 // less the cafe's own MDR and the acquirer fee
+            var aggRow = Stubs.Store.Table<AggAMSTransaction>().Single(a => a.TxnId == txnId);
+            Assert.Equal(1, aggRow.MerchantRefID);
+            Assert.Equal(9850m, aggRow.NetAmount);
+            Assert.Equal(9800m, Ams(1));
+        }
+
+        [Fact]
+        public void MaxBalanceLimitRefusesWhatWouldPassIt()
+        {
+            Api.Start();
+            var shop = PBL.DBHelper.MerchantDBHelper.GetMerchant(3, false);
+            new AMSService().UpdateMaxBalanceLimit(3, 1, 1000m);   // pounds, kept in piasters
+            ValidateShadowBalanceRes Sell(string amount) => new ValidateShadowBalance().ShadowBalanceCheckLimit(new ValidateShadowBalanceReq { CurrentMerchant = shop, TxnAmount = amount, TerminalId = "50000012", TxnTypeId = 1, CurrencyId = 818 });
+
+            Assert.True(Sell("60000").Success);
+            Assert.Equal(Common.Constants.MwServerConstants.MerchantMaxBalanceLimitExceeded, Sell("50000").ErrorMessage);
+
+            new AggregatorAMSService().UpdateMaxBalanceLimit(3, 2000m);
+            Assert.True(Sell("50000").Success);
         }
     }
 }
