@@ -74,7 +74,7 @@ namespace Backend.Tests
     public class ValidateShadowBalanceTests
     {
         [Fact]
-        public void CheckLimitMovesMerchantAndAggregatorAndFailTakesItBack()
+        public void CheckLimitMovesMerchantAndAggregatorAndFailTakesBothBack()
         {
             Api.Start();
             var cafe = PBL.DBHelper.MerchantDBHelper.GetMerchant(2, false);   // settled by aggregator 1
@@ -88,8 +88,11 @@ namespace Backend.Tests
             Assert.Equal(2500m, Balance(2));
             Assert.Equal(2500m, Balance(1));
 
-            new ValidateShadowBalance().FailBalance(req, cafe.MerchantRefId);   // the job ShadowBalanceFail enqueues
+            req.IsShadowUpdated = true;
+            new ValidateShadowBalance().ShadowBalanceFail(req);
+            Api.RunJobs();   // FailBalance for the cafe and for the aggregator
             Assert.Equal(0m, Balance(2));
+            Assert.Equal(0m, Balance(1));
         }
     }
 }
