@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Common.DbPropertyLayer
 {
-    public class Merchant
+    public partial class Merchant
     {
         public int MerchantRefId { get; set; }
         public decimal MerchantId { get; set; }
@@ -64,7 +64,7 @@ namespace Common.DbPropertyLayer
         public List<Terminal> Terminals { get; set; }
     }
 
-    public class Terminal
+    public partial class Terminal
     {
         public long NodeId { get; set; }
         public long TerminalId { get; set; }
@@ -73,7 +73,7 @@ namespace Common.DbPropertyLayer
         public string Name { get; set; }
     }
 
-    public class Transaction
+    public partial class Transaction
     {
         public long ID { get; set; }
         public DateTime Date { get; set; }
@@ -102,7 +102,7 @@ namespace Common.DbPropertyLayer
         public int ReportedState { get; set; }
     }
 
-    public class BankConfiguration
+    public partial class BankConfiguration
     {
         public long Id { get; set; }
         public long BankId { get; set; }
@@ -126,7 +126,7 @@ namespace Common.DbPropertyLayer
         public bool IsBenefit { get; set; }
     }
 
-    public class CommunicationLog
+    public partial class CommunicationLog
     {
         public long Id { get; set; }
         public string InternalRequest { get; set; }
@@ -144,7 +144,7 @@ namespace Common.DbPropertyLayer
         public int? PwmsId { get; set; }
     }
 
-    public class AMSTransactions
+    public partial class AMSTransactions
     {
         public long AMSTransactionId { get; set; }
         public long TxnId { get; set; }
@@ -164,7 +164,7 @@ namespace Common.DbPropertyLayer
         public DateTime UpdateDateTime { get; set; }
     }
 
-    public class AMSBalance
+    public partial class AMSBalance
     {
         public long AMSBalanceId { get; set; }
         public int MerchantRefID { get; set; }
@@ -173,11 +173,11 @@ namespace Common.DbPropertyLayer
         public DateTime LastUpdateDate { get; set; }
     }
 
-    public class AggAMSTransaction : AMSTransactions
+    public partial class AggAMSTransaction : AMSTransactions
     {
     }
 
-    public class UpdateShadowBalance
+    public partial class UpdateShadowBalance
     {
         public bool TrxnStatus { get; set; }
         public int? TransactionLimitStatus { get; set; }
@@ -192,7 +192,7 @@ namespace Common.DbPropertyLayer
     }
 
     /// <summary>The MDR rule a transaction was charged by.</summary>
-    public class MDRRule
+    public partial class MDRRule
     {
         public decimal? MDRValue { get; set; }
         public int? MDRCalculationMethod { get; set; }
@@ -209,14 +209,14 @@ namespace Common.DbPropertyLayer
         public decimal? AcqFees { get; set; }
     }
 
-    public class TransactionMDRInformation : MDRRule
+    public partial class TransactionMDRInformation : MDRRule
     {
         public long TxnId { get; set; }
         public decimal? MDRCalculateValue { get; set; }
         public long? MerchantMDRExpTemplateId { get; set; }
     }
 
-    public class MailDocument
+    public partial class MailDocument
     {
         public string File { get; set; }
         public string FileName { get; set; }
@@ -225,14 +225,14 @@ namespace Common.DbPropertyLayer
 
 namespace Common.DbPropertyLayer
 {
-    public class Bank
+    public partial class Bank
     {
         public long Id { get; set; }
         public string Name { get; set; }
         public bool IsActive { get; set; }
     }
 
-    public class AMSTransactionsAudit
+    public partial class AMSTransactionsAudit
     {
         public long Id { get; set; }
         public long AMSTxnID { get; set; }
@@ -241,7 +241,7 @@ namespace Common.DbPropertyLayer
         public DateTime CreateDateTime { get; set; }
     }
 
-    public class AMSBalanceAudit
+    public partial class AMSBalanceAudit
     {
         public long Id { get; set; }
         public long AMSBalanceId { get; set; }
@@ -249,7 +249,7 @@ namespace Common.DbPropertyLayer
         public DateTime CreateDate { get; set; }
     }
 
-    public class ShadowBalanceAudit
+    public partial class ShadowBalanceAudit
     {
         public long Id { get; set; }
         public int MerchantRefId { get; set; }
@@ -260,14 +260,14 @@ namespace Common.DbPropertyLayer
         public DateTime CreateDate { get; set; }
     }
 
-    public class AggTransactionMDR : MDRRule
+    public partial class AggTransactionMDR : MDRRule
     {
         public long Id { get; set; }
         public long TransactionId { get; set; }
         public decimal? CalculatedValue { get; set; }
     }
 
-    public class UPGAccountData
+    public partial class UPGAccountData
     {
         public int Id { get; set; }
         public string UPGMerchantId { get; set; }
@@ -283,7 +283,7 @@ namespace Common.DbPropertyLayer
 
 namespace Common.DbPropertyLayer
 {
-    public class ConfigurationParameter
+    public partial class ConfigurationParameter
     {
         public long Id { get; set; }
         public string ParamName { get; set; }
@@ -291,7 +291,7 @@ namespace Common.DbPropertyLayer
         public long? BankId { get; set; }
     }
 
-    public class ExceptionLog
+    public partial class ExceptionLog
     {
         public long Id { get; set; }
         public string Message { get; set; }
@@ -301,7 +301,7 @@ namespace Common.DbPropertyLayer
         public DateTime CreateDate { get; set; }
     }
 
-    public class SMSLog
+    public partial class SMSLog
     {
         public long Id { get; set; }
         public string Api { get; set; }
@@ -315,7 +315,7 @@ namespace Common.DbPropertyLayer
 
 namespace Common.DbPropertyLayer
 {
-    public class Host
+    public partial class Host
     {
         public long Id { get; set; }
         public int HostRefId { get; set; }
@@ -333,7 +333,7 @@ namespace Common.DbPropertyLayer
         public string CorrelationId { get; set; }
     }
 
-    public class TransactionTypes
+    public partial class TransactionTypes
     {
         public long Id { get; set; }
         public int TransactionTypeId { get; set; }
@@ -341,7 +341,7 @@ namespace Common.DbPropertyLayer
         public bool IsRefund { get; set; }
     }
 
-    public class Currency
+    public partial class Currency
     {
         public int Id { get; set; }
         public string Code { get; set; }
@@ -350,25 +350,25 @@ namespace Common.DbPropertyLayer
         public int? DecimalPlace { get; set; }
     }
 
-    public class Country
+    public partial class Country
     {
         public long Id { get; set; }
         public string Name { get; set; }
     }
 
-    public class State
+    public partial class State
     {
         public long Id { get; set; }
         public string Name { get; set; }
     }
 
-    public class Governorate
+    public partial class Governorate
     {
         public long Id { get; set; }
         public string Name { get; set; }
     }
 
-    public class IssuancePlaceOffice
+    public partial class IssuancePlaceOffice
     {
         public long Id { get; set; }
         public string Name { get; set; }
@@ -377,7 +377,7 @@ namespace Common.DbPropertyLayer
 
 namespace Common.DbPropertyLayer
 {
-    public class ShadowBalance
+    public partial class ShadowBalance
     {
         public long Id { get; set; }
         public int MerchantRefId { get; set; }
@@ -389,7 +389,7 @@ namespace Common.DbPropertyLayer
         public DateTime RunningDate { get; set; }
     }
 
-    public class MerchantTransactionLimit
+    public partial class MerchantTransactionLimit
     {
         public long Id { get; set; }
         public int MerchantRefId { get; set; }
@@ -400,7 +400,7 @@ namespace Common.DbPropertyLayer
         public decimal MonthlyLimitAmount { get; set; }
     }
 
-    public class RefundShadowBalance
+    public partial class RefundShadowBalance
     {
         public long Id { get; set; }
         public long TxnId { get; set; }
@@ -409,7 +409,7 @@ namespace Common.DbPropertyLayer
         public int StatusID { get; set; }
     }
 
-    public class MerchantMDR
+    public partial class MerchantMDR
     {
         public long Id { get; set; }
         public long MerchantRefId { get; set; }
@@ -418,14 +418,14 @@ namespace Common.DbPropertyLayer
         public decimal MDRFlat { get; set; }
     }
 
-    public class TerminalMerchant
+    public partial class TerminalMerchant
     {
         public long Id { get; set; }
         public long TerminalNodeId { get; set; }
         public long? MerchantBranchId { get; set; }
     }
 
-    public class Lookup
+    public partial class Lookup
     {
         public long Id { get; set; }
         public string Entity { get; set; }
@@ -433,14 +433,14 @@ namespace Common.DbPropertyLayer
         public string DisplayName { get; set; }
     }
 
-    public class MerchantBranch
+    public partial class MerchantBranch
     {
         public long Id { get; set; }
         public string Name { get; set; }
         public string MerchantName { get; set; }
     }
 
-    public class MerchantCategoryCode
+    public partial class MerchantCategoryCode
     {
         public int Id { get; set; }
         public string Name { get; set; }
@@ -448,29 +448,29 @@ namespace Common.DbPropertyLayer
     }
 
     /// <summary>A merchant's account with a card acquiring gateway at a bank.</summary>
-    public class GatewayAccount
+    public partial class GatewayAccount
     {
         public int Id { get; set; }
         public long MerchantRefId { get; set; }
         public long BankId { get; set; }
     }
 
-    public class MiGSAccount : GatewayAccount
+    public partial class MiGSAccount : GatewayAccount
     {
     }
 
-    public class MPGSAccount : GatewayAccount
+    public partial class MPGSAccount : GatewayAccount
     {
     }
 
-    public class CyberSourceAccount : GatewayAccount
+    public partial class CyberSourceAccount : GatewayAccount
     {
     }
 }
 
 namespace Common.DbPropertyLayer
 {
-    public class AcquirerFee
+    public partial class AcquirerFee
     {
         public long Id { get; set; }
         public long BankId { get; set; }

@@ -6,7 +6,7 @@ using Common.Message.IntegrationMessages;
 
 namespace Common.Message.BalanceManagement
 {
-    public class ValidateShadowBalanceReq : RequestBase
+    public partial class ValidateShadowBalanceReq : RequestBase
     {
         public Merchant CurrentMerchant { get; set; }
         public Transaction Transaction { get; set; }
@@ -27,7 +27,7 @@ namespace Common.Message.BalanceManagement
         public decimal MomoPayOrderTotalDeliveryAmount { get; set; }
     }
 
-    public class ValidateShadowBalanceRes : ResponseBase
+    public partial class ValidateShadowBalanceRes : ResponseBase
     {
         public new bool Success { get; set; }
         public string ErrorMessage { get; set; }
@@ -36,14 +36,14 @@ namespace Common.Message.BalanceManagement
         public int? TransactionLimitStatus { get; set; }
     }
 
-    public class ValidateRefundShadowBalanceReq : RequestBase
+    public partial class ValidateRefundShadowBalanceReq : RequestBase
     {
         public Transaction Transaction { get; set; }
         public string TxnAmount { get; set; }
         public int MessageTypeID { get; set; }
     }
 
-    public class ValidateRefundShadowBalanceRes : ResponseBase
+    public partial class ValidateRefundShadowBalanceRes : ResponseBase
     {
         public new bool Success { get; set; }
         public string ErrorMessage { get; set; }
@@ -54,7 +54,7 @@ namespace Common.Message.BalanceManagement
 
 namespace Common.Message.Framework.core
 {
-    public class ShadowBalanceReq : RequestBase
+    public partial class ShadowBalanceReq : RequestBase
     {
         public int MethodId { get; set; }
         public int TrxnAction { get; set; }
@@ -71,7 +71,7 @@ namespace Common.Message.Framework.core
         public int DecimalPlace { get; set; }
     }
 
-    public class ShadowBalanceRes : ResponseBase
+    public partial class ShadowBalanceRes : ResponseBase
     {
         public bool IsValid { get; set; }
         public string MWActionCode { get; set; }
@@ -82,7 +82,7 @@ namespace Common.Message.Framework.core
         public int CurrentRunningCRCount { get; set; }
     }
 
-    public class AMSReq : RequestBase
+    public partial class AMSReq : RequestBase
     {
         public Merchant Merchant { get; set; }
         public long OriginalTrxnId { get; set; }
@@ -104,18 +104,18 @@ namespace Common.Message.Framework.core
         public DateTime? SettlementDate { get; set; }
     }
 
-    public class AMSRes : ResponseBase
+    public partial class AMSRes : ResponseBase
     {
     }
 
-    public class FetchMerchantChannelReq : RequestBase
+    public partial class FetchMerchantChannelReq : RequestBase
     {
         public Merchant Merchant { get; set; }
         public decimal? MerchantId { get; set; }
         public long? MerchantRefId { get; set; }
     }
 
-    public class FetchMerchantChannelRes : ResponseBase
+    public partial class FetchMerchantChannelRes : ResponseBase
     {
         public bool IsBankActive { get; set; }
         public bool IsAllowCard { get; set; }
@@ -184,7 +184,7 @@ namespace Common.Message.Framework.core
 
 namespace Common.Message.BankNotificationManagement
 {
-    public class BankNotificationModel
+    public partial class BankNotificationModel
     {
         public int? HostRefId { get; set; }
         public string Action { get; set; }
@@ -211,7 +211,7 @@ namespace Common.Message.BankNotificationManagement
 
 namespace Common.Message.IntegrationMessages
 {
-    public class NotifyPaymentReq
+    public partial class NotifyPaymentReq
     {
         public string MerchantId { get; set; }
         public string TerminalId { get; set; }
@@ -225,7 +225,7 @@ namespace Common.Message.IntegrationMessages
 
 namespace Common.Message.ApprovalPipelineMessages
 {
-    public class DataAudit
+    public partial class DataAudit
     {
         public string FieldName { get; set; }
         public string FieldNewValue { get; set; }
@@ -235,7 +235,7 @@ namespace Common.Message.ApprovalPipelineMessages
 
 namespace Common.Message.Framework.core
 {
-    public class RefundShadowBalanceReq
+    public partial class RefundShadowBalanceReq
     {
         public int MethodId { get; set; }
         public decimal RefundTrxnAmount { get; set; }
@@ -245,11 +245,11 @@ namespace Common.Message.Framework.core
 
 namespace Common.Message.CubeMessages
 {
-    public class ExecuteTransactionReq : global::Framework.Definitions.Cube.CubeRequestBase
+    public partial class ExecuteTransactionReq : global::Framework.Definitions.Cube.CubeRequestBase
     {
     }
 
-    public class BankCommunicator
+    public partial class BankCommunicator
     {
         public long BankId { get; set; }
         public string Name { get; set; }
@@ -259,32 +259,32 @@ namespace Common.Message.CubeMessages
 
 namespace Common.Message.IntegrationMessages
 {
-    public class ExternalRequestBase
+    public partial class ExternalRequestBase
     {
         /// <summary>The type the host's answer to this request is read as.</summary>
         [Newtonsoft.Json.JsonIgnore]
         public virtual Type ResponseType => typeof(ExternalResponseBase);
     }
 
-    public class ExternalConfigurations
+    public partial class ExternalConfigurations
     {
     }
 
-    public class ExternalResponseBase
+    public partial class ExternalResponseBase
     {
     }
 
-    public class NotifyPaymentRes
+    public partial class NotifyPaymentRes
     {
         public bool Success { get; set; }
     }
 
-    public class MOMOPayNotificationConfigurations : ExternalConfigurations
+    public partial class MOMOPayNotificationConfigurations : ExternalConfigurations
     {
         public Common.Constants.MOMOPayNotificationConstants.MOMOPayNotificationType NotificationType { get; set; }
     }
 
-    public class MOMOPayNotificationExternalReq : ExternalRequestBase
+    public partial class MOMOPayNotificationExternalReq : ExternalRequestBase
     {
         public string body { get; set; }
         public string from { get; set; }
@@ -292,13 +292,13 @@ namespace Common.Message.IntegrationMessages
         public string to { get; set; }
     }
 
-    public class MOMOPayNotificationExternalRes : ExternalResponseBase
+    public partial class MOMOPayNotificationExternalRes : ExternalResponseBase
     {
         public string statusCode { get; set; }
         public string statusDescription { get; set; }
     }
 
-    public class MOMOPayNotificationV2ExternalReq : ExternalRequestBase
+    public partial class MOMOPayNotificationV2ExternalReq : ExternalRequestBase
     {
         public string clientCorrelator { get; set; }
         public string message { get; set; }
@@ -306,7 +306,7 @@ namespace Common.Message.IntegrationMessages
         public string senderAddress { get; set; }
     }
 
-    public class MOMOPayNotificationV2ExternalRes : ExternalResponseBase
+    public partial class MOMOPayNotificationV2ExternalRes : ExternalResponseBase
     {
         public string statusCode { get; set; }
         public string statusMessage { get; set; }
@@ -315,7 +315,7 @@ namespace Common.Message.IntegrationMessages
 
 namespace Common.Message.IntegrationMessages.BankNotificationManagement
 {
-    public class SharedReq : ExternalRequestBase
+    public partial class SharedReq : ExternalRequestBase
     {
         public string TranCode { get; set; }
         public string AccessKey { get; set; }
@@ -343,13 +343,13 @@ namespace Common.Message.IntegrationMessages.BankNotificationManagement
         public override Type ResponseType => typeof(SendBankNotificationRes);
     }
 
-    public class SendBankNotificationResponse
+    public partial class SendBankNotificationResponse
     {
         public string ResponseCode { get; set; }
         public string ResponseMessage { get; set; }
     }
 
-    public class SendBankNotificationRes : ExternalResponseBase
+    public partial class SendBankNotificationRes : ExternalResponseBase
     {
         public SendBankNotificationResponse Response { get; set; }
     }
@@ -357,12 +357,12 @@ namespace Common.Message.IntegrationMessages.BankNotificationManagement
 
 namespace Common.Message.MerchantMessages
 {
-    public class SaveMerchantReq : RequestBase
+    public partial class SaveMerchantReq : RequestBase
     {
         public List<MerchantDocument> MerchantDocuments { get; set; }
     }
 
-    public class MerchantDocument
+    public partial class MerchantDocument
     {
         public string FileName { get; set; }
         public string FilePath { get; set; }
@@ -371,7 +371,7 @@ namespace Common.Message.MerchantMessages
 
 namespace Common.Message.IntegrationMessages.MOMOPayNotification
 {
-    public class SharedRes : ExternalResponseBase
+    public partial class SharedRes : ExternalResponseBase
     {
         public System.Net.HttpStatusCode? ResponseCode { get; set; }
         public string ResponseStr { get; set; }

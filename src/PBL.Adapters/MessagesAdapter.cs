@@ -6,7 +6,7 @@ namespace PBL.Adapters
 {
     /// <summary>Turns a switch message into the host's request. All hosts here take one plain JSON form:
     /// the request the caller prepared (AdditionalData) goes as it is.</summary>
-    public class MessagesAdapter
+    public partial class MessagesAdapter
     {
         public int MessageType { get; private set; }
 

@@ -9,7 +9,7 @@ namespace PBL.HostsCommunicatorEngine
 {
     /// <summary>Talks to one host: the request goes as JSON over HTTP to the host's URL, and the answer
     /// comes back as the response type that the request names.</summary>
-    public class HostsCommunicator : Host
+    public partial class HostsCommunicator : Host
     {
         public ExternalResponseBase SendMessage(ExternalRequestBase request, ExternalConfigurations configurations = null)
         {
@@ -28,7 +28,7 @@ namespace PBL.HostsCommunicatorEngine
         }
     }
 
-    public class HBLConfigurations : ExternalConfigurations
+    public partial class HBLConfigurations : ExternalConfigurations
     {
         public string MerchantRefId { get; set; }
         public string TerminalNodeId { get; set; }
