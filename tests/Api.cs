@@ -34,7 +34,7 @@ namespace Backend.Tests
             var monitor = JobStorage.Current.GetMonitoringApi();
             using (new BackgroundJobServer(new BackgroundJobServerOptions { WorkerCount = 1 }))
             {
-                System.Threading.SpinWait.SpinUntil(() => monitor.EnqueuedCount("default") == 0 && monitor.ProcessingCount() == 0, 10000);
+                System.Threading.SpinWait.SpinUntil(() => monitor.GetStatistics() is var s && s.Enqueued == 0 && s.Processing == 0, 10000);   // by job state: a fetched job is still Enqueued
             }
             Assert.Equal(0, monitor.FailedCount() + monitor.ScheduledCount());   // a failing job is scheduled for a retry
         }

@@ -14,6 +14,7 @@ namespace Backend.Web
             Stubs.Store.Load(Server.MapPath("~/App_Data/data.json"));
             Framework.Manager.CacheManager.Instance.Init();
             _ = Framework.Core.MWServer.Instance;
+            TwilioApi.UseConfiguredUrl();
 
             GlobalConfiguration.Configuration.UseInMemoryStorage();
             jobServer = new BackgroundJobServer();

@@ -1,18 +1,20 @@
 namespace Common.Constants
 {
+    /// <summary>The SMS gateways. ToString() of a member must give back the name it is compared with (ActiveSMSApi),
+    /// so only spellings that differ in case share a value; the managers' longer spellings name their gateway in the SMS log.</summary>
     public enum SMSAPIType
     {
         IVas = 0,
         Ivas = IVas,
         Twilio,
         Vodafone,
-        VodafoneGateway = Vodafone,
+        VodafoneGateway,
         Smart,
-        SmartSMSGateway = Smart,
+        SmartSMSGateway,
         UPG,
-        UPGGateway = UPG,
+        UPGGateway,
         NPG,
-        NPGSMSGateway = NPG,
+        NPGSMSGateway,
         BankNotification,
         GDSC,
         MOMOPaySMS,

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Common.Constants;
+using Common.DbPropertyLayer;
+using Common.Message.BankNotificationManagement;
+using Framework.Core;
+using Framework.Definitions;
+using Newtonsoft.Json.Linq;
+using Stubs;
+using Xunit;
+
+namespace Backend.Tests
+{
+    public class NotificationTests : IDisposable
+    {
+        // An operation of the service's own kind, composing the purchase SMS in the request's language as the operations do.
+        class Notice : PBLOperationBase<RequestBase, ResponseBase>
+        {
+            public string Purchase(CUBELang lang) =>
+                string.Format(GetNotificationMessage(NotificationMessagesEnum.SendPurchase, lang), lang == CUBELang.Arabic ? "100.00 EGP" : "EGP 100.00", "Book Shop");
+        }
+
+        readonly List<StandIn> started = new List<StandIn>();
+        readonly JObject data = Api.Data();
+
+        public void Dispose() => started.ForEach(s => s.Stop());
+
+        JToken Parameter(string name) => data["ConfigurationParameter"].First(p => (string)p["ParamName"] == name);
+
+        /// <summary>Starts the stand-in on a free port, moving the URL in the data file to that port.</summary>
+        T Start<T>(T standIn) where T : StandIn
+        {
+            string url = standIn.UrlFrom(data);
+            var field = (JValue)data.Descendants().OfType<JValue>().First(v => (string)v == url);
+            field.Value = url.Replace(":" + new Uri(url).Port + "/", ":" + StandIn.FreePort() + "/");
+            standIn.Start(standIn.UrlFrom(data));
+            started.Add(standIn);
+            return standIn;
+        }
+
+        static bool SendSms(string text, long? bankId = null, BankNotificationModel model = null) =>
+            PBLOperationBase<RequestBase, ResponseBase>.SendSms("01001234567", text, text, 0, bankId, model);
+
+        [Theory]
+        [InlineData("IVas", typeof(IvasSmsGateway), "sms@bank.example")]
+        [InlineData("NPG", typeof(NpgSmsGateway), "npg-sms")]
+        [InlineData("Smart", typeof(SmartSmsGateway), "ExampleBank")]
+        [InlineData("Vodafone", typeof(VodafoneSmsGateway), "ExampleBank")]
+        [InlineData("UPG", typeof(UpgSmsService), "ExampleBank")]
+        [InlineData("Twilio", typeof(TwilioApiStandIn), "+15005550006")]
+        public void TheActiveGatewaySendsTheMessageInEitherLanguage(string activeSmsApi, Type gatewayType, string sender)
+        {
+            var gateway = Start((SmsGatewayStandIn)Activator.CreateInstance(gatewayType));
+            Parameter(ConfParameterConstants.ActiveSMSApi)["ParamValue"] = activeSmsApi;
+            Api.Start(data);
+            Backend.Web.TwilioApi.UseConfiguredUrl();
+
+            var texts = new[] { new Notice().Purchase(CUBELang.English), new Notice().Purchase(CUBELang.Arabic) };
+            Assert.All(texts, text => Assert.True(SendSms(text, 1)));
+
+            Assert.Equal(texts, gateway.Messages.Select(m => m.Text));
+            Assert.Contains("لقد استلمت دفعة بقيمة", texts[1]);
+            Assert.All(gateway.Messages, m => Assert.EndsWith("1001234567", m.Number));
+            Assert.All(gateway.Messages, m => Assert.Equal(sender, m.Sender));
+            Assert.All(Stubs.Store.Table<SMSLog>(), log => Assert.NotEqual(SMSAPIStatus.Error.ToString(), log.Status));
+        }
+
+        [Fact]
+        public void AWrongPasswordIsRefusedAndLogged()
+        {
+            var gateway = Start(new IvasSmsGateway());
+            var service = (JObject)data.DeepClone();   // the stand-in keeps the right password
+            service["ConfigurationParameter"].First(p => (string)p["ParamName"] == ConfParameterConstants.IvasSMSpassword)["ParamValue"] = "wrong";
+            Api.Start(service);
+
+            Assert.False(SendSms("Your code is 1234"));
+
+            Assert.Empty(gateway.Messages);
+            Assert.Equal(SMSAPIStatus.Error.ToString(), Stubs.Store.Table<SMSLog>().Single().Status);
+            Assert.Contains(Stubs.Store.Table<ExceptionLog>(), e => e.Message == MwServerConstants.SendMessageError);
+        }
+
+        [Fact]
+        public void TheBankSendsTheSmsThroughItsNotificationHost()
+        {
+            var host = Start(new BankNotificationHost());
+            Parameter(ConfParameterConstants.ActiveSMSApi)["ParamValue"] = SMSAPIType.BankNotification.ToString();
+            Api.Start(data);
+
+            PBLOperationBase<RequestBase, ResponseBase>.SendSmsAsync("01001234567", "Payment received", "Payment received", 0, 1, new BankNotificationModel { MerchantId = "1000003", Action = "Purchase" });
+            Api.RunJobs();
+
+            var sms = host.Notifications.Single();
+            Assert.Equal(AccessKey.SMS, (string)sms["AccessKey"]);
+            Assert.Equal("01001234567", (string)sms["SrcAccount"]);
+            Assert.Equal("Payment received", (string)sms["Message"]);
+        }
+
+        [Fact]
+        public void ATransactionsBankNotificationReachesTheHost()
+        {
+            var host = Start(new BankNotificationHost());
+            data["Host"][0]["MessageFormat"] = MessageFormat.FABECommerce.ToString();
+            Api.Start(data);
+
+            var shop = PBL.DBHelper.MerchantDBHelper.GetMerchant(3, false);
+            PBLOperationBase<RequestBase, ResponseBase>.SendTransactionBankNotification(shop, PBL.DBHelper.TerminalDBHelper.GetTerminalByTerminalId(50000012), "10000", "654321", "Purchase");
+
+            var notification = host.Notifications.Single();
+            Assert.Equal("28", (string)notification["TranCode"]);
+            Assert.Equal("1000003", (string)notification["MerchantId"]);
+            Assert.Equal("654321", (string)notification["ExternalReceiptNo"]);
+        }
+
+        [Fact]
+        public void AnEmailWithAnAttachmentReachesTheSmtpServer()
+        {
+            var smtp = new SmtpStandIn();
+            Parameter(ConfParameterConstants.SendEmailSMTPPort)["ParamValue"] = StandIn.FreePort().ToString();
+            smtp.Start(smtp.UrlFrom(data));
+            started.Add(smtp);
+            Api.Start(data);
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "Receipt 654321: EGP 100.00");
+
+            PBLOperationBase<RequestBase, ResponseBase>.SendEmailAsync("shop@bank.example", "Your receipt", "<p>Thank you</p>", true, new List<MailDocument> { new MailDocument { File = file, FileName = "receipt.txt" } }, bankId: 1);
+            Api.RunJobs();
+
+            var mail = smtp.Messages.Single();
+            Assert.Equal("noreply@bank.example", mail.From);
+            Assert.Equal(new[] { "shop@bank.example" }, mail.To);
+            Assert.Contains("content-disposition: attachment", mail.Raw);   // Mono names it after the file on disk
+            Assert.Contains(Convert.ToBase64String(File.ReadAllBytes(file)), mail.Raw);
+        }
+    }
+}
