@@ -40,8 +40,8 @@ namespace Backend.Tests
             return standIn;
         }
 
-        static bool SendSms(string text, long? bankId = null, BankNotificationModel model = null) =>
-            PBLOperationBase<RequestBase, ResponseBase>.SendSms("01001234567", text, text, 0, bankId, model);
+        static bool SendSms(string text, long? bankId = null) =>
+            PBLOperationBase<RequestBase, ResponseBase>.SendSms("01001234567", text, text, 0, bankId);
 
         [Theory]
         [InlineData("IVas", typeof(IvasSmsGateway), "sms@bank.example")]
@@ -53,7 +53,7 @@ namespace Backend.Tests
         public void TheActiveGatewaySendsTheMessageInEitherLanguage(string activeSmsApi, Type gatewayType, string sender)
         {
             var gateway = Start((SmsGatewayStandIn)Activator.CreateInstance(gatewayType));
-            Parameter(ConfParameterConstants.ActiveSMSApi)["ParamValue"] = activeSmsApi;
+            ((JArray)data["ConfigurationParameter"]).Add(new JObject { ["Id"] = 399, ["ParamName"] = ConfParameterConstants.ActiveSMSApi, ["BankId"] = 1, ["ParamValue"] = activeSmsApi });   // the bank's own choice
             Api.Start(data);
             Backend.Web.TwilioApi.UseConfiguredUrl();
 
@@ -99,19 +99,21 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void ATransactionsBankNotificationReachesTheHost()
+        public void TheBanksHostCarriesTransactionNotificationsAndEmails()
         {
             var host = Start(new BankNotificationHost());
             data["Host"][0]["MessageFormat"] = MessageFormat.FABECommerce.ToString();
+            data["BankConfiguration"][0]["AllowSendEmailUsingSMTP"] = false;
             Api.Start(data);
 
             var shop = PBL.DBHelper.MerchantDBHelper.GetMerchant(3, false);
             PBLOperationBase<RequestBase, ResponseBase>.SendTransactionBankNotification(shop, PBL.DBHelper.TerminalDBHelper.GetTerminalByTerminalId(50000012), "10000", "654321", "Purchase");
+            Assert.True(PBLOperationBase<RequestBase, ResponseBase>.SendEmail("shop@bank.example", "Your receipt", "<p>Thank you</p>", bankId: 1, bankNotificationModel: new BankNotificationModel { MerchantId = "1000003" }));
 
-            var notification = host.Notifications.Single();
-            Assert.Equal("28", (string)notification["TranCode"]);
-            Assert.Equal("1000003", (string)notification["MerchantId"]);
-            Assert.Equal("654321", (string)notification["ExternalReceiptNo"]);
+            Assert.Equal(new[] { "28", "27" }, host.Notifications.Select(n => (string)n["TranCode"]));
+            Assert.Equal("654321", (string)host.Notifications[0]["ExternalReceiptNo"]);
+            Assert.Equal(AccessKey.Email, (string)host.Notifications[1]["AccessKey"]);
+            Assert.Equal("shop@bank.example", (string)host.Notifications[1]["SrcAccount"]);
         }
 
         [Fact]
