@@ -65,6 +65,11 @@ namespace Common.Constants
         NPGPAX,
         Nfs,
         System,
+        EvvezoIntegration,
+        IBFT,
+        MOMO,
+        MOMOPay,
+        MOMOPayIntegration,
     }
 
     public enum TxnTypeConstants

@@ -66,8 +66,8 @@ namespace Common.DbPropertyLayer
 
     public partial class Terminal
     {
-        public long NodeId { get; set; }
-        public long TerminalId { get; set; }
+        public int NodeId { get; set; }
+        public decimal TerminalId { get; set; }
         public int MerchantRefId { get; set; }
         public int TerminalTypeId { get; set; }
         public string Name { get; set; }
@@ -76,12 +76,12 @@ namespace Common.DbPropertyLayer
     public partial class Transaction
     {
         public long ID { get; set; }
-        public DateTime Date { get; set; }
+        public DateTime? Date { get; set; }
         public decimal? Amount { get; set; }
         public decimal MerchantId { get; set; }
         public int? MerchantRefId { get; set; }
-        public long? TerminalId { get; set; }
-        public long? TerminalNodeId { get; set; }
+        public decimal? TerminalId { get; set; }
+        public int? TerminalNodeId { get; set; }
         public short? CurrencyId { get; set; }
         public int? ResponseCode { get; set; }
         public string Mobile { get; set; }
@@ -133,9 +133,9 @@ namespace Common.DbPropertyLayer
         public string InternalResponse { get; set; }
         public string ExternalRequest { get; set; }
         public string ExternalResponse { get; set; }
-        public long? BatchId { get; set; }
-        public long? TerminalNodeId { get; set; }
-        public long? MerchantRefId { get; set; }
+        public int? BatchId { get; set; }
+        public int? TerminalNodeId { get; set; }
+        public int? MerchantRefId { get; set; }
         public long? TransactionLogId { get; set; }
         public int MessageTypeId { get; set; }
         public int MessageFormatId { get; set; }
@@ -147,8 +147,8 @@ namespace Common.DbPropertyLayer
     public partial class AMSTransactions
     {
         public long AMSTransactionId { get; set; }
-        public long TxnId { get; set; }
-        public int MerchantRefID { get; set; }
+        public long? TxnId { get; set; }
+        public int? MerchantRefID { get; set; }
         public int TransactionTypeId { get; set; }
         public decimal CRDRType { get; set; }
         public decimal Amount { get; set; }

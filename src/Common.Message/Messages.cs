@@ -84,7 +84,7 @@ namespace Common.Message.Framework.core
 
     public partial class AMSReq : RequestBase
     {
-        public Merchant Merchant { get; set; }
+        public Common.DbPropertyLayer.Merchant Merchant { get; set; }
         public long OriginalTrxnId { get; set; }
         public int? OriginalMerchantRefId { get; set; }
         public int TransactionTypeId { get; set; }
@@ -110,7 +110,7 @@ namespace Common.Message.Framework.core
 
     public partial class FetchMerchantChannelReq : RequestBase
     {
-        public Merchant Merchant { get; set; }
+        public Common.DbPropertyLayer.Merchant Merchant { get; set; }
         public decimal? MerchantId { get; set; }
         public long? MerchantRefId { get; set; }
     }

@@ -28,9 +28,11 @@ namespace Framework.Core
     {
         public List<HostsCommunicator> HostsList { get; } = Stubs.Store.Table<Host>().Select(h => JObject.FromObject(h).ToObject<HostsCommunicator>()).ToList();
 
-        public HostsCommunicator GetHost(int hostId)
+        /// <summary>The host, as a copy of its own for one request (its credentials may be set for that request).</summary>
+        public HostsCommunicatorWithVariables GetHost(int hostId)
         {
-            return HostsList.FirstOrDefault(h => h.HostID == hostId);
+            var host = HostsList.FirstOrDefault(h => h.HostID == hostId);
+            return host == null ? null : JObject.FromObject(host).ToObject<HostsCommunicatorWithVariables>();
         }
     }
 

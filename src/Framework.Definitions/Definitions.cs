@@ -6,9 +6,12 @@ namespace Framework.Definitions
         Fail = NotSuccess,
         Failed = NotSuccess,
         Failure = NotSuccess,
+        ProcessingFailed = NotSuccess,
+        CommunicationFailed = NotSuccess,
         Success = 1,
         Successful = Success,
         Completed = Success,
+        Processing = 2,
     }
 
     public class RequestBase

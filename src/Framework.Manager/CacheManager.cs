@@ -16,6 +16,7 @@ namespace Framework.Manager
         public List<Governorate> GovernorateList { get; private set; }
         public List<IssuancePlaceOffice> IssuancePlaceOfficeList { get; private set; }
         public List<BankConfiguration> BankConfigurationlist { get; private set; }
+        public List<Merchant> MerchantList { get; private set; }
 
         public void Init()
         {
@@ -26,6 +27,7 @@ namespace Framework.Manager
             GovernorateList = Stubs.Store.Table<Governorate>().ToList();
             IssuancePlaceOfficeList = Stubs.Store.Table<IssuancePlaceOffice>().ToList();
             BankConfigurationlist = Stubs.Store.Table<BankConfiguration>().ToList();
+            MerchantList = Stubs.Store.Table<Merchant>().ToList();
         }
 
         public BankConfiguration GetBankConfiguration(long bankId)

@@ -30,6 +30,11 @@ namespace Framework.Manager
             Stubs.Store.Save(new ExceptionLog { Message = message, CreateDate = DateTime.Now });
         }
 
+        public static void LogMessage(string message, PBL.Utilities.LOG_MESSAGE_TYPE messageType, PBL.Utilities.LogMessagePriority priority)
+        {
+            LogMessage(message, (int)messageType);
+        }
+
         public static long LogCommunicationMessage(string intRequest, string intResponse, string extRequest, string extResponse, long batchId = 0, long? terminalNodeId = null,
             long? merchantRefId = null, long? transactionLogId = null, int? messageTypeId = null, int messageFormatId = 0, string requestDate = null, long responseDate = 0, string serviceName = null,
             string intRequestDateTime = null, string intResponseDateTime = null, string extRequestDateTime = null, string extResponseDateTime = null, int? pwmsId = null)
@@ -47,9 +52,9 @@ namespace Framework.Manager
                 InternalResponse = intResponse,
                 ExternalRequest = extRequest,
                 ExternalResponse = extResponse,
-                BatchId = batchId,
-                TerminalNodeId = terminalNodeId,
-                MerchantRefId = merchantRefId,
+                BatchId = (int)batchId,
+                TerminalNodeId = (int?)terminalNodeId,
+                MerchantRefId = (int?)merchantRefId,
                 TransactionLogId = transactionLogId,
                 MessageTypeId = messageTypeId.GetValueOrDefault(),
                 MessageFormatId = messageFormatId,

@@ -14,7 +14,7 @@ using System.Net; //For HttpStatusCode
 using Newtonsoft.Json; //For Serialize & Deserialize JSON
 using Hangfire; // background jobs
 
-using Common.Constants.MOMOPayConstants;
+using static Common.Constants.MOMOPayConstants;
 using Common.Message.IntegrationMessages;
 using Common.Message.IntegrationMessages.MOMOPay;
 using Common.Message.MoMoPayManagement;
@@ -89,7 +89,7 @@ namespace Framework.Core
                                 // fill comm log Object
                                 var successLogObj = FillCommunicationLogObj(requestParameter);
                                 // save comm log
-                                SaveCommunicationLogsAndExceptionLogs(successLogObj, ref currCommunicationLogId);
+                                SaveCommunicationLogsAndExceptionLogs(successLogObj, out currCommunicationLogId);
 
                                 if (commissionMerchantMomoPayAccount.AllowTransferCommissionAmount)
                                 {
@@ -141,7 +141,7 @@ namespace Framework.Core
                                     // fill comm log Object
                                     var settelmentLogObj = FillCommunicationLogObj(requestParameter);
                                     // save comm log
-                                    SaveCommunicationLogsAndExceptionLogs(settelmentLogObj, ref currCommunicationLogId);
+                                    SaveCommunicationLogsAndExceptionLogs(settelmentLogObj, out currCommunicationLogId);
                                 }
 
                             }
@@ -171,7 +171,7 @@ namespace Framework.Core
                                 // fill comm log Object
                                 var comLogObj = FillCommunicationLogObj(requestParameter);
                                 // save comm log
-                                SaveCommunicationLogsAndExceptionLogs(comLogObj, ref currCommunicationLogId);
+                                SaveCommunicationLogsAndExceptionLogs(comLogObj, out currCommunicationLogId);
                                 return response;
                             }
 
@@ -186,7 +186,7 @@ namespace Framework.Core
                 // fill comm log Object
                 var commLogObj = FillCommunicationLogObj(requestParameter);
                 // save comm log
-                SaveCommunicationLogsAndExceptionLogs(commLogObj, ref currCommunicationLogId);
+                SaveCommunicationLogsAndExceptionLogs(commLogObj, out currCommunicationLogId);
                 return response;
             }
             catch (Exception exceptionObj)
@@ -199,7 +199,7 @@ namespace Framework.Core
                 // fill comm log Object
                 var comLogObj = FillCommunicationLogObj(requestParameter);
                 // save comm log
-                SaveCommunicationLogsAndExceptionLogs(comLogObj, ref currCommunicationLogId);
+                SaveCommunicationLogsAndExceptionLogs(comLogObj, out currCommunicationLogId);
 
                 throw;
             }
@@ -324,7 +324,7 @@ namespace Framework.Core
                 // Save logs in DB
                 var momoPayCommissionLog = FillCommunicationLogCommissionObj(commissionMerchant, transaction);
 
-                SaveCommunicationLogsAndExceptionLogs(momoPayCommissionLog, ref currCommunicationLogId);
+                SaveCommunicationLogsAndExceptionLogs(momoPayCommissionLog, out currCommunicationLogId);
             }
             catch (Exception exceptionObj)
             {
@@ -334,7 +334,7 @@ namespace Framework.Core
                 // Save logs in DB
                 var momoPayCommissionLog = FillCommunicationLogCommissionObj(commissionMerchant, transaction);
 
-                SaveCommunicationLogsAndExceptionLogs(momoPayCommissionLog, ref currCommunicationLogId);
+                SaveCommunicationLogsAndExceptionLogs(momoPayCommissionLog, out currCommunicationLogId);
 
             }
         }

@@ -317,7 +317,7 @@ namespace Framework.Core
 
         private Transaction StoreTransaction(Merchant merchant, Terminal terminal, long amountTxn, int currencyCode, string merchantReference, decimal? rrn, string externalReceiptNo)
         {
-            DateTime txnDate = (Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Development.ToString()) ? GetDateTimeZone(null, merchant.BankId) : DateTime.Now;
+            DateTime txnDate = (Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Development.ToString()) ? GetDateTimeZone(null, merchant.BankId) : DateTime.Now;
             long txnId = 0;
             Transaction txn = null;
 

@@ -150,7 +150,7 @@ namespace Framework.Core
                                         MerchantRefId = requestParameter.MerchantRefId,
                                         TerminalNodeId = requestParameter.TerminalNodeId,
                                         TransactionAmount = requestParameter.TransactionAmount,
-                                        CallBackStatus = requestCBGetToken?.CallBackStatus,
+                                        CallBackStatus = requestCBGetToken.CallBackStatus,
                                         MasterTransactionId = requestParameter.MasterTransactionId,
                                         TransactionDeliveryAmount = requestParameter.TransactionDeliveryAmount,
                                         BaseURL = requestParameter.BaseURL,

@@ -16,6 +16,7 @@ using System;
 using System.Linq;
 using System.Net;
 using Common.Message.Framework.core;
+using Common.Framework;
 
 namespace Framework.Core
 {
@@ -86,7 +87,7 @@ namespace Framework.Core
                             if (!String.IsNullOrWhiteSpace(fetchMerchantResponse.NotifyURL))
                             {
                                 string EncryptedTerminalSKey = !String.IsNullOrWhiteSpace(fetchMerchantResponse.NotifySecretKey) ? RC4DataEncryption.DecryptData(fetchMerchantResponse.NotifySecretKey) : MwServerConstants.TerminalSecretKey;
-                                Merchant subMerchant = MerchantDBHelper.GetMerchant(requestParameter.MerchantRefId, cache: false);
+                                Merchant subMerchant = MerchantDBHelper.GetMerchant(requestParameter.MerchantRefId, false);
                                 Terminal subTerminal = TerminalDBHelper.GetTerminal((int)requestParameter.TerminalNodeId);
 
                                 NotifyPaymentReq notifyPaymentReq = new NotifyPaymentReq
@@ -110,7 +111,7 @@ namespace Framework.Core
                                     SubTerminalId = subTerminal != null ? subTerminal.TerminalId.ToString("0") : null
                                 };
 
-                                NotifyPaymentResShared notifiyResponse = SendNotificationToMerchant.NotifiyWithTrails(
+                                SendNotificationToMerchant.NotifiyWithTrails(
                                     notifyPaymentReq,
                                     fetchMerchantResponse.NotifyURL,
                                     EncryptedTerminalSKey,
@@ -142,7 +143,7 @@ namespace Framework.Core
                 {
                     Terminal terminal = null;
 
-                    merchant = MerchantDBHelper.GetMerchant(momoPayCallBackRequest.MerchantRefId.GetValueOrDefault(), cache: false);
+                    merchant = MerchantDBHelper.GetMerchant(momoPayCallBackRequest.MerchantRefId.GetValueOrDefault(), false);
                     terminal = TerminalDBHelper.GetTerminal((int)momoPayCallBackRequest.TerminalNodeId.GetValueOrDefault());
                     refundedTransaction = TransactionDBHelper.GetTransaction(momoPayCallBackRequest.MasterTransactionId.GetValueOrDefault());
                     if (merchant != null && terminal != null && refundedTransaction != null)

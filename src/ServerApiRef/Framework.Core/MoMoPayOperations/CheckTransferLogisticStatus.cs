@@ -13,6 +13,7 @@ using System.Linq;
 using System.Net;
 using PBL.Security;
 using PBL.HostsCommunicatorEngine;
+using Common.Framework;
 
 namespace Framework.Core
 {
@@ -77,7 +78,7 @@ namespace Framework.Core
                                 callbackInProgress.CallBackStatus = (int)MomoPayCallBackStatus.Pending;
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callbackInProgress);
 
-                                MoMoPayCallBackManager.ToReRunAgain(requestParameter.ReferenceId, PBL.Flows.ProcessingFlows.CalllTypesENUM.CheckTransferLogisticStatus);
+                                MoMoPayCallBackManager.ToReRunAgain(requestParameter.ReferenceId, (int)PBL.Flows.ProcessingFlows.CalllTypesENUM.CheckTransferLogisticStatus);
                             }
                             InternalResponse = JsonConvert.SerializeObject(response);
                             SaveCommunicationLogsAndExceptionLogs(FillCommunicationLogObj(requestParameter), out currCommunicationLogId);

@@ -171,7 +171,7 @@ namespace Framework.Core
                         #endregion
 
 
-                        decimal? netAmount = TransactionManager.CalcNetSettlement(transaction.TxnTypeId, System.Convert.ToDecimal(transaction.Amount), acquirerFeesVatAcpt, MDRFeesVatAcpt, acquirerFees, mdrFees, merchant.BankId.GetValueOrDefault());
+                        decimal? netAmount = Framework.Manager.TransactionManager.CalcNetSettlement(transaction.TxnTypeId, System.Convert.ToDecimal(transaction.Amount), acquirerFeesVatAcpt, MDRFeesVatAcpt, acquirerFees, mdrFees, merchant.BankId.GetValueOrDefault());
 
 
                         if (notAllowedForPts)

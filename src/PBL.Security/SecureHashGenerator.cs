@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace PBL.Security
+{
+    public static class SecureHashGenerator
+    {
+        /// <summary>The parameters as key=value pairs ordered by key and joined with '&amp;': the text that is hashed.</summary>
+        public static string ComposeData(Dictionary<string, string> parameters)
+        {
+            return parameters == null ? string.Empty : string.Join("&", parameters.OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value));
+        }
+    }
+}
