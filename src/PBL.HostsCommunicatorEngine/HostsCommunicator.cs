@@ -13,6 +13,10 @@ namespace PBL.HostsCommunicatorEngine
     {
         public ExternalResponseBase SendMessage(ExternalRequestBase request, ExternalConfigurations configurations = null)
         {
+            if (configurations is MOMOPayConfigurations momoPayConfigurations)
+            {
+                return SendMoMoPayMessage(request, momoPayConfigurations);
+            }
             using (var client = new WebClient())
             {
                 client.Encoding = Encoding.UTF8;
