@@ -78,7 +78,7 @@ namespace Framework.Core
                                     var count = masterTransaction.CurrencyId == null ? (int?)null : masterTransaction.CurrencyId.GetValueOrDefault();
                                     var decimalFraction = CurrencyManagement.GetDecimalFraction(count);
                                     var refundAmount = (requestParameter.TransactionAmount + requestParameter.TransactionDeliveryAmount.GetValueOrDefault())
-                                        + requestParameter.TransactionLogisticFees;
+                                        + requestParameter.TransactionLogisticFees.GetValueOrDefault();
                                     decimal convertedAmount = AmountConverter.ConvertFromPiaster(refundAmount, decimalFraction);
                                     var refundReq = new MomoPayRefundReq
                                     {

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using Common.DbPropertyLayer;
+using Framework.Core;
+using Newtonsoft.Json.Linq;
+using Stubs;
+using Xunit;
+
+namespace Backend.Tests
+{
+    public class MoMoPayTests : IDisposable
+    {
+        readonly MoMoApiStandIn momo = new MoMoApiStandIn { CompleteAfter = TimeSpan.Zero };
+        readonly MerchantNotifyReceiver notify = new MerchantNotifyReceiver();
+
+        /// <summary>The data file with the MoMo hosts and the merchants' notify URLs on stand-ins of this test.</summary>
+        public MoMoPayTests()
+        {
+            var data = Api.Data();
+            string momoUrl = "http://127.0.0.1:" + StandIn.FreePort() + "/", notifyUrl = "http://127.0.0.1:" + StandIn.FreePort() + "/notify";
+            foreach (var host in data["Host"].Where(h => h["URL"]?.ToString() == "http://127.0.0.1:8091/"))
+            {
+                host["URL"] = momoUrl;
+                host["CallBackURL"] = null;
+            }
+            foreach (var merchant in data["Merchant"].Where(m => m["NotifyURL"] != null))
+            {
+                merchant["NotifyURL"] = notifyUrl;
+            }
+            momo.UrlFrom(data);
+            momo.Start(momoUrl);
+            notify.Start(notifyUrl);
+            Api.Start(data);
+            MoMoPayCallBackManager.PendingRequests = new ConcurrentDictionary<Guid, PendingRequest>();
+            // System.Net and System.Transactions read their configuration on first use; under the tests' worker request
+            // Mono would look for it in a web.config that isn't there.
+            try { new System.Net.WebClient().DownloadString(momoUrl); } catch (System.Net.WebException) { }
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(Type.GetType("System.Transactions.TransactionScope, System.Transactions, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089").TypeHandle);
+        }
+
+        public void Dispose()
+        {
+            momo.Stop();
+            notify.Stop();
+        }
+
+        /// <summary>A request to pay from the cafe's till, then the listener's job for it once the MoMo API completed it.</summary>
+        string RequestToPay(string payer, int amount)
+        {
+            var (_, res) = Api.Post("R2PService", new { IsMoMoPay = true, MomoPayAccountId = 101, AmountTrxn = amount, Currency = 818, MerchantRefId = 2, TerminalNodeId = 11, TerminalId = "50000011", MobileNumber = payer, CurrentUserBankId = 1, MerchantReference = "order-1" });
+            string reference = (string)res["MoMoPayR2PRef"];
+            System.Threading.SpinWait.SpinUntil(() => momo.Status(reference) != "PENDING", 5000);
+            var pending = MoMoPayCallBackManager.PendingRequests[Guid.Parse(reference)];
+            Api.Post("MoMoPayCheckRequestToPay", new { Id = reference, pending.HostId, pending.MobileNumber, pending.MerchantReference, pending.MomoPayApiUser, pending.MomoPayApiPassword });
+            return reference;
+        }
+
+        static MomoPayCallBackRequest CallBackRequest(string reference) =>
+            Stubs.Store.Table<MomoPayCallBackRequest>().Single(r => r.IdGuid == Guid.Parse(reference));
+
+        [Fact]
+        public void RequestToPayAPayerWhoCanPayStoresTheSaleAndNotifiesTheMerchant()
+        {
+            int transactions = Stubs.Store.Table<Transaction>().Count;
+            string reference = RequestToPay("201011111111", 2500);
+
+            Assert.Equal((int)Framework.Constants.MOMOPayCallBackStatus.TerminatedAndSuccessful, CallBackRequest(reference).CallBackStatus);
+            var sale = Stubs.Store.Table<Transaction>().Single(t => t.ID == CallBackRequest(reference).TransactionId);
+            Assert.Equal(2500m, sale.Amount);
+            Assert.Equal("201011111111", sale.Mobile);
+            Assert.Equal(transactions + 1, Stubs.Store.Table<Transaction>().Count);
+            Assert.Equal(475m, momo.Balance("201011111111"));
+            Assert.Equal(25m, momo.Balance("201000000002"));
+            Assert.Equal(2500m, Stubs.Store.Table<ShadowBalance>().Single(b => b.MerchantRefId == 2).Balance);
+            Assert.Contains(notify.Received, c => (string)JObject.Parse(c.Body)["SystemReference"] == sale.ID.ToString() && (string)JObject.Parse(c.Body)["PayerAccount"] == "201011111111");
+        }
+
+        [Fact]
+        public void RequestToPayAPayerWhoCannotPayFailsWithoutATransaction()
+        {
+            int transactions = Stubs.Store.Table<Transaction>().Count;
+            string reference = RequestToPay("201022222222", 2500);
+
+            Assert.Equal("FAILED", momo.Status(reference));
+            Assert.Equal((int)Framework.Constants.MOMOPayCallBackStatus.TerminatedAndFailed, CallBackRequest(reference).CallBackStatus);
+            Assert.Equal(transactions, Stubs.Store.Table<Transaction>().Count);
+            Assert.Equal(5m, momo.Balance("201022222222"));
+            Assert.Empty(notify.Received);
+        }
+
+        [Fact]
+        public void RefundOfASaleMovesTheMoneyBackAndIsRecorded()
+        {
+            string sale = RequestToPay("201011111111", 2500);
+            long saleId = CallBackRequest(sale).TransactionId.Value;
+            Api.RunJobs();
+
+            var (status, res) = Api.Post("MoMoPayAuthorizeMerchantForRefund", new { Merchant = new { MerchantRefId = 2, MerchantId = 1000002, BankId = 1, IsMoMoPay = true, MomoPayAccountId = 101 }, Terminal = new { NodeId = 11, TerminalId = 50000011 }, TransactionId = saleId, MasterTransactionId = saleId, TransactionAmount = 2500, BankId = 1 });
+            Assert.Equal(200, status);
+            var authorization = MoMoPayCallBackManager.PendingRequests[Guid.Parse((string)res["ReferenceId"])];
+            Api.Post("MomoPayGetTokenAndRefundService", new { Id = (string)res["ReferenceId"], authorization.AuthReqId, authorization.HostId, authorization.MerchantRefId, authorization.MobileNumber, authorization.TransactionAmount, authorization.TransactionId, authorization.TerminalNodeId, authorization.MasterTransactionId });
+
+            var refund = MoMoPayCallBackManager.PendingRequests.Single(p => p.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.CheckRefund);
+            System.Threading.SpinWait.SpinUntil(() => momo.Status(refund.Key.ToString()) != "PENDING", 5000);
+            Api.Post("MomoPayCheckRefundStatusService", new { ReferenceId = refund.Key, refund.Value.HostId, refund.Value.MerchantRefId, refund.Value.TerminalNodeId, refund.Value.TransactionId, refund.Value.TransactionAmount, refund.Value.MasterTransactionId });
+
+            Assert.Equal(500m, momo.Balance("201011111111"));
+            Assert.Equal(0m, momo.Balance("201000000002"));
+            var details = Stubs.Store.Table<MomoPayRefundTxnDetails>();
+            Assert.Contains(details, d => d.TransactionId == saleId && d.Stage == 3 && d.Status == 1);
+        }
+
+        [Fact]
+        public void RefundOfAnUnknownTransactionIsRefused()
+        {
+            var (status, res) = Api.Post("MoMoPayAuthorizeMerchantForRefund", new { Merchant = new { MerchantRefId = 2, IsMoMoPay = true, MomoPayAccountId = 101 }, Terminal = new { NodeId = 11 }, TransactionId = 9999, TransactionAmount = 2500, BankId = 1 });
+
+            Assert.Equal(500, status);
+            Assert.Equal(Common.Constants.MwServerConstants.InvalidTransaction, (string)res["error"]);
+            Assert.Empty(Stubs.Store.Table<MomoPayRefundTxnDetails>());
+        }
+    }
+}
