@@ -73,7 +73,7 @@ namespace Stubs
                     return (401, new JObject { ["code"] = "UNAUTHORIZED", ["message"] = "Access token is missing, invalid or expired." }.ToString());
                 }
                 string resource = path.Length > 2 ? path[2] : path.Last();
-                if (call.Method == "GET" && resource == "userinfo")
+                if (call.Method == "GET" && path.Last() == "userinfo")
                 {
                     return (200, new JObject { ["sub"] = wallet, ["name"] = names[wallet], ["phone_number"] = wallet }.ToString());
                 }

@@ -112,6 +112,29 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void MerchantInfoIsReadWithTheHoldersConsent()
+        {
+            string token = (string)JObject.Parse(Post(momo.Url + "collection/token/", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("switch-api-user:switch-api-key")), ""))["access_token"];
+            string authReqId = (string)JObject.Parse(Post(momo.Url + "collection/v1_0/bc-authorize", "Bearer " + token, "login_hint=ID:201000000002/MSISDN"))["auth_req_id"];
+
+            Api.Post("GetMoMoPayMerchantInfo", new { Id = "6d1f0a52-3c1e-4b7a-9a55-101000000001", auth_req_id = authReqId, MobileNumber = "201000000002", HostId = 102 });
+
+            var request = CallBackRequest("6d1f0a52-3c1e-4b7a-9a55-101000000001");
+            Assert.Equal(2, request.CallBackStatus);
+            Assert.Equal("Corner Cafe", (string)JObject.Parse(request.ResponseStr)["name"]);
+        }
+
+        static string Post(string url, string authorization, string body)
+        {
+            using (var client = new System.Net.WebClient())
+            {
+                client.Headers[System.Net.HttpRequestHeader.Authorization] = authorization;
+                client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                return client.UploadString(url, body);
+            }
+        }
+
+        [Fact]
         public void RefundOfAnUnknownTransactionIsRefused()
         {
             var (status, res) = Api.Post("MoMoPayAuthorizeMerchantForRefund", new { Merchant = new { MerchantRefId = 2, IsMoMoPay = true, MomoPayAccountId = 101 }, Terminal = new { NodeId = 11 }, TransactionId = 9999, TransactionAmount = 2500, BankId = 1 });
