@@ -111,16 +111,18 @@ namespace Backend.Tests
             Assert.Contains(details, d => d.TransactionId == saleId && d.Stage == 3 && d.Status == 1);
         }
 
-        [Fact]
-        public void MerchantInfoIsReadWithTheHoldersConsent()
+        [Theory]
+        [InlineData("GetMoMoPayMerchantInfo", "6d1f0a52-3c1e-4b7a-9a55-101000000001", 2)]
+        [InlineData("MoMoPayAuthorizeForResetPassword", "6d1f0a52-3c1e-4b7a-9a55-102000000002", 4)]
+        public void MerchantInfoIsReadWithTheHoldersConsent(string operation, string id, int answeredStatus)
         {
             string token = (string)JObject.Parse(Post(momo.Url + "collection/token/", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("switch-api-user:switch-api-key")), ""))["access_token"];
             string authReqId = (string)JObject.Parse(Post(momo.Url + "collection/v1_0/bc-authorize", "Bearer " + token, "login_hint=ID:201000000002/MSISDN"))["auth_req_id"];
 
-            Api.Post("GetMoMoPayMerchantInfo", new { Id = "6d1f0a52-3c1e-4b7a-9a55-101000000001", auth_req_id = authReqId, MobileNumber = "201000000002", HostId = 102 });
+            Api.Post(operation, new { Id = id, auth_req_id = authReqId, MobileNumber = "201000000002", HostId = 102 });
 
-            var request = CallBackRequest("6d1f0a52-3c1e-4b7a-9a55-101000000001");
-            Assert.Equal(2, request.CallBackStatus);
+            var request = CallBackRequest(id);
+            Assert.Equal(answeredStatus, request.CallBackStatus);
             Assert.Equal("Corner Cafe", (string)JObject.Parse(request.ResponseStr)["name"]);
         }
 
@@ -132,6 +134,34 @@ namespace Backend.Tests
                 client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 return client.UploadString(url, body);
             }
+        }
+
+        [Fact]
+        public void RefundByARequestToPayTheMerchantPaysBackIsStoredAndTransferredToThePayer()
+        {
+            string sale = RequestToPay("201011111111", 2500);
+            long saleId = CallBackRequest(sale).TransactionId.Value;
+            string token = (string)JObject.Parse(Post(momo.Url + "collection/token/", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("switch-api-user:switch-api-key")), ""))["access_token"];
+            var refund = Guid.NewGuid();
+            using (var client = new System.Net.WebClient())   // the merchant is asked to pay the refund back
+            {
+                client.Headers["Authorization"] = "Bearer " + token;
+                client.Headers["X-Reference-Id"] = refund.ToString();
+                client.Headers["Content-Type"] = "application/json";
+                client.UploadString(momo.Url + "collection/v1_0/requesttopay", new JObject { ["amount"] = "25", ["currency"] = "EGP", ["externalId"] = refund.ToString(), ["payer"] = new JObject { ["partyIdType"] = "MSISDN", ["partyId"] = "201000000002" } }.ToString());
+            }
+            Stubs.Store.Save(new MomoPayCallBackRequest { IdGuid = refund, CallBackType = (int)Common.Framework.MomoPayCallBackType.R2PCallBack, CallBackStatus = 1, MerchantRefId = 2, TerminalNodeId = 11, TransactionAmount = 2500, HostRefId = 103, MasterTransactionId = saleId });
+            System.Threading.SpinWait.SpinUntil(() => momo.Status(refund.ToString()) != "PENDING", 5000);
+
+            var (_, res) = Api.Post("CheckRefundUsingR2pService", new { ReferenceId = refund, HostId = 103, MasterTransactionId = saleId, TransactionId = saleId, MerchantRefId = 2, TerminalNodeId = 11, TransactionAmount = 2500 });
+
+            Assert.Equal(1, (int)res["Success"]);
+            Assert.Equal(2, CallBackRequest(refund.ToString()).CallBackStatus);
+            Assert.Contains(Stubs.Store.Table<Transaction>(), t => t.TxnTypeId == 2 && t.Amount == 2500m && t.MerchantRefId == 2);
+            var transfer = MoMoPayCallBackManager.PendingRequests.Single(p => p.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.Transfer).Key.ToString();
+            System.Threading.SpinWait.SpinUntil(() => momo.Status(transfer) != "PENDING", 5000);
+            Assert.Equal(500m, momo.Balance("201011111111"));
+            Assert.Equal(0m, momo.Balance("201000000002"));
         }
 
         [Fact]
