@@ -7,7 +7,7 @@ namespace Common.DbPropertyLayer
         public decimal? MerchantId { get; set; }
         public int? MerchantRefId { get; set; }
         public decimal TerminalId { get; set; }
-        public long? TerminalNodeId { get; set; }
+        public int? TerminalNodeId { get; set; }
         public decimal? Amount { get; set; }
         public decimal? TipAmount { get; set; }
         public short? CurrencyId { get; set; }

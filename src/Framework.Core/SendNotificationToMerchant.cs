@@ -16,13 +16,13 @@ namespace Framework.Core
 {
     public static class SendNotificationToMerchant
     {
-        public static int Notifiy(NotifyPaymentReq notifyPaymentReq, string serviceURI, string secretKey, int merchantRefId, long? terminalNodeId, bool ignoreUpdateStatus = false)
+        public static int Notifiy(NotifyPaymentReq notifyPaymentReq, string serviceURI, string secretKey, int merchantRefId, int? terminalNodeId, bool ignoreUpdateStatus = false)
         {
             BackgroundJob.Enqueue(() => SendNotifiy(notifyPaymentReq, serviceURI, secretKey, merchantRefId, terminalNodeId, null, ignoreUpdateStatus));
             return 2;
         }
 
-        public static void NotifiyWithTrails(NotifyPaymentReq notifyPaymentReq, string serviceURI, string secretKey, int merchantRefId, long? terminalNodeId, bool ignoreUpdateStatus = false)
+        public static void NotifiyWithTrails(NotifyPaymentReq notifyPaymentReq, string serviceURI, string secretKey, int merchantRefId, int? terminalNodeId, bool ignoreUpdateStatus = false)
         {
             try
             {
@@ -31,7 +31,7 @@ namespace Framework.Core
             catch (Exception) { BackgroundJob.Enqueue(() => SendNotifiy(notifyPaymentReq, serviceURI, secretKey, merchantRefId, terminalNodeId, null, ignoreUpdateStatus)); }
         }
 
-        public static void SendNotifiy(NotifyPaymentReq notifyPaymentReq, string serviceURI, string secretKey, int merchantRefId, long? terminalNodeId, PerformContext context, bool ignoreUpdateStatus = false)
+        public static void SendNotifiy(NotifyPaymentReq notifyPaymentReq, string serviceURI, string secretKey, int merchantRefId, int? terminalNodeId, PerformContext context, bool ignoreUpdateStatus = false)
         {
             long logId = 0;
             try
