@@ -78,7 +78,7 @@ namespace Framework.Core
                                     var count = masterTransaction.CurrencyId == null ? (int?)null : masterTransaction.CurrencyId.GetValueOrDefault();
                                     var decimalFraction = CurrencyManagement.GetDecimalFraction(count);
                                     var refundAmount = (requestParameter.TransactionAmount + requestParameter.TransactionDeliveryAmount.GetValueOrDefault())
-                                        + requestParameter.TransactionLogisticFees;
+                                        + requestParameter.TransactionLogisticFees.GetValueOrDefault();
                                     decimal convertedAmount = AmountConverter.ConvertFromPiaster(refundAmount, decimalFraction);
                                     var refundReq = new MomoPayRefundReq
                                     {
@@ -150,7 +150,7 @@ namespace Framework.Core
                                         MerchantRefId = requestParameter.MerchantRefId,
                                         TerminalNodeId = requestParameter.TerminalNodeId,
                                         TransactionAmount = requestParameter.TransactionAmount,
-                                        CallBackStatus = requestCBGetToken?.CallBackStatus,
+                                        CallBackStatus = requestCBGetToken.CallBackStatus,
                                         MasterTransactionId = requestParameter.MasterTransactionId,
                                         TransactionDeliveryAmount = requestParameter.TransactionDeliveryAmount,
                                         BaseURL = requestParameter.BaseURL,

@@ -171,7 +171,7 @@ namespace Framework.Core
                         #endregion
 
 
-                        decimal? netAmount = TransactionManager.CalcNetSettlement(transaction.TxnTypeId, System.Convert.ToDecimal(transaction.Amount), acquirerFeesVatAcpt, MDRFeesVatAcpt, acquirerFees, mdrFees, merchant.BankId.GetValueOrDefault());
+                        decimal? netAmount = Framework.Manager.TransactionManager.CalcNetSettlement(transaction.TxnTypeId, System.Convert.ToDecimal(transaction.Amount), acquirerFeesVatAcpt, MDRFeesVatAcpt, acquirerFees, mdrFees, merchant.BankId.GetValueOrDefault());
 
 
                         if (notAllowedForPts)
@@ -312,7 +312,7 @@ namespace Framework.Core
                             merchantChannelData.NotifyURL = merchantChannelData.AggNotifyURL;
                             merchantChannelData.NotifySecretKey = merchantChannelData.AggNotifySecretKey;
                             string notifySecretKey = !string.IsNullOrWhiteSpace(merchantChannelData.NotifySecretKey) ? RC4DataEncryption.DecryptData((merchantChannelData.NotifySecretKey)) : MwServerConstants.TerminalSecretKey;
-                            SendNotificationToMerchant.Notifiy(new NotifyPaymentReq() { MerchantId = (Math.Floor(merchantRespone.MerchantId).ToString()), TerminalId = (Math.Floor(terminalRespone.TerminalId).ToString()), DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmss"), AuthorizationDateTime = transaction.Date.GetValueOrDefault().ToString("yyyyMMddHHmmss"), Message = "Approved", PaidThrough = TransactionChannel.MobileApp.ToString(), SystemReference = storedTrxId.ToString(), NetworkReference = response.RetrievalRefNr, MerchantReference = urn, Amount = response.AmountTrxn, Tip = transaction.TipAmount.GetValueOrDefault().ToString(), Currency = response.CurrencyCode, Status = "Success", PayerAccount = mobileNumber, ActionCode = Common.Constants.MiGSConstants.SuccessActionCode }, merchantRespone.NotifyURL, notifySecretKey, merchantRespone.MerchantRefId, terminalRespone.NodeId, false);
+                            SendNotificationToMerchant.Notifiy(new NotifyPaymentReq() { MerchantId = (Math.Floor(merchantRespone.MerchantId).ToString()), TerminalId = (Math.Floor(terminalRespone.TerminalId).ToString()), DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmss"), AuthorizationDateTime = transaction.Date.GetValueOrDefault().ToString("yyyyMMddHHmmss"), Message = "Approved", PaidThrough = TransactionChannel.MobileApp.ToString(), SystemReference = storedTrxId.ToString(), NetworkReference = response.RetrievalRefNr, MerchantReference = urn, Amount = response.AmountTrxn, Tip = transaction.TipAmount.GetValueOrDefault().ToString(), Currency = response.CurrencyCode, Status = "Success", PayerAccount = mobileNumber, ActionCode = Common.Constants.MiGSConstants.SuccessActionCode }, merchantChannelData.NotifyURL, notifySecretKey, merchantRespone.MerchantRefId, terminalRespone.NodeId, false);
                         }
                     }
                 }
