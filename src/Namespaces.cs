@@ -1,4 +1,7 @@
 // Namespaces that files import but use nothing from.
+namespace Common.LinkUp.DbPropertyLayer { }
+namespace Common.LinkUp.Message.HostMessages.ApiCommandMessageFacade.PayLink { }
+namespace Common.LinkUp.Message.HostMessages.ApiMessageFacade.PayLink { }
 namespace Common.Message.ApiGateway { }
 namespace Common.Message.App { }
 namespace Common.Message.BoomInjector { }
@@ -23,6 +26,7 @@ namespace Common.Message.WalletServiceProvider { }
 namespace Common.Message.WceAdapter { }
 namespace Common.Message.WebMessages.Output { }
 namespace Framework.Core.CommunicationManagers.ExternalCommunication { }
+namespace Framework.Core.LinkUpSource { }
 namespace Framework.Core.Security { }
 namespace Framework.Definitions.BaseService { }
 namespace Framework.Definitions.Entity { }
@@ -31,16 +35,23 @@ namespace Framework.Interfaces.AccountManagement { }
 namespace Framework.Interfaces.Core { }
 namespace Framework.Interfaces.Repository { }
 namespace Framework.Manager.Entities.Core { }
-namespace MeezaDigitalIntegrationAdapter.QRParser { }
 namespace MeezaDigitalIntegrationAdapter.QRParser.EMV { }
 namespace MeezaQRParser { }
 namespace PBL.Adapters.RaastAdapter { }
 namespace PBL.CommunicationHandler { }
 namespace PBL.DBHelper.Framework.Common { }
 namespace PBL.EntityDBHelper { }
+namespace PBL.ISOEngine { }
 namespace PBL.Operations { }
+namespace PBL.ProcessManager { }
 namespace PBL.Security.MeezaBankSecurity { }
 namespace PBL.Utilities.Common.Utils { }
 namespace PBL.Utilities.Model { }
 namespace PBL.Utilities.Model.DbPropertyLayer { }
 namespace PBL.Utilities.Model.Enums { }
+
+namespace Framework.Core.QR
+{
+    /// <summary>A type that a file imports the static members of but uses none of.</summary>
+    public static class LkUpGLocationViews { }
+}

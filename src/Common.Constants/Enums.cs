@@ -70,6 +70,7 @@ namespace Common.Constants
         MOMO,
         MOMOPay,
         MOMOPayIntegration,
+        RestJson,
     }
 
     public enum TxnTypeConstants
@@ -156,6 +157,8 @@ namespace Common.Constants
         SmartPOS = 2,
         MPOS = 3,
         WEBPay = 4,
+        UPGPaymentLink = 5,
+        UPGDigitalQR = 6,
     }
 
     public enum UserStatus

@@ -239,6 +239,8 @@ namespace Common.Constants
         MobileNumber,
         InitiatedTransactionId,
         ChannelId,
+        Amount,
+        MID,
     }
 
     public enum MomoPayTransferAfterDeliveryStatusEum

@@ -236,7 +236,7 @@ namespace Common.Message.CubeMessages
         public string CustomerLabel { get; set; }
         public string PurposeOfTransaction { get; set; }
         public string BillNumber { get; set; }
-        public decimal? Tip { get; set; }
+        public bool Tip { get; set; }
         public decimal? ConvenienceFeeFixed { get; set; }
         public decimal? ConvenienceFeePercentage { get; set; }
         public string ConsumerMobileNumber { get; set; }
@@ -408,21 +408,18 @@ namespace Common.Message.IntegrationMessages.PWMS
 
 namespace Common.Message.CubeMessages.PayLink
 {
-    public partial class GenerateQRReq : RequestBase
+    public partial class GenerateQRReq : PayLinkRequestBase
     {
         public decimal Amount { get; set; }
-        public string MerchantId { get; set; }
-        public string TerminalId { get; set; }
         public string Validity { get; set; }
         public string MerchantReference { get; set; }
-        public string DateTimeLocalTrxn { get; set; }
         public bool mVisaQR { get; set; }
         public bool TahweelQR { get; set; }
         public string LoyaltyNumber { get; set; }
         public string CustomerLabel { get; set; }
         public string PurposeOfTransaction { get; set; }
         public string BillNumber { get; set; }
-        public decimal? Tip { get; set; }
+        public bool Tip { get; set; }
         public decimal? ConvenienceFeeFixed { get; set; }
         public decimal? ConvenienceFeePercentage { get; set; }
         public string ConsumerMobileNumber { get; set; }
@@ -430,9 +427,8 @@ namespace Common.Message.CubeMessages.PayLink
         public string Currency { get; set; }
     }
 
-    public partial class GenerateQRRes : ResponseBase
+    public partial class GenerateQRRes : PayLinkResponseBase
     {
-        public new bool Success { get; set; }
         public long TxnId { get; set; }
         public string ISOQR { get; set; }
         public string MName { get; set; }

@@ -36,7 +36,7 @@ namespace PBL.DBHelper
         }
     }
 
-    public static class UPGAccountDataDBHelper
+    public static partial class UPGAccountDataDBHelper
     {
         public static UPGAccountData GetUPGAccountData(int? upgAccountId)
         {

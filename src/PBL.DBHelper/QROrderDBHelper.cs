@@ -3,7 +3,7 @@ using Common.DbPropertyLayer;
 
 namespace PBL.DBHelper
 {
-    public static class QROrderDBHelper
+    public static partial class QROrderDBHelper
     {
         public static QROrder GetQROrder(long id)
         {

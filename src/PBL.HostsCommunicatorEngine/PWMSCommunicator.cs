@@ -9,6 +9,7 @@ namespace PBL.HostsCommunicatorEngine
     public enum PWMSCommunicatorActions
     {
         SendRequestToPay,
+        StartMerchantTransfer,
     }
 
     /// <summary>Talks to the mobile wallet switch (PWMS): the request goes as JSON to its URL (configuration
