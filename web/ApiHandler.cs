@@ -45,6 +45,8 @@ namespace Backend.Web
             {
                 while (ex is TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
                 status = 500; result = new { error = ex.Message };
+                // A WebFaultException<T> answers its status code with its detail (the operation's response).
+                if (ex.GetType().GetProperty("StatusCode")?.GetValue(ex) is System.Net.HttpStatusCode code) { status = (int)code; result = ex.GetType().GetProperty("Detail")?.GetValue(ex) ?? result; }
             }
             context.Response.TrySkipIisCustomErrors = true;
             context.Response.StatusCode = status;

@@ -1,0 +1,118 @@
+// Stand-in for PWMS, the mobile wallet switch: opens a merchant transfer for each QR order it is sent (after checking
+// the order's secure hash with the channel's secret key), keeps it with its status, and answers the EMV QR payload
+// that a wallet pays it by.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace Stubs
+{
+    public class PWMSStandIn : HttpStandIn
+    {
+        public class MerchantTransfer
+        {
+            public long TxnId { get; set; }
+            public string MID { get; set; }
+            public string TID { get; set; }
+            public decimal Amount { get; set; }
+            public string ReferenceNumber { get; set; }
+            public string OrderId { get; set; }
+            public string ISOQR { get; set; }
+            public string Status { get; set; }
+        }
+
+        private string secretKey;
+
+        /// <summary>The merchant transfers opened, in order.</summary>
+        public List<MerchantTransfer> Transfers { get; } = new List<MerchantTransfer>();
+
+        public override string UrlFrom(JObject data)
+        {
+            var parameters = (data["ConfigurationParameter"] as JArray)?.ToDictionary(p => (string)p["ParamName"], p => (string)p["ParamValue"]);
+            string url = null;
+            parameters?.TryGetValue("CubePwmsSecretKey", out secretKey);
+            parameters?.TryGetValue("PWMSServiceUrl", out url);
+            return url;
+        }
+
+        protected override (int Status, string Body) Handle(Call call)
+        {
+            var request = JObject.Parse(call.Body);
+            if (!call.Path.EndsWith("/StartMerchantTransfer"))
+            {
+                return (404, new JObject { ["Success"] = false, ["Message"] = "Unknown action." }.ToString());
+            }
+            return (200, StartMerchantTransfer(request, call.Headers.TryGetValue("Accept-Language", out string lang) ? lang : "en-US").ToString());
+        }
+
+        private JObject StartMerchantTransfer(JObject request, string language)
+        {
+            decimal amount = (decimal)request["Amount"];
+            // The caller hashes the amount as its culture (the request's language) writes it.
+            string data = "Amount=" + amount.ToString("N2", new CultureInfo(language)) + "&ChannelId=" + request["ChannelId"] + "&MID=" + request["MID"];
+            if (secretKey == null || !string.Equals(Hash(data, secretKey), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            {
+                return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
+            }
+            lock (Transfers)
+            {
+                var transfer = new MerchantTransfer
+                {
+                    TxnId = Transfers.Count + 1,
+                    MID = (string)request["MID"],
+                    TID = (string)request["TID"],
+                    Amount = amount,
+                    ReferenceNumber = (string)request["ReferenceNumber"],
+                    OrderId = (string)request["OrderId"],
+                    Status = "Pending"
+                };
+                transfer.ISOQR = ComposeQR(request, transfer);
+                Transfers.Add(transfer);
+                return new JObject { ["Success"] = true, ["TxnId"] = transfer.TxnId, ["ISOQR"] = transfer.ISOQR };
+            }
+        }
+
+        /// <summary>The EMV merchant-presented payload: id, two-digit length, value; the order's data in template 62;
+        /// CRC-16/CCITT-FALSE in id 63.</summary>
+        private static string ComposeQR(JObject request, MerchantTransfer transfer)
+        {
+            var additional = Tlv("01", (string)request["BillNumber"]) + Tlv("03", (string)request["StoreLabel"]) + Tlv("05", transfer.ReferenceNumber)
+                + Tlv("06", (string)request["CustomerLabel"]) + Tlv("07", transfer.TID) + Tlv("08", (string)request["PurposeOfTransaction"]);
+            string payload = Tlv("00", "01") + Tlv("01", "12") + Tlv("52", (string)request["MerchantCategoryCode"]) + Tlv("53", "818")
+                + Tlv("54", transfer.Amount.ToString("0.00", CultureInfo.InvariantCulture)) + Tlv("58", (string)request["CountryCode"])
+                + Tlv("59", (string)request["MerchantName"]) + Tlv("60", (string)request["MerchantCity"]) + Tlv("62", additional) + "6304";
+            return payload + Crc16(payload).ToString("X4");
+        }
+
+        private static string Tlv(string id, string value)
+        {
+            return string.IsNullOrEmpty(value) ? "" : id + value.Length.ToString("00") + value;
+        }
+
+        private static ushort Crc16(string text)
+        {
+            ushort crc = 0xFFFF;
+            foreach (byte b in Encoding.UTF8.GetBytes(text))
+            {
+                crc ^= (ushort)(b << 8);
+                for (int bit = 0; bit < 8; bit++)
+                {
+                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
+                }
+            }
+            return crc;
+        }
+
+        private static string Hash(string data, string key)
+        {
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key)))
+            {
+                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(data))).Replace("-", "");
+            }
+        }
+    }
+}
