@@ -72,6 +72,7 @@ namespace Common.Constants
         MOMO,
         MOMOPay,
         MOMOPayIntegration,
+        RestJson,
     }
 
     public enum TxnTypeConstants
@@ -158,6 +159,8 @@ namespace Common.Constants
         SmartPOS = 2,
         MPOS = 3,
         WEBPay = 4,
+        UPGPaymentLink = 5,
+        UPGDigitalQR = 6,
     }
 
     public enum UserStatus

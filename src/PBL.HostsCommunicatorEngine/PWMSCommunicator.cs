@@ -5,6 +5,7 @@ namespace PBL.HostsCommunicatorEngine
     public enum PWMSCommunicatorActions
     {
         SendRequestToPay,
+        StartMerchantTransfer,
     }
 
     /// <summary>Talks to the mobile wallet switch (PWMS) at its URL (configuration parameter PWMSServiceUrl), in the
