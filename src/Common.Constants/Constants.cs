@@ -1,6 +1,6 @@
 namespace Common.Constants
 {
-    public static class MwServerConstants
+    public static partial class MwServerConstants
     {
         public const string AcceptLanguageHeader = "Accept-Language";
         public const string ArCulture = "ar-EG";
@@ -41,7 +41,7 @@ namespace Common.Constants
         public const string TerminalId = "TerminalId";
     }
 
-    public static class MiGSConstants
+    public static partial class MiGSConstants
     {
         public const string MessaageTemplate = "<SubmitSMSRequest><AccountId>{0}</AccountId><Password>{1}</Password><SecureHash>{2}</SecureHash><SMSList><SenderName>{3}</SenderName><ReceiverMSISDN>{4}</ReceiverMSISDN><SMSText>{5}</SMSText></SMSList></SubmitSMSRequest>";
     }
@@ -53,7 +53,7 @@ namespace Common.Constants
         public const string AMSBalanceLimitAuditMessage = "Action: {0}, MerchantRefId: {1}, Old Max Balance Limit: {2}, New Max Balance Limit: {3}";
     }
 
-    public static class ConfParameterConstants
+    public static partial class ConfParameterConstants
     {
         public const string RC4EncryptionKey = "RC4EncryptionKey";
         public const string RC5EncryptionKey = "RC5EncryptionKey";
@@ -97,14 +97,14 @@ namespace Common.Constants
         public const string VodafoneServiceUrl = "VodafoneServiceUrl";
     }
 
-    public static class MessageTypeConstants
+    public static partial class MessageTypeConstants
     {
         public const string MT0320 = "0320";
         public const string MT0500 = "0500";
         public const string MT0800 = "0800";
     }
 
-    public static class PBLConstants
+    public static partial class PBLConstants
     {
         public const string EGPCurrencyCode = "818";
     }

@@ -76,7 +76,7 @@ namespace Common.DbPropertyLayer
     public partial class Transaction
     {
         public long ID { get; set; }
-        public DateTime Date { get; set; }
+        public DateTime? Date { get; set; }
         public decimal? Amount { get; set; }
         public decimal MerchantId { get; set; }
         public int? MerchantRefId { get; set; }
@@ -218,7 +218,7 @@ namespace Common.DbPropertyLayer
 
     public partial class MailDocument
     {
-        public string File { get; set; }
+        public System.IO.Stream File { get; set; }
         public string FileName { get; set; }
     }
 }

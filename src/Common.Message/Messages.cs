@@ -157,7 +157,7 @@ namespace Common.Message.Framework.core
         public int? MasterPathAccountId { get; set; }
         public List<int> MiGSAccountId { get; set; }
         public List<int> MPGSAccountId { get; set; }
-        public List<int> CyberSourceAccountId { get; set; }
+        public List<CyberSourceAccountVM> CyberSourceAccountId { get; set; }
         public int? TouchPointAccountId { get; set; }
         public int? EPGAccountId { get; set; }
         public int? mVisaAccountId { get; set; }

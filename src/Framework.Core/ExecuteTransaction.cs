@@ -150,7 +150,7 @@ namespace Framework.Core
                             fetchCustomerReceiptRes.BankHasTemplate ? null : new List<MailDocument>() { receiptAttachment }, bankId: bankId, useDescriptionColumn: !fetchCustomerReceiptRes.BankHasTemplate, bankNotification: bankNotification);
                     }
 
-                    if (EnvironmentName == Common.Constants.EnvironmentName.Production.ToString())
+                    if (Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == Common.Constants.EnvironmentName.Production.ToString())
                     {
                         SendEmailAsync(transactionTerminal.TerminalEmail, subject, emailBody, true,
                             fetchCustomerReceiptRes.BankHasTemplate ? null : new List<MailDocument>() { receiptAttachment }, bankId: bankId, useDescriptionColumn: !fetchCustomerReceiptRes.BankHasTemplate, bankNotification: bankNotification);

@@ -18,6 +18,9 @@ namespace Framework.Core
 
         public BankFactory BankFactory { get; } = new BankFactory();
 
+        /// <summary>The host a purchase goes to when its own host is not available: the MiGS host of the hosts table.</summary>
+        public int MiGSHostId => HostsFactory.HostsList.FirstOrDefault(h => h.MessageFormat == Common.Constants.MessageFormat.MiGS)?.HostID ?? 0;
+
         public static void Reset()
         {
             instance = null;
@@ -26,9 +29,9 @@ namespace Framework.Core
 
     public class HostsFactory
     {
-        public List<HostsCommunicator> HostsList { get; } = Stubs.Store.Table<Host>().Select(h => JObject.FromObject(h).ToObject<HostsCommunicator>()).ToList();
+        public List<HostsCommunicatorWithVariables> HostsList { get; } = Stubs.Store.Table<Host>().Select(h => JObject.FromObject(h).ToObject<HostsCommunicatorWithVariables>()).ToList();
 
-        public HostsCommunicator GetHost(int hostId)
+        public HostsCommunicatorWithVariables GetHost(int hostId)
         {
             return HostsList.FirstOrDefault(h => h.HostID == hostId);
         }
@@ -36,9 +39,9 @@ namespace Framework.Core
 
     public class BankFactory
     {
-        public List<BankCommunicator> BanksList { get; } = Stubs.Store.Table<Bank>().Select(b => new BankCommunicator { BankId = b.Id, Name = b.Name, IsActive = b.IsActive }).ToList();
+        public List<BankCommunicator> BanksList { get; } = Stubs.Store.Table<Bank>().Select(b => new BankCommunicator { BankId = b.Id, Name = b.Name, IsActive = b.IsActive, HostsOrderPOS = b.HostsOrderPOS, HostsOrderEcommerce = b.HostsOrderEcommerce }).ToList();
 
-        public BankCommunicator GetBank(long bankId)
+        public BankCommunicator GetBank(long? bankId)
         {
             return BanksList.FirstOrDefault(b => b.BankId == bankId);
         }

@@ -5,7 +5,7 @@ using Common.DbPropertyLayer;
 namespace Framework.Manager
 {
     /// <summary>Holds the lookup lists read from the store; Init() fills them.</summary>
-    public class CacheManager
+    public partial class CacheManager
     {
         public static CacheManager Instance { get; } = new CacheManager();
 

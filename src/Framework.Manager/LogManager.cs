@@ -6,16 +6,16 @@ using Common.DbPropertyLayer;
 namespace Framework.Manager
 {
     /// <summary>Writes exception, communication and SMS logs to the store.</summary>
-    public static class LogManager
+    public static partial class LogManager
     {
-        public static void LogException(Exception ex, long communicationLogId = 0, string clientIpAddress = null)
+        public static long LogException(Exception ex, long communicationLogId = 0, string clientIpAddress = null)
         {
-            LogException(null, ex, communicationLogId, clientIpAddress);
+            return LogException(null, ex, communicationLogId, clientIpAddress);
         }
 
-        public static void LogException(string message, Exception ex, long communicationLogId = 0, string clientIpAddress = null)
+        public static long LogException(string message, Exception ex, long communicationLogId = 0, string clientIpAddress = null)
         {
-            Stubs.Store.Save(new ExceptionLog
+            return Stubs.Store.Save(new ExceptionLog
             {
                 Message = message ?? ex?.Message,
                 Exception = ex?.ToString(),

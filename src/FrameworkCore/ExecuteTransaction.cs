@@ -34,6 +34,7 @@ using Framework.Manager.ControllerManager;
 using Common.Message.ES.Enum;
 using MeezaDigitalIntegrationAdapter.QRParser;
 using Common.Message.IntegrationMessages.Rubus;
+using TransactionData = Common.DbPropertyLayer.Transaction;
 
 namespace Framework.Core
 {

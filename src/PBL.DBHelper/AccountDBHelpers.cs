@@ -12,7 +12,7 @@ namespace PBL.DBHelper
         }
     }
 
-    public static class MPGSAccountDBHelper
+    public static partial class MPGSAccountDBHelper
     {
         public static List<int> GetMPGSAccountByMerchantRefId(long merchantRefId, long bankId)
         {
@@ -20,11 +20,12 @@ namespace PBL.DBHelper
         }
     }
 
-    public static class CyberSourceAccountDBHelper
+    public static partial class CyberSourceAccountDBHelper
     {
-        public static List<int> GetCyberSourceAccountByMerchantRefId(long merchantRefId, long bankId)
+        public static List<CyberSourceAccountVM> GetCyberSourceAccountByMerchantRefId(long merchantRefId, long bankId)
         {
-            return GatewayAccounts.Ids<CyberSourceAccount>(merchantRefId, bankId);
+            return Stubs.Store.Table<CyberSourceAccount>().Where(a => a.MerchantRefId == merchantRefId && a.BankId == bankId)
+                .Select(a => Newtonsoft.Json.Linq.JObject.FromObject(a).ToObject<CyberSourceAccountVM>()).ToList();
         }
     }
 
@@ -36,7 +37,7 @@ namespace PBL.DBHelper
         }
     }
 
-    public static class UPGAccountDataDBHelper
+    public static partial class UPGAccountDataDBHelper
     {
         public static UPGAccountData GetUPGAccountData(int? upgAccountId)
         {

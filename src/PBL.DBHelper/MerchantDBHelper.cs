@@ -3,9 +3,9 @@ using Common.DbPropertyLayer;
 
 namespace PBL.DBHelper
 {
-    public static class MerchantDBHelper
+    public static partial class MerchantDBHelper
     {
-        public static Merchant GetMerchant(long merchantRefId, bool withTerminals)
+        public static Merchant GetMerchant(long merchantRefId, bool withTerminals = false)
         {
             var merchant = Stubs.Store.Table<Merchant>().FirstOrDefault(m => m.MerchantRefId == merchantRefId);
             if (merchant != null && withTerminals)

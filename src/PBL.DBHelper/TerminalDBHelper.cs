@@ -4,14 +4,14 @@ using Common.DbPropertyLayer;
 
 namespace PBL.DBHelper
 {
-    public static class TerminalDBHelper
+    public static partial class TerminalDBHelper
     {
         public static Terminal GetTerminal(long nodeId)
         {
             return Stubs.Store.Table<Terminal>().FirstOrDefault(t => t.NodeId == nodeId);
         }
 
-        public static Terminal GetTerminalByTerminalId(long? terminalId)
+        public static Terminal GetTerminalByTerminalId(decimal? terminalId)
         {
             return Stubs.Store.Table<Terminal>().FirstOrDefault(t => t.TerminalId == terminalId);
         }

@@ -4,7 +4,7 @@ using Common.DbPropertyLayer;
 
 namespace PBL.DBHelper
 {
-    public static class TerminalMerchantDBHelper
+    public static partial class TerminalMerchantDBHelper
     {
         public static List<TerminalMerchant> GetTerminalMerchantByNodeId(long nodeId)
         {

@@ -3,7 +3,7 @@ using Common.DbPropertyLayer;
 
 namespace PBL.DBHelper
 {
-    public static class TransactionDBHelper
+    public static partial class TransactionDBHelper
     {
         public static Transaction GetTransaction(long txnId)
         {

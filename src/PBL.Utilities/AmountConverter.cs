@@ -24,5 +24,10 @@ namespace PBL.Utilities
         {
             return amount * (decimal)Math.Pow(10, decimalFraction ?? 2);
         }
+
+        public static decimal? ConvertToPiaster(decimal? amount, int? decimalFraction = 2)
+        {
+            return amount == null ? (decimal?)null : ConvertToPiaster(amount.Value, decimalFraction);
+        }
     }
 }

@@ -5,7 +5,7 @@ using Common.Exceptions;
 using Common.Message.CubeMessages;
 using Common.Message.Framework.core;
 using Common.Message.Framework.manager;
-using Framework.Core.Utilities;
+using Utilities = PBL.Utilities;
 using Framework.Interfaces;
 using Framework.Manager;
 using Newtonsoft.Json;
@@ -92,7 +92,7 @@ namespace Framework.Core
                 #region Validate Merchant 3dSecure
                 if (isRequestValid && merchantChannel != null)
                 {
-                    if (Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Staging.ToString() && requestParameter.IsAllowEnforce3DSAmount)
+                    if (Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Staging.ToString() && requestParameter.IsAllowEnforce3DSAmount)
                     {
                         var amountEnforce3DS = merchantChannel.AmountEnforce3DS;
                         if (amountEnforce3DS != null && amountEnforce3DS > 0)

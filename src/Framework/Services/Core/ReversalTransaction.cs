@@ -54,7 +54,7 @@ namespace Framework.Core
                             adapter.TransactionMerchant = requestParameter.CurrentMerchant;
                             adapter.TransactionTerminal = requestParameter.CurrentTerminal;
 
-                            PBL.Adapters.FetchMerchantChannel op = new PBL.Adapters.FetchMerchantChannel();
+                            FetchMerchantChannel op = new FetchMerchantChannel();
                             adapter.MerchantChannel = op.ExecuteOperation(new Common.Message.Framework.core.FetchMerchantChannelReq()
                             {
                                 Merchant = requestParameter.CurrentMerchant
@@ -163,7 +163,7 @@ namespace Framework.Core
                     string encRequest = LogList.Count > i ? RC5DataEncryption.EncryptData(LogList.ElementAt(i).Key) : null;
                     string encResponse = LogList.Count > i + 1 ? RC5DataEncryption.EncryptData(LogList.ElementAt(i + 1).Key) : null;
                     Int64 retryCount = 0;
-                    int? NodeId = request.CurrentTerminal.NodeId;
+                    int? NodeId = (int?)request.CurrentTerminal.NodeId;
                     int? MerchantRefId = request.CurrentMerchant.MerchantRefId;
                     string LogDate = request.DateTimeLocalTrxn;
                     int? messageFormat = dstHost == null ? null : (int?)dstHost.MessageFormat;

@@ -44,6 +44,9 @@ using Common.Message.CustomerFundingSourceManagement;
 using Common.Log.PhoneRecharge;
 using Common.Message.DeliveryOrders;
 using Hangfire.Server;
+using Transaction = Common.DbPropertyLayer.Transaction;
+using TransactionData = Common.DbPropertyLayer.Transaction;
+using TransactionManager = Framework.Manager.TransactionManager;
 
 namespace Framework.Core
 {

@@ -259,7 +259,7 @@ namespace Framework.Core
             {
                 throw new PBLBusinessException(MwServerConstants.ServerConnectionError);
             }
-            if (response.Success != Constants.SuccessConst.Success)
+            if (response.Success != SuccessEnum.Success)
             {
                 throw new PBLBusinessException(response.Errors.FirstOrDefault());
             }

@@ -32,7 +32,7 @@ namespace Framework.Core
             {
                 ChannelId = CubePwmsChannelId,
                 MID = requestParameter.MerchantChannel.MerchantIdForSupportServices.ToString(),
-                TID = requestParameter.Txn.TerminalId.ToString("0"),
+                TID = requestParameter.Txn.TerminalId.GetValueOrDefault().ToString("0"),
                 Amount = requestParameter.Amount,
                 TahweelTxnId = requestParameter.Txn.ExternalReceiptNo,
                 RefundReason = requestParameter.RefundReason,
@@ -221,7 +221,7 @@ namespace Framework.Core
                         {
                             if (requestParameter.CurrentTerminal.DigQRNodeId != null) //check that node is allowed to use the service
                             {
-                                Terminal terminal = TerminalDBHelper.GetTerminal((int)requestParameter.CurrentTerminal.DigQRNodeId);
+                                Common.DbPropertyLayer.Terminal terminal = TerminalDBHelper.GetTerminal((int)requestParameter.CurrentTerminal.DigQRNodeId);
                                 if (terminal != null && terminal.Status == (int)PBLConstants.TerminalActiveStatus)
                                 {
                                     checkActivityMerchantAndTerminalRes.IsValid = true;

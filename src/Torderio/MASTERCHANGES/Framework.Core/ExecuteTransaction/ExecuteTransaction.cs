@@ -85,7 +85,7 @@ namespace Framework.Core
                         else
                         {
                             // Temporary resolution: in case the requested host is not available, reroute the transaction to MiGS if enabled
-                            if (responseParameter.RoutingResult == Constants.RoutingResult.HostNotAvailible)
+                            if (responseParameter.RoutingResult == Common.Constants.RoutingResult.HostNotAvailible)
                             {
                                 var host = MWServer.Instance.HostsFactory.GetHost(requestParameter.HostID);
                                 if (host.IsMiGSEnabled && requestParameter.MessageTypeID == MessageTypeConstants.MT0200 && requestParameter.ProcessingCode == ProcessingCodeConstants.PC000000)
@@ -116,7 +116,7 @@ namespace Framework.Core
                             {
                                 if (bankConfiguration.DomesticRoute && merchantChannel.IsDomesticRoute)
                                 {
-                                    if (Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Libya.ToString() && (Resources.PBL_App_GlobalResources.IsLibya.ToLower() == "true"))
+                                    if (Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Libya.ToString() && (Common.Constants.Resources.PBL_App_GlobalResources.IsLibya.ToLower() == "true"))
                                     {
                                         var host = MWServer.Instance.HostsFactory.GetHost(NPGConstants.NPGHostId);
                                         if (host != null)
