@@ -89,7 +89,9 @@ namespace Common.Message.TendersMessages { }
 namespace Common.Message.TransactionManagement { }
 namespace Common.Message.TransactionService { }
 namespace Common.Message.UserManagement { }
+namespace Common.Message.UserMessages { }
 namespace Common.Message.Wallet { }
+namespace Common.Message.WebsiteMessages { }
 namespace Common.Services.Cube { }
 namespace Common.Utilities { }
 namespace DarwinCommunicatorEngine { }
@@ -100,7 +102,10 @@ namespace Framework.Core.Security { }
 namespace Framework.Definitions.BaseService { }
 namespace Framework.Definitions.Entity { }
 namespace Framework.Definitions.Enum { }
-namespace Framework.Definitions.Transform { }
+namespace Framework.Implementations.Audits { }
+namespace Framework.Implementations.Merchants { }
+namespace Framework.Implementations.PipeLine { }
+namespace Framework.Implementations.SubSystems { }
 namespace Framework.Interface.Cube { }
 namespace Framework.Interface.IntegrationProcessor { }
 namespace Framework.Interface.Payment { }
@@ -112,7 +117,10 @@ namespace Framework.Library.CommonLibrary { }
 namespace Framework.Manager.ControllerManager { }
 namespace Framework.Manager.Entities.Core { }
 namespace Framework.Manager.MerchantEndProviderManager { }
+namespace Framework.Manager.PBL.Core { }
+namespace Framework.Manager.Services { }
 namespace Framework.Manager.SmartCode { }
+namespace Framework.Utility.Management.Implementations.SubSystems { }
 namespace HtmlSanitizationLibrary { }
 namespace MeezaDigitalIntegrationAdapter.QRParser { }
 namespace MeezaDigitalIntegrationAdapter.QRParser.Abstractions { }
@@ -121,10 +129,12 @@ namespace Microsoft.Security.Application { }
 namespace PBL.AdapterSDKVX { }
 namespace PBL.Adapters.EntityAdapters { }
 namespace PBL.Adapters.RaastAdapter { }
+namespace PBL.DBHelper.Base { }
 namespace PBL.DBHelper.Extensions { }
 namespace PBL.DBHelper.Framework.Common { }
 namespace PBL.EntityDBHelper { }
 namespace PBL.Helpers { }
+namespace PBL.HostsCommunicatorEngine.HostMessages { }
 namespace PBL.ISOEngine { }
 namespace PBL.Library.CommonLibrary.SmartCode.Constants { }
 namespace PBL.Operations { }

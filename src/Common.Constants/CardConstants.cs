@@ -216,7 +216,7 @@ namespace Common.Constants
         }
     }
 
-    public static class BankNotificationManagementConstants
+    public static partial class BankNotificationManagementConstants
     {
         public const string SendReceipt = "SendReceipt";
     }
@@ -252,6 +252,12 @@ namespace Common.Constants
         Void = 3,
         PreAuthorization = 20,
         Authorization = 20,
+        Refund = 2,
+        Online_Refund = 16,
+        RefundV = 17,
+        OfflineRefund = 18,
+        PreAuthorizationVoidC = 21,
+        PreAuthorizationVoidD = 22,
     }
 
     public enum OperationEnum
@@ -282,6 +288,8 @@ namespace Common.Constants
         ATM_API = 5,
         CSM_API = 6,
         CUBE = 7,
+        Card = 8,
+        Ecommerce = 9,
     }
 
     public enum MWActionCodes
@@ -390,12 +398,6 @@ namespace Common.Constants
     public enum AccountType
     {
         Phoenix = 1,
-    }
-
-    public enum ExecutionResult
-    {
-        Failed = 0,
-        Successful = 1,
     }
 
     public enum PWMSCommunicatorActions

@@ -24,6 +24,11 @@ namespace Common.Constants
         Create,
         Reject,
         Update,
+        Delete,
+        Status,
+        UserResetPassword,
+        DisputeTransaction,
+        WaiveTransaction,
     }
 }
 
@@ -58,6 +63,7 @@ namespace Common.Constants
         ISO8583_93_Generic,
         ISO8583_93_Meeza,
         MOMOPaySMS,
+        Meeza,
         MPGSISO8583,
         MiGSISO8583,
         MobileIntegration,

@@ -310,7 +310,7 @@ namespace Common.Message.IntegrationMessages.PWMS
 
 namespace Common.Message.NPSMessages
 {
-    public partial class RefundSaleNPSReq : global::Framework.Definitions.RequestBase
+    public partial class RefundSaleNPSReq : global::Framework.Definitions.Transform.TransformRequestBase
     {
         public decimal Amount { get; set; }
         public string PAN { get; set; }
@@ -324,10 +324,8 @@ namespace Common.Message.NPSMessages
         public long CurrentCommunicationLog { get; set; }
     }
 
-    public partial class RefundSaleNPSRes : global::Framework.Definitions.ResponseBase
+    public partial class RefundSaleNPSRes : global::Framework.Definitions.Transform.TransformResponseBase
     {
-        public new ExecutionResult Success { get; set; }
-        public List<string> Errors { get; set; } = new List<string>();
         public Transaction Transaction { get; set; }
     }
 }
@@ -338,9 +336,8 @@ namespace Common.Message.NPGMessages
     {
     }
 
-    public partial class RefundSaleNPGRes : global::Framework.Definitions.ResponseBase
+    public partial class RefundSaleNPGRes : global::Framework.Definitions.Transform.TransformResponseBase
     {
-        public List<string> Errors { get; set; } = new List<string>();
         public Transaction Transaction { get; set; }
         public string ExternalTxnId { get; set; }
     }
@@ -348,12 +345,12 @@ namespace Common.Message.NPGMessages
 
 namespace Common.Message.TransactionMessages
 {
-    public partial class FetchCustomerReceiptReq : global::Framework.Definitions.RequestBase
+    public partial class FetchCustomerReceiptReq : global::Framework.Definitions.Transform.TransformRequestBase
     {
         public string ReceiptToken { get; set; }
     }
 
-    public partial class FetchCustomerReceiptRes : global::Framework.Definitions.ResponseBase
+    public partial class FetchCustomerReceiptRes : global::Framework.Definitions.Transform.TransformResponseBase
     {
         public long TransactionId { get; set; }
         public string ReceiptNo { get; set; }

@@ -9,6 +9,9 @@ namespace Framework.Definitions
         Success = 1,
         Successful = Success,
         Completed = Success,
+        NotAuthorizes = 2,
+        SystemError = 3,
+        Exception = 4,
     }
 
     public class RequestBase

@@ -5,7 +5,7 @@ using Common.DbPropertyLayer;
 namespace Framework.Manager
 {
     /// <summary>Reads the configuration parameters from the store: a bank's own row first, else the global one.</summary>
-    public static class SysConfigurationManager
+    public static partial class SysConfigurationManager
     {
         public static ConfigurationParameter GetConfParameter(string paramName, long? bankId = null)
         {

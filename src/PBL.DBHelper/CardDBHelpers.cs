@@ -126,7 +126,7 @@ namespace PBL.DBHelper
         }
     }
 
-    public static class PointDetailDBHelper
+    public static partial class PointDetailDBHelper
     {
         public static long SavePointDetail(PointDetail detail)
         {
@@ -184,7 +184,7 @@ namespace PBL.DBHelper
         }
     }
 
-    public static class UserProfileDBHelper
+    public static partial class UserProfileDBHelper
     {
         public static List<UserProfile> GetMerchantUserProfiles(long merchantRefId)
         {

@@ -400,7 +400,7 @@ namespace Framework.Core
             {
                 throw new PBLBusinessException(MwServerConstants.ServerConnectionError);
             }
-            if (refundSaleNPSRes.Success != ExecutionResult.Successful)
+            if (refundSaleNPSRes.Success != global::Framework.Definitions.SuccessEnum.Successful)
             {
                 throw new PBLBusinessException(refundSaleNPSRes.Errors.FirstOrDefault());
             }

@@ -8,6 +8,7 @@ using Common.Message.AuditLogMessagess;
 using Common.Message.BankNotificationManagement;
 using Common.Message.Framework.core;
 using Common.Message.MerchantMessages;
+using Framework.Definitions;
 using Framework.Definitions.Transform;
 using Framework.Implementations;
 using Framework.Implementations.Audits;
@@ -34,6 +35,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.UI;
+using Resources = Common.Constants.Resources;
 
 namespace Framework.Core
 {

@@ -178,7 +178,7 @@ namespace Framework.Core
                     string NPSDatePattern = "MMdd";
                     string dateString = dateTime.ToString(NPSDatePattern);
                     bool isSameday = false;
-                    Common.DbPropertyLayer.ConfParameter cutoverPro = Manager.SysConfigurationManager.GetCutoverNPS();
+                    Common.DbPropertyLayer.ConfigurationParameter cutoverPro = Manager.SysConfigurationManager.GetCutoverNPS();
                     if (cutoverPro != null && !string.IsNullOrWhiteSpace(cutoverPro.ParamValue))
                     {
                         try
@@ -224,7 +224,7 @@ namespace Framework.Core
                     MerchantType = merchant.CategoryCodeId.GetValueOrDefault().ToString(),
                 };
 
-                CubeExecuteTransactionResponse.MessageTypeID = requestParameter.Transaction.TxnTypeId == (int)Common.Constants.TransactionTypeEnum.PreAuthorizationVoidC || requestParameter.Transaction.TxnTypeId == (int)Common.Constants.TransactionTypeEnum.PreAuthorizationVoidD ? Common.Constants.MessageTypeConstants.MT0100 : // Preauth (0100) Completion()
+                cubeExecuteTransactionRequest.MessageTypeID = requestParameter.Transaction.TxnTypeId == (int)Common.Constants.TransactionTypeEnum.PreAuthorizationVoidC || requestParameter.Transaction.TxnTypeId == (int)Common.Constants.TransactionTypeEnum.PreAuthorizationVoidD ? Common.Constants.MessageTypeConstants.MT0100 : // Preauth (0100) Completion()
                     Common.Constants.MessageTypeConstants.MT0200;// Purchase sales (0200) Refund()
 
                 cubeExecuteTransactionRequest.PAN = requestParameter.PAN;
@@ -233,7 +233,7 @@ namespace Framework.Core
                 Random rand = new Random(DateTime.Now.Millisecond);
                 cubeExecuteTransactionRequest.SystemTraceNr = rand.Next(0, 1000000).ToString("D6");
                 cubeExecuteTransactionRequest.DateExpiration = requestParameter.DateExpiration;
-                cubeExecuteTransactionRequest.CardAcceptorTerminalID = requestParameter.Transaction.TerminalId.ToString("0");
+                cubeExecuteTransactionRequest.CardAcceptorTerminalID = requestParameter.Transaction.TerminalId.GetValueOrDefault().ToString("0");
                 cubeExecuteTransactionRequest.AcquiringInstID = requestParameter.Transaction.AcquirerId.GetValueOrDefault().ToString();
                 cubeExecuteTransactionRequest.CurrencyCodeTrxn = requestParameter.Transaction.CurrencyId.ToString();
                 cubeExecuteTransactionRequest.cvv2 = requestParameter.CVV;
@@ -375,7 +375,7 @@ namespace Framework.Core
                         Common.Message.IntegrationMessages.NotifyPaymentReq requestmsg = new Common.Message.IntegrationMessages.NotifyPaymentReq
                         {
                             MerchantId = Math.Floor(merchant.MerchantId).ToString(),
-                            TerminalId = Math.Floor(terminal.TerminalId).ToString(),
+                            TerminalId = Math.Floor((decimal)terminal.TerminalId).ToString(),
                             DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmss")
                         };
                         requestmsg.AuthorizationDateTime = currenTransaction.Date.GetValueOrDefault().ToString("yyyyMMddHHmmss");
@@ -396,7 +396,7 @@ namespace Framework.Core
                         requestmsg.Status = "Success";
                         requestmsg.OriginalTxnId = currenTransaction.OriginalTxnId == null ? string.Empty : currenTransaction.OriginalTxnId.Value.ToString();
 
-                        noitifyStatusCode = SendNotificationToMerchant.Notifiy(requestmsg, merchantChannelres.NotifyURL, secretKey, merchant.MerchantRefId, terminal.NodeId, false);
+                        noitifyStatusCode = SendNotificationToMerchant.Notifiy(requestmsg, merchantChannelres.NotifyURL, secretKey, merchant.MerchantRefId, (int?)terminal.NodeId, false);
 
                     }
                     if (!string.IsNullOrWhiteSpace(merchantChannelres.AggNotifyURL))
@@ -418,7 +418,7 @@ namespace Framework.Core
                         Common.Message.IntegrationMessages.NotifyPaymentReq aggRequestmsg = new Common.Message.IntegrationMessages.NotifyPaymentReq
                         {
                             MerchantId = Math.Floor(merchant.MerchantId).ToString(),
-                            TerminalId = Math.Floor(terminal.TerminalId).ToString(),
+                            TerminalId = Math.Floor((decimal)terminal.TerminalId).ToString(),
                             DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmss")
                         };
                         aggRequestmsg.AuthorizationDateTime = currenTransaction.Date.GetValueOrDefault().ToString("yyyyMMddHHmmss");
@@ -439,7 +439,7 @@ namespace Framework.Core
                         aggRequestmsg.Status = "Success";
                         aggRequestmsg.OriginalTxnId = currenTransaction.OriginalTxnId == null ? string.Empty : currenTransaction.OriginalTxnId.Value.ToString();
 
-                        aggNoitifyStatusCode = SendNotificationToMerchant.Notifiy(aggRequestmsg, merchantChannelres.NotifyURL, aggSecretKey, merchant.MerchantRefId, terminal.NodeId, false);
+                        aggNoitifyStatusCode = SendNotificationToMerchant.Notifiy(aggRequestmsg, merchantChannelres.NotifyURL, aggSecretKey, merchant.MerchantRefId, (int?)terminal.NodeId, false);
 
                     }
 
@@ -574,7 +574,7 @@ namespace Framework.Core
             transaction.AggregatorId = merchant.AggregatorId;
 
 
-            Common.DbPropertyLayer.TerminalMerchantDetails terminalMerchantDetails = PBL.DBHelper.TerminalMerchantDBHelper.GetTerminalMerchantByNodeId(terminal.NodeId).FirstOrDefault();
+            Common.DbPropertyLayer.TerminalMerchant terminalMerchantDetails = PBL.DBHelper.TerminalMerchantDBHelper.GetTerminalMerchantByNodeId(terminal.NodeId).FirstOrDefault();
             if (terminalMerchantDetails != null)
                 transaction.MerchantBranchId = terminalMerchantDetails.MerchantBranchId;
 

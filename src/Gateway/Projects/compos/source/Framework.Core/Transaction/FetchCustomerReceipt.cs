@@ -451,7 +451,7 @@ namespace Framework.Core
                 }
 
                 string subject = SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.OrderPaymentSubjectEmailTemplate, receipt.BankId);
-                TransactionData trx = TransactionDBHelper.GetTransaction(receipt.Id);
+                Transaction trx = TransactionDBHelper.GetTransaction(receipt.Id);
                 FetchCustomerReceiptRes fetchCustomerReceiptRes = responseParameter;
                 NotificationObject notObj = fetchCustomerReceiptRes.NotificationObject = new NotificationObject()
                 {

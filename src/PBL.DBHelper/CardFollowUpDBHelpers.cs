@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.Linq;
+using Common.DbPropertyLayer;
+
+namespace PBL.DBHelper
+{
+    public static partial class UserProfileDBHelper
+    {
+        public static UserProfile GetUserProfile(long userId, bool withDetails)
+        {
+            return Stubs.Store.Copy(Stubs.Store.Table<UserProfile>().FirstOrDefault(u => u.Id == userId));
+        }
+
+        public static long SaveUserProfile(UserProfile profile)
+        {
+            return Stubs.Store.Save(profile);
+        }
+
+        public static List<UserProfile> GetTerminalUserProfiles(long nodeId)
+        {
+            return Stubs.Store.Table<UserProfile>().Where(u => u.TerminalNodeId == nodeId).ToList();
+        }
+    }
+
+    public static partial class PointDetailDBHelper
+    {
+        /// <summary>The points redemption that the card transaction or the points transaction belongs to.</summary>
+        public static PointDetail GetPointDetail(long? cardTxnId, long? pointTxnId)
+        {
+            return Stubs.Store.Table<PointDetail>().FirstOrDefault(p => (cardTxnId != null && p.CardTransactionId == cardTxnId)
+                || (pointTxnId != null && p.PointTransactionId == pointTxnId));
+        }
+    }
+
+    public static class AuditsDBHelper
+    {
+        public static Audit GetAuditActionsBySessionIdSelectOne(string sessionId, int pageIndex, int pageSize)
+        {
+            return Stubs.Store.Table<Audit>().FirstOrDefault(a => a.SessionId == sessionId);
+        }
+
+        public static int SaveAudit(Audit audit)
+        {
+            return (int)Stubs.Store.Save(audit);
+        }
+    }
+
+    public static class AuditActionLogDBHelper
+    {
+        public static long SaveAuditActionLog(AuditactionLog actionLog)
+        {
+            return Stubs.Store.Save(actionLog);
+        }
+    }
+
+    public static class ApprovalPipelineDBHelper
+    {
+        public static long SaveApprovalPipeline(ApprovalPipeline pipeline)
+        {
+            return Stubs.Store.Save(pipeline);
+        }
+    }
+
+    public static class ApprovalModuleAccessDBHelper
+    {
+        public static List<ApprovalModuleAccess> GetApprovalModuleAccessByUserId(int userId)
+        {
+            return Stubs.Store.Table<ApprovalModuleAccess>().Where(a => a.UserId == userId).ToList();
+        }
+    }
+
+    public static class ExportedFilesDownloadsDBHelper
+    {
+        public static long SaveExportedFilesDownload(ExportedFilesDownload export)
+        {
+            return Stubs.Store.Save(export);
+        }
+
+        /// <summary>Puts the status and update date on the export of the same file path.</summary>
+        public static long UpdateExportedFilesDownload(ExportedFilesDownload export)
+        {
+            var saved = Stubs.Store.Table<ExportedFilesDownload>().FirstOrDefault(e => e.ExportFileFullPath == export.ExportFileFullPath);
+            if (saved == null)
+            {
+                return 0;
+            }
+            saved.Status = export.Status;
+            saved.UpdateDate = export.UpdateDate;
+            return saved.Id;
+        }
+    }
+
+    public static class NPSSettlementDBHelper
+    {
+        /// <summary>The bank's last NPS settlement.</summary>
+        public static NPSSettlement GetNPSSettlementGetLastPerBank(long bankId)
+        {
+            return Stubs.Store.Table<NPSSettlement>().Where(s => s.BankId == bankId).OrderByDescending(s => s.Id).FirstOrDefault();
+        }
+    }
+}
