@@ -147,6 +147,12 @@ namespace Common.DbPropertyLayer
         public byte[] Logo { get; set; }
     }
 
+    public partial class Currency
+    {
+        /// <summary>The currency as an amount is written with it (EGP 100.00).</summary>
+        public override string ToString() => Describtion;
+    }
+
     public partial class Host
     {
         public string StoreId { get; set; }

@@ -17,9 +17,14 @@ namespace Framework.Definitions.Transform
         public bool IsForPDFExport { get; set; }
     }
 
-    /// <summary>The response of an operation on TransformOperationBase: its errors and error ticket.</summary>
+    /// <summary>The response of an operation on TransformOperationBase: a success unless the operation fails with its errors and error ticket.</summary>
     public class TransformResponseBase : Framework.Definitions.ResponseBase
     {
+        public TransformResponseBase()
+        {
+            Success = SuccessEnum.Success;
+        }
+
         public List<string> Errors { get; set; } = new List<string>();
         public string ErrorTicket { get; set; }
         public long? PipelineId { get; set; }
