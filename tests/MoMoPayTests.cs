@@ -65,7 +65,7 @@ namespace Backend.Tests
             int transactions = Stubs.Store.Table<Transaction>().Count;
             string reference = RequestToPay("201011111111", 2500);
 
-            Assert.Equal((int)Framework.Constants.MOMOPayCallBackStatus.TerminatedAndSuccessful, CallBackRequest(reference).CallBackStatus);
+            Assert.Equal((int)Common.Constants.Constants.MOMOPayCallBackStatus.TerminatedAndSuccessful, CallBackRequest(reference).CallBackStatus);
             var sale = Stubs.Store.Table<Transaction>().Single(t => t.ID == CallBackRequest(reference).TransactionId);
             Assert.Equal(2500m, sale.Amount);
             Assert.Equal("201011111111", sale.Mobile);
@@ -83,7 +83,7 @@ namespace Backend.Tests
             string reference = RequestToPay("201022222222", 2500);
 
             Assert.Equal("FAILED", momo.Status(reference));
-            Assert.Equal((int)Framework.Constants.MOMOPayCallBackStatus.TerminatedAndFailed, CallBackRequest(reference).CallBackStatus);
+            Assert.Equal((int)Common.Constants.Constants.MOMOPayCallBackStatus.TerminatedAndFailed, CallBackRequest(reference).CallBackStatus);
             Assert.Equal(transactions, Stubs.Store.Table<Transaction>().Count);
             Assert.Equal(5m, momo.Balance("201022222222"));
             Assert.Empty(notify.Received);

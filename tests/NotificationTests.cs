@@ -124,8 +124,7 @@ namespace Backend.Tests
             smtp.Start(smtp.UrlFrom(data));
             started.Add(smtp);
             Api.Start(data);
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, "Receipt 654321: EGP 100.00");
+            var file = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Receipt 654321: EGP 100.00"));
 
             PBLOperationBase<RequestBase, ResponseBase>.SendEmailAsync("shop@bank.example", "Your receipt", "<p>Thank you</p>", true, new List<MailDocument> { new MailDocument { File = file, FileName = "receipt.txt" } }, bankId: 1);
             Api.RunJobs();
@@ -133,8 +132,8 @@ namespace Backend.Tests
             var mail = smtp.Messages.Single();
             Assert.Equal("noreply@bank.example", mail.From);
             Assert.Equal(new[] { "shop@bank.example" }, mail.To);
-            Assert.Contains("content-disposition: attachment", mail.Raw);   // Mono names it after the file on disk
-            Assert.Contains(Convert.ToBase64String(File.ReadAllBytes(file)), mail.Raw);
+            Assert.Contains("content-disposition: attachment", mail.Raw);
+            Assert.Contains(Convert.ToBase64String(file.ToArray()), mail.Raw);
         }
     }
 }

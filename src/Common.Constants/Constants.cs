@@ -97,14 +97,14 @@ namespace Common.Constants
         public const string VodafoneServiceUrl = "VodafoneServiceUrl";
     }
 
-    public static class MessageTypeConstants
+    public static partial class MessageTypeConstants
     {
         public const string MT0320 = "0320";
         public const string MT0500 = "0500";
         public const string MT0800 = "0800";
     }
 
-    public static class PBLConstants
+    public static partial class PBLConstants
     {
         public const string EGPCurrencyCode = "818";
     }

@@ -95,7 +95,7 @@ namespace Common.Framework
     }
 }
 
-namespace Framework
+namespace Common.Constants
 {
     /// <summary>The framework's constants for the MoMoPay requests.</summary>
     public static class Constants
@@ -186,25 +186,6 @@ namespace Common.Constants
         public const short Pending = (short)MoMoRefundTxnDetailsStatus.Sent;
     }
 
-    public enum TransactionType
-    {
-        Sales = 1,
-    }
-
-    public enum TxnType
-    {
-        Purchase = 1,
-        Refund = 2,
-    }
-
-    public enum TransactionChannel
-    {
-        MobileApp = 1,
-        MOMOPay = 2,
-        AMS = 3,
-        Phone = 4,
-    }
-
     public enum Source
     {
         API = 1,
@@ -233,16 +214,6 @@ namespace Common.Constants
         Success = 1,
     }
 
-    /// <summary>The names of the secure hash's parameters to the wallet switch.</summary>
-    public enum SecureHashKeys
-    {
-        MobileNumber,
-        InitiatedTransactionId,
-        ChannelId,
-        Amount,
-        MID,
-    }
-
     public enum MomoPayTransferAfterDeliveryStatusEum
     {
         Ready = 1,
@@ -257,26 +228,15 @@ namespace Common.Constants
     public static partial class MwServerConstants
     {
         public const string InvalidAmount = "Invalid amount.";
-        public const string InvalidRequest = "Invalid request.";
         public const string InvalidTransaction = "Invalid transaction.";
         public const string InvalidTxnId = "Invalid transaction id.";
         public const string InvalidMomoPayData = "Invalid MoMoPay data.";
         public const string RepeatedMerchants = "A merchant is repeated in the sub merchants' data.";
-        public const string HostNotExist = "The host does not exist.";
-        public const string HostError = "The host answered with an error.";
-        public const string ServerConnectionError = "Could not connect to the server.";
-        public const string ErrorInReadingMessageFromServer = "Error in reading the message from the server.";
         public const string ErrorResponseCode = "The host answered with an error code.";
         public const string MomoPayRefundError = "The MoMo refund failed.";
         public const string TransactionAlreadyRefunded = "The transaction is already refunded.";
         public const string TransactionAlreadySetteled = "The transaction is already settled.";
         public const string UserName = "The MoMoPay account has no user name (mobile number).";
-        public const string TerminalSecretKey = "terminal-secret-key";
-    }
-
-    public static partial class MiGSConstants
-    {
-        public const string SuccessActionCode = "00";
     }
 
     public static partial class ConfParameterConstants

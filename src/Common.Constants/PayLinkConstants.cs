@@ -10,14 +10,6 @@ namespace Common.Constants
         CBOSessionTokenAuthorization,
     }
 
-    public enum SystemUserType
-    {
-        MerchantUser,
-        POSMerchantAdmin,
-        POSMerchantUser,
-        POSUser,
-    }
-
     public enum PayLinkOrderSource
     {
         POS = 0,
@@ -52,18 +44,9 @@ namespace Common.Constants
         public const string InvalidSecureHashKey = "Invalid secure hash key.";
         public const string SessionTokenExpired = "The session token has expired.";
         public const string SecureHashEmpty = "The secure hash is empty.";
-        public const string SecureHashError = "The secure hash could not be computed.";
         public const string InvalidChannel = "Invalid channel.";
-        public const string RequestAlreadyExecuted = "The request has already been executed.";
-        public const string RequestFieldsRequiredError = "The fields {0} are required.";
-        public const string ErrorTicketFormat = "Error ticket {0}";
-        public const string MerchantNotExistsError = "The merchant does not exist.";
-        public const string TerminalNotExistsError = "The terminal does not exist.";
         public const string BankConfigurationMissing = "The bank configuration is missing.";
-        public const string TerminalNotMerchant = "The terminal is not the merchant's.";
-        public const string InvalidMerchantBank = "The merchant has no bank.";
         public const string MobileSDKNotAllowed = "The mobile SDK is not allowed.";
-        public const string InvalidTerminalChannel = "The terminal does not take digital QR payments.";
         public const string InvalidDigiQrTerminal = "Invalid digital QR terminal.";
         public const string InActiveMerchantOrTerminal = "The merchant or the terminal is inactive.";
         public const string SetOnlyOneTipOrConvenienceFeeFixedOrConvenienceFeePercentage = "Set only one of tip, fixed convenience fee or convenience fee percentage.";
@@ -71,7 +54,6 @@ namespace Common.Constants
 
     public static partial class ConfParameterConstants
     {
-        public const string SecureHashEnabled = "SecureHashEnabled";
         public const string TokenExpirationTimeLimit = "TokenExpirationTimeLimit";
         public const string IsCheckMobileSDK = "IsCheckMobileSDK";
         public const string IsValidityEnabled = "IsValidityEnabled";

@@ -218,7 +218,8 @@ namespace Common.DbPropertyLayer
 
     public partial class MailDocument
     {
-        public string File { get; set; }
+        [Newtonsoft.Json.JsonConverter(typeof(StreamJsonConverter))]
+        public System.IO.Stream File { get; set; }
         public string FileName { get; set; }
     }
 }

@@ -110,6 +110,8 @@ namespace Common.DbPropertyLayer
     {
         public long Id { get; set; }
         public long TransactionId { get; set; }
+        public DateTime CreationDate { get; set; }
+        public DateTime SettelmentDate { get; set; }
         public bool IsRefund { get; set; }
         public bool IsSettled { get; set; }
         public DateTime DueDate { get; set; }
@@ -123,15 +125,13 @@ namespace Common.DbPropertyLayer
         public decimal CommissionAmount { get; set; }
     }
 
-
-    public partial class Transaction
+    /// <summary>A bank's group of merchant categories and the days after which their MoMoPay sales are settled.</summary>
+    public partial class GroupCategoryCode
     {
-        public int? HostRefId { get; set; }
-        public string MerchantName { get; set; }
-        public decimal? TipAmount { get; set; }
-        public string CardNo { get; set; }
-        public decimal? RRN { get; set; }
-        public int Reported { get; set; }
+        public long Id { get; set; }
+        public long BankId { get; set; }
+        public int CategoryCodeId { get; set; }
+        public int AutoSettlementDays { get; set; }
     }
 
     public partial class AMSTransactions

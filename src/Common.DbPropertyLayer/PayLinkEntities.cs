@@ -5,11 +5,6 @@ namespace Common.DbPropertyLayer
     /// <summary>A user of the back office or of a POS, with the API session token it last logged in with.</summary>
     public partial class UserProfile
     {
-        public long UserId { get; set; }
-        public string UserType { get; set; }
-        public int? MerchantRefId { get; set; }
-        public int? TerminalNodeId { get; set; }
-        public string Lang { get; set; }
         public string ApiAuthToken { get; set; }
         public DateTime? ApiTokenExpiresAt { get; set; }
         /// <summary>The user's secure hash key, kept encrypted.</summary>
@@ -55,22 +50,17 @@ namespace Common.DbPropertyLayer
 
     public partial class Terminal
     {
-        public short Status { get; set; }
         /// <summary>Whether the terminal takes card, Meeza digital (Tahweel) and mVisa QR payments.</summary>
-        public bool IsCard { get; set; }
         public bool IsTahweel { get; set; }
         public bool IsMVisa { get; set; }
         public bool SuspendTahweel { get; set; }
         public bool SuspendmVisa { get; set; }
         /// <summary>The digital-QR terminal that takes the QR payments of this terminal.</summary>
-        public int? DigQRNodeId { get; set; }
-        public int? mVisaAccountId { get; set; }
     }
 
     public partial class Host
     {
         /// <summary>The merchant store the host knows the requests under.</summary>
-        public string StoreId { get; set; }
     }
 
     public partial class BankConfiguration
@@ -80,7 +70,6 @@ namespace Common.DbPropertyLayer
 
     public partial class TerminalMerchant
     {
-        public int MerchantRefId { get; set; }
         public bool IsPrimary { get; set; }
     }
 
@@ -111,9 +100,7 @@ namespace Common.DbPropertyLayer
 
     public partial class mVisaAccount
     {
-        public int Id { get; set; }
         /// <summary>The merchant's mVisa PAN, kept encrypted.</summary>
-        public string AccountId { get; set; }
     }
 
     public partial class mVisaOrder

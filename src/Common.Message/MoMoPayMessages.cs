@@ -268,25 +268,18 @@ namespace Common.Message.CubeMessages
         public string MerchantId { get; set; }
         public string TerminalId { get; set; }
         public decimal Amount { get; set; }
-        public decimal DeliveryAmount { get; set; }
         public decimal CommissionAmount { get; set; }
         public decimal LogisticFees { get; set; }
     }
 
     public partial class MomoPaySubMerchantsData
     {
-        public List<MomoPaySubMerchantData> SubMerchantsData { get; set; }
     }
 
     /// <summary>The members of the card response that the MoMo operations read back from the adapter.</summary>
     public partial class ExecuteTransactionRes
     {
-        public string ActionCode { get; set; }
-        public string AmountTrxn { get; set; }
-        public string CurrencyCode { get; set; }
         public string Message { get; set; }
-        public string RetrievalRefNr { get; set; }
-        public string UniqueReferenceNumber { get; set; }
     }
 }
 
@@ -439,18 +432,8 @@ namespace Common.Message.IntegrationMessages
 {
     public partial class NotifyPaymentReq
     {
-        public string AuthorizationDateTime { get; set; }
-        public string Message { get; set; }
-        public string PaidThrough { get; set; }
-        public string NetworkReference { get; set; }
-        public string MerchantReference { get; set; }
-        public string Tip { get; set; }
-        public string PayerAccount { get; set; }
-        public string Status { get; set; }
-        public string ActionCode { get; set; }
         public string ReferenceId { get; set; }
         public Common.Constants.MOMOPayConstants.MomoRefundStatus? MomoRefundStatus { get; set; }
-        public PBL.Utilities.TransactionTypeLookup? TxnType { get; set; }
         public string SubMerchantId { get; set; }
         public string SubTerminalId { get; set; }
     }

@@ -11,7 +11,10 @@ namespace Framework.Definitions
         Success = 1,
         Successful = Success,
         Completed = Success,
-        Processing = 2,
+        NotAuthorizes = 2,
+        SystemError = 3,
+        Exception = 4,
+        Processing = 5,
     }
 
     public class RequestBase

@@ -6,7 +6,7 @@ using Common.DbPropertyLayer;
 namespace Framework.Manager
 {
     /// <summary>Writes exception, communication and SMS logs to the store.</summary>
-    public static class LogManager
+    public static partial class LogManager
     {
         public static long LogException(Exception ex, long communicationLogId = 0, string clientIpAddress = null)
         {
@@ -31,7 +31,7 @@ namespace Framework.Manager
             Stubs.Store.Save(new ExceptionLog { Message = message, CreateDate = DateTime.Now });
         }
 
-        public static void LogMessage(string message, PBL.Utilities.LOG_MESSAGE_TYPE messageType, PBL.Utilities.LogMessagePriority priority)
+        public static void LogMessage(string message, global::PBL.Utilities.LOG_MESSAGE_TYPE messageType, global::PBL.Utilities.LogMessagePriority priority)
         {
             LogMessage(message, (int)messageType);
         }

@@ -10,15 +10,6 @@ namespace PBL.Adapters
 {
     public partial class MessagesAdapter
     {
-        /// <summary>Reads the host's answer into the switch's response.</summary>
-        public void ConvertFromExternalResponse(ExternalResponseBase externalResponse, ExecuteTransactionRes response)
-        {
-            if (externalResponse is MOMOPayExternalRes momoPayResponse)
-            {
-                ConvertFromMoMoPayResponse(momoPayResponse, response);
-            }
-        }
-
         /// <summary>The MoMo API's JSON: a completed request (status, amount and currency, financialTransactionId) or an
         /// authorization (auth_req_id) is approved (00); an error gives its message or reason.</summary>
         private static void ConvertFromMoMoPayResponse(MOMOPayExternalRes momoPayResponse, ExecuteTransactionRes response)

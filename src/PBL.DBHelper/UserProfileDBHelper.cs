@@ -6,7 +6,7 @@ namespace PBL.DBHelper
 {
     /// <summary>Users and their API session: the token a user logged in with, until when it holds, and the
     /// secure hash key that signs the user's requests.</summary>
-    public static class UserProfileDBHelper
+    public static partial class UserProfileDBHelper
     {
         public static UserProfile GetUserProfileByApiAuthToken(string apiAuthToken)
         {
@@ -34,11 +34,6 @@ namespace PBL.DBHelper
                 user.ApiTokenExpiresAt = expiresAt;
                 user.SecureHashKey = secureHashKey;
             }
-        }
-
-        public static void SaveUserProfile(UserProfile user)
-        {
-            Stubs.Store.Save(user, nameof(UserProfile.UserId));
         }
     }
 }

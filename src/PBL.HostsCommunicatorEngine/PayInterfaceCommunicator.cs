@@ -9,13 +9,15 @@ namespace PBL.HostsCommunicatorEngine
 
     /// <summary>Talks to the payment interface (the pages that wait for a payment) at its URL (configuration
     /// parameter PayInterfaceServiceUrl).</summary>
-    public class PayInterfaceCommunicator
+    public class PayInterfaceCommunicator : JsonServiceCommunicator
     {
         public static PayInterfaceCommunicator Instance { get; } = new PayInterfaceCommunicator();
 
+        protected override string UrlParameter => ConfParameterConstants.PayInterfaceServiceUrl;
+
         public T SendRequest<T>(object request, PayInterfaceCommunicatorServices service, CUBELang language, bool isInternal, bool enableMomoQRGenerator = false)
         {
-            return ServiceCaller.Post<T>(ConfParameterConstants.PayInterfaceServiceUrl, service.ToString(), request);
+            return Post<T>(request, service.ToString());
         }
     }
 }

@@ -1,27 +1,13 @@
-using System.Net;
-using System.Text;
 using Common.Constants;
-using Framework.Manager;
-using Newtonsoft.Json;
 
 namespace PBL.HostsCommunicatorEngine
 {
-    /// <summary>Posts a request as JSON to an outside server's URL (a configuration parameter) under the action's
-    /// name, in the request's language, and reads the answer as the type asked for.</summary>
-    public abstract class ServiceCommunicator<TAction>
+    /// <summary>Talks to an outside server whose actions the type names, in the request's language.</summary>
+    public abstract class ServiceCommunicator<TAction> : JsonServiceCommunicator
     {
-        protected abstract string UrlParameter { get; }
-
         public T SendRequest<T>(object request, TAction action, CUBELang language)
         {
-            using (var client = new WebClient())
-            {
-                client.Encoding = Encoding.UTF8;
-                client.Headers[HttpRequestHeader.ContentType] = MwServerConstants.ApplicationJson;
-                client.Headers[HttpRequestHeader.AcceptLanguage] = language == CUBELang.AR ? MwServerConstants.ArCulture : MwServerConstants.EnCulture;
-                string url = SysConfigurationManager.GetConfParameterValue(UrlParameter).TrimEnd('/') + "/" + action;
-                return JsonConvert.DeserializeObject<T>(client.UploadString(url, JsonConvert.SerializeObject(request)));
-            }
+            return Post<T>(request, action.ToString(), null, language);
         }
     }
 

@@ -285,7 +285,7 @@ namespace Framework.Core
                 OriginalTxnId = originalTxnId.HasValue ? originalTxnId.Value.ToString() : string.Empty
             };
 
-            return SendNotificationToMerchant.Notifiy(notifyPaymentReq, merchantOrAggNotifyURL, secretKey, transactionMerchant.MerchantRefId, transactionTerminal.NodeId);
+            return SendNotificationToMerchant.Notifiy(notifyPaymentReq, merchantOrAggNotifyURL, secretKey, transactionMerchant.MerchantRefId, (int?)transactionTerminal.NodeId);
         }
 
         private void AddNotificationAndPushNotificationForUser(T requestParameter, string CardNo)
@@ -400,7 +400,7 @@ namespace Framework.Core
             {
                 throw new PBLBusinessException(MwServerConstants.ServerConnectionError);
             }
-            if (refundSaleNPSRes.Success != ExecutionResult.Successful)
+            if (refundSaleNPSRes.Success != global::Framework.Definitions.SuccessEnum.Successful)
             {
                 throw new PBLBusinessException(refundSaleNPSRes.Errors.FirstOrDefault());
             }

@@ -38,7 +38,7 @@ namespace Framework.Core
             InternalRequest = JsonConvert.SerializeObject(momoPayCallBackRequest);
             if (momoPayCallBackRequest != null)
             {
-                if (momoPayCallBackRequest.CallBackType == (int)Framework.Constants.MOMOPayCallBackType.R2PTransaction && momoPayCallBackRequest.CallBackStatus == (int)Constants.MOMOPayCallBackStatus.Active)
+                if (momoPayCallBackRequest.CallBackType == (int)Constants.MOMOPayCallBackType.R2PTransaction && momoPayCallBackRequest.CallBackStatus == (int)Constants.MOMOPayCallBackStatus.Active)
                 {
                     HostsCommunicatorWithVariables momoPayCommunicator = MWServer.Instance.HostsFactory.GetHost(requestParameter.HostId);
                     if (momoPayCommunicator != null)
