@@ -30,8 +30,15 @@ namespace Stubs
                 var standIn = (StandIn)Activator.CreateInstance(type);
                 string url = standIn.UrlFrom(data);
                 if (url == null) continue;
-                standIn.Start(url);
-                started.Add(standIn);
+                try
+                {
+                    standIn.Start(url);
+                    started.Add(standIn);
+                }
+                catch (HttpListenerException ex)
+                {
+                    Console.Error.WriteLine(type.Name + " could not listen on " + url + ": " + ex.Message);
+                }
             }
             return started;
         }

@@ -226,6 +226,7 @@ namespace Framework.Core
                                                TxnAmount = requestParameter.AmountTrxn,
                                                FeeAmount = requestParameter.FeeAmount,
                                                TipAmount = requestParameter.TipAmount,
+                                               MessageTypeID = requestParameter.MessageTypeID,
                                                TerminalId = requestParameter.CardAcceptorTerminalID,
                                                TxnTypeId = TxnTypeId ?? default(int),
                                                OriginalTxnAmount = originalTrxn == null ? null : (decimal?)(originalTrxn.Amount ?? 0),
