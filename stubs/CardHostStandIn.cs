@@ -2,7 +2,8 @@
 // data file's CardHostAccount table and answers the switch's card requests (CardHostReq as JSON) by message type and
 // processing code: approves a purchase the card covers and debits it, declines an unknown card (14), an expired
 // card (54) or insufficient funds (51), credits a refund, undoes a reversal or a void, holds a pre-authorisation
-// until its completion, and answers a settlement with the totals of the terminal's batch.
+// until its completion, and answers a settlement with the totals of the terminal's batch. A GET answers the
+// accounts and the operations it approved, for a run to read back.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -55,6 +56,13 @@ namespace Stubs
 
         protected override (int Status, string Body) Handle(Call call)
         {
+            if (call.Method == "GET")
+            {
+                lock (Accounts)
+                {
+                    return (200, new JObject { ["Accounts"] = JArray.FromObject(Accounts.Values), ["Operations"] = JArray.FromObject(Operations) }.ToString());
+                }
+            }
             var request = (JObject)JObject.Parse(call.Body)["Request"];
             string mti = (string)request["MessageTypeID"];
             string pc = (string)request["ProcessingCode"] ?? "000000";

@@ -35,7 +35,7 @@ namespace Stubs
                     standIn.Start(url);
                     started.Add(standIn);
                 }
-                catch (HttpListenerException ex)
+                catch (Exception ex) when (ex is HttpListenerException || ex is SocketException)
                 {
                     Console.Error.WriteLine(type.Name + " could not listen on " + url + ": " + ex.Message);
                 }

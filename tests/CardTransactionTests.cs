@@ -158,7 +158,8 @@ namespace Backend.Tests
         public void SettlementAgreesOnTheTotalsAndClosesTheBatch()
         {
             Execute(Request("0200", "000000", "601", 10000));
-            var res = Execute(Request("0500", "920000", "602", 0));
+            Execute(Request("0100", "000000", "602", 3000));
+            var res = Execute(Request("0500", "920000", "603", 0));
 
             Assert.Equal("00", (string)res["ActionCode"]);
             Assert.Equal("2", (string)res["BatchID"]);

@@ -49,11 +49,13 @@ namespace PBL.DBHelper
             return Stubs.Store.Copy(InBatch(merchantRefId, nodeId, (int)batchId).FirstOrDefault());
         }
 
-        /// <summary>The approved, not yet settled sales and refunds of the batch, counted and summed.</summary>
+        /// <summary>The approved, not yet settled sales and refunds of the batch, counted and summed; a pre-authorisation
+        /// holds money without taking it, so only its completion counts.</summary>
         public static SettlementTotals GetSettlementTotals(long nodeId, long merchantRefId, int batchNo, int hostId)
         {
             var refundTypes = CacheManager.Instance.TransactionTypesList.Where(t => t.IsRefund).Select(t => t.TransactionTypeId).ToList();
-            var approved = InBatch(merchantRefId, nodeId, batchNo).Where(t => t.ResponseCode == 0 && t.SettlementId == null && !VoidTypes.Contains(t.TxnTypeId)).ToList();
+            var approved = InBatch(merchantRefId, nodeId, batchNo).Where(t => t.ResponseCode == 0 && t.SettlementId == null && !VoidTypes.Contains(t.TxnTypeId)
+                && t.TxnTypeId != (int)PBL.Utilities.TransactionTypeLookup.Authorization).ToList();
             var refunds = approved.Where(t => refundTypes.Contains(t.TxnTypeId)).ToList();
             var sales = approved.Except(refunds).ToList();
             return new SettlementTotals
