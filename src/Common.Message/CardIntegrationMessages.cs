@@ -232,46 +232,44 @@ namespace Common.Message.IntegrationMessages.Tokenization
 
 namespace Common.Message.IntegrationMessages.BraroniaTokenization
 {
-    public partial class RegisterCustomerWithCardTokenReq
+    /// <summary>The card as BraroNia's token service takes it.</summary>
+    public partial class CardTokenReqBase
     {
         public string CardHolderName { get; set; }
         public string CardNumber { get; set; }
+        public string CVC { get; set; }
+        public string ExpDate { get; set; }
+        public bool IsDefault { get; set; }
+        public BraroNiaTokenPaymentMethod PaymentMethod { get; set; }
+        public bool Verify { get; set; }
+        public string CardAliasName { get; set; }
+    }
+
+    public partial class CardTokenResBase
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public string Token { get; set; }
+    }
+
+    public partial class RegisterCustomerWithCardTokenReq : CardTokenReqBase
+    {
         public string CustomerEmail { get; set; }
         public string CustomerName { get; set; }
-        public string CVC { get; set; }
-        public string ExpDate { get; set; }
-        public bool IsDefault { get; set; }
-        public BraroNiaTokenPaymentMethod PaymentMethod { get; set; }
-        public bool Verify { get; set; }
-        public string CardAliasName { get; set; }
     }
 
-    public partial class RegisterCustomerWithCardTokenRes
-    {
-        public bool Success { get; set; }
-        public string Message { get; set; }
-        public string CustomerId { get; set; }
-        public string Token { get; set; }
-    }
-
-    public partial class CreateTokenReq
+    public partial class RegisterCustomerWithCardTokenRes : CardTokenResBase
     {
         public string CustomerId { get; set; }
-        public string CardHolderName { get; set; }
-        public string CardNumber { get; set; }
-        public string CVC { get; set; }
-        public string ExpDate { get; set; }
-        public bool IsDefault { get; set; }
-        public BraroNiaTokenPaymentMethod PaymentMethod { get; set; }
-        public bool Verify { get; set; }
-        public string CardAliasName { get; set; }
     }
 
-    public partial class CreateTokenRes
+    public partial class CreateTokenReq : CardTokenReqBase
     {
-        public bool Success { get; set; }
-        public string Message { get; set; }
-        public string Token { get; set; }
+        public string CustomerId { get; set; }
+    }
+
+    public partial class CreateTokenRes : CardTokenResBase
+    {
     }
 }
 
@@ -327,11 +325,16 @@ namespace Common.Message.IntegrationMessages.Invoice
         public List<ServiceExData> Services { get; set; }
     }
 
-    public partial class FetchInvoiceExRes : InvoiceCloudResBase
+    /// <summary>An answer that carries the invoice's three references.</summary>
+    public partial class InvoiceReferencesRes : InvoiceCloudResBase
     {
         public string Reference1 { get; set; }
         public string Reference2 { get; set; }
         public string Reference3 { get; set; }
+    }
+
+    public partial class FetchInvoiceExRes : InvoiceReferencesRes
+    {
     }
 
     public partial class VoidInvoicePaymentExReq
@@ -349,11 +352,8 @@ namespace Common.Message.IntegrationMessages.Invoice
         public string SystemTraceNum { get; set; }
     }
 
-    public partial class VoidInvoicePaymentExRes : InvoiceCloudResBase
+    public partial class VoidInvoicePaymentExRes : InvoiceReferencesRes
     {
-        public string Reference1 { get; set; }
-        public string Reference2 { get; set; }
-        public string Reference3 { get; set; }
         public string InvoiceNumber { get; set; }
         public string ExtraInformation { get; set; }
     }

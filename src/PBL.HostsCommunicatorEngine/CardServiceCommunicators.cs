@@ -6,46 +6,41 @@ using Common.Message.IntegrationMessages.Invoice;
 
 namespace PBL.HostsCommunicatorEngine
 {
+    /// <summary>A domestic switch: connected while its URL is known; a message goes as JSON to the URL plus the request's
+    /// type name and comes back as the response type the request names.</summary>
+    public abstract class SwitchCommunicator : JsonServiceCommunicator
+    {
+        public bool IsLogoff => false;
+
+        public bool Isconnected => !string.IsNullOrWhiteSpace(ServiceUrl);
+
+        public bool IsLoggedIn => Isconnected;
+
+        public ExternalResponseBase SendMessage(ExternalRequestBase request)
+        {
+            var answer = Post<Newtonsoft.Json.Linq.JObject>(request, request.GetType().Name) ?? new Newtonsoft.Json.Linq.JObject();
+            return (ExternalResponseBase)answer.ToObject(request.ResponseType);
+        }
+    }
+
     /// <summary>The national payment switch (NPS) for domestic card routing: its host row of format NPS.</summary>
-    public class NPSCommunicator : JsonServiceCommunicator
+    public class NPSCommunicator : SwitchCommunicator
     {
         public static NPSCommunicator Instance { get; } = new NPSCommunicator();
 
         protected override string UrlParameter => "NPSServiceUrl";
 
         protected override MessageFormat? HostFormat => MessageFormat.NPS;
-
-        public bool IsLogoff => false;
-
-        public bool Isconnected => !string.IsNullOrWhiteSpace(ServiceUrl);
-
-        public bool IsLoggedIn => Isconnected;
-
-        public ExternalResponseBase SendMessage(ExternalRequestBase request)
-        {
-            return (ExternalResponseBase)Newtonsoft.Json.Linq.JObject.FromObject(Post<Newtonsoft.Json.Linq.JObject>(request, request.GetType().Name) ?? new Newtonsoft.Json.Linq.JObject()).ToObject(request.ResponseType);
-        }
     }
 
     /// <summary>The national payment gateway (NPG): its host row of format NPG.</summary>
-    public class NPGCommunicator : JsonServiceCommunicator
+    public class NPGCommunicator : SwitchCommunicator
     {
         public static NPGCommunicator Instance { get; } = new NPGCommunicator();
 
         protected override string UrlParameter => "NPGServiceUrl";
 
         protected override MessageFormat? HostFormat => MessageFormat.NPG;
-
-        public bool IsLogoff => false;
-
-        public bool Isconnected => !string.IsNullOrWhiteSpace(ServiceUrl);
-
-        public bool IsLoggedIn => Isconnected;
-
-        public ExternalResponseBase SendMessage(ExternalRequestBase request)
-        {
-            return (ExternalResponseBase)Newtonsoft.Json.Linq.JObject.FromObject(Post<Newtonsoft.Json.Linq.JObject>(request, request.GetType().Name) ?? new Newtonsoft.Json.Linq.JObject()).ToObject(request.ResponseType);
-        }
     }
 
     /// <summary>InvoiceCloud: orders and invoices that a card payment settles (configuration parameter InvoiceCloudServiceUrl).</summary>
