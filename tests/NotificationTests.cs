@@ -102,7 +102,7 @@ namespace Backend.Tests
         public void TheBanksHostCarriesTransactionNotificationsAndEmails()
         {
             var host = Start(new BankNotificationHost());
-            data["Host"][0]["MessageFormat"] = MessageFormat.FABECommerce.ToString();
+            data["Host"].First(h => (int)h["HostID"] == 300)["MessageFormat"] = MessageFormat.FABECommerce.ToString();
             data["BankConfiguration"][0]["AllowSendEmailUsingSMTP"] = false;
             Api.Start(data);
 
