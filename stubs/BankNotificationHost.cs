@@ -1,6 +1,7 @@
 // Stand-in for the bank's notification host (the Host row that BankConfiguration.HostRefIdForNotification names): takes
 // each notification request (SMS, e-mail or a transaction's notification) with the host's API user in Basic
-// authorization, keeps it and answers { Response: { ResponseCode: "0" } }; a wrong user or password gets 401.
+// authorization, keeps it and answers { Response: { ResponseCode: "0" } }; a wrong user or password gets 401. A GET gives
+// back the notifications kept.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,6 +26,10 @@ namespace Stubs
 
         protected override (int Status, string Body) Handle(Call call)
         {
+            if (call.Method == "GET")   // a run reads back the notifications kept
+            {
+                lock (Notifications) return (200, new JArray(Notifications).ToString());
+            }
             call.Headers.TryGetValue("Authorization", out string authorization);
             string expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes((string)host["APIUserId"] + ":" + (string)host["APIUserPassword"]));
             if (authorization != expected)

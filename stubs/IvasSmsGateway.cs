@@ -9,7 +9,7 @@ namespace Stubs
     {
         protected override string UrlParameter => "IvasServiceUrl";
 
-        protected override (int Status, string Body) Handle(Call call)
+        protected override (int Status, string Body) Take(Call call)
         {
             var request = JObject.Parse(call.Body).ToObject<Dictionary<string, string>>();
             if (!Accepts(request, "email", "password", "IvasSMSEmail", "IvasSMSpassword"))

@@ -6,7 +6,7 @@ namespace Stubs
     {
         protected override string UrlParameter => "NPGSMSServiceUrl";
 
-        protected override (int Status, string Body) Handle(Call call)
+        protected override (int Status, string Body) Take(Call call)
         {
             var query = Fields(call.Query);
             if (!Accepts(query, "username", "password", "NPGSMSUsername", "NPGSMSPassword"))

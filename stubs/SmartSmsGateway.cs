@@ -9,7 +9,7 @@ namespace Stubs
     {
         protected override string UrlParameter => "SmartSMSGatewayServiceUrl";
 
-        protected override (int Status, string Body) Handle(Call call)
+        protected override (int Status, string Body) Take(Call call)
         {
             var query = Fields(call.Query);
             bool sent = Accepts(query, "username", "password", "SmartSMSGatewayUsername", "SmartSMSGatewayPassword");

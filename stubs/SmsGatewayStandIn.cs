@@ -1,5 +1,6 @@
 // Base of the SMS gateways' stand-ins: each serves the URL of its configuration parameter in the data file, accepts
-// the account that the data file's global configuration gives it, and keeps each message it accepts.
+// the account that the data file's global configuration gives it, and keeps each message it accepts; a GET of /messages
+// gives back the messages kept.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +43,18 @@ namespace Stubs
         {
             return fields.TryGetValue(userField, out string user) && user == Parameter(userParameter)
                 && fields.TryGetValue(passwordField, out string password) && password == Parameter(passwordParameter);
+        }
+
+        /// <summary>Takes one request sent to the gateway: checks its account and keeps the message it accepts.</summary>
+        protected abstract (int Status, string Body) Take(Call call);
+
+        protected sealed override (int Status, string Body) Handle(Call call)
+        {
+            if (call.Method == "GET" && call.Path == "/messages")   // a run reads back the messages kept
+            {
+                lock (Messages) return (200, JArray.FromObject(Messages).ToString());
+            }
+            return Take(call);
         }
 
         protected void Keep(string number, string text, string sender)

@@ -11,7 +11,7 @@ namespace Stubs
     {
         protected override string UrlParameter => "TwilioApiUrl";
 
-        protected override (int Status, string Body) Handle(Call call)
+        protected override (int Status, string Body) Take(Call call)
         {
             string sid = Parameter("TwilioAccountSID");
             call.Headers.TryGetValue("Authorization", out string authorization);

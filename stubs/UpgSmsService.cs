@@ -12,7 +12,7 @@ namespace Stubs
 
         protected override string UrlParameter => "UpgServiceUrl";
 
-        protected override (int Status, string Body) Handle(Call call)
+        protected override (int Status, string Body) Take(Call call)
         {
             var send = XElement.Parse(call.Body).Descendants(Service + "Send").Single();
             string Field(string name) => (string)send.Element(Service + name);

@@ -15,7 +15,7 @@ namespace Stubs
 
         protected override string UrlParameter => "VodafoneServiceUrl";
 
-        protected override (int Status, string Body) Handle(Call call)
+        protected override (int Status, string Body) Take(Call call)
         {
             var request = XElement.Parse(call.Body).Descendants().Where(e => !e.HasElements).ToDictionary(e => e.Name.LocalName, e => e.Value);
             string signed = string.Join("&", Signed.Where(n => !string.IsNullOrWhiteSpace(request[n])).Select(n => n + "=" + request[n]));

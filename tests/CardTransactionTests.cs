@@ -17,6 +17,7 @@ namespace Backend.Tests
         public CardTransactionTests()
         {
             var data = Api.Data();
+            NotificationTests.Quiet(data);
             string hostUrl = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/cardhost";
             string notifyUrl = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/notify/bookshop";
             data["Host"].First(h => (int)h["HostID"] == 200)["URL"] = hostUrl;
@@ -38,7 +39,7 @@ namespace Backend.Tests
         }
 
         /// <summary>A request of the terminal, signed as ValidateRequestSecureHash checks it.</summary>
-        static JObject Request(string mti, string pc, string stan, long amount, string pan = Card, object extra = null)
+        internal static JObject Request(string mti, string pc, string stan, long amount, string pan = Card, object extra = null)
         {
             var request = JObject.FromObject(new
             {
@@ -67,7 +68,7 @@ namespace Backend.Tests
         }
 
         /// <summary>Runs the background jobs, and those they enqueue (the merchant notification after Notify).</summary>
-        static void RunJobs()
+        internal static void RunJobs()
         {
             do Api.RunJobs(); while (Hangfire.JobStorage.Current.GetMonitoringApi().EnqueuedCount("default") > 0);
         }

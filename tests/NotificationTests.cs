@@ -29,6 +29,20 @@ namespace Backend.Tests
 
         JToken Parameter(string name) => data["ConfigurationParameter"].First(p => (string)p["ParamName"] == name);
 
+        public NotificationTests()
+        {
+            Quiet(data);
+            data["Merchant"].First(m => (int)m["MerchantRefId"] == 3)["NotifyURL"] = null;
+        }
+
+        /// <summary>Sends a transaction's push and bank notification nowhere: the data names no push service and no
+        /// notification host for the bank, so a test of other jobs reaches no server on the data file's ports.</summary>
+        internal static void Quiet(JObject data)
+        {
+            data["ConfigurationParameter"].First(p => (string)p["ParamName"] == ConfParameterConstants.PushNotificationServiceUrl)["ParamValue"] = null;
+            data["BankConfiguration"].First(b => (int)b["BankId"] == 1)["HostRefIdForNotification"] = null;
+        }
+
         /// <summary>Starts the stand-in on a free port, moving the URL in the data file to that port.</summary>
         T Start<T>(T standIn) where T : StandIn
         {
@@ -42,6 +56,13 @@ namespace Backend.Tests
 
         static bool SendSms(string text, long? bankId = null) =>
             PBLOperationBase<RequestBase, ResponseBase>.SendSms("01001234567", text, text, 0, bankId);
+
+        /// <summary>Starts the bank's notification host (Host 300), naming it again the bank's.</summary>
+        BankNotificationHost StartBankHost()
+        {
+            data["BankConfiguration"].First(b => (int)b["BankId"] == 1)["HostRefIdForNotification"] = 300;
+            return Start(new BankNotificationHost());
+        }
 
         [Theory]
         [InlineData("IVas", typeof(IvasSmsGateway), "sms@bank.example")]
@@ -85,7 +106,8 @@ namespace Backend.Tests
         [Fact]
         public void TheBankSendsTheSmsThroughItsNotificationHost()
         {
-            var host = Start(new BankNotificationHost());
+            var host = StartBankHost();
+            data["Host"].First(h => (int)h["HostID"] == 300)["MessageFormat"] = MessageFormat.Nfs.ToString();
             Parameter(ConfParameterConstants.ActiveSMSApi)["ParamValue"] = SMSAPIType.BankNotification.ToString();
             Api.Start(data);
 
@@ -101,7 +123,7 @@ namespace Backend.Tests
         [Fact]
         public void TheBanksHostCarriesTransactionNotificationsAndEmails()
         {
-            var host = Start(new BankNotificationHost());
+            var host = StartBankHost();
             data["Host"].First(h => (int)h["HostID"] == 300)["MessageFormat"] = MessageFormat.FABECommerce.ToString();
             data["BankConfiguration"][0]["AllowSendEmailUsingSMTP"] = false;
             Api.Start(data);

@@ -73,7 +73,7 @@ namespace Framework.Core
             encryptedCardNo = string.IsNullOrWhiteSpace(plainCardNo) ? null : RC5DataEncryption.EncryptData(plainCardNo);
         }
 
-        /// <summary>Gives the adapter the host, the merchant, terminal and channel, and the transaction type.</summary>
+        /// <summary>Gives the adapter the host, the merchant, terminal and channel, the transaction type and the request's language.</summary>
         private void FillAdapterData(ExecuteTransactionReq transaction, long communicationLogId, MessagesAdapter adapter, HostsCommunicator host)
         {
             adapter.Host = host;
@@ -83,6 +83,7 @@ namespace Framework.Core
             adapter.CommunicationLogId = communicationLogId;
             adapter.TransactionTypeId = TxnTypeId.GetValueOrDefault();
             adapter.IsWebRequest = transaction.IsWebRequest;
+            adapter.RequestLanguage = RequestLanguage;
         }
 
         /// <summary>Throws what made the request invalid.</summary>

@@ -74,12 +74,6 @@ namespace PBL.Adapters
         {
             return message;
         }
-
-        /// <summary>The SMS to the card holder: the card hosts here send no SMS template, so there is none.</summary>
-        public SMSModel GenerateSMSTemplate(ExecuteTransactionReq request, ExecuteTransactionRes response, ExternalRequestBase message, ExternalResponseBase externalResponse, long? bankId)
-        {
-            return null;
-        }
     }
 
     /// <summary>The adapter of the hosts that take a terminal's batch uploaded transaction by transaction.</summary>
