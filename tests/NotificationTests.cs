@@ -15,13 +15,6 @@ namespace Backend.Tests
 {
     public class NotificationTests : IDisposable
     {
-        // An operation of the service's own kind, composing the purchase SMS in the request's language as the operations do.
-        class Notice : PBLOperationBase<RequestBase, ResponseBase>
-        {
-            public string Purchase(CUBELang lang) =>
-                string.Format(GetNotificationMessage(NotificationMessagesEnum.SendPurchase, lang), lang == CUBELang.Arabic ? "100.00 EGP" : "EGP 100.00", "Book Shop");
-        }
-
         readonly List<StandIn> started = new List<StandIn>();
         readonly JObject data = Api.Data();
 
@@ -64,6 +57,24 @@ namespace Backend.Tests
             return Start(new BankNotificationHost());
         }
 
+        /// <summary>Loads the data with the card host started, for the Book Shop's POS.</summary>
+        void StartWithCardHost()
+        {
+            string url = Start(new CardHostStandIn()).Url;
+            Api.Start(data);
+            System.Net.WebRequest.Create(url);   // WebRequest and ServicePointManager read the configuration once, outside a request
+            System.Net.ServicePointManager.FindServicePoint(new Uri(url));
+        }
+
+        /// <summary>An approved purchase of EGP 100.00 by a card holder who gives a mobile number, and the jobs it leaves.</summary>
+        static JObject Purchase(string stan, string language = null)
+        {
+            var (_, res) = Api.Post("ExecuteTransaction", CardTransactionTests.Request("0200", "000000", stan, 10000, extra: new { MobileNo = "01001234567" }), language);
+            CardTransactionTests.RunJobs();
+            Assert.Equal("00", (string)res["ActionCode"]);
+            return res;
+        }
+
         [Theory]
         [InlineData("IVas", typeof(IvasSmsGateway), "sms@bank.example")]
         [InlineData("NPG", typeof(NpgSmsGateway), "npg-sms")]
@@ -71,21 +82,54 @@ namespace Backend.Tests
         [InlineData("Vodafone", typeof(VodafoneSmsGateway), "ExampleBank")]
         [InlineData("UPG", typeof(UpgSmsService), "ExampleBank")]
         [InlineData("Twilio", typeof(TwilioApiStandIn), "+15005550006")]
-        public void TheActiveGatewaySendsTheMessageInEitherLanguage(string activeSmsApi, Type gatewayType, string sender)
+        public void APurchaseSendsItsSmsThroughTheActiveGatewayInTheRequestsLanguage(string activeSmsApi, Type gatewayType, string sender)
         {
             var gateway = Start((SmsGatewayStandIn)Activator.CreateInstance(gatewayType));
-            ((JArray)data["ConfigurationParameter"]).Add(new JObject { ["Id"] = 399, ["ParamName"] = ConfParameterConstants.ActiveSMSApi, ["BankId"] = 1, ["ParamValue"] = activeSmsApi });   // the bank's own choice
-            Api.Start(data);
+            ((JArray)data["ConfigurationParameter"]).Add(new JObject { ["Id"] = 799, ["ParamName"] = ConfParameterConstants.ActiveSMSApi, ["BankId"] = 1, ["ParamValue"] = activeSmsApi });   // the bank's own choice
+            StartWithCardHost();
             Backend.Web.TwilioApi.UseConfiguredUrl();
 
-            var texts = new[] { new Notice().Purchase(CUBELang.English), new Notice().Purchase(CUBELang.Arabic) };
-            Assert.All(texts, text => Assert.True(SendSms(text, 1)));
+            string english = (string)Purchase("101")["RetrievalRefNr"], arabic = (string)Purchase("102", "AR")["RetrievalRefNr"];
 
-            Assert.Equal(texts, gateway.Messages.Select(m => m.Text));
-            Assert.Contains("لقد استلمت دفعة بقيمة", texts[1]);
+            Assert.Equal(new[] { $"Example Bank: your card ending 1111 paid EGP 100.00 at Book Shop, ref. {english}.", $"Example Bank: تم دفع 100.00 جنيه ببطاقتك المنتهية بـ 1111 لدى Book Shop، المرجع {arabic}." },
+                gateway.Messages.Select(m => m.Text));
             Assert.All(gateway.Messages, m => Assert.EndsWith("1001234567", m.Number));
             Assert.All(gateway.Messages, m => Assert.Equal(sender, m.Sender));
             Assert.All(Stubs.Store.Table<SMSLog>(), log => Assert.NotEqual(SMSAPIStatus.Error.ToString(), log.Status));
+        }
+
+        [Fact]
+        public void APurchaseIsPushedToTheShopsAndThePosDevicesInTheirUsersLanguages()
+        {
+            var push = new PushServiceStandIn();
+            Parameter(ConfParameterConstants.PushNotificationServiceUrl)["ParamValue"] = "http://127.0.0.1:" + StandIn.FreePort() + "/fcm/send";
+            push.Start(push.UrlFrom(data));
+            started.Add(push);
+            StartWithCardHost();
+
+            Purchase("201");
+
+            var pushes = push.Pushes.OrderBy(p => p.Token).ToList();
+            Assert.Equal(new[] { "book-shop-owner-device", "book-shop-pos-device" }, pushes.Select(p => p.Token));
+            Assert.All(pushes, p => Assert.Equal((int)TransactionChannel.POS, p.Channel));
+            Assert.Equal("You received a payment of EGP 100.00 from 01001234567.", pushes[0].Text);
+            Assert.Contains("100.00 جنيه", pushes[1].Text);
+        }
+
+        [Fact]
+        public void APurchaseIsNotifiedToTheBanksHost()
+        {
+            var host = StartBankHost();
+            StartWithCardHost();
+
+            var res = Purchase("301");
+
+            var notification = host.Notifications.Single();
+            Assert.Equal("28", (string)notification["TranCode"]);
+            Assert.Equal("10000", (string)notification["TransactionAmount"]);
+            Assert.Equal("411111XXXXXX1111", (string)notification["MaskCard"]);
+            Assert.Equal((string)res["RetrievalRefNr"], (string)notification["ExternalReceiptNo"]);
+            Assert.Equal((string)res["SystemReference"], (string)notification["TransactionId"]);
         }
 
         [Fact]
