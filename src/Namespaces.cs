@@ -34,6 +34,7 @@ namespace Common.Message.BusinessModels.Chart { }
 namespace Common.Message.BusinessModels.Members { }
 namespace Common.Message.CardAcceptor { }
 namespace Common.Message.CardManagement { }
+namespace Common.Message.Configuration { }
 namespace Common.Message.ConsolidatedTransaction { }
 namespace Common.Message.Constants { }
 namespace Common.Message.Core { }
@@ -64,6 +65,7 @@ namespace Common.Message.Framework.manager.User { }
 namespace Common.Message.Framework.manager.VoucherDiscount { }
 namespace Common.Message.Framework.manager.VoucherSetting { }
 namespace Common.Message.HOST { }
+namespace Common.Message.IAC.core { }
 namespace Common.Message.IntegrationMessages.Bank { }
 namespace Common.Message.IntegrationMessages.Binlookup { }
 namespace Common.Message.IntegrationMessages.Dual { }
@@ -81,6 +83,7 @@ namespace Common.Message.IntegrationMessages.alias.Rubus { }
 namespace Common.Message.InvoiceManagement { }
 namespace Common.Message.Issuer_Management { }
 namespace Common.Message.Loyalty { }
+namespace Common.Message.MBME { }
 namespace Common.Message.MIGSMessages { }
 namespace Common.Message.MerchantConfigurationManagement { }
 namespace Common.Message.MerchantItemManagement { }

@@ -235,6 +235,7 @@ namespace Common.Constants
     {
         public const string CreateToken = "CreateToken";
         public const string GetToken = "GetToken";
+        public const string GetPaymentToken = "GetPaymentToken";
     }
 
     /// <summary>The transaction type codes of the TransactionTypes table that the card jobs name.</summary>
@@ -295,6 +296,10 @@ namespace Common.Constants
         MOMOPay = 11,
         AMS = 12,
         Phone = 13,
+        OPS_TAHWEEL = 14,
+        OPS_NPS = 15,
+        OPS_MmgVisa = 16,
+        OPS_VisaMC = 17,
     }
 
     public enum MWActionCodes

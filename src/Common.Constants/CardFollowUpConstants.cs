@@ -103,6 +103,12 @@ namespace Common.Constants
         POSMerchantAdmin,
         POSMerchantUser,
         POSUser,
+        Super,
+        Master,
+        MerchantAdmin,
+        MerchantTerminal,
+        BankAdmin,
+        Approver,
     }
 
     public enum ExportFileStatus

@@ -31,6 +31,9 @@ namespace Common.Constants
         UserResetPassword,
         DisputeTransaction,
         WaiveTransaction,
+        Add = Create,
+        ChangeStatus = Status,
+        ResetPassword = UserResetPassword,
     }
 }
 
@@ -120,6 +123,15 @@ namespace Common.Constants
         USaepayMeezaQR,
         Velvovel,
         XML,
+        HyperPay,
+        PayBy,
+        MPGSWebService,
+        MigsISO8583SAF,
+        MigsISO8583WithCSV,
+        MeezaWebService,
+        CUPGw,
+        Visa,
+        MasterCard,
     }
 
     public enum TxnTypeConstants
@@ -189,6 +201,12 @@ namespace Common.Constants
         VISA = Visa,
         MasterCard = 3,
         Meeza = 4,
+        Dalvono = 5,
+        AMEX = 6,
+        InternationalWithoutOTC = 7,
+        InternationalWithOTC = 8,
+        LocalWithoutOTC = 9,
+        LocalWithOTC = 10,
     }
 
     public enum MDRExpRules
@@ -210,6 +228,13 @@ namespace Common.Constants
         UPOS = 6,
         UPGPaymentLink = 7,
         UPGDigitalQR = 8,
+        ECommerce = 9,
+        Smart = 10,
+        QuickQR = 11,
+        MasterPass = 12,
+        TouchMonitor = 13,
+        AndroidPOS = 14,
+        AndroidTAB = 15,
     }
 
     public enum UserStatus
@@ -228,6 +253,11 @@ namespace Common.Constants
         SMS = 1,
         Email = 2,
         Both = 3,
+        SMS_ONLY = SMS,
+        FromConfiguration = Both,
+        SMS_EMAIL = 4,
+        Send_All = 5,
+        NonMerchant = 6,
     }
 
     public enum LookupEntities

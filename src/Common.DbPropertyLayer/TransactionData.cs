@@ -35,7 +35,15 @@ namespace Common.DbPropertyLayer
                 Currency = Stubs.Store.Table<Currency>().Find(c => c.Id == transaction.CurrencyId)?.Describtion,
                 Mobile = transaction.Mobile,
                 URN = transaction.URN,
-                ExternalReceiptNo = transaction.ExternalReceiptNo
+                ExternalReceiptNo = transaction.ExternalReceiptNo,
+                Date = transaction.Date,
+                ResponseCode = transaction.ResponseCode,
+                TxnTypeId = transaction.TxnTypeId,
+                HostRefId = transaction.HostRefId,
+                CardNo = transaction.CardNo,
+                CardHolderName = transaction.CardHolderName,
+                IsRefunded = transaction.IsRefunded,
+                TotalAmountRefunded = transaction.TotalAmountRefunded
             };
         }
     }

@@ -458,7 +458,7 @@ namespace Framework.Core
             }
         }
 
-        protected string GetErrorMessage(ErrorMessagesEnum messageKey, CUBELang lang)
+        protected string GetErrorMessage(ErrorMessagesEnum messageKey, CUBELang lang = default)
         {
             return GetErrorMessage(messageKey.ToString(), lang);
         }
@@ -1815,7 +1815,7 @@ namespace Framework.Core
             { CurrentMerchant = transactionMerchant, FeeAmount = feeAmount, TxnAmount = amountTrxn, TrxnId = braroNiaRefNo, TerminalId = terminalId, TxnTypeId = (int)txnTypeId, TipAmount = tipAmount, NetAmount = netAmount, MDRValue = mdrVal, Transaction = currentTransaction, CurrencyId = (int?)currentTransaction.CurrencyId }, false);
         }
 
-        public static void SendEmailAsync(string emailTo, string subject, string messageBody, bool isBodyHtml = true, List<MailDocument> attachments = null, string fromAddress = null, long? bankId = null, LinkedResource linkedResource = null, bool addFooterText = true, Common.Message.BankNotificationManagement.BankNotificationModel bankNotificationModel = null)
+        public static void SendEmailAsync(string emailTo, string subject, string messageBody, bool isBodyHtml = true, List<MailDocument> attachments = null, string fromAddress = null, long? bankId = null, LinkedResource linkedResource = null, bool addFooterText = true, Common.Message.BankNotificationManagement.BankNotificationModel bankNotificationModel = null, bool hideDcc = false)
         {
             string serializedContents = Newtonsoft.Json.JsonConvert.SerializeObject(attachments);
             BackgroundJob.Enqueue(() => SendEmailWithAttachment(emailTo, subject, messageBody, isBodyHtml, serializedContents, fromAddress, bankId, linkedResource, addFooterText, bankNotificationModel));

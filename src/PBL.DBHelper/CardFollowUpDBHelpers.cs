@@ -6,14 +6,14 @@ namespace PBL.DBHelper
 {
     public static partial class UserProfileDBHelper
     {
-        public static UserProfile GetUserProfile(long userId, bool withDetails)
+        public static UserProfile GetUserProfile(long userId, bool withDetails = false)
         {
             return Stubs.Store.Copy(Stubs.Store.Table<UserProfile>().FirstOrDefault(u => u.Id == userId));
         }
 
-        public static long SaveUserProfile(UserProfile profile)
+        public static int SaveUserProfile(UserProfile profile)
         {
-            return Stubs.Store.Save(profile);
+            return (int)Stubs.Store.Save(profile);
         }
 
         public static List<UserProfile> GetTerminalUserProfiles(long nodeId)
@@ -34,9 +34,11 @@ namespace PBL.DBHelper
 
     public static class AuditsDBHelper
     {
-        public static Audit GetAuditActionsBySessionIdSelectOne(string sessionId, int pageIndex, int pageSize)
+        /// <summary>An action logged under the audit of the session.</summary>
+        public static AuditactionLog GetAuditActionsBySessionIdSelectOne(string sessionId, int pageIndex = 0, int pageSize = 0)
         {
-            return Stubs.Store.Table<Audit>().FirstOrDefault(a => a.SessionId == sessionId);
+            var audit = Stubs.Store.Table<Audit>().FirstOrDefault(a => a.SessionId == sessionId);
+            return audit == null ? null : Stubs.Store.Table<AuditactionLog>().FirstOrDefault(l => l.AuditId == audit.AuditId);
         }
 
         public static int SaveAudit(Audit audit)

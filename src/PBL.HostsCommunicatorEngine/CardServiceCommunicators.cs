@@ -74,7 +74,7 @@ namespace PBL.HostsCommunicatorEngine
 
         protected override string UrlParameter => "TokenizationServiceUrl";
 
-        public T SendRequest<T>(object request, string action, CUBELang lang)
+        public T SendRequest<T>(object request, string action, CUBELang lang = default)
         {
             return Post<T>(request, action, null, lang);
         }

@@ -300,7 +300,7 @@ namespace Framework.Core
                     {
                         string smsMsg = SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.UserCreationSendSMSMessage, bankId);
                         SendSmsAsync(Phone, string.Format(smsMsg, userName, Password),
-                                        string.Format(smsMsg, userName, new string('*', Password.Length)), bankProfileId: bankId);
+                                        string.Format(smsMsg, userName, new string('*', Password.Length)), bankId: bankId);
                     }
                 }
                 else
@@ -309,7 +309,7 @@ namespace Framework.Core
                     {
                         string smsMsg = SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.UserNewPasswordSendSMSMessage, bankId);
                         SendSmsAsync(Phone, string.Format(smsMsg, Password),
-                                        string.Format(smsMsg, new string('*', Password.Length)), bankProfileId: bankId);
+                                        string.Format(smsMsg, new string('*', Password.Length)), bankId: bankId);
                     }
                 }
             }

@@ -14,6 +14,7 @@ using Common.Message.BalanceManagement;
 using Common.Message.MoMoPayManagement;
 using System.Linq;
 using Transaction = Common.DbPropertyLayer.Transaction;
+using Resources = Common.Constants.Resources;
 
 namespace Framework.Core
 {
