@@ -1,8 +1,9 @@
 // Stand-in for the card hosts (issuer/acquirer side of ISO-8583): holds card accounts (PAN, expiry, balance) from the
 // data file's CardHostAccount table and answers the switch's card requests (CardHostReq as JSON) by message type and
 // processing code: approves a purchase the card covers and debits it, declines an unknown card (14), an expired
-// card (54) or insufficient funds (51), credits a refund, undoes a reversal or a void, holds a pre-authorisation
-// until its completion, and answers a settlement with the totals of the terminal's batch. A GET answers the
+// card (54) or insufficient funds (51), credits a refund (to the card of the purchase its reference names when the card
+// number comes masked), undoes a reversal or a void (220000 voids a refund or an
+// authorisation), holds a pre-authorisation until its completion or capture (0200/200300), and answers a settlement with the totals of the terminal's batch. A GET answers the
 // accounts and the operations it approved, for a run to read back.
 using System;
 using System.Collections.Generic;
@@ -101,6 +102,7 @@ namespace Stubs
                     Undo(reversed);
                     return Approve(answer, terminal, stan, "Reversal", reversed.PAN, reversed.Amount, false);
                 case "0220":
+                case "0200" when pc == "200300":
                     var hold = Find(terminal, request, "PreAuth");
                     if (hold == null)
                     {
@@ -115,7 +117,7 @@ namespace Stubs
             }
             if (pc == "020000" || pc == "220000")
             {
-                var original = Find(terminal, request, pc == "020000" ? null : "Refund");
+                var original = Find(terminal, request, pc == "020000" ? null : "Refund") ?? (pc == "220000" ? Find(terminal, request, "PreAuth") : null);
                 if (original == null)
                 {
                     return "25";
@@ -124,6 +126,10 @@ namespace Stubs
                 return Approve(answer, terminal, stan, "Void", original.PAN, original.Amount, false);
             }
             string pan = CardNumber(request);
+            if (pc == "200000" && (pan == null || pan.Contains("X")))
+            {
+                pan = Find(terminal, request, "Purchase")?.PAN ?? pan;
+            }
             if (pan == null || !Accounts.TryGetValue(pan, out Account account))
             {
                 return "14";

@@ -38,7 +38,7 @@ namespace Backend.Tests
         }
 
         /// <summary>A request of the terminal, signed as ValidateRequestSecureHash checks it.</summary>
-        static JObject Request(string mti, string pc, string stan, long amount, string pan = Card, object extra = null)
+        internal static JObject Request(string mti, string pc, string stan, long amount, string pan = Card, object extra = null)
         {
             var request = JObject.FromObject(new
             {
@@ -58,7 +58,7 @@ namespace Backend.Tests
             return PBL.Security.SecureHash.GenerateSecureHash(string.Join("&", fields.Select(f => f + "=" + (string)request[f])), key);
         }
 
-        static JObject Execute(JObject request)
+        internal static JObject Execute(JObject request)
         {
             var (status, body) = Api.Post("ExecuteTransaction", request);
             RunJobs();

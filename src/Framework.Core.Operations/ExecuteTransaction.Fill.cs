@@ -52,7 +52,7 @@ namespace Framework.Core
         }
 
         /// <summary>The card number in clear (the PAN, else the track 2 data's) and masked; a number already masked keeps
-        /// the clear one found before.</summary>
+        /// the clear one found before, or stands for itself when none was (a refund by reference to its original).</summary>
         private void FillPlainCardNoAndMaskedCardNo(ExecuteTransactionReq transaction)
         {
             string cardNo = transaction.PAN;
@@ -62,6 +62,10 @@ namespace Framework.Core
             }
             if (string.IsNullOrWhiteSpace(cardNo) || cardNo.Contains("X"))
             {
+                if (!string.IsNullOrWhiteSpace(cardNo) && string.IsNullOrEmpty(plainCardNo))
+                {
+                    plainCardNo = maskedCardNo = cardNo;
+                }
                 return;
             }
             plainCardNo = cardNo;

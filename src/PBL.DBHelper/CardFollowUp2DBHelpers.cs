@@ -16,7 +16,13 @@ namespace PBL.DBHelper
         /// <summary>The approved captures of an authorisation: the approved transactions after it that are no refunds.</summary>
         public static decimal GetCountCapturedOfTransaction(long txnId)
         {
-            return Stubs.Store.Table<Transaction>().Count(t => t.OriginalTxnId == txnId && t.ResponseCode == 0 && !t.IsRefund);
+            return Stubs.Store.Table<Transaction>().Count(t => t.OriginalTxnId == txnId && t.ResponseCode == 0 && !t.IsRefund && !IsRefundType(t.TxnTypeId));
+        }
+
+        /// <summary>A type the TransactionTypes table marks as a refund (refunds, voids, reversals).</summary>
+        public static bool IsRefundType(int txnTypeId)
+        {
+            return Stubs.Store.Table<TransactionTypes>().Any(t => t.TransactionTypeId == txnTypeId && t.IsRefund);
         }
     }
 }

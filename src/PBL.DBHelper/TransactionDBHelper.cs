@@ -15,9 +15,11 @@ namespace PBL.DBHelper
             return Stubs.Store.Save(transaction);
         }
 
+        /// <summary>What the approved refunds of the transaction (flagged so, or of a refund type) took back of it.</summary>
         public static decimal GetTotalAmountRefundForTransaction(long txnId)
         {
-            return Stubs.Store.Table<Transaction>().Where(t => t.IsRefund && t.OriginalTxnId == txnId).Sum(t => t.Amount.GetValueOrDefault());
+            return Stubs.Store.Table<Transaction>().Where(t => t.OriginalTxnId == txnId && (t.IsRefund || IsRefundType(t.TxnTypeId)) && t.ResponseCode.GetValueOrDefault() == 0)
+                .Sum(t => t.Amount.GetValueOrDefault());
         }
 
         /// <summary>The MDR of the transaction: the aggregator's when one is named, else the transaction merchant's.</summary>

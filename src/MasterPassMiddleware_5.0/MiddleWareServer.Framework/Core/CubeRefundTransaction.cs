@@ -76,7 +76,7 @@ namespace Framework.Core
                     TransactionId = txnDetails.ID,
                     TxnTypeId = txnDetails.TxnTypeId,
                     Amount = requestParameter.TransactionAmount + requestParameter.TransactionDeliveryAmount.GetValueOrDefault() + requestParameter.TransactionLogisticFees.GetValueOrDefault(),
-                    TransactionAmount = requestParameter.TransactionAmount + requestParameter.TransactionDeliveryAmount.GetValueOrDefault() + requestParameter.TransactionLogisticFees.GetValueOrDefault(),
+                    TransactionAmount = txnDetails.Amount.GetValueOrDefault(),
                     BankId = masterMerchant.BankId,
                     IsRefunded = txnDetails.IsRefunded,
                     TotalAmountRefunded = txnDetails.TotalAmountRefunded,
