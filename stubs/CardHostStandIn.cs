@@ -64,7 +64,7 @@ namespace Stubs
                     return (200, new JObject { ["Accounts"] = JArray.FromObject(Accounts.Values), ["Operations"] = JArray.FromObject(Operations) }.ToString());
                 }
             }
-            var request = (JObject)JObject.Parse(call.Body)["Request"];
+            var request = RequestOf(JObject.Parse(call.Body));
             string mti = (string)request["MessageTypeID"];
             string pc = (string)request["ProcessingCode"] ?? "000000";
             var answer = new JObject
@@ -80,6 +80,12 @@ namespace Stubs
                 answer["Message"] = Describe(code);
             }
             return (200, answer.ToString());
+        }
+
+        /// <summary>The card request in the body the switch posted (a host's message comes wrapped in its Request).</summary>
+        protected virtual JObject RequestOf(JObject body)
+        {
+            return (JObject)body["Request"];
         }
 
         private string Process(string mti, string pc, JObject request, JObject answer)

@@ -17,16 +17,24 @@ namespace Backend.Tests
         readonly JObject data = Api.Data();
         readonly Stubs.CardHostStandIn host = new Stubs.CardHostStandIn();
         readonly Stubs.SmtpStandIn smtp = new Stubs.SmtpStandIn();
+        readonly Stubs.NpsStandIn nps = new Stubs.NpsStandIn();
+        readonly Stubs.NpgStandIn npg = new Stubs.NpgStandIn();
 
         public CardFollowUp2Tests()
         {
             string hostUrl = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/cardhost";
             data["Host"].First(h => (int)h["HostID"] == 200)["URL"] = hostUrl;
             data["Merchant"].First(m => (int)m["MerchantRefId"] == 3)["NotifyURL"] = null;
+            data["ShadowBalance"] = JArray.FromObject(new[] { new ShadowBalance { Id = 500, MerchantRefId = 3, Balance = 100000, RunningDate = DateTime.Today } });
             data["ConfigurationParameter"].First(p => (int)p["Id"] == 322)["ParamValue"] = Stubs.StandIn.FreePort().ToString();
+            data["ConfigurationParameter"].First(p => (int)p["Id"] == 503)["ParamValue"] = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/nps";
+            data["ConfigurationParameter"].First(p => (int)p["Id"] == 504)["ParamValue"] = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/npg";
             host.UrlFrom(data);
             host.Start(hostUrl);
-            smtp.Start(smtp.UrlFrom(data));
+            foreach (var standIn in new Stubs.StandIn[] { smtp, nps, npg })
+            {
+                standIn.Start(standIn.UrlFrom(data));
+            }
             Api.Start(data);
             System.Net.WebRequest.Create(hostUrl);
             System.Net.ServicePointManager.FindServicePoint(new Uri(hostUrl));
@@ -36,6 +44,8 @@ namespace Backend.Tests
         {
             host.Stop();
             smtp.Stop();
+            nps.Stop();
+            npg.Stop();
         }
 
         static long Id(JObject response) => (long)response["SystemReference"];
@@ -87,6 +97,26 @@ namespace Backend.Tests
             Assert.Equal(500, status);
             Assert.Equal(MwServerConstants.InvalidTransactionMultiRefundAmount, (string)second["error"]);
             Assert.Single(host.Operations, o => o.Kind == "Refund");
+        }
+
+        /// <summary>A refund of the data file's sale (transaction 1, which NPS has settled) in pounds.</summary>
+        static object SaleRefund(decimal amount) => new
+        {
+            CurrentUserId = 200, SessionId = "session-200", Amount = amount, PAN = Card, DateExpiration = "2812",
+            Transaction = Stubs.Store.Table<Transaction>().Single(t => t.ID == 1)
+        };
+
+        [Fact]
+        public void RefundsThroughNPSAndNPGAreCreditedByTheSwitches()
+        {
+            var (_, viaNps) = Api.Post("RefundSaleNPS", SaleRefund(40m));
+            var (_, viaNpg) = Api.Post("RefundSaleNPG", SaleRefund(30m));
+
+            Assert.Equal(1, (int)viaNps["Success"]);
+            Assert.Equal(504000, nps.Accounts[Card].Balance);
+            Assert.Equal(1, (int)viaNpg["Success"]);
+            Assert.Equal(503000, npg.Accounts[Card].Balance);
+            Assert.Equal(new[] { 4000m, 3000m }, Stubs.Store.Table<Transaction>().Where(t => t.OriginalTxnId == 1).Select(t => t.Amount.Value));
         }
 
         [Fact]

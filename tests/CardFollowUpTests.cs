@@ -18,7 +18,9 @@ namespace Backend.Tests
         [Fact]
         public void NPSRefundOfAnUnsettledSaleIsStoredWithoutTheSwitch()
         {
-            Api.Start();
+            var data = Api.Data();
+            data["NPSSettlement"] = new Newtonsoft.Json.Linq.JArray();   // NPS has settled none of the bank's sales
+            Api.Start(data);
             Api.Post("BalanceManagement", new { MethodId = 1, TrxnAmount = 10000m, MerchantRefId = 3, TerminalId = "50000012", TransactionType = 1, CurrencyId = 818, BankId = 1 });
             var (_, res) = Api.Post("RefundSaleNPS", Refund(40m));
 
