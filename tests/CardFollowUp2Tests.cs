@@ -99,18 +99,11 @@ namespace Backend.Tests
             Assert.Single(host.Operations, o => o.Kind == "Refund");
         }
 
-        /// <summary>A refund of the data file's sale (transaction 1, which NPS has settled) in pounds.</summary>
-        static object SaleRefund(decimal amount) => new
-        {
-            CurrentUserId = 200, SessionId = "session-200", Amount = amount, PAN = Card, DateExpiration = "2812",
-            Transaction = Stubs.Store.Table<Transaction>().Single(t => t.ID == 1)
-        };
-
         [Fact]
         public void RefundsThroughNPSAndNPGAreCreditedByTheSwitches()
         {
-            var (_, viaNps) = Api.Post("RefundSaleNPS", SaleRefund(40m));
-            var (_, viaNpg) = Api.Post("RefundSaleNPG", SaleRefund(30m));
+            var (_, viaNps) = Api.Post("RefundSaleNPS", CardFollowUpTests.Refund(40m));   // of the data file's sale 1, which NPS has settled
+            var (_, viaNpg) = Api.Post("RefundSaleNPG", CardFollowUpTests.Refund(30m));
 
             Assert.Equal(1, (int)viaNps["Success"]);
             Assert.Equal(504000, nps.Accounts[Card].Balance);

@@ -9,7 +9,7 @@ namespace Backend.Tests
     {
         const string Card = "4111111111111111";
 
-        static object Refund(decimal amount) => new
+        internal static object Refund(decimal amount) => new
         {
             CurrentUserId = 200, SessionId = "session-200", Amount = amount, PAN = Card, DateExpiration = "2812",
             Transaction = Stubs.Store.Table<Transaction>().Single(t => t.ID == 1)
