@@ -2,9 +2,9 @@
 // data file's CardHostAccount table and answers the switch's card requests (CardHostReq as JSON) by message type and
 // processing code: approves a purchase the card covers and debits it, declines an unknown card (14), an expired
 // card (54) or insufficient funds (51), credits a refund (to the card of the purchase its reference names when the card
-// number comes masked), undoes a reversal or a void (220000 voids a refund or an
-// authorisation), holds a pre-authorisation until its completion or capture (0200/200300), and answers a settlement with the totals of the terminal's batch. A GET answers the
-// accounts and the operations it approved, for a run to read back.
+// number comes masked), undoes a reversal or a void (220000 voids a refund or an authorisation), holds a
+// pre-authorisation until its completion or capture (0200/200300), and answers a settlement with the totals of the
+// terminal's batch. A GET answers the accounts and the operations it approved, for a run to read back.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
