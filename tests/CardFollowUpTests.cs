@@ -9,7 +9,7 @@ namespace Backend.Tests
     {
         const string Card = "4111111111111111";
 
-        static object Refund(decimal amount) => new
+        internal static object Refund(decimal amount) => new
         {
             CurrentUserId = 200, SessionId = "session-200", Amount = amount, PAN = Card, DateExpiration = "2812",
             Transaction = Stubs.Store.Table<Transaction>().Single(t => t.ID == 1)
@@ -20,6 +20,7 @@ namespace Backend.Tests
         {
             var data = Api.Data();
             NotificationTests.Quiet(data);   // the Book Shop's user has a device to push to
+            data["NPSSettlement"] = new Newtonsoft.Json.Linq.JArray();   // NPS has settled none of the bank's sales
             Api.Start(data);
             Api.Post("BalanceManagement", new { MethodId = 1, TrxnAmount = 10000m, MerchantRefId = 3, TerminalId = "50000012", TransactionType = 1, CurrencyId = 818, BankId = 1 });
             var (_, res) = Api.Post("RefundSaleNPS", Refund(40m));

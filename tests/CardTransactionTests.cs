@@ -59,7 +59,7 @@ namespace Backend.Tests
             return PBL.Security.SecureHash.GenerateSecureHash(string.Join("&", fields.Select(f => f + "=" + (string)request[f])), key);
         }
 
-        static JObject Execute(JObject request)
+        internal static JObject Execute(JObject request)
         {
             var (status, body) = Api.Post("ExecuteTransaction", request);
             RunJobs();
