@@ -73,6 +73,7 @@ namespace Common.Message.IntegrationMessages.MeezaOneCard { }
 namespace Common.Message.IntegrationMessages.Mondex { }
 namespace Common.Message.IntegrationMessages.Motake { }
 namespace Common.Message.IntegrationMessages.Psf { }
+namespace Common.Message.IntegrationMessages.RENMETECCustomerAccounts { }
 namespace Common.Message.IntegrationMessages.Rubus { }
 namespace Common.Message.IntegrationMessages.Security { }
 namespace Common.Message.IntegrationMessages.Signon { }
@@ -113,6 +114,7 @@ namespace Framework.Core.Helpers.Tazweed { }
 namespace Framework.Core.LinkUpSource { }
 namespace Framework.Core.Security { }
 namespace Framework.Definitions.BaseService { }
+namespace Framework.Definitions.Communicators { }
 namespace Framework.Definitions.Entity { }
 namespace Framework.Definitions.Enum { }
 namespace Framework.Implementations.Audits { }
@@ -123,6 +125,7 @@ namespace Framework.Interface.Cube { }
 namespace Framework.Interface.IntegrationProcessor { }
 namespace Framework.Interface.Payment { }
 namespace Framework.Interfaces.AccountManagement { }
+namespace Framework.Interfaces.Adapters { }
 namespace Framework.Interfaces.Core { }
 namespace Framework.Interfaces.Repository { }
 namespace Framework.Library.BraroNiaTransaction { }

@@ -213,6 +213,7 @@ namespace Common.Constants
         {
             Sale,
             Refund,
+            BALANCE,
         }
     }
 
@@ -295,6 +296,7 @@ namespace Common.Constants
         MOMOPay = 11,
         AMS = 12,
         Phone = 13,
+        VirtualPOS = 14,
     }
 
     public enum MWActionCodes
@@ -370,6 +372,7 @@ namespace Common.Constants
     {
         MobileNumber,
         InitiatedTransactionId,
+        transactionId,
         ChannelId,
         Amount,
         MID,
@@ -380,6 +383,10 @@ namespace Common.Constants
         Pending = 1,
         AwaitingConfirmation = 2,
         Completed = 3,
+        Created = Pending,
+        Confirm = AwaitingConfirmation,
+        Notified = 4,
+        Canceled = 5,
     }
 
     public enum ReportedStates
@@ -413,6 +420,7 @@ namespace Common.Constants
         RefundRequest,
         SendRequestToPay,
         StartMerchantTransfer,
+        GetTransactionStatus,
     }
 
     public enum InvoiceCloudCommunicatorServices
@@ -422,6 +430,8 @@ namespace Common.Constants
         NotifyInvoiceEx,
         VoidInvoicePaymentEx,
         ConfirmPaymentOrder,
+        OrderDetailsInq,
+        OrderDetailsInqExternal,
     }
 
     public enum BraroniaTokenizationCommunicatorControllers

@@ -120,6 +120,8 @@ namespace Common.Constants
         USaepayMeezaQR,
         Velvovel,
         XML,
+        UPG_CheckTxnStatus,
+        CUBE,
     }
 
     public enum TxnTypeConstants

@@ -8,6 +8,7 @@ namespace Common.Constants
         ChannelId,
         APIKey,
         CBOSessionTokenAuthorization,
+        Terminal,
     }
 
     public enum PayLinkOrderSource

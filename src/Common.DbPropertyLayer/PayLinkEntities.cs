@@ -75,8 +75,8 @@ namespace Common.DbPropertyLayer
 
     public partial class QROrder
     {
-        public int MerchantRefId { get; set; }
-        public int TerminalNodeId { get; set; }
+        public int? MerchantRefId { get; set; }
+        public int? TerminalNodeId { get; set; }
         /// <summary>The terminal the request came from, when it is not the QR order's terminal.</summary>
         public int? ReqTerminalNodeId { get; set; }
         public string MerchantReference { get; set; }

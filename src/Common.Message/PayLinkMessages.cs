@@ -129,6 +129,8 @@ namespace Common.Message.IntegrationMessages.UPG
         public bool Tip { get; set; }
         public string Validity { get; set; }
         public int? MaxNumberOfPayment { get; set; }
+        public long TxnId { get; set; }
+        public long? SystemReference { get; set; }
     }
 
     public class ExternalUPGRequestBase : ExternalRequestBase
@@ -156,6 +158,28 @@ namespace Common.Message.IntegrationMessages.UPG
         public string TxnDate { get; set; }
         public string TxnId { get; set; }
         public string Validity { get; set; }
+        public bool IsPaid { get; set; }
+        public bool IsTahweelPaid { get; set; }
+        public bool IsMVisaPaid { get; set; }
+        public bool IsAlreadyPaid { get; set; }
+        public bool IsCancelled { get; set; }
+        public bool IsReachedMaxNumOfPayment { get; set; }
+        public int AmountTrxn { get; set; }
+        public long CubeTxnId { get; set; }
+        public DateTime? Date { get; set; }
+        public string ExternalTxnId { get; set; }
+        public string NetworkReference { get; set; }
+        public string PaidThrough { get; set; }
+        public string Payer { get; set; }
+        public string PayerName { get; set; }
+        public string Reference { get; set; }
+        public string Scheme { get; set; }
+        public string SystemTxnId { get; set; }
+    }
+
+    /// <summary>The UPG gateway's answer to a QR order's status.</summary>
+    public class UPGRes
+    {
     }
 }
 

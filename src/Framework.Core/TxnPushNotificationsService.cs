@@ -31,7 +31,7 @@ namespace Framework.Core
         {
             get
             {
-                return Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.PROD.ToString();
+                return Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Development.ToString();
             }
         }
 
@@ -42,7 +42,7 @@ namespace Framework.Core
             isNotificationSecureHashEnabled = SysConfigurationManager.GetConfParamBool(ConfParameterConstants.NotificationSecureHashEnabled);
             Merchant merchant = UPGAccountDataDBHelper.GetMerchantByUPGMerchantId(requestParameter.MerchantId);
             var transactionType = CacheManager.Instance.TransactionTypesList.FirstOrDefault(x => x.TransactionTypeId == (int)requestParameter.TxnType);
-            if (transactionType != null && (transactionType.IsRefund || transactionType.TransactionTypeId == (int)Common.Constants.TransactionTypesEnum.Void))
+            if (transactionType != null && (transactionType.IsRefund || transactionType.TransactionTypeId == (int)Common.Constants.TransactionTypeEnum.Void))
             {
                 responseParameter.Message = "Approved";
                 responseParameter.Success = true;
@@ -121,7 +121,7 @@ namespace Framework.Core
                                 MerchantId = transaction.MerchantId,
                                 TerminalNodeId = transaction.TerminalNodeId,
                                 TxnId = transaction.ID,
-                                TerminalId = transaction.TerminalId,
+                                TerminalId = transaction.TerminalId.GetValueOrDefault(),
                                 OriginalTxnId = transaction.OriginalTxnId,
                                 MerchantRefId = merchant.MerchantRefId,
                                 NotifySecretkey = merchant.NotifySecretKey,
@@ -202,7 +202,7 @@ namespace Framework.Core
                     PayerAccount = txnPushNotificationDto.PayerAccount,
                     PayerName = txnPushNotificationDto.PayerName,
                     ActionCode = txnPushNotificationDto.ActionCode,
-                    SID = txnPushNotificationDto.SID,
+                    SID = txnPushNotificationDto.SID?.ToString(),
                     Token = txnPushNotificationDto.Token,
                     Status = "Success",
                     OriginalTxnId = txnPushNotificationDto.OriginalTxnId == null ? string.Empty : txnPushNotificationDto.OriginalTxnId.Value.ToString()
@@ -370,7 +370,7 @@ namespace Framework.Core
                 transaction.CardHolderName = requestParameter.PayerName;
                 transaction.CardNo = requestParameter.PayerAccount;
                 transaction.URN = requestParameter.MerchantReference;
-                var hostCofig = MWServer.Instance.HostsFactory.HostsList.Where(x => x.MessageFormat == (int)MessageFormatsEnum.CUBE).OrderBy(x => x.HostRefId).FirstOrDefault();
+                var hostCofig = MWServer.Instance.HostsFactory.HostsList.Where(x => x.MessageFormat == MessageFormat.CUBE).OrderBy(x => x.HostRefId).FirstOrDefault();
                 if (requestParameter.PaidThrough == "Card" && hostCofig != null)
                 {
                     transaction.HostRefId = hostCofig.HostRefId;
@@ -408,7 +408,7 @@ namespace Framework.Core
                     TransactionId = transaction.ID,
                     Amount = txnTip,
                     Date = DateTime.Now,
-                    FeeType = (int)FeeTypeEnum.Tip,  
+                    FeeType = (int)TransactionFeeType.Tip,  
                 };
                 TransactionFeeDBHelper.SaveTransactionFee(tip);
             }
@@ -486,7 +486,7 @@ namespace Framework.Core
                  && confirmPaymentOrderExternalRes.OrderStatus != (int)OrderStatus.Confirm
                   && confirmPaymentOrderExternalRes.OrderStatus != (int)OrderStatus.Notified)
             {
-                throw new PBLBusinessException(GetErrorMessage((int)ErrorMessagesEnum.CannotConfirmOrder));
+                throw new PBLBusinessException(GetErrorMessage(ErrorMessagesEnum.CannotConfirmOrder));
             }
             return confirmPaymentOrderExternalRes;
         }

@@ -8,7 +8,7 @@ using Common.Message.CubeMessages;
 using Common.Message.CubeMessages.PayLink;
 using Common.Message.IntegrationMessages;
 using Common.Message.IntegrationMessages.RENMETECCustomerAccounts;
-using Common.Message.IntegrationMessages.RENMETECTouchPoints;
+using Common.Message.IntegrationMessages.ADCBTouchPoints;
 using Framework.Definitions.BaseService;
 using Framework.Definitions.Communicators;
 using Framework.Interfaces.Adapters;
@@ -74,7 +74,7 @@ namespace Framework.Core
                 throw new SystemException(MwServerConstants.HostNotExist);
             }
 
-            if (hostConfiguration.MessageFormat != Common.Constants.MessageFormat.TO_RENMETEC_TouchPoints)
+            if (hostConfiguration.MessageFormat != Common.Constants.MessageFormat.ADCBTouchPoint)
             {
                 throw new PBLSystemException(MwServerConstants.InValidHostForPoint);
             }
@@ -98,11 +98,11 @@ namespace Framework.Core
             msgAdapter.MerchantChannel = merchantChannel;
             SharedReq adaptData = new SharedReq() { merchantId = hostConfiguration.TPMerchantId, merchantName = hostConfiguration.TPMerchantName, subMerchantId = subMerchantId, subMerchantName = subMerchantName };
             msgAdapter.AdditionalData = adaptData;
-            msgAdapter.TransactionTypeId = (int)RENMETECTouchPointConstants.TrasnactionType.BALANCE;
+            msgAdapter.TransactionTypeId = (int)ADCBTouchPointConstants.TrasnactionType.BALANCE;
             msgAdapter.StoreId = hostConfiguration.TPEncryptionKey;
             var externalReq = msgAdapter.ConvertToExternalRequest(new ExecuteTransactionReq() { PAN = requestParameter.PAN, DateExpiration = requestParameter.DateExpiration, CardHolderName = requestParameter.CardHolderName }, hostConfiguration.MessageFormat);
             ExternalRequest = externalReq.ToString();
-            PBL.HostsCommunicatorEngine.RENMETECTouchPointsConfigurations configurations = new PBL.HostsCommunicatorEngine.RENMETECTouchPointsConfigurations() { RENMETECTouchPointsTransactionType = RENMETECTouchPointConstants.TrasnactionType.BALANCE };
+            PBL.HostsCommunicatorEngine.ADCBTouchPointsConfigurations configurations = new PBL.HostsCommunicatorEngine.ADCBTouchPointsConfigurations() { ADCBTouchPointsTransactionType = ADCBTouchPointConstants.TrasnactionType.BALANCE };
             configurations.IsWebRequest = true;
             configurations.SubMerchantId = subMerchantId;
             configurations.SubMerchantName = subMerchantName;

@@ -27,5 +27,10 @@ namespace PBL.DBHelper
         {
             return Stubs.Store.Save(order);
         }
+
+        public static mVisaOrder GetmVisaOrder(long id)
+        {
+            return Stubs.Store.Table<mVisaOrder>().FirstOrDefault(o => o.Id == id);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Common.Message.IntegrationMessages;
+using Common.Message.IntegrationMessages.UPG;
 
 namespace PBL.HostsCommunicatorEngine
 {
@@ -37,6 +38,12 @@ namespace PBL.HostsCommunicatorEngine
                 ListExceptionLogs.Add(ex);
                 return null;
             }
+        }
+
+        /// <summary>Sends a request to the UPG gateway, which answers in its own form.</summary>
+        public ExternalUPGResponseBase SendMessage(ExternalUPGRequestBase request)
+        {
+            return (ExternalUPGResponseBase)SendMessage(request, null);
         }
     }
 

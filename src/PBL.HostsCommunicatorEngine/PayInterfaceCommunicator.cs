@@ -5,6 +5,7 @@ namespace PBL.HostsCommunicatorEngine
     public enum PayInterfaceCommunicatorServices
     {
         CheckStatus,
+        CUBEGetCommunicationLog,
     }
 
     /// <summary>Talks to the payment interface (the pages that wait for a payment) at its URL (configuration

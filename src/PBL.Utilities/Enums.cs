@@ -19,5 +19,8 @@ namespace PBL.Utilities
         BraroNiaVoucher = 34,
         BraroNiaVoucherAutoCancellation = 35,
         VoucherRefund = 36,
+        CashIn = 37,
+        P2P = 38,
+        ExtBankTransfer = 39,
     }
 }

@@ -1,0 +1,45 @@
+namespace Common.Message.IntegrationMessages.PWMS
+{
+    /// <summary>A merchant transfer's status asked of the wallet switch.</summary>
+    public class GetTransactionStatusReq
+    {
+        public long TxnId { get; set; }
+        public int ChannelId { get; set; }
+        public string SecureHash { get; set; }
+    }
+
+    public class GetTransactionStatusRes
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        /// <summary>1 when paid.</summary>
+        public int TxnStatus { get; set; }
+        public string ExternalTxnId { get; set; }
+        public string SenderName { get; set; }
+        public string SenderNumber { get; set; }
+        public string SenderScheme { get; set; }
+    }
+}
+
+namespace Common.Message.IntegrationMessages.ADCBTouchPoints
+{
+    /// <summary>The TouchPoints host's answer: its JSON as it came.</summary>
+    public class SharedRes<T> : ExternalResponseBase
+    {
+        public string ResponseStr { get; set; }
+    }
+
+    /// <summary>A card's points balance as the TouchPoints host answers it.</summary>
+    public class BalanceRes
+    {
+        public string success { get; set; }
+        public BalanceDetails response { get; set; }
+    }
+
+    public class BalanceDetails
+    {
+        public string totalTouchPoints { get; set; }
+        public string equivalentAmount { get; set; }
+        public string errorDesc { get; set; }
+    }
+}
