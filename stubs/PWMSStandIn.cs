@@ -1,6 +1,7 @@
 // Stand-in for PWMS, the mobile wallet switch: opens a merchant transfer for each QR order it is sent (after checking
 // the order's secure hash with the channel's secret key), keeps it with its status, and answers the EMV QR payload
-// that a wallet pays it by.
+// that a wallet pays it by. A wallet's payment (action Pay: the transfer, the payer's number, name and scheme) marks the
+// transfer paid; a status inquiry (GetTransactionStatus, signed like the order) answers from the transfer it holds.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,6 +24,10 @@ namespace Stubs
             public string OrderId { get; set; }
             public string ISOQR { get; set; }
             public string Status { get; set; }
+            public string ExternalTxnId { get; set; }
+            public string SenderNumber { get; set; }
+            public string SenderName { get; set; }
+            public string SenderScheme { get; set; }
         }
 
         private string secretKey;
@@ -42,11 +47,64 @@ namespace Stubs
         protected override (int Status, string Body) Handle(Call call)
         {
             var request = JObject.Parse(call.Body);
-            if (!call.Path.EndsWith("/StartMerchantTransfer"))
+            switch (call.Path.Substring(call.Path.LastIndexOf('/') + 1))
             {
-                return (404, new JObject { ["Success"] = false, ["Message"] = "Unknown action." }.ToString());
+                case "StartMerchantTransfer":
+                    return (200, StartMerchantTransfer(request, call.Headers.TryGetValue("Accept-Language", out string lang) ? lang : "en-US").ToString());
+                case "GetTransactionStatus":
+                    return (200, GetTransactionStatus(request).ToString());
+                case "Pay":
+                    return (200, Pay(request).ToString());
+                default:
+                    return (404, new JObject { ["Success"] = false, ["Message"] = "Unknown action." }.ToString());
             }
-            return (200, StartMerchantTransfer(request, call.Headers.TryGetValue("Accept-Language", out string lang) ? lang : "en-US").ToString());
+        }
+
+        private MerchantTransfer Find(JToken txnId)
+        {
+            lock (Transfers)
+            {
+                return Transfers.FirstOrDefault(t => t.TxnId == (long)txnId);
+            }
+        }
+
+        private JObject GetTransactionStatus(JObject request)
+        {
+            if (!string.Equals(Hash("ChannelId=" + request["ChannelId"] + "&transactionId=" + request["TxnId"], secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            {
+                return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
+            }
+            var transfer = Find(request["TxnId"]);
+            if (transfer == null)
+            {
+                return new JObject { ["Success"] = false, ["Message"] = "Transaction not found." };
+            }
+            return new JObject
+            {
+                ["Success"] = true,
+                ["Message"] = transfer.Status,
+                ["TxnStatus"] = transfer.Status == "Paid" ? 1 : 0,
+                ["ExternalTxnId"] = transfer.ExternalTxnId,
+                ["SenderNumber"] = transfer.SenderNumber,
+                ["SenderName"] = transfer.SenderName,
+                ["SenderScheme"] = transfer.SenderScheme
+            };
+        }
+
+        /// <summary>A wallet pays a pending transfer.</summary>
+        private JObject Pay(JObject request)
+        {
+            var transfer = Find(request["TxnId"]);
+            if (transfer == null || transfer.Status != "Pending")
+            {
+                return new JObject { ["Success"] = false, ["Message"] = "No pending transfer." };
+            }
+            transfer.Status = "Paid";
+            transfer.ExternalTxnId = "PW" + transfer.TxnId.ToString("D10");
+            transfer.SenderNumber = (string)request["SenderNumber"];
+            transfer.SenderName = (string)request["SenderName"];
+            transfer.SenderScheme = (string)request["SenderScheme"];
+            return new JObject { ["Success"] = true, ["ExternalTxnId"] = transfer.ExternalTxnId };
         }
 
         private JObject StartMerchantTransfer(JObject request, string language)

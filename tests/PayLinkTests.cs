@@ -26,13 +26,57 @@ namespace Backend.Tests
         /// <summary>A QR request of the Nile Cafe's digital-QR terminal; signed with the merchant's secure key when asked.</summary>
         static JObject QRRequest(bool signed)
         {
-            string now = DateTime.Now.ToString("yyyyMMddHHmmssffffff");
-            var request = new JObject { ["MerchantId"] = "1000401", ["TerminalId"] = "50000401", ["DateTimeLocalTrxn"] = now, ["Amount"] = 45.5m, ["Currency"] = "818", ["TahweelQR"] = true };
-            if (signed)
-            {
-                request["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("DateTimeLocalTrxn=" + now + "&MerchantId=1000401&TerminalId=50000401", "nile-cafe-secure-key");
-            }
+            var request = new JObject { ["Amount"] = 45.5m, ["Currency"] = "818", ["TahweelQR"] = true };
+            return signed ? Signed(request) : Cafe(request);
+        }
+
+        /// <summary>The request from the Nile Cafe's digital-QR terminal at a time of its own.</summary>
+        static JObject Cafe(JObject request)
+        {
+            System.Threading.Thread.Sleep(1);
+            request["MerchantId"] = "1000401";
+            request["TerminalId"] = "50000401";
+            request["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff");
             return request;
+        }
+
+        /// <summary>The request signed with the Nile Cafe's secure key.</summary>
+        static JObject Signed(JObject request)
+        {
+            Cafe(request)["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("DateTimeLocalTrxn=" + request["DateTimeLocalTrxn"] + "&MerchantId=1000401&TerminalId=50000401", "nile-cafe-secure-key");
+            return request;
+        }
+
+        /// <summary>A QR generated for 45.50 at the cafe; its QR order's id.</summary>
+        static long GenerateQR()
+        {
+            var (status, res) = Api.Post("GenerateQRService", QRRequest(true));
+            Assert.True((bool)res["Success"], (string)res["Message"]);
+            return (long)res["TxnId"];
+        }
+
+        [Fact]
+        public void QRStatusIsPendingAtPWMSThenPaidOnceAWalletPaysIt()
+        {
+            var pwms = StartWithPWMS();
+            try
+            {
+                long order = GenerateQR();
+                var (_, pending) = Api.Post("CheckTxnStatusService", Signed(new JObject { ["TxnId"] = order }));
+                Assert.True((bool)pending["Success"], (string)pending["Message"]);
+                Assert.False((bool)pending["IsPaid"]);
+                Assert.Equal("Pending", (string)pending["Message"]);
+
+                new System.Net.WebClient().UploadString(pwms.Url + "Pay", new JObject { ["TxnId"] = pwms.Transfers.Single().TxnId, ["SenderNumber"] = "201000000401", ["SenderName"] = "Mona", ["SenderScheme"] = "Tahweel" }.ToString());
+                var (_, paid) = Api.Post("CheckTxnStatusService", Signed(new JObject { ["TxnId"] = order }));
+                Assert.True((bool)paid["IsPaid"] && (bool)paid["IsTahweelPaid"]);
+                Assert.Equal("PWTAHWEELQR", (string)paid["PaidThrough"]);
+                Assert.Equal("201000000401", (string)paid["Payer"]);
+            }
+            finally
+            {
+                pwms.Stop();
+            }
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace Framework.Core
         {
             get
             {
-                return Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.Development.ToString();
+                return Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == EnvironmentName.PROD.ToString();
             }
         }
 
