@@ -39,6 +39,9 @@ namespace Backend.Tests
             Assert.Equal(0, monitor.FailedCount() + monitor.ScheduledCount());   // a failing job is scheduled for a retry
         }
 
+        /// <summary>The Authorization header of the requests posted, if any.</summary>
+        public static string Authorization;
+
         public static (int Status, JObject Body) Post(string operation, object body, string acceptLanguage = null)
         {
             var output = new StringWriter();
@@ -80,6 +83,7 @@ namespace Backend.Tests
                     case HeaderContentLength: return body.Length.ToString();
                     case HeaderContentType: return "application/json";
                     case HeaderAcceptLanguage: return acceptLanguage;
+                    case HeaderAuthorization: return Authorization;
                     default: return base.GetKnownRequestHeader(index);
                 }
             }

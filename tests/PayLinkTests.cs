@@ -10,9 +10,9 @@ namespace Backend.Tests
     public class PayLinkTests
     {
         /// <summary>The data file with the wallet switch's stand-in started on a free port.</summary>
-        static PWMSStandIn StartWithPWMS()
+        static PWMSStandIn StartWithPWMS(JObject data = null)
         {
-            var data = Api.Data();
+            data = data ?? Api.Data();
             data["ConfigurationParameter"].First(p => (string)p["ParamName"] == "PWMSServiceUrl")["ParamValue"] = "http://127.0.0.1:" + StandIn.FreePort() + "/";
             var pwms = new PWMSStandIn();
             pwms.Start(pwms.UrlFrom(data));
@@ -58,7 +58,9 @@ namespace Backend.Tests
         [Fact]
         public void QRStatusIsPendingAtPWMSThenPaidOnceAWalletPaysIt()
         {
-            var pwms = StartWithPWMS();
+            var data = Api.Data();
+            var invoiceCloud = StartInvoiceCloud(data, false);
+            var pwms = StartWithPWMS(data);
             try
             {
                 long order = GenerateQR();
@@ -75,6 +77,7 @@ namespace Backend.Tests
             }
             finally
             {
+                invoiceCloud.Stop();
                 pwms.Stop();
             }
         }
@@ -100,6 +103,73 @@ namespace Backend.Tests
             {
                 pwms.Stop();
             }
+        }
+
+        [Fact]
+        public void ABackOfficeSessionTokenSignsWithTheUsersKey()
+        {
+            var pwms = StartWithPWMS();
+            Api.Authorization = "nile-cafe-session-7f3a";
+            try
+            {
+                var request = Cafe(new JObject { ["Amount"] = 12m, ["Currency"] = "818", ["TahweelQR"] = true });
+                request["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("DateTimeLocalTrxn=" + request["DateTimeLocalTrxn"] + "&MerchantId=1000401&TerminalId=50000401", "nile-cafe-user-key");
+                var (status, res) = Api.Post("GenerateQRService", request);
+
+                Assert.True((bool)res["Success"], (string)res["Message"]);
+                Assert.Equal("12.00", Parser.ComposeQrData((string)res["ISOQR"]).TransactionAmount);
+                var (refused, _) = Api.Post("GenerateQRService", QRRequest(true));   // the merchant's key is not the session's
+                Assert.Equal(401, refused);
+            }
+            finally
+            {
+                Api.Authorization = null;
+                pwms.Stop();
+            }
+        }
+
+        /// <summary>The data with InvoiceCloud's stand-in started on a free port, and a Benefit payment of its order 600.</summary>
+        static InvoiceCloudStandIn StartInvoiceCloud(JObject data, bool start = true)
+        {
+            data["ConfigurationParameter"].First(p => (int)p["Id"] == 600)["ParamValue"] = "http://127.0.0.1:" + StandIn.FreePort() + "/";
+            ((JArray)data["Transaction"]).Add(new JObject { ["ID"] = 600, ["Date"] = "2026-12-10T10:30:00", ["Amount"] = 2500, ["MerchantId"] = 1000401, ["MerchantRefId"] = 401,
+                ["TerminalId"] = 50000401, ["TerminalNodeId"] = 401, ["CurrencyId"] = 818, ["ResponseCode"] = 0, ["ExtraInformation"] = "BNF-600", ["OrderId"] = "600" });
+            var invoiceCloud = new InvoiceCloudStandIn();
+            invoiceCloud.Start(invoiceCloud.UrlFrom(data));
+            if (start)
+            {
+                Api.Start(data);
+            }
+            return invoiceCloud;
+        }
+
+        [Fact]
+        public void BenefitPaymentStatusWithThePayerFromInvoiceCloud()
+        {
+            var invoiceCloud = StartInvoiceCloud(Api.Data());
+            try
+            {
+                var (_, res) = Api.Post("CheckBenefitTxnStatusService", Signed(new JObject { ["ExtraInfo"] = "BNF-600" }));
+
+                Assert.True((bool)res["Success"], (string)res["Message"]);
+                Assert.True((bool)res["IsPaid"]);
+                Assert.Equal(600, (long)res["SystemReference"]);
+                Assert.Equal("Karim Adel", (string)res["PayerName"]);
+            }
+            finally
+            {
+                invoiceCloud.Stop();
+            }
+        }
+
+        [Fact]
+        public void ArabicRequestIsAnsweredInArabic()
+        {
+            Api.Start();
+            var (_, res) = Api.Post("CheckBenefitTxnStatusService", Signed(new JObject { ["ExtraInfo"] = "not-a-reference" }), "ar");
+
+            Assert.False((bool)res["Success"]);
+            Assert.EndsWith("حدث خطأ ما. يرجى المحاولة مرة أخرى.", (string)res["Message"]);
         }
 
         [Fact]
