@@ -106,6 +106,39 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void PaymentNotificationStoresTheTransactionAndNotifiesTheMerchant()
+        {
+            var data = Api.Data();
+            var notify = new MerchantNotifyReceiver();
+            notify.Start((string)(data["Merchant"].First(m => (int)m["MerchantRefId"] == 401)["NotifyURL"] = "http://127.0.0.1:" + StandIn.FreePort() + "/notify"));
+            var invoiceCloud = StartInvoiceCloud(data, false);
+            var pwms = StartWithPWMS(data);
+            try
+            {
+                long order = GenerateQR();
+                string paid = (string)JObject.Parse(new System.Net.WebClient().UploadString(pwms.Url + "Pay", new JObject { ["TxnId"] = 1, ["SenderName"] = "Mona" }.ToString()))["ExternalTxnId"];
+                var notification = new JObject { ["MerchantId"] = "7000401", ["TerminalId"] = "50000401", ["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), ["Amount"] = "4550", ["Tip"] = "0",
+                    ["Currency"] = "818", ["TxnType"] = 1, ["PaidThrough"] = "Tahweel", ["MerchantReference"] = order.ToString(), ["NetworkReference"] = paid, ["ActionCode"] = "0", ["PayerName"] = "Mona" };
+                notification["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("Amount=4550&Currency=818&DateTimeLocalTrxn=" + notification["DateTimeLocalTrxn"] + "&MerchantId=7000401&TerminalId=50000401", "nile-cafe-upg-key");
+                var (_, res) = Api.Post("TxnPushNotificationsService", notification);
+                Api.RunJobs();
+
+                Assert.True((bool)res["Success"], (string)res["Message"]);
+                var stored = Stubs.Store.Table<Common.DbPropertyLayer.Transaction>().Single(t => t.ExternalReceiptNo == paid);
+                Assert.Equal(stored.ID, Stubs.Store.Table<Common.DbPropertyLayer.QROrder>().Single(q => q.Id == order).TransactionId);
+                Assert.Equal(stored.ID.ToString(), (string)JObject.Parse(notify.Received.Single().Body)["SystemReference"]);
+                var (_, status) = Api.Post("CheckTxnStatusService", Signed(new JObject { ["TxnId"] = order }));
+                Assert.Equal(stored.ID, (long)status["CubeTxnId"]);
+            }
+            finally
+            {
+                notify.Stop();
+                invoiceCloud.Stop();
+                pwms.Stop();
+            }
+        }
+
+        [Fact]
         public void ABackOfficeSessionTokenSignsWithTheUsersKey()
         {
             var pwms = StartWithPWMS();

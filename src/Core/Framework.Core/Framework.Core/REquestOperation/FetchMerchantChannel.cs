@@ -27,7 +27,7 @@ namespace Framework.Core
                 Merchant = MerchantDBHelper.GetMerchantByMerchantId(requestParameter.MerchantId.Value, false);
             }
 
-            if (Merchant != null && Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == Common.Constants.EnvironmentName.Development.ToString())
+            if (Merchant != null && Common.Constants.Resources.PBL_App_GlobalResources.EnvironmentName == Common.Constants.EnvironmentName.PROD.ToString())
             {
                 BankConfiguration bankConfiguration = Framework.Manager.CacheManager.Instance.GetBankConfiguration((Merchant.BankId ?? 0L));
                 if (bankConfiguration != null && bankConfiguration.IsPayShield)
