@@ -1,7 +1,8 @@
 // Stand-in for PWMS, the mobile wallet switch: opens a merchant transfer for each QR order it is sent (after checking
 // the order's secure hash with the channel's secret key), keeps it with its status, and answers the EMV QR payload
 // that a wallet pays it by. A wallet's payment (action Pay: the transfer, the payer's number, name and scheme) marks the
-// transfer paid; a status inquiry (GetTransactionStatus, signed like the order) answers from the transfer it holds.
+// transfer paid; a status inquiry (GetTransactionStatus, signed like the order) answers from the transfer it holds; a
+// refund (RefundRequest, signed like the order) pays a paid transfer's amount, or less, back to its payer.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,6 +29,7 @@ namespace Stubs
             public string SenderNumber { get; set; }
             public string SenderName { get; set; }
             public string SenderScheme { get; set; }
+            public decimal Refunded { get; set; }
         }
 
         private string secretKey;
@@ -55,6 +57,8 @@ namespace Stubs
                     return (200, GetTransactionStatus(request).ToString());
                 case "Pay":
                     return (200, Pay(request).ToString());
+                case "RefundRequest":
+                    return (200, Refund(request, call.Headers.TryGetValue("Accept-Language", out string language) ? new CultureInfo(language) : CultureInfo.InvariantCulture).ToString());
                 default:
                     return (404, new JObject { ["Success"] = false, ["Message"] = "Unknown action." }.ToString());
             }
@@ -89,6 +93,39 @@ namespace Stubs
                 ["SenderName"] = transfer.SenderName,
                 ["SenderScheme"] = transfer.SenderScheme
             };
+        }
+
+        private JObject Refund(JObject request, CultureInfo culture)
+        {
+            decimal amount = (decimal)request["Amount"];
+            string data = "Amount=" + amount.ToString("N2", culture) + "&ChannelId=" + request["ChannelId"] + "&MID=" + request["MID"];
+            if (!string.Equals(Hash(data, secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            {
+                return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
+            }
+            lock (Transfers)
+            {
+                var transfer = Transfers.FirstOrDefault(t => t.ExternalTxnId != null && t.ExternalTxnId == (string)request["TahweelTxnId"] && t.MID == (string)request["MID"]);
+                if (transfer == null || transfer.Status == "Pending")
+                {
+                    return new JObject { ["Success"] = false, ["Message"] = "No paid transfer to refund." };
+                }
+                if (amount <= 0 || transfer.Refunded + amount > transfer.Amount)
+                {
+                    return new JObject { ["Success"] = false, ["Message"] = "The refund is more than the transfer." };
+                }
+                transfer.Refunded += amount;
+                transfer.Status = transfer.Refunded == transfer.Amount ? "Refunded" : "PartiallyRefunded";
+                return new JObject
+                {
+                    ["Success"] = true,
+                    ["ExternalTxnId"] = "PWR" + transfer.TxnId.ToString("D10") + "-" + transfer.Refunded.ToString("0.00", CultureInfo.InvariantCulture),
+                    ["ReceiverName"] = transfer.SenderName,
+                    ["ReceiverAccountNumber"] = transfer.SenderNumber,
+                    ["ReceiverScheme"] = transfer.SenderScheme,
+                    ["TxnDate"] = DateTime.Now.ToString("yyMMddHHmmss")
+                };
+            }
         }
 
         /// <summary>A wallet pays a pending transfer.</summary>

@@ -105,37 +105,80 @@ namespace Backend.Tests
             }
         }
 
+        /// <summary>A QR generated at the cafe, paid by a wallet at PWMS, and the payment's notification from UPG posted; the
+        /// merchant's notify URL, InvoiceCloud and PWMS on stand-ins of the test.</summary>
+        class PaidQR : IDisposable
+        {
+            public readonly MerchantNotifyReceiver Notify = new MerchantNotifyReceiver();
+            public readonly InvoiceCloudStandIn InvoiceCloud;
+            public readonly PWMSStandIn PWMS;
+            public readonly long Order;
+            public readonly string NetworkReference;
+            public readonly JObject Response;
+
+            public PaidQR()
+            {
+                var data = Api.Data();
+                Notify.Start((string)(data["Merchant"].First(m => (int)m["MerchantRefId"] == 401)["NotifyURL"] = "http://127.0.0.1:" + StandIn.FreePort() + "/notify"));
+                InvoiceCloud = StartInvoiceCloud(data, false);
+                PWMS = StartWithPWMS(data);
+                Order = GenerateQR();
+                NetworkReference = (string)JObject.Parse(new System.Net.WebClient().UploadString(PWMS.Url + "Pay", new JObject { ["TxnId"] = 1, ["SenderName"] = "Mona", ["SenderNumber"] = "201000000401" }.ToString()))["ExternalTxnId"];
+                var notification = new JObject { ["MerchantId"] = "7000401", ["TerminalId"] = "50000401", ["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), ["Amount"] = "4550", ["Tip"] = "0",
+                    ["Currency"] = "818", ["TxnType"] = 1, ["PaidThrough"] = "Tahweel", ["MerchantReference"] = Order.ToString(), ["NetworkReference"] = NetworkReference, ["ActionCode"] = "0", ["PayerName"] = "Mona" };
+                notification["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("Amount=4550&Currency=818&DateTimeLocalTrxn=" + notification["DateTimeLocalTrxn"] + "&MerchantId=7000401&TerminalId=50000401", "nile-cafe-upg-key");
+                Response = Api.Post("TxnPushNotificationsService", notification).Body;
+                Api.RunJobs();
+            }
+
+            public Common.DbPropertyLayer.Transaction Stored => Stubs.Store.Table<Common.DbPropertyLayer.Transaction>().Single(t => t.ExternalReceiptNo == NetworkReference);
+
+            public void Dispose()
+            {
+                Notify.Stop();
+                InvoiceCloud.Stop();
+                PWMS.Stop();
+            }
+        }
+
         [Fact]
         public void PaymentNotificationStoresTheTransactionAndNotifiesTheMerchant()
         {
-            var data = Api.Data();
-            var notify = new MerchantNotifyReceiver();
-            notify.Start((string)(data["Merchant"].First(m => (int)m["MerchantRefId"] == 401)["NotifyURL"] = "http://127.0.0.1:" + StandIn.FreePort() + "/notify"));
-            var invoiceCloud = StartInvoiceCloud(data, false);
-            var pwms = StartWithPWMS(data);
-            try
+            using (var qr = new PaidQR())
             {
-                long order = GenerateQR();
-                string paid = (string)JObject.Parse(new System.Net.WebClient().UploadString(pwms.Url + "Pay", new JObject { ["TxnId"] = 1, ["SenderName"] = "Mona" }.ToString()))["ExternalTxnId"];
-                var notification = new JObject { ["MerchantId"] = "7000401", ["TerminalId"] = "50000401", ["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), ["Amount"] = "4550", ["Tip"] = "0",
-                    ["Currency"] = "818", ["TxnType"] = 1, ["PaidThrough"] = "Tahweel", ["MerchantReference"] = order.ToString(), ["NetworkReference"] = paid, ["ActionCode"] = "0", ["PayerName"] = "Mona" };
-                notification["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("Amount=4550&Currency=818&DateTimeLocalTrxn=" + notification["DateTimeLocalTrxn"] + "&MerchantId=7000401&TerminalId=50000401", "nile-cafe-upg-key");
-                var (_, res) = Api.Post("TxnPushNotificationsService", notification);
-                Api.RunJobs();
+                Assert.True((bool)qr.Response["Success"], (string)qr.Response["Message"]);
+                Assert.Equal(qr.Stored.ID, Stubs.Store.Table<Common.DbPropertyLayer.QROrder>().Single(q => q.Id == qr.Order).TransactionId);
+                Assert.Equal(qr.Stored.ID.ToString(), (string)JObject.Parse(qr.Notify.Received.Single().Body)["SystemReference"]);
+                var (_, status) = Api.Post("CheckTxnStatusService", Signed(new JObject { ["TxnId"] = qr.Order }));
+                Assert.Equal(qr.Stored.ID, (long)status["CubeTxnId"]);
+            }
+        }
 
-                Assert.True((bool)res["Success"], (string)res["Message"]);
-                var stored = Stubs.Store.Table<Common.DbPropertyLayer.Transaction>().Single(t => t.ExternalReceiptNo == paid);
-                Assert.Equal(stored.ID, Stubs.Store.Table<Common.DbPropertyLayer.QROrder>().Single(q => q.Id == order).TransactionId);
-                Assert.Equal(stored.ID.ToString(), (string)JObject.Parse(notify.Received.Single().Body)["SystemReference"]);
-                var (_, status) = Api.Post("CheckTxnStatusService", Signed(new JObject { ["TxnId"] = order }));
-                Assert.Equal(stored.ID, (long)status["CubeTxnId"]);
-            }
-            finally
+        [Fact]
+        public void PaidQRIsRefundedAtPWMS()
+        {
+            using (var qr = new PaidQR())
             {
-                notify.Stop();
-                invoiceCloud.Stop();
-                pwms.Stop();
+                var merchant = PBL.DBHelper.MerchantDBHelper.GetMerchantByMerchantId(1000401, false);
+                var channel = new Framework.Core.FetchMerchantChannel().ExecuteOperation(new Common.Message.Framework.core.FetchMerchantChannelReq { Merchant = merchant });
+                var refund = new Common.Message.Framework.core.PWMSRefundRes();
+                new Framework.Core.PWMSRefundBase().ExecuteOperation(new Common.Message.Framework.core.PWMSRefundReq { CurrentMerchant = merchant, MerchantChannel = channel, Txn = qr.Stored, Amount = 20m, RefundReason = "One item returned" }, refund);
+
+                Assert.Equal(Framework.Definitions.SuccessEnum.Success, refund.Success);
+                Assert.Equal("Mona", refund.ReceiverName);
+                Assert.Equal(20m, qr.PWMS.Transfers.Single().Refunded);
             }
+        }
+
+        [Fact]
+        public void CafesDigitalQRTerminalIsActive()
+        {
+            Api.Start();
+            var merchant = Stubs.Store.Table<Common.DbPropertyLayer.Merchant>().Single(m => m.MerchantRefId == 401);
+            var terminal = Stubs.Store.Table<Common.DbPropertyLayer.Terminal>().Single(t => t.NodeId == 401);
+            var (_, res) = Api.Post("CheckActivityMerchantAndTerminal", new { CurrentMerchant = merchant, CurrentTerminal = terminal, CheckForChannel = "POS" });
+
+            Assert.True((bool)res["IsValid"]);
         }
 
         [Fact]
