@@ -17,10 +17,15 @@ namespace Backend.Tests
             var pwms = new PWMSStandIn();
             pwms.Start(pwms.UrlFrom(data));
             Api.Start(data);
-            // Mono's web requests read their configuration once: read it outside a test's HttpContext, whose worker
-            // request can't map the configuration's path.
-            try { new System.Net.WebClient().UploadString(pwms.Url, "{}"); } catch (System.Net.WebException) { }
+            Warm(pwms.Url);
             return pwms;
+        }
+
+        /// <summary>Mono's web requests read their configuration once: read it outside a test's HttpContext, whose worker
+        /// request can't map the configuration's path.</summary>
+        static void Warm(string url)
+        {
+            try { new System.Net.WebClient().UploadString(url, "{}"); } catch (System.Net.WebException) { }
         }
 
         /// <summary>A QR request of the Nile Cafe's digital-QR terminal; signed with the merchant's secure key when asked.</summary>
@@ -167,6 +172,31 @@ namespace Backend.Tests
                 Assert.Equal(Framework.Definitions.SuccessEnum.Success, refund.Success);
                 Assert.Equal("Mona", refund.ReceiverName);
                 Assert.Equal(20m, qr.PWMS.Transfers.Single().Refunded);
+            }
+        }
+
+        [Fact]
+        public void CardsPointsBalanceFromTheTouchPointsHost()
+        {
+            var data = Api.Data();
+            var host = data["Host"].First(h => (int)h["HostID"] == 600);
+            var touchPoints = new TouchPointsStandIn();
+            touchPoints.Start((string)(host["URL"] = "http://127.0.0.1:" + StandIn.FreePort() + "/"));
+            touchPoints.UrlFrom(data);
+            Api.Start(data);
+            Warm(touchPoints.Url);
+            try
+            {
+                var (_, res) = Api.Post("CheckCardBalanceForPointService", Signed(new JObject { ["PAN"] = "4111111111111111", ["CardHolderName"] = "MONA ADEL", ["DateExpiration"] = "3012", ["AmountTrxn"] = "100000" }));
+
+                Assert.True((bool)res["Success"], (string)res["Message"]);
+                Assert.Equal("12500", (string)res["TotalTouchPoints"]);
+                Assert.Equal("1250.00", (string)res["EquivalentAmount"]);
+                Assert.True((bool)res["IsAllowPayByPoint"] && (bool)res["CanPayTotalAmountByPoint"]);   // 1250.00 pays 1000.00
+            }
+            finally
+            {
+                touchPoints.Stop();
             }
         }
 

@@ -20,26 +20,3 @@ namespace Common.Message.IntegrationMessages.PWMS
         public string SenderScheme { get; set; }
     }
 }
-
-namespace Common.Message.IntegrationMessages.ADCBTouchPoints
-{
-    /// <summary>The TouchPoints host's answer: its JSON as it came.</summary>
-    public class SharedRes<T> : ExternalResponseBase
-    {
-        public string ResponseStr { get; set; }
-    }
-
-    /// <summary>A card's points balance as the TouchPoints host answers it.</summary>
-    public class BalanceRes
-    {
-        public string success { get; set; }
-        public BalanceDetails response { get; set; }
-    }
-
-    public class BalanceDetails
-    {
-        public string totalTouchPoints { get; set; }
-        public string equivalentAmount { get; set; }
-        public string errorDesc { get; set; }
-    }
-}

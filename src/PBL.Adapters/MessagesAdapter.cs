@@ -23,6 +23,10 @@ namespace PBL.Adapters
 
         public ExternalRequestBase ConvertToExternalRequest(ExecuteTransactionReq request, MessageFormat messageFormat)
         {
+            if (AdditionalData is Common.Message.IntegrationMessages.ADCBTouchPoints.SharedReq touchPoints)
+            {
+                touchPoints.Card = ToCardHostRequest(request);
+            }
             return AdditionalData as ExternalRequestBase ?? ToCardHostRequest(request);
         }
     }
