@@ -1,6 +1,7 @@
 // Stand-in for InvoiceCloud, the orders service (configuration parameter InvoiceCloudServiceUrl): holds the orders of the
-// data file's InvoiceCloudOrder table with their status and payer, answers an order's details by its id or key
-// (OrderDetailsInq, OrderDetailsInqExternal), and confirms an order's payment (ConfirmPaymentOrder).
+// data file's InvoiceCloudOrder table with their status and payer, answers an order's details by its id or key, of the
+// merchant asking when it is named (OrderDetailsInq, OrderDetailsInqExternal), and confirms an order's payment
+// (ConfirmPaymentOrder), which completes it.
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -38,8 +39,9 @@ namespace Stubs
             string action = call.Path.Substring(call.Path.LastIndexOf('/') + 1);
             lock (Orders)
             {
-                var order = Orders.FirstOrDefault(o => (string)request["POID"] != null ? o.OrderKey == (string)request["POID"]
-                    : action == "ConfirmPaymentOrder" ? o.OrderKey == (string)request["OrderId"] : o.OrderId == (long)request["OrderId"]);
+                var order = Orders.FirstOrDefault(o => ((long?)request["MerchantId"] ?? 0) is long merchant && (merchant == 0 || merchant == o.MerchantId)
+                    && ((string)request["POID"] != null ? o.OrderKey == (string)request["POID"]
+                    : action == "ConfirmPaymentOrder" ? o.OrderKey == (string)request["OrderId"] : o.OrderId == (long)request["OrderId"]));
                 if (order == null || (action != "OrderDetailsInq" && action != "OrderDetailsInqExternal" && action != "ConfirmPaymentOrder"))
                 {
                     return (order == null ? 200 : 404, new JObject { ["Success"] = false, ["Message"] = order == null ? "Order not found." : "Unknown action." }.ToString());

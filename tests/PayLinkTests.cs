@@ -160,6 +160,33 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void CardPaymentNotificationConfirmsTheOrderAtInvoiceCloud()
+        {
+            var data = Api.Data();
+            var invoiceCloud = StartInvoiceCloud(data);
+            Warm(invoiceCloud.Url);
+            try
+            {
+                var notification = new JObject { ["MerchantId"] = "7000401", ["TerminalId"] = "50000401", ["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), ["Amount"] = "9900", ["Tip"] = "0",
+                    ["Currency"] = "818", ["TxnType"] = 1, ["PaidThrough"] = "Card", ["MerchantReference"] = "601", ["NetworkReference"] = "UPG-CARD-1", ["ActionCode"] = "0", ["PayerAccount"] = "411111******1111" };
+                notification["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("Amount=9900&Currency=818&DateTimeLocalTrxn=" + notification["DateTimeLocalTrxn"] + "&MerchantId=7000401&TerminalId=50000401", "nile-cafe-upg-key");
+                var (_, res) = Api.Post("TxnPushNotificationsService", notification);
+
+                Assert.True((bool)res["Success"], (string)res["Message"]);
+                var order = invoiceCloud.Orders.Single(o => o.OrderId == 601);
+                Assert.Equal(3, order.OrderStatus);
+                Assert.Equal("UPG-CARD-1", order.PaymentRefNumber);
+                var stored = Stubs.Store.Table<Common.DbPropertyLayer.Transaction>().Single(t => t.ExternalReceiptNo == "UPG-CARD-1");
+                Assert.Equal(402, stored.TerminalNodeId);   // the cafe's mobile POS
+                Assert.Equal(1, stored.Reported);
+            }
+            finally
+            {
+                invoiceCloud.Stop();
+            }
+        }
+
+        [Fact]
         public void PaidQRIsRefundedAtPWMS()
         {
             using (var qr = new PaidQR())
