@@ -306,6 +306,25 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void WhatsAppQRForTheMerchantsMobileComesAsAnImage()
+        {
+            var pwms = StartWithPWMS();
+            try
+            {
+                var (_, res) = Api.Post("GenerateQRWhatsApp", new JObject { ["MobileNumber"] = "201000000400", ["Amount"] = 4550, ["CurrencyId"] = 818 });
+
+                Assert.True((bool)res["Success"], (string)res["Message"]);
+                byte[] png = Convert.FromBase64String((string)res["QRImage"]);
+                Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(png, 1, 3));
+                Assert.Equal(45.50m, pwms.Transfers.Single().Amount);
+            }
+            finally
+            {
+                pwms.Stop();
+            }
+        }
+
+        [Fact]
         public void RequestWithoutCredentialsIsRefusedWith401()
         {
             Api.Start();
