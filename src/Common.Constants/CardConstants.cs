@@ -213,6 +213,7 @@ namespace Common.Constants
         {
             Sale,
             Refund,
+            BALANCE,
         }
     }
 
@@ -300,6 +301,7 @@ namespace Common.Constants
         OPS_NPS = 15,
         OPS_MmgVisa = 16,
         OPS_VisaMC = 17,
+        VirtualPOS = 18,
     }
 
     public enum MWActionCodes
@@ -375,6 +377,7 @@ namespace Common.Constants
     {
         MobileNumber,
         InitiatedTransactionId,
+        transactionId,
         ChannelId,
         Amount,
         MID,
@@ -385,6 +388,10 @@ namespace Common.Constants
         Pending = 1,
         AwaitingConfirmation = 2,
         Completed = 3,
+        Created = Pending,
+        Confirm = AwaitingConfirmation,
+        Notified = 4,
+        Canceled = 5,
     }
 
     public enum ReportedStates
@@ -418,6 +425,7 @@ namespace Common.Constants
         RefundRequest,
         SendRequestToPay,
         StartMerchantTransfer,
+        GetTransactionStatus,
     }
 
     public enum InvoiceCloudCommunicatorServices
@@ -427,6 +435,8 @@ namespace Common.Constants
         NotifyInvoiceEx,
         VoidInvoicePaymentEx,
         ConfirmPaymentOrder,
+        OrderDetailsInq,
+        OrderDetailsInqExternal,
     }
 
     public enum BraroniaTokenizationCommunicatorControllers

@@ -132,6 +132,8 @@ namespace Common.Constants
         CUPGw,
         Visa,
         MasterCard,
+        UPG_CheckTxnStatus,
+        CUBE,
     }
 
     public enum TxnTypeConstants
