@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
@@ -36,7 +37,9 @@ namespace Backend.Tests
             {
                 System.Threading.SpinWait.SpinUntil(() => monitor.GetStatistics() is var s && s.Enqueued == 0 && s.Processing == 0, 10000);   // by job state: a fetched job is still Enqueued
             }
-            Assert.Equal(0, monitor.FailedCount() + monitor.ScheduledCount());   // a failing job is scheduled for a retry
+            var failed = monitor.ScheduledJobs(0, 10).Select(j => j.Key).Concat(monitor.FailedJobs(0, 10).Select(j => j.Key))
+                .Select(id => monitor.JobDetails(id)).Select(j => j.Job.Method.Name + ": " + j.History.FirstOrDefault(h => h.StateName == "Failed")?.Data["ExceptionMessage"]);
+            Assert.Empty(failed);   // a failing job is scheduled for a retry
         }
 
         /// <summary>The Authorization header of the requests posted, if any.</summary>

@@ -24,7 +24,6 @@ namespace Backend.Tests
         {
             string hostUrl = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/cardhost";
             data["Host"].First(h => (int)h["HostID"] == 200)["URL"] = hostUrl;
-            data["Merchant"].First(m => (int)m["MerchantRefId"] == 3)["NotifyURL"] = null;
             NotificationTests.Quiet(data);
             data["ShadowBalance"] = JArray.FromObject(new[] { new ShadowBalance { Id = 500, MerchantRefId = 3, Balance = 100000, RunningDate = DateTime.Today } });
             data["ConfigurationParameter"].First(p => (int)p["Id"] == 322)["ParamValue"] = Stubs.StandIn.FreePort().ToString();

@@ -25,15 +25,15 @@ namespace Backend.Tests
         public NotificationTests()
         {
             Quiet(data);
-            data["Merchant"].First(m => (int)m["MerchantRefId"] == 3)["NotifyURL"] = null;
         }
 
-        /// <summary>Sends a transaction's push and bank notification nowhere: the data names no push service and no
-        /// notification host for the bank, so a test of other jobs reaches no server on the data file's ports.</summary>
+        /// <summary>Sends a transaction's push, bank notification and the Book Shop's notification nowhere: the data names no push service, no
+        /// notification host for the bank and no notify URL, so a test of other jobs reaches no server on the data file's ports.</summary>
         internal static void Quiet(JObject data)
         {
             data["ConfigurationParameter"].First(p => (string)p["ParamName"] == ConfParameterConstants.PushNotificationServiceUrl)["ParamValue"] = null;
             data["BankConfiguration"].First(b => (int)b["BankId"] == 1)["HostRefIdForNotification"] = null;
+            data["Merchant"].First(m => (int)m["MerchantRefId"] == 3)["NotifyURL"] = null;
         }
 
         /// <summary>Starts the stand-in on a free port, moving the URL in the data file to that port.</summary>

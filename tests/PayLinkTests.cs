@@ -193,11 +193,12 @@ namespace Backend.Tests
             {
                 var merchant = PBL.DBHelper.MerchantDBHelper.GetMerchantByMerchantId(1000401, false);
                 var channel = new Framework.Core.FetchMerchantChannel().ExecuteOperation(new Common.Message.Framework.core.FetchMerchantChannelReq { Merchant = merchant });
-                var refund = new Common.Message.Framework.core.PWMSRefundRes();
-                new Framework.Core.PWMSRefundBase().ExecuteOperation(new Common.Message.Framework.core.PWMSRefundReq { CurrentMerchant = merchant, MerchantChannel = channel, Txn = qr.Stored, Amount = 20m, RefundReason = "One item returned" }, refund);
+                var request = JObject.FromObject(new Common.Message.Framework.core.PWMSRefundReq { CurrentMerchant = merchant, MerchantChannel = channel, Txn = qr.Stored, Amount = 20m, RefundReason = "One item returned" });
+                request["MerchantChannel"]["MerchantIdForSupportServices"] = 1000401;   // as a client writes it, without a decimal point
+                var (_, refund) = Api.Post("PWMSRefundBase", request);
 
-                Assert.Equal(Framework.Definitions.SuccessEnum.Success, refund.Success);
-                Assert.Equal("Mona", refund.ReceiverName);
+                Assert.Equal((int)Framework.Definitions.SuccessEnum.Success, (int)refund["Success"]);
+                Assert.Equal("Mona", (string)refund["ReceiverName"]);
                 Assert.Equal(20m, qr.PWMS.Transfers.Single().Refunded);
             }
         }

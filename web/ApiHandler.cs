@@ -38,7 +38,9 @@ namespace Backend.Web
                 {
                     string body = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding).ReadToEnd();
                     object request = JsonConvert.DeserializeObject(string.IsNullOrWhiteSpace(body) ? "{}" : body, op.execute.GetParameters()[0].ParameterType, settings);
-                    result = op.execute.Invoke(Activator.CreateInstance(op.type), new[] { request });
+                    var parameters = op.execute.GetParameters();
+                    object response = parameters.Length == 2 ? Activator.CreateInstance(parameters[1].ParameterType) : null;
+                    result = op.execute.Invoke(Activator.CreateInstance(op.type), response == null ? new[] { request } : new[] { request, response }) ?? response;
                 }
             }
             catch (Exception ex)
@@ -54,7 +56,8 @@ namespace Backend.Web
             context.Response.Write(JsonConvert.SerializeObject(result, settings));
         }
 
-        // Concrete operation classes by name, each with the nearest public ExecuteOperation(request) up its base chain.
+        // Concrete operation classes by name, each with the nearest public ExecuteOperation(request), or (request, response)
+        // where the class fills a response it is given, up its base chain.
         static Dictionary<string, (Type, MethodInfo)> FindOperations()
         {
             Type[] types;
@@ -67,7 +70,8 @@ namespace Backend.Web
                 for (Type t = type; t != null; t = t.BaseType)
                 {
                     MethodInfo m = t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
-                        .FirstOrDefault(x => x.Name == "ExecuteOperation" && x.GetParameters().Length == 1 && !x.ContainsGenericParameters);
+                        .Where(x => x.Name == "ExecuteOperation" && x.GetParameters().Length is int n && n >= 1 && n <= 2 && !x.ContainsGenericParameters)
+                        .OrderBy(x => x.GetParameters().Length).FirstOrDefault();
                     if (m != null) { found[type.Name] = (type, m); break; }
                 }
             }
