@@ -13,8 +13,9 @@ namespace Backend.Tests
     {
         readonly MoMoApiStandIn momo = new MoMoApiStandIn { CompleteAfter = TimeSpan.Zero };
         readonly MerchantNotifyReceiver notify = new MerchantNotifyReceiver();
+        readonly PayInterfaceStandIn payInterface = new PayInterfaceStandIn();
 
-        /// <summary>The data file with the MoMo hosts and the merchants' notify URLs on stand-ins of this test.</summary>
+        /// <summary>The data file with the MoMo hosts, the merchants' notify URLs and the payment interface on stand-ins of this test.</summary>
         public MoMoPayTests()
         {
             var data = Api.Data();
@@ -31,6 +32,7 @@ namespace Backend.Tests
             momo.UrlFrom(data);
             momo.Start(momoUrl);
             notify.Start(notifyUrl);
+            payInterface.Start((string)(data["ConfigurationParameter"].First(p => (int)p["Id"] == 690)["ParamValue"] = "http://127.0.0.1:" + StandIn.FreePort() + "/"));
             Api.Start(data);
             MoMoPayCallBackManager.PendingRequests = new ConcurrentDictionary<Guid, PendingRequest>();
             // System.Net and System.Transactions read their configuration on first use; under the tests' worker request
@@ -43,6 +45,7 @@ namespace Backend.Tests
         {
             momo.Stop();
             notify.Stop();
+            payInterface.Stop();
         }
 
         /// <summary>A request to pay from the cafe's till, then the listener's job for it once the MoMo API completed it.</summary>
@@ -74,6 +77,8 @@ namespace Backend.Tests
             Assert.Equal(25m, momo.Balance("201000000002"));
             Assert.Equal(2500m, Stubs.Store.Table<ShadowBalance>().Single(b => b.MerchantRefId == 2).Balance);
             Assert.Contains(notify.Received, c => (string)JObject.Parse(c.Body)["SystemReference"] == sale.ID.ToString() && (string)JObject.Parse(c.Body)["PayerAccount"] == "201011111111");
+            Api.RunJobs();
+            Assert.Equal(reference, payInterface.Checks.Single(c => c.Action == "CheckStatus").OrderKey);   // the payment page is told to check the request
         }
 
         [Fact]

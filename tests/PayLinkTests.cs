@@ -111,10 +111,11 @@ namespace Backend.Tests
         }
 
         /// <summary>A QR generated at the cafe, paid by a wallet at PWMS, and the payment's notification from UPG posted; the
-        /// merchant's notify URL, InvoiceCloud and PWMS on stand-ins of the test.</summary>
+        /// merchant's notify URL, InvoiceCloud, PWMS and the payment interface on stand-ins of the test.</summary>
         class PaidQR : IDisposable
         {
             public readonly MerchantNotifyReceiver Notify = new MerchantNotifyReceiver();
+            public readonly PayInterfaceStandIn PayInterface = new PayInterfaceStandIn();
             public readonly InvoiceCloudStandIn InvoiceCloud;
             public readonly PWMSStandIn PWMS;
             public readonly long Order;
@@ -125,6 +126,7 @@ namespace Backend.Tests
             {
                 var data = Api.Data();
                 Notify.Start((string)(data["Merchant"].First(m => (int)m["MerchantRefId"] == 401)["NotifyURL"] = "http://127.0.0.1:" + StandIn.FreePort() + "/notify"));
+                PayInterface.Start((string)(data["ConfigurationParameter"].First(p => (int)p["Id"] == 690)["ParamValue"] = "http://127.0.0.1:" + StandIn.FreePort() + "/"));
                 InvoiceCloud = StartInvoiceCloud(data, false);
                 PWMS = StartWithPWMS(data);
                 Order = GenerateQR();
@@ -141,6 +143,7 @@ namespace Backend.Tests
             public void Dispose()
             {
                 Notify.Stop();
+                PayInterface.Stop();
                 InvoiceCloud.Stop();
                 PWMS.Stop();
             }
@@ -156,6 +159,9 @@ namespace Backend.Tests
                 Assert.Equal(qr.Stored.ID.ToString(), (string)JObject.Parse(qr.Notify.Received.Single().Body)["SystemReference"]);
                 var (_, status) = Api.Post("CheckTxnStatusService", Signed(new JObject { ["TxnId"] = qr.Order }));
                 Assert.Equal(qr.Stored.ID, (long)status["CubeTxnId"]);
+                var check = qr.PayInterface.Checks.Single();   // the payment page is told to check the paid order
+                Assert.Equal(Stubs.Store.Table<Common.DbPropertyLayer.QROrder>().Single(q => q.Id == qr.Order).OrderId, check.OrderKey);
+                Assert.Equal("CUBEGetCommunicationLog", check.Action);
             }
         }
 
