@@ -88,7 +88,7 @@ namespace Stubs
             return (JObject)body["Request"];
         }
 
-        private string Process(string mti, string pc, JObject request, JObject answer)
+        protected string Process(string mti, string pc, JObject request, JObject answer)
         {
             string terminal = (string)request["CardAcceptorTerminalID"];
             string stan = (string)request["SystemTraceNr"];

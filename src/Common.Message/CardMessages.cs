@@ -211,6 +211,8 @@ namespace Common.Message.Framework.core
     {
         public Common.DbPropertyLayer.Merchant CurrentMerchant { get; set; }
         public Terminal CurrentTerminal { get; set; }
+        /// <summary>The message of the transaction to reverse; its JSON names its type (as the background job keeps it).</summary>
+        [Newtonsoft.Json.JsonProperty(TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto)]
         public Common.Message.IntegrationMessages.ExternalRequestBase Message { get; set; }
         public int HostId { get; set; }
         public string SystemTraceNr { get; set; }

@@ -49,6 +49,11 @@ namespace PBL.Adapters
                 ConvertFromMoMoPayResponse(momoPayResponse, txResponse);
                 return;
             }
+            if (response is Common.Message.IntegrationMessages.CyberSource.CyberSourceRes cyberSourceResponse)
+            {
+                ConvertFromCyberSourceResponse(cyberSourceResponse, txResponse);
+                return;
+            }
             JsonConvert.PopulateObject(JsonConvert.SerializeObject(response), txResponse);
             if (response is CardHostRes cardResponse)
             {

@@ -5,7 +5,8 @@ using Common.Message.IntegrationMessages;
 namespace PBL.Adapters
 {
     /// <summary>Turns a switch message into the host's request. All hosts here take one plain JSON form:
-    /// the request the caller prepared (AdditionalData) goes as it is, else the card transaction as CardHostReq.</summary>
+    /// the request the caller prepared (AdditionalData) goes as it is, else the card transaction as CardHostReq
+    /// (as CyberSource's payment request to a CyberSource host).</summary>
     public partial class MessagesAdapter
     {
         public int MessageType { get; private set; }
@@ -23,7 +24,7 @@ namespace PBL.Adapters
 
         public ExternalRequestBase ConvertToExternalRequest(ExecuteTransactionReq request, MessageFormat messageFormat)
         {
-            return AdditionalData as ExternalRequestBase ?? ToCardHostRequest(request);
+            return AdditionalData as ExternalRequestBase ?? (messageFormat == MessageFormat.CyberSource ? ToCyberSourceRequest(request) : (ExternalRequestBase)ToCardHostRequest(request));
         }
     }
 }

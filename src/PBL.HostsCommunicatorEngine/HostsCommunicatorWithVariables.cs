@@ -73,6 +73,7 @@ namespace PBL.HostsCommunicatorEngine
         public string ThirdPartyCertificationNumber { get; set; }
         public bool IsWebRequest { get; set; }
         public string POSEntryMode { get; set; }
+        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public Common.Constants.CyberSourceConstants.TrasnactionType TxnTypeId { get; set; }
         public string TranactionNo { get; set; }
     }
