@@ -52,8 +52,11 @@ namespace Stubs
                     Accounts[account.PAN] = account;
                 }
             }
-            return (data["Host"] as JArray)?.Where(h => (string)h["MessageFormat"] == "ISO").Select(h => (string)h["URL"]).FirstOrDefault(u => !string.IsNullOrEmpty(u));
+            return (data["Host"] as JArray)?.Where(h => (string)h["MessageFormat"] == MessageFormat).Select(h => (string)h["URL"]).FirstOrDefault(u => !string.IsNullOrEmpty(u));
         }
+
+        /// <summary>The format of the host rows whose URL this stand-in serves.</summary>
+        protected virtual string MessageFormat => "ISO";
 
         protected override (int Status, string Body) Handle(Call call)
         {

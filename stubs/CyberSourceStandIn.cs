@@ -12,11 +12,7 @@ namespace Stubs
 {
     public class CyberSourceStandIn : CardHostStandIn
     {
-        public override string UrlFrom(JObject data)
-        {
-            base.UrlFrom(data);
-            return (data["Host"] as JArray)?.Where(h => (string)h["MessageFormat"] == "CyberSource").Select(h => (string)h["URL"]).FirstOrDefault(u => !string.IsNullOrEmpty(u));
-        }
+        protected override string MessageFormat => "CyberSource";
 
         protected override (int Status, string Body) Handle(Call call)
         {

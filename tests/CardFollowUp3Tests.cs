@@ -6,20 +6,30 @@ using static Backend.Tests.CardTransactionTests;
 
 namespace Backend.Tests
 {
-    /// <summary>The card follow-ups on hosts other than the ISO card host: a reversal through CyberSource.</summary>
+    /// <summary>The card follow-ups on hosts other than the ISO card host: a reversal through CyberSource, voids at the
+    /// HyperPay and PayBy hosts.</summary>
     public class CardFollowUp3Tests : IDisposable
     {
         const string Card = "4111111111111111";
         readonly JObject data = Api.Data();
         readonly Stubs.CyberSourceStandIn cyberSource = new Stubs.CyberSourceStandIn();
+        readonly Stubs.HyperPayStandIn hyperPay = new Stubs.HyperPayStandIn();
+        readonly Stubs.PayByStandIn payBy = new Stubs.PayByStandIn();
 
         public CardFollowUp3Tests()
         {
             string url = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/cybersource";
             data["Host"].First(h => (int)h["HostID"] == 800)["URL"] = url;
+            foreach (var host in data["Host"].Where(h => (int)h["HostID"] == 801 || (int)h["HostID"] == 802))
+            {
+                host["Port1"] = Stubs.StandIn.FreePort();
+                host["URL"] = "http://127.0.0.1:" + host["Port1"] + "/gateway";
+            }
             data["Merchant"].First(m => (int)m["MerchantRefId"] == 3)["NotifyURL"] = null;
             NotificationTests.Quiet(data);
             cyberSource.Start(cyberSource.UrlFrom(data));
+            hyperPay.Start(hyperPay.UrlFrom(data));
+            payBy.Start(payBy.UrlFrom(data));
             Api.Start(data);
             System.Net.WebRequest.Create(url);
             System.Net.ServicePointManager.FindServicePoint(new Uri(url));
@@ -28,6 +38,8 @@ namespace Backend.Tests
         public void Dispose()
         {
             cyberSource.Stop();
+            hyperPay.Stop();
+            payBy.Stop();
         }
 
         [Fact]
@@ -49,6 +61,32 @@ namespace Backend.Tests
             Assert.True((bool)res["Success"]);
             Assert.Equal(500000, cyberSource.Accounts[Card].Balance);
             Assert.Single(cyberSource.Operations, o => o.Kind == "Reversal" && o.Amount == 10000);
+        }
+
+        /// <summary>A request of the web terminal on the channel (address and port) of the host.</summary>
+        JObject AtHost(int id, string mti, string pc, string stan, long amount)
+        {
+            var host = data["Host"].First(h => (int)h["HostID"] == id);
+            return Request(mti, pc, stan, amount, extra: new { CardAcceptorTerminalID = "50000500", HostID = id, ChannelPort = (string)host["Port1"] });
+        }
+
+        [Fact]
+        public void VoidsAtHyperPayAndPayByGiveBackThePurchaseAndTheAuthorisation()
+        {
+            var sale = Execute(AtHost(801, "0200", "000000", "811", 6000));
+            var auth = Execute(AtHost(802, "0100", "003000", "812", 7000));
+            Assert.Equal(494000, hyperPay.Accounts[Card].Balance);
+            Assert.Equal(7000, payBy.Accounts[Card].Held);
+
+            var (_, viaHyperPay) = Api.Post("VoidAuthTransactionBase", new { TransactionId = (long)sale["SystemReference"] });
+            var (_, viaPayBy) = Api.Post("VoidAuthTransactionBase", new { TransactionId = (long)auth["SystemReference"] });
+
+            Assert.Equal(1, (int)viaHyperPay["Success"]);
+            Assert.Equal(1, (int)viaPayBy["Success"]);
+            Assert.Equal(500000, hyperPay.Accounts[Card].Balance);
+            Assert.Equal(0, payBy.Accounts[Card].Held);
+            Assert.Equal("020000", (string)JObject.Parse(hyperPay.Received.Last().Body)["Request"]["ProcessingCode"]);
+            Assert.Equal("220000", (string)JObject.Parse(payBy.Received.Last().Body)["Request"]["ProcessingCode"]);
         }
     }
 }

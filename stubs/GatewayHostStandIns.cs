@@ -1,0 +1,15 @@
+// Stand-ins for the HyperPay and PayBy payment gateways (host rows of format HyperPay and PayBy): each answers the
+// switch's card requests on its URL as the card host stand-in does, on its own copy of the data file's card accounts
+// (a purchase voided by 020000, an authorisation by 220000, each found by the reference the gateway gave it).
+namespace Stubs
+{
+    public class HyperPayStandIn : CardHostStandIn
+    {
+        protected override string MessageFormat => "HyperPay";
+    }
+
+    public class PayByStandIn : CardHostStandIn
+    {
+        protected override string MessageFormat => "PayBy";
+    }
+}
