@@ -1,10 +1,11 @@
 // Stand-in for the card hosts (issuer/acquirer side of ISO-8583): holds card accounts (PAN, expiry, balance) from the
-// data file's CardHostAccount table and answers the switch's card requests (CardHostReq as JSON) by message type and
-// processing code: approves a purchase the card covers and debits it, declines an unknown card (14), an expired
-// card (54) or insufficient funds (51), credits a refund (to the card of the purchase its reference names when the card
-// number comes masked), undoes a reversal or a void (220000 voids a refund or an authorisation), holds a
-// pre-authorisation until its completion or capture (0200/200300), and answers a settlement with the totals of the
-// terminal's batch. A GET answers the accounts and the operations it approved, for a run to read back.
+// data file's CardHostAccount table, and the operations of its host format that the CardHostOperation table holds, and
+// answers the switch's card requests (CardHostReq as JSON) by message type and processing code: approves a purchase the
+// card covers and debits it, declines an unknown card (14), an expired card (54) or insufficient funds (51), credits a
+// refund (to the card of the purchase its reference names when the card number comes masked), undoes a reversal or a
+// void (220000 voids a refund or an authorisation), holds a pre-authorisation until its completion or capture
+// (0200/200300), and answers a settlement with the totals of the terminal's batch. A GET answers the accounts and the
+// operations it approved, for a run to read back.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -51,6 +52,12 @@ namespace Stubs
                 {
                     Accounts[account.PAN] = account;
                 }
+            }
+            Operations.Clear();
+            foreach (var held in (data["CardHostOperation"] as JArray ?? new JArray()).Where(o => (string)o["MessageFormat"] == MessageFormat).Select(o => o.ToObject<Operation>()))
+            {
+                Operations.Add(held);
+                Accounts[held.PAN].Held += held.Kind == "PreAuth" ? held.Amount : 0;
             }
             return (data["Host"] as JArray)?.Where(h => (string)h["MessageFormat"] == MessageFormat).Select(h => (string)h["URL"]).FirstOrDefault(u => !string.IsNullOrEmpty(u));
         }

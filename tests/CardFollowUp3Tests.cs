@@ -7,7 +7,7 @@ using static Backend.Tests.CardTransactionTests;
 namespace Backend.Tests
 {
     /// <summary>The card follow-ups on hosts other than the ISO card host: a reversal through CyberSource, voids at the
-    /// HyperPay and PayBy hosts.</summary>
+    /// HyperPay and PayBy hosts, a capture at Meeza's web service with the card of the tokenization service.</summary>
     public class CardFollowUp3Tests : IDisposable
     {
         const string Card = "4111111111111111";
@@ -15,19 +15,24 @@ namespace Backend.Tests
         readonly Stubs.CyberSourceStandIn cyberSource = new Stubs.CyberSourceStandIn();
         readonly Stubs.HyperPayStandIn hyperPay = new Stubs.HyperPayStandIn();
         readonly Stubs.PayByStandIn payBy = new Stubs.PayByStandIn();
+        readonly Stubs.MeezaWebServiceStandIn meeza = new Stubs.MeezaWebServiceStandIn();
+        readonly Stubs.TokenizationStandIn tokenization = new Stubs.TokenizationStandIn();
 
         public CardFollowUp3Tests()
         {
             string url = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/cybersource";
             data["Host"].First(h => (int)h["HostID"] == 800)["URL"] = url;
-            foreach (var host in data["Host"].Where(h => (int)h["HostID"] == 801 || (int)h["HostID"] == 802))
+            foreach (var host in data["Host"].Where(h => (int)h["HostID"] > 800))
             {
                 host["Port1"] = Stubs.StandIn.FreePort();
                 host["URL"] = "http://127.0.0.1:" + host["Port1"] + "/gateway";
             }
             data["Merchant"].First(m => (int)m["MerchantRefId"] == 3)["NotifyURL"] = null;
             NotificationTests.Quiet(data);
+            data["ConfigurationParameter"].First(p => (int)p["Id"] == 800)["ParamValue"] = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/tokenization";
             cyberSource.Start(cyberSource.UrlFrom(data));
+            meeza.Start(meeza.UrlFrom(data));
+            tokenization.Start(tokenization.UrlFrom(data));
             hyperPay.Start(hyperPay.UrlFrom(data));
             payBy.Start(payBy.UrlFrom(data));
             Api.Start(data);
@@ -40,6 +45,8 @@ namespace Backend.Tests
             cyberSource.Stop();
             hyperPay.Stop();
             payBy.Stop();
+            meeza.Stop();
+            tokenization.Stop();
         }
 
         [Fact]
@@ -87,6 +94,20 @@ namespace Backend.Tests
             Assert.Equal(0, payBy.Accounts[Card].Held);
             Assert.Equal("020000", (string)JObject.Parse(hyperPay.Received.Last().Body)["Request"]["ProcessingCode"]);
             Assert.Equal("220000", (string)JObject.Parse(payBy.Received.Last().Body)["Request"]["ProcessingCode"]);
+        }
+
+        [Fact]
+        public void CaptureAtMeezaTakesTheCardOfTheAuthorisationsToken()
+        {
+            Assert.Equal(5000, meeza.Accounts[Card].Held);   // the data file's authorisation 800, whose card the tokenization service holds
+            var (_, res) = Api.Post("CaptureTransactionBase", new { TransactionId = 800, Amount = 4500 });
+
+            Assert.Equal(1, (int)res["Success"]);
+            Assert.Equal(495500, meeza.Accounts[Card].Balance);
+            Assert.Equal(0, meeza.Accounts[Card].Held);
+            Assert.Equal("T8000000000004111", (string)JObject.Parse(tokenization.Received.Single().Body)["Tokens"][0]);
+            Assert.Equal("0220", (string)JObject.Parse(meeza.Received.Single().Body)["Request"]["MessageTypeID"]);
+            Assert.True(Stubs.Store.Table<Common.DbPropertyLayer.Transaction>().Single(t => t.ID == 800).IsCaptured);
         }
     }
 }

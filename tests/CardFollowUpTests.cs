@@ -44,7 +44,7 @@ namespace Backend.Tests
 
             Assert.Equal(Common.Constants.MwServerConstants.InvalidTransactionRefundAmount, (string)over["Errors"][0]);
             Assert.Equal(Common.Constants.MwServerConstants.InvalidCardNumber, (string)card["Errors"][0]);
-            Assert.Equal(2, Stubs.Store.Table<Transaction>().Count);
+            Assert.Equal(Api.Data()["Transaction"].Count(), Stubs.Store.Table<Transaction>().Count);   // none stored
         }
 
         [Fact]
