@@ -1,10 +1,11 @@
 // Stand-in for the card hosts (issuer/acquirer side of ISO-8583): holds card accounts (PAN, expiry, balance) from the
-// data file's CardHostAccount table and answers the switch's card requests (CardHostReq as JSON) by message type and
-// processing code: approves a purchase the card covers and debits it, declines an unknown card (14), an expired
-// card (54) or insufficient funds (51), credits a refund (to the card of the purchase its reference names when the card
-// number comes masked), undoes a reversal or a void (220000 voids a refund or an authorisation), holds a
-// pre-authorisation until its completion or capture (0200/200300), and answers a settlement with the totals of the
-// terminal's batch. A GET answers the accounts and the operations it approved, for a run to read back.
+// data file's CardHostAccount table, and the operations of its host format that the CardHostOperation table holds, and
+// answers the switch's card requests (CardHostReq as JSON) by message type and processing code: approves a purchase the
+// card covers and debits it, declines an unknown card (14), an expired card (54) or insufficient funds (51), credits a
+// refund (to the card of the purchase its reference names when the card number comes masked), undoes a reversal or a
+// void (220000 voids a refund or an authorisation), holds a pre-authorisation until its completion or capture
+// (0200/200300), and answers a settlement with the totals of the terminal's batch. A GET answers the accounts and the
+// operations it approved, for a run to read back.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -52,8 +53,17 @@ namespace Stubs
                     Accounts[account.PAN] = account;
                 }
             }
-            return (data["Host"] as JArray)?.Where(h => (string)h["MessageFormat"] == "ISO").Select(h => (string)h["URL"]).FirstOrDefault(u => !string.IsNullOrEmpty(u));
+            Operations.Clear();
+            foreach (var held in (data["CardHostOperation"] as JArray ?? new JArray()).Where(o => (string)o["MessageFormat"] == MessageFormat).Select(o => o.ToObject<Operation>()))
+            {
+                Operations.Add(held);
+                Accounts[held.PAN].Held += held.Kind == "PreAuth" ? held.Amount : 0;
+            }
+            return (data["Host"] as JArray)?.Where(h => (string)h["MessageFormat"] == MessageFormat).Select(h => (string)h["URL"]).FirstOrDefault(u => !string.IsNullOrEmpty(u));
         }
+
+        /// <summary>The format of the host rows whose URL this stand-in serves.</summary>
+        protected virtual string MessageFormat => "ISO";
 
         protected override (int Status, string Body) Handle(Call call)
         {
@@ -88,7 +98,7 @@ namespace Stubs
             return (JObject)body["Request"];
         }
 
-        private string Process(string mti, string pc, JObject request, JObject answer)
+        protected string Process(string mti, string pc, JObject request, JObject answer)
         {
             string terminal = (string)request["CardAcceptorTerminalID"];
             string stan = (string)request["SystemTraceNr"];
