@@ -1,7 +1,8 @@
 // Stand-in for the MoMo Open API (collection and disbursement): issues and checks access tokens for the API users of
 // its data, keeps the payers' wallets by MSISDN with their balances, answers a request to pay, a transfer or a refund
 // as PENDING and completes it a moment later (SUCCESSFUL with the money moved when the paying wallet covers it, FAILED
-// when it doesn't or a party is unknown), calling the request's callback URL; it also authorizes a wallet's holder
+// when it doesn't or a party is unknown), calling the request's callback URL; a failed transfer's status is read back
+// as a 500 with its reason; it also authorizes a wallet's holder
 // (bc-authorize, the CIBA token, userinfo) and tells a wallet's balance (account/balance). Its API users and wallets are the data file's MoMoApiUser and MoMoApiWallet.
 using System;
 using System.Collections.Generic;
@@ -93,7 +94,7 @@ namespace Stubs
                 {
                     var answer = (JObject)request.DeepClone();
                     answer.Remove("kind");
-                    return (200, answer.ToString());
+                    return (resource == "transfer" && (string)answer["status"] == "FAILED" ? 500 : 200, answer.ToString());
                 }
                 return (404, new JObject { ["code"] = "RESOURCE_NOT_FOUND", ["message"] = "Requested resource was not found." }.ToString());
             }

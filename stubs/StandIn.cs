@@ -117,11 +117,15 @@ namespace Stubs
             try { answer = Handle(call); }
             catch (Exception ex) { answer = (500, new JObject { ["error"] = ex.Message }.ToString()); }
             var bytes = Encoding.UTF8.GetBytes(answer.body ?? "");
-            context.Response.StatusCode = answer.status;
-            context.Response.ContentType = answer.body != null && answer.body.TrimStart().StartsWith("<") ? "text/xml" : "application/json";
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = answer.status;
+                context.Response.ContentType = answer.body != null && answer.body.TrimStart().StartsWith("<") ? "text/xml" : "application/json";
+                context.Response.ContentLength64 = bytes.Length;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            catch (Exception) { }   // the caller went away before the answer
         }
     }
 }

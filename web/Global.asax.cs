@@ -19,6 +19,7 @@ namespace Backend.Web
             jobServer = new BackgroundJobServer();
 
             // ===== BACKGROUND JOBS: register the recurring jobs and start MoMoPayCallBackManager here =====
+            Framework.Core.BackgroundJobs.BackgroundJobHelper.RegisterRecurringJobs();
             Framework.Core.MoMoPayCallBackManager.StartListner();
 
             // ===== END BACKGROUND JOBS =====

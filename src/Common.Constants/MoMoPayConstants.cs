@@ -38,7 +38,7 @@ namespace Common.Constants
 
         public enum MOMOPayCallBackType
         {
-            ManualRefund = 15,
+            ManualRefund = Common.Framework.MomoPayCallBackType.Transfer,
         }
 
         /// <summary>AMS transaction types of the MoMo transfers.</summary>
@@ -49,8 +49,8 @@ namespace Common.Constants
 
         public enum MOMOPayCallbackRequestType
         {
-            TransferReq = 4,
-            TransferSettelmentReq = TransferReq,
+            TransferSettelmentReq = Common.Framework.MomoPayCallBackType.TransferSettelment,
+            TransferReq = Common.Framework.MomoPayCallBackType.AutoSettelCommisson,
         }
 
         public enum MomoRefundStatus
@@ -150,12 +150,12 @@ namespace Common.Constants
 
     public enum MOMOCallBackType
     {
-        TransferOfFunds = 6,
+        TransferOfFunds = Common.Framework.MomoPayCallBackType.TransferSettelment,
     }
 
     public enum CallBackRequestStatus
     {
-        Unknown = 0,
+        Unknown = Common.Framework.MomoPayCallBackStatus.Pending,
     }
 
     public enum MoMoRefundTxnDetailsStage
@@ -281,6 +281,8 @@ namespace Common.Constants
     {
         public const string IsUseSignalR = "IsUseSignalR";
         public const string MomoPayTransferAfterDeliveryDays = "MomoPayTransferAfterDeliveryDays";
+        public const string MomoPayTransferAfterDeliveryJobMinutes = "MomoPayTransferAfterDeliveryJobMinutes";
+        public const string MomoPayAutoSettelmentJobMinutes = "MomoPayAutoSettelmentJobMinutes";
         public const string PWMSServiceUrl = "PWMSServiceUrl";
         public const string PayInterfaceServiceUrl = "PayInterfaceServiceUrl";
         public const string PushNotificationServiceUrl = "PushNotificationServiceUrl";

@@ -14,7 +14,7 @@ namespace PBL.Utilities
     public enum MomoPayCallBackRequestEnum
     {
         ChkTransferStatus = MomoPayCallBackType.TransferStatusAfterDeliveryStatus,
-        Dispense = MomoPayCallBackType.TransferToMerchantService,
+        Dispense = MomoPayCallBackType.TransferLogisticAmount,
         PayDelivery = MomoPayCallBackType.TransferDeliveryAmount,
         PayCommission = MomoPayCallBackType.TransferCommissionAmount,
     }
@@ -49,7 +49,7 @@ namespace PBL.Utilities
     {
         public enum CallbackTypes
         {
-            RefundAfterDelivery = MomoPayCallBackType.RefundRequest,
+            RefundAfterDelivery = MomoPayCallBackType.TransferStatusAfterDeliveryStatus,
         }
 
         public enum Status

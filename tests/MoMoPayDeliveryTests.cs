@@ -1,0 +1,148 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Common.Constants;
+using Common.DbPropertyLayer;
+using Framework.Core;
+using Framework.Core.BackgroundJobs;
+using Hangfire;
+using Newtonsoft.Json.Linq;
+using Stubs;
+using Xunit;
+using CallBackType = Common.Framework.MomoPayCallBackType;
+
+namespace Backend.Tests
+{
+    /// <summary>Nile Market's order 110: the Bakery's and the Florist's shares, the delivery amounts, the commissions
+    /// and the logistic fees, transferred after delivery from the market's wallet.</summary>
+    public class MoMoPayDeliveryTests : IDisposable
+    {
+        readonly MoMoApiStandIn momo = new MoMoApiStandIn { CompleteAfter = TimeSpan.Zero };
+        readonly MerchantNotifyReceiver notify = new MerchantNotifyReceiver();
+
+        public MoMoPayDeliveryTests()
+        {
+            MoMoPayTests.Start(momo, notify);
+            MoMoPayCallBackManager.StartListner();
+        }
+
+        const string Market = "201000000110", Bakery = "201000000111", Florist = "201000000112", Delivery = "201000000113", Commission = "201000000114", Logistics = "201000000115";
+
+        public void Dispose()
+        {
+            momo.Stop();
+            notify.Stop();
+        }
+
+        static object Order(long masterTransactionId = 110) => new
+        {
+            HostRefId = 104, BankId = 1, CurrencyCodeId = 818, MasterMerchantMomoPayAccountId = 110, MasterTransactionId = masterTransactionId, MerchantReference = "order-" + masterTransactionId,
+            MomoPaySubMerchantsData = new
+            {
+                SubMerchantsData = new[]
+                {
+                    new { MerchantId = "1000111", TerminalId = "50000111", Amount = 300m, DeliveryAmount = 30m, CommissionAmount = 15m, LogisticFees = 5m },
+                    new { MerchantId = "1000112", TerminalId = "50000112", Amount = 250m, DeliveryAmount = 20m, CommissionAmount = 10m, LogisticFees = 0m },
+                }
+            }
+        };
+
+        static MomoPaySettelmentAfterDelivery[] Shares(long masterTransactionId = 110) =>
+            Stubs.Store.Table<MomoPaySettelmentAfterDelivery>().Where(s => s.MasterTransactionId == masterTransactionId).ToArray();
+
+        /// <summary>The order is delivered: the transfer job, triggered as its schedule would, pays the sub merchants.</summary>
+        void Deliver()
+        {
+            Api.Post("AddMomoPayMasterTransactions", Order());
+            BackgroundJobHelper.RegisterRecurringJobs();
+            RecurringJob.TriggerJob(nameof(MomoPayTransferAfterDeliveryBgJob));
+            RunJobsUntil(2, CallBackType.TransferStatusAfterDeliveryStatus);
+        }
+
+        /// <summary>Runs the background jobs until as many MoMo requests of the kinds wait.</summary>
+        static void RunJobsUntil(int count, params CallBackType[] kinds)
+        {
+            using (new BackgroundJobServer(new BackgroundJobServerOptions { WorkerCount = 1 }))
+            {
+                Assert.True(SpinWait.SpinUntil(() => MoMoPayCallBackManager.PendingRequests.Values.Count(p => kinds.Contains((CallBackType)p.CallBackType)) == count, 20000));
+            }
+        }
+
+        /// <summary>The MoMo API calls back for each transfer of the kinds once it completed; the listener runs the check of its kind.</summary>
+        void CallBack(params CallBackType[] kinds)
+        {
+            var due = MoMoPayCallBackManager.PendingRequests.Where(p => kinds.Contains((CallBackType)p.Value.CallBackType)).Select(p => p.Key).ToList();
+            Assert.NotEmpty(due);
+            foreach (var id in due)
+            {
+                SpinWait.SpinUntil(() => momo.Status(id.ToString()) != "PENDING", 5000);
+                Api.Post("MoMoPayCallBack", new { externalId = id.ToString() });
+            }
+            Assert.True(SpinWait.SpinUntil(() => due.All(id => Stubs.Store.Table<MomoPayCallBackRequest>().Single(r => r.IdGuid == id).CallBackStatus != 1), 10000));
+        }
+
+        MomoPayCallBackRequest[] CallBacks(CallBackType kind) => Stubs.Store.Table<MomoPayCallBackRequest>().Where(r => r.CallBackType == (int)kind).ToArray();
+
+        [Fact]
+        public void TransferJobPaysTheSubMerchantsTheirShares()
+        {
+            Deliver();
+            CallBack(CallBackType.TransferStatusAfterDeliveryStatus);
+
+            Assert.Equal(300m, momo.Balance(Bakery));
+            Assert.Equal(250m, momo.Balance(Florist));
+            Assert.All(Stubs.Store.Table<MomoPayTransferAfterDeliveryStatus>(), t => Assert.Equal(MomoPayTransferAfterDeliveryStatusEum.Successed, t.Status));
+            Assert.All(CallBacks(CallBackType.TransferStatusAfterDeliveryStatus), r => Assert.Equal(2, r.CallBackStatus));
+            Assert.All(Shares().Where(s => s.DeliveryOriginalId != null), s => Assert.True(s.IsSettled));
+        }
+
+        [Fact]
+        public void TransferTheMarketCannotCoverFails()
+        {
+            var data = Api.Data();
+            data["MoMoApiWallet"].Single(w => (string)w["MSISDN"] == Market)["Balance"] = 100;
+            momo.UrlFrom(data);   // the market's wallet holds 100 only
+            Deliver();
+            CallBack(CallBackType.TransferStatusAfterDeliveryStatus);
+
+            Assert.Equal(0m, momo.Balance(Bakery));
+            Assert.Equal(100m, momo.Balance(Market));
+            Assert.All(CallBacks(CallBackType.TransferStatusAfterDeliveryStatus), r => Assert.Equal(3, r.CallBackStatus));
+            Assert.All(Stubs.Store.Table<MomoPayTransferAfterDeliveryStatus>(), t => Assert.Equal(MomoPayTransferAfterDeliveryStatusEum.Pending, t.Status));
+            Assert.All(Shares(), s => Assert.False(s.IsSettled));
+        }
+
+        [Theory]
+        [InlineData(CallBackType.TransferDeliveryAmount, Delivery, 50)]
+        [InlineData(CallBackType.TransferCommissionAmount, Commission, 25)]
+        [InlineData(CallBackType.TransferLogisticAmount, Logistics, 5)]
+        public void AfterTheSharesTheDeliveryCommissionAndLogisticFeesAreTransferred(CallBackType kind, string wallet, int amount)
+        {
+            Deliver();
+            CallBack(CallBackType.TransferStatusAfterDeliveryStatus);
+            RunJobsUntil(5, CallBackType.TransferDeliveryAmount, CallBackType.TransferCommissionAmount, CallBackType.TransferLogisticAmount);   // two delivery amounts, two commissions, one logistic fee
+            CallBack(kind);
+
+            Assert.Equal(amount, momo.Balance(wallet));
+            Assert.All(CallBacks(kind), r => Assert.Equal(2, r.CallBackStatus));
+            Assert.All(Shares().Where(s => Stubs.Store.Table<MomoPayCallBackRequest>().Any(r => r.CallBackType == (int)kind && r.TransactionId == s.TransactionId)), s => Assert.True(s.IsSettled));
+        }
+
+        [Fact]
+        public void MasterTransactionIsRecordedWithTheSharesTheDeliveryAndTheCommission()
+        {
+            var (status, _) = Api.Post("AddMomoPayMasterTransactions", Order());
+
+            Assert.Equal(200, status);
+            var shares = Shares().Where(s => s.DeliveryOriginalId != null).ToArray();
+            Assert.Equal(new[] { 111, 112 }, shares.Select(s => s.MerchantRefId));
+            Assert.Equal(new[] { 30000L, 25000L }, shares.Select(s => s.Amount));
+            Assert.Equal(new[] { 3000L, 2000L }, shares.Select(s => Shares().Single(d => d.Id == s.DeliveryOriginalId).Amount));
+            Assert.Equal(new[] { 1500L, 1000L }, shares.Select(s => Shares().Single(c => c.Id == s.CommissionOriginalId).Amount));
+            Assert.Equal(new[] { 1500m, 1000m }, shares.Select(s => Stubs.Store.Table<MomoPayTransactionCommission>().Single(c => c.TransactionId == s.TransactionId).CommissionAmount));
+            Assert.All(Stubs.Store.Table<MomoPayTransferAfterDeliveryStatus>(), t => Assert.Equal(MomoPayTransferAfterDeliveryStatusEum.Ready, t.Status));
+            try { Api.RunJobs(); } catch { foreach (var j in JobStorage.Current.GetMonitoringApi().FailedJobs(0, 10)) Console.WriteLine("FAILED " + j.Value.Job?.Method?.Name + " " + j.Value.ExceptionMessage + j.Value.ExceptionDetails); foreach (var j in JobStorage.Current.GetMonitoringApi().ScheduledJobs(0, 10)) Console.WriteLine("SCHED " + j.Value.Job?.Method?.Name + string.Join("\n", JobStorage.Current.GetMonitoringApi().JobDetails(j.Key).History.Select(h => h.Reason + string.Join(";", h.Data.Select(kv => kv.Key + "=" + kv.Value))))); throw; }
+            Assert.Equal(2, notify.Received.Count(c => (string)JObject.Parse(c.Body)["Amount"] == "30000"));   // the bakery and its aggregator, the market
+        }
+    }
+}
