@@ -54,9 +54,17 @@ namespace Backend.Tests
         void Deliver()
         {
             Api.Post("AddMomoPayMasterTransactions", Order());
-            BackgroundJobHelper.RegisterRecurringJobs();
-            RecurringJob.TriggerJob(nameof(MomoPayTransferAfterDeliveryBgJob));
+            Trigger(nameof(MomoPayTransferAfterDeliveryBgJob));
             RunJobsUntil(2, CallBackType.TransferStatusAfterDeliveryStatus);
+        }
+
+        /// <summary>Registers the recurring jobs as the start does and triggers one; the schedule then runs none during the test.</summary>
+        static void Trigger(string job)
+        {
+            BackgroundJobHelper.RegisterRecurringJobs();
+            RecurringJob.TriggerJob(job);
+            RecurringJob.RemoveIfExists(nameof(MomoPayTransferAfterDeliveryBgJob));
+            RecurringJob.RemoveIfExists(nameof(MomoPayAutoSettelmentTxnBgJob));
         }
 
         /// <summary>Runs the background jobs until as many MoMo requests of the kinds wait.</summary>
@@ -126,6 +134,24 @@ namespace Backend.Tests
             Assert.Equal(amount, momo.Balance(wallet));
             Assert.All(CallBacks(kind), r => Assert.Equal(2, r.CallBackStatus));
             Assert.All(Shares().Where(s => Stubs.Store.Table<MomoPayCallBackRequest>().Any(r => r.CallBackType == (int)kind && r.TransactionId == s.TransactionId)), s => Assert.True(s.IsSettled));
+        }
+
+        [Fact]
+        public void DueSaleIsSettledToTheMerchantAndItsCommissionToTheBank()
+        {
+            decimal switchWallet = momo.Balance("201000000009");
+            Trigger(nameof(MomoPayAutoSettelmentTxnBgJob));
+            RunJobsUntil(1, CallBackType.TransferSettelment);
+            CallBack(CallBackType.TransferSettelment);
+            RunJobsUntil(1, CallBackType.AutoSettelCommisson);
+            CallBack(CallBackType.AutoSettelCommisson);
+
+            Assert.Equal(95m, momo.Balance(Bakery));
+            Assert.Equal(5m, momo.Balance(Commission));
+            Assert.Equal(switchWallet - 100m, momo.Balance("201000000009"));
+            Assert.True(Stubs.Store.Table<MomoPayAutoSettelmentTransactions>().Single(t => t.TransactionId == 120).IsSettled);
+            Assert.Contains(Stubs.Store.Table<AMSTransactions>(), a => a.TxnId == 120 && a.IsWithdrawal && a.Amount == -10000m);
+            Assert.All(CallBacks(CallBackType.AutoSettelCommisson), r => Assert.Equal(2, r.CallBackStatus));
         }
 
         [Fact]
