@@ -155,6 +155,24 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void RefundTransferToThePayerAfterDeliveryIsCheckedAsAManualRefund()
+        {
+            Deliver();
+            CallBack(CallBackType.TransferStatusAfterDeliveryStatus);
+            long sale = Shares().Single(s => s.MerchantRefId == 111).TransactionId.Value;
+            var refund = MoMoPayTests.PayBack(momo, "market-api-user:market-api-key", Bakery, "300");
+            Stubs.Store.Save(new MomoPayCallBackRequest { IdGuid = refund, CallBackType = (int)CallBackType.R2PCallBack, CallBackStatus = 1, MerchantRefId = 111, TerminalNodeId = 111, TransactionAmount = 30000, HostRefId = 104, MasterTransactionId = 110 });
+            SpinWait.SpinUntil(() => momo.Status(refund.ToString()) != "PENDING", 5000);
+            Api.Post("CheckRefundUsingR2pService", new { ReferenceId = refund, HostId = 104, MasterTransactionId = 110, TransactionId = sale, MerchantRefId = 111, TerminalNodeId = 111, TransactionAmount = 30000 });
+            CallBack(CallBackType.Transfer);
+
+            Assert.Equal(0m, momo.Balance(Bakery));
+            Assert.Equal(800m, momo.Balance("201011111111"));
+            Assert.All(CallBacks(CallBackType.Transfer), r => Assert.Equal(2, r.CallBackStatus));
+            Assert.Contains(Stubs.Store.Table<MomoPayRefundTxnDetails>(), d => d.TransactionId == sale && d.Stage == (int)Framework.Constants.MOMOPayConstants.OperationStage.ManualRefund && d.Status == 1);
+        }
+
+        [Fact]
         public void MasterTransactionIsRecordedWithTheSharesTheDeliveryAndTheCommission()
         {
             var (status, _) = Api.Post("AddMomoPayMasterTransactions", Order());

@@ -144,20 +144,27 @@ namespace Backend.Tests
             }
         }
 
+        /// <summary>The merchant is asked to pay a refund back: a request to pay from its wallet made with the API user's token.</summary>
+        internal static Guid PayBack(MoMoApiStandIn momo, string apiUser, string merchantWallet, string amount)
+        {
+            string token = (string)JObject.Parse(Post(momo.Url + "collection/token/", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(apiUser)), ""))["access_token"];
+            var refund = Guid.NewGuid();
+            using (var client = new System.Net.WebClient())
+            {
+                client.Headers["Authorization"] = "Bearer " + token;
+                client.Headers["X-Reference-Id"] = refund.ToString();
+                client.Headers["Content-Type"] = "application/json";
+                client.UploadString(momo.Url + "collection/v1_0/requesttopay", new JObject { ["amount"] = amount, ["currency"] = "EGP", ["externalId"] = refund.ToString(), ["payer"] = new JObject { ["partyIdType"] = "MSISDN", ["partyId"] = merchantWallet } }.ToString());
+            }
+            return refund;
+        }
+
         [Fact]
         public void RefundByARequestToPayTheMerchantPaysBackIsStoredAndTransferredToThePayer()
         {
             string sale = RequestToPay("201011111111", 2500);
             long saleId = CallBackRequest(sale).TransactionId.Value;
-            string token = (string)JObject.Parse(Post(momo.Url + "collection/token/", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("switch-api-user:switch-api-key")), ""))["access_token"];
-            var refund = Guid.NewGuid();
-            using (var client = new System.Net.WebClient())   // the merchant is asked to pay the refund back
-            {
-                client.Headers["Authorization"] = "Bearer " + token;
-                client.Headers["X-Reference-Id"] = refund.ToString();
-                client.Headers["Content-Type"] = "application/json";
-                client.UploadString(momo.Url + "collection/v1_0/requesttopay", new JObject { ["amount"] = "25", ["currency"] = "EGP", ["externalId"] = refund.ToString(), ["payer"] = new JObject { ["partyIdType"] = "MSISDN", ["partyId"] = "201000000002" } }.ToString());
-            }
+            var refund = PayBack(momo, "switch-api-user:switch-api-key", "201000000002", "25");
             Stubs.Store.Save(new MomoPayCallBackRequest { IdGuid = refund, CallBackType = (int)Common.Framework.MomoPayCallBackType.R2PCallBack, CallBackStatus = 1, MerchantRefId = 2, TerminalNodeId = 11, TransactionAmount = 2500, HostRefId = 103, MasterTransactionId = saleId });
             System.Threading.SpinWait.SpinUntil(() => momo.Status(refund.ToString()) != "PENDING", 5000);
 
