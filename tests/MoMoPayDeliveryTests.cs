@@ -76,17 +76,18 @@ namespace Backend.Tests
             }
         }
 
-        /// <summary>The MoMo API calls back for each transfer of the kinds once it completed; the listener runs the check of its kind.</summary>
-        void CallBack(params CallBackType[] kinds)
+        /// <summary>The MoMo API completes each transfer of the kinds; its callback names the transaction, not the request, so
+        /// the listener runs the transfer's check when it comes due (here at once).</summary>
+        void CheckWhenDue(params CallBackType[] kinds)
         {
-            var due = MoMoPayCallBackManager.PendingRequests.Where(p => kinds.Contains((CallBackType)p.Value.CallBackType)).Select(p => p.Key).ToList();
+            var due = MoMoPayCallBackManager.PendingRequests.Where(p => kinds.Contains((CallBackType)p.Value.CallBackType)).ToList();
             Assert.NotEmpty(due);
-            foreach (var id in due)
+            foreach (var request in due)
             {
-                SpinWait.SpinUntil(() => momo.Status(id.ToString()) != "PENDING", 5000);
-                Api.Post("MoMoPayCallBack", new { externalId = id.ToString() });
+                SpinWait.SpinUntil(() => momo.Status(request.Key.ToString()) != "PENDING", 5000);
+                request.Value.RunTime = DateTime.Now;
             }
-            Assert.True(SpinWait.SpinUntil(() => due.All(id => Stubs.Store.Table<MomoPayCallBackRequest>().Single(r => r.IdGuid == id).CallBackStatus != 1), 10000));
+            Assert.True(SpinWait.SpinUntil(() => due.All(p => Stubs.Store.Table<MomoPayCallBackRequest>().Single(r => r.IdGuid == p.Key).CallBackStatus != 1), 10000));
         }
 
         MomoPayCallBackRequest[] CallBacks(CallBackType kind) => Stubs.Store.Table<MomoPayCallBackRequest>().Where(r => r.CallBackType == (int)kind).ToArray();
@@ -95,7 +96,7 @@ namespace Backend.Tests
         public void TransferJobPaysTheSubMerchantsTheirShares()
         {
             Deliver();
-            CallBack(CallBackType.TransferStatusAfterDeliveryStatus);
+            CheckWhenDue(CallBackType.TransferStatusAfterDeliveryStatus);
 
             Assert.Equal(300m, momo.Balance(Bakery));
             Assert.Equal(250m, momo.Balance(Florist));
@@ -111,7 +112,7 @@ namespace Backend.Tests
             data["MoMoApiWallet"].Single(w => (string)w["MSISDN"] == Market)["Balance"] = 100;
             momo.UrlFrom(data);   // the market's wallet holds 100 only
             Deliver();
-            CallBack(CallBackType.TransferStatusAfterDeliveryStatus);
+            CheckWhenDue(CallBackType.TransferStatusAfterDeliveryStatus);
 
             Assert.Equal(0m, momo.Balance(Bakery));
             Assert.Equal(100m, momo.Balance(Market));
@@ -127,9 +128,9 @@ namespace Backend.Tests
         public void AfterTheSharesTheDeliveryCommissionAndLogisticFeesAreTransferred(CallBackType kind, string wallet, int amount)
         {
             Deliver();
-            CallBack(CallBackType.TransferStatusAfterDeliveryStatus);
+            CheckWhenDue(CallBackType.TransferStatusAfterDeliveryStatus);
             RunJobsUntil(5, CallBackType.TransferDeliveryAmount, CallBackType.TransferCommissionAmount, CallBackType.TransferLogisticAmount);   // two delivery amounts, two commissions, one logistic fee
-            CallBack(kind);
+            CheckWhenDue(kind);
 
             Assert.Equal(amount, momo.Balance(wallet));
             Assert.All(CallBacks(kind), r => Assert.Equal(2, r.CallBackStatus));
@@ -142,9 +143,9 @@ namespace Backend.Tests
             decimal switchWallet = momo.Balance("201000000009");
             Trigger(nameof(MomoPayAutoSettelmentTxnBgJob));
             RunJobsUntil(1, CallBackType.TransferSettelment);
-            CallBack(CallBackType.TransferSettelment);
+            CheckWhenDue(CallBackType.TransferSettelment);
             RunJobsUntil(1, CallBackType.AutoSettelCommisson);
-            CallBack(CallBackType.AutoSettelCommisson);
+            CheckWhenDue(CallBackType.AutoSettelCommisson);
 
             Assert.Equal(95m, momo.Balance(Bakery));
             Assert.Equal(5m, momo.Balance(Commission));
@@ -158,13 +159,13 @@ namespace Backend.Tests
         public void RefundTransferToThePayerAfterDeliveryIsCheckedAsAManualRefund()
         {
             Deliver();
-            CallBack(CallBackType.TransferStatusAfterDeliveryStatus);
+            CheckWhenDue(CallBackType.TransferStatusAfterDeliveryStatus);
             long sale = Shares().Single(s => s.MerchantRefId == 111).TransactionId.Value;
             var refund = MoMoPayTests.PayBack(momo, "market-api-user:market-api-key", Bakery, "300");
             Stubs.Store.Save(new MomoPayCallBackRequest { IdGuid = refund, CallBackType = (int)CallBackType.R2PCallBack, CallBackStatus = 1, MerchantRefId = 111, TerminalNodeId = 111, TransactionAmount = 30000, HostRefId = 104, MasterTransactionId = 110 });
             SpinWait.SpinUntil(() => momo.Status(refund.ToString()) != "PENDING", 5000);
             Api.Post("CheckRefundUsingR2pService", new { ReferenceId = refund, HostId = 104, MasterTransactionId = 110, TransactionId = sale, MerchantRefId = 111, TerminalNodeId = 111, TransactionAmount = 30000 });
-            CallBack(CallBackType.Transfer);
+            CheckWhenDue(CallBackType.Transfer);
 
             Assert.Equal(0m, momo.Balance(Bakery));
             Assert.Equal(800m, momo.Balance("201011111111"));
