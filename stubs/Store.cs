@@ -50,12 +50,14 @@ namespace Stubs
         }
 
         /// <summary>Adds the row, or puts it in place of the row with its key; a key of 0 or less gets the next id.
-        /// The key is the property named <paramref name="key"/>, else "Id"/"ID", else TypeName + "Id".</summary>
+        /// The key is the property named <paramref name="key"/>, else "Id"/"ID", else TypeName + "Id".
+        /// The table becomes a new list, so that a concurrent reader of the old one isn't disturbed.</summary>
         public static long Save<T>(T row, string key = null)
         {
             lock (sync)
             {
-                var table = Table<T>();
+                var table = new List<T>(Table<T>());
+                tables[typeof(T)] = table;
                 var property = typeof(T).GetProperty(key ?? "Id") ?? typeof(T).GetProperty("ID") ?? typeof(T).GetProperty(typeof(T).Name + "Id");
                 long id = Convert.ToInt64(property.GetValue(row) ?? 0L);
                 if (id <= 0)

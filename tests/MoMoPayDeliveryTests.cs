@@ -34,9 +34,9 @@ namespace Backend.Tests
             notify.Stop();
         }
 
-        static object Order(long masterTransactionId = 110) => new
+        static object Order() => new
         {
-            HostRefId = 104, BankId = 1, CurrencyCodeId = 818, MasterMerchantMomoPayAccountId = 110, MasterTransactionId = masterTransactionId, MerchantReference = "order-" + masterTransactionId,
+            HostRefId = 104, BankId = 1, CurrencyCodeId = 818, MasterMerchantMomoPayAccountId = 110, MasterTransactionId = 110, MerchantReference = "order-110",
             MomoPaySubMerchantsData = new
             {
                 SubMerchantsData = new[]
@@ -47,8 +47,7 @@ namespace Backend.Tests
             }
         };
 
-        static MomoPaySettelmentAfterDelivery[] Shares(long masterTransactionId = 110) =>
-            Stubs.Store.Table<MomoPaySettelmentAfterDelivery>().Where(s => s.MasterTransactionId == masterTransactionId).ToArray();
+        static MomoPaySettelmentAfterDelivery[] Shares() => Stubs.Store.Table<MomoPaySettelmentAfterDelivery>().Where(s => s.MasterTransactionId == 110).ToArray();
 
         /// <summary>The order is delivered: the transfer job, triggered as its schedule would, pays the sub merchants.</summary>
         void Deliver()
@@ -186,7 +185,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { 1500L, 1000L }, shares.Select(s => Shares().Single(c => c.Id == s.CommissionOriginalId).Amount));
             Assert.Equal(new[] { 1500m, 1000m }, shares.Select(s => Stubs.Store.Table<MomoPayTransactionCommission>().Single(c => c.TransactionId == s.TransactionId).CommissionAmount));
             Assert.All(Stubs.Store.Table<MomoPayTransferAfterDeliveryStatus>(), t => Assert.Equal(MomoPayTransferAfterDeliveryStatusEum.Ready, t.Status));
-            try { Api.RunJobs(); } catch { foreach (var j in JobStorage.Current.GetMonitoringApi().FailedJobs(0, 10)) Console.WriteLine("FAILED " + j.Value.Job?.Method?.Name + " " + j.Value.ExceptionMessage + j.Value.ExceptionDetails); foreach (var j in JobStorage.Current.GetMonitoringApi().ScheduledJobs(0, 10)) Console.WriteLine("SCHED " + j.Value.Job?.Method?.Name + string.Join("\n", JobStorage.Current.GetMonitoringApi().JobDetails(j.Key).History.Select(h => h.Reason + string.Join(";", h.Data.Select(kv => kv.Key + "=" + kv.Value))))); throw; }
+            Api.RunJobs();
             Assert.Equal(2, notify.Received.Count(c => (string)JObject.Parse(c.Body)["Amount"] == "30000"));   // the bakery and its aggregator, the market
         }
     }

@@ -20,12 +20,10 @@ namespace Backend.Tests
             Start(momo, notify);
         }
 
-        /// <summary>Starts the service on the data file (changed by <paramref name="change"/>) with the MoMo hosts and the merchants'
-        /// notify URLs on the given stand-ins.</summary>
-        internal static void Start(MoMoApiStandIn momo, MerchantNotifyReceiver notify, Action<JObject> change = null)
+        /// <summary>Starts the service on the data file with the MoMo hosts and the merchants' notify URLs on the given stand-ins.</summary>
+        internal static void Start(MoMoApiStandIn momo, MerchantNotifyReceiver notify)
         {
             var data = Api.Data();
-            change?.Invoke(data);
             string momoUrl = "http://127.0.0.1:" + StandIn.FreePort() + "/", notifyUrl = "http://127.0.0.1:" + StandIn.FreePort() + "/notify";
             foreach (var host in data["Host"].Where(h => h["URL"]?.ToString() == "http://127.0.0.1:8091/"))
             {
