@@ -27,6 +27,7 @@ namespace Backend.Tests
             Framework.Manager.CacheManager.Instance.Init();
             Framework.Core.MWServer.Reset();
             JobStorage.Current = new InMemoryStorage();
+            Framework.Core.MoMoPayCallBackManager.PendingRequests?.Clear();   // a MoMo test's listener goes on running
         }
 
         /// <summary>Runs the enqueued background jobs one at a time, in order, as the service's job server does.</summary>
