@@ -31,6 +31,9 @@ namespace Backend.Tests
 
         public void Dispose()
         {
+            // The listener goes on after the test: let the checks it has started end before the next test's start.
+            MoMoPayCallBackManager.PendingRequests.Clear();
+            Thread.Sleep(1500);
             momo.Stop();
             notify.Stop();
             payInterface.Stop();
@@ -89,6 +92,8 @@ namespace Backend.Tests
                 request.Value.RunTime = DateTime.Now;
             }
             Assert.True(SpinWait.SpinUntil(() => due.All(p => Stubs.Store.Table<MomoPayCallBackRequest>().Single(r => r.IdGuid == p.Key).CallBackStatus != 1), 10000));
+            // a transfer is Stuck from its sending until its check writes how it ended
+            SpinWait.SpinUntil(() => Stubs.Store.Table<MomoPayTransferAfterDeliveryStatus>().All(t => t.Status != MomoPayTransferAfterDeliveryStatusEum.Stuck), 5000);
         }
 
         MomoPayCallBackRequest[] CallBacks(CallBackType kind) => Stubs.Store.Table<MomoPayCallBackRequest>().Where(r => r.CallBackType == (int)kind).ToArray();
@@ -189,6 +194,17 @@ namespace Backend.Tests
             Assert.All(Stubs.Store.Table<MomoPayTransferAfterDeliveryStatus>(), t => Assert.Equal(MomoPayTransferAfterDeliveryStatusEum.Ready, t.Status));
             Api.RunJobs();
             Assert.Equal(2, notify.Received.Count(c => (string)JObject.Parse(c.Body)["Amount"] == "30000"));   // the bakery and its aggregator, the market
+        }
+
+        [Fact]
+        public void AutoSettlementTransactionIsDueAfterItsCategoryGroupsDaysWithItsCommission()
+        {
+            var (status, _) = Api.Post("AddAutoSettlementTxnService", new { MerchantRefId = 112, TransactionId = 111, MomoPayCommissionAmount = 250m });
+
+            Assert.Equal(200, status);
+            var due = Stubs.Store.Table<MomoPayAutoSettelmentTransactions>().Single(t => t.TransactionId == 111);
+            Assert.Equal(DateTime.Today.AddDays(3), due.SettelmentDate.Date);   // the florists' category group settles after 3 days
+            Assert.Equal(250m, Stubs.Store.Table<MomoPayTransactionCommission>().Single(c => c.TransactionId == 111).CommissionAmount);
         }
     }
 }
