@@ -21,6 +21,14 @@ namespace Backend.Tests
 
         public static JObject Data() => JObject.Parse(File.ReadAllText(DataFile));
 
+        /// <summary>System.Net and System.Transactions read their configuration on first use; under a test's worker request
+        /// Mono would look for it in a web.config that isn't there, so they are used once before any request.</summary>
+        static Api()
+        {
+            try { new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/"); } catch (System.Net.WebException) { }
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(System.Transactions.TransactionScope).TypeHandle);
+        }
+
         public static void Start(JObject data = null)
         {
             Stubs.Store.Load(data ?? Data());

@@ -36,8 +36,6 @@ namespace Backend.Tests
                 standIn.Start(standIn.UrlFrom(data));
             }
             Api.Start(data);
-            System.Net.WebRequest.Create(hostUrl);
-            System.Net.ServicePointManager.FindServicePoint(new Uri(hostUrl));
         }
 
         public void Dispose()

@@ -36,8 +36,6 @@ namespace Backend.Tests
             hyperPay.Start(hyperPay.UrlFrom(data));
             payBy.Start(payBy.UrlFrom(data));
             Api.Start(data);
-            System.Net.WebRequest.Create(url);
-            System.Net.ServicePointManager.FindServicePoint(new Uri(url));
         }
 
         public void Dispose()

@@ -27,9 +27,6 @@ namespace Backend.Tests
             host.Start(hostUrl);
             notify.Start(notifyUrl);
             Api.Start(data);
-            // WebRequest and ServicePointManager read the configuration once; the tests' HttpContext can't map its path.
-            System.Net.WebRequest.Create(hostUrl);
-            System.Net.ServicePointManager.FindServicePoint(new Uri(hostUrl));
         }
 
         public void Dispose()

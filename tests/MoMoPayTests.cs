@@ -42,10 +42,6 @@ namespace Backend.Tests
             payInterface.Start((string)(data["ConfigurationParameter"].First(p => (int)p["Id"] == 690)["ParamValue"] = "http://127.0.0.1:" + StandIn.FreePort() + "/"));
             Api.Start(data);
             MoMoPayCallBackManager.PendingRequests = new ConcurrentDictionary<Guid, PendingRequest>();
-            // System.Net and System.Transactions read their configuration on first use; under the tests' worker request
-            // Mono would look for it in a web.config that isn't there.
-            try { new System.Net.WebClient().DownloadString(momoUrl); } catch (System.Net.WebException) { }
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(Type.GetType("System.Transactions.TransactionScope, System.Transactions, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089").TypeHandle);
         }
 
         public void Dispose()

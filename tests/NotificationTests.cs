@@ -62,8 +62,6 @@ namespace Backend.Tests
         {
             string url = Start(new CardHostStandIn()).Url;
             Api.Start(data);
-            System.Net.WebRequest.Create(url);   // WebRequest and ServicePointManager read the configuration once, outside a request
-            System.Net.ServicePointManager.FindServicePoint(new Uri(url));
         }
 
         /// <summary>An approved purchase of EGP 100.00 by a card holder who gives a mobile number, and the jobs it leaves.</summary>

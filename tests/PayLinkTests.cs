@@ -17,15 +17,7 @@ namespace Backend.Tests
             var pwms = new PWMSStandIn();
             pwms.Start(pwms.UrlFrom(data));
             Api.Start(data);
-            Warm(pwms.Url);
             return pwms;
-        }
-
-        /// <summary>Mono's web requests read their configuration once: read it outside a test's HttpContext, whose worker
-        /// request can't map the configuration's path.</summary>
-        static void Warm(string url)
-        {
-            try { new System.Net.WebClient().UploadString(url, "{}"); } catch (System.Net.WebException) { }
         }
 
         /// <summary>A QR request of the Nile Cafe's digital-QR terminal; signed with the merchant's secure key when asked.</summary>
@@ -170,7 +162,6 @@ namespace Backend.Tests
         {
             var data = Api.Data();
             var invoiceCloud = StartInvoiceCloud(data);
-            Warm(invoiceCloud.Url);
             try
             {
                 var notification = new JObject { ["MerchantId"] = "7000401", ["TerminalId"] = "50000401", ["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), ["Amount"] = "9900", ["Tip"] = "0",
@@ -218,7 +209,6 @@ namespace Backend.Tests
             touchPoints.Start((string)(host["URL"] = "http://127.0.0.1:" + StandIn.FreePort() + "/"));
             touchPoints.UrlFrom(data);
             Api.Start(data);
-            Warm(touchPoints.Url);
             try
             {
                 var (_, res) = Api.Post("CheckCardBalanceForPointService", Signed(new JObject { ["PAN"] = "4111111111111111", ["CardHolderName"] = "MONA ADEL", ["DateExpiration"] = "3012", ["AmountTrxn"] = "100000" }));
