@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
 
@@ -74,7 +73,7 @@ namespace Stubs
 
         private JObject GetTransactionStatus(JObject request)
         {
-            if (!string.Equals(Hash("ChannelId=" + request["ChannelId"] + "&transactionId=" + request["TxnId"], secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(HmacSha256("ChannelId=" + request["ChannelId"] + "&transactionId=" + request["TxnId"], secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
             {
                 return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
             }
@@ -99,7 +98,7 @@ namespace Stubs
         {
             decimal amount = (decimal)request["Amount"];
             string data = "Amount=" + amount.ToString("N2", culture) + "&ChannelId=" + request["ChannelId"] + "&MID=" + request["MID"];
-            if (!string.Equals(Hash(data, secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(HmacSha256(data, secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
             {
                 return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
             }
@@ -149,7 +148,7 @@ namespace Stubs
             decimal amount = (decimal)request["Amount"];
             // The caller hashes the amount as its culture (the request's language) writes it.
             string data = "Amount=" + amount.ToString("N2", new CultureInfo(language)) + "&ChannelId=" + request["ChannelId"] + "&MID=" + request["MID"];
-            if (secretKey == null || !string.Equals(Hash(data, secretKey), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            if (secretKey == null || !string.Equals(HmacSha256(data, secretKey), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
             {
                 return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
             }
@@ -200,14 +199,6 @@ namespace Stubs
                 }
             }
             return crc;
-        }
-
-        private static string Hash(string data, string key)
-        {
-            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key)))
-            {
-                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(data))).Replace("-", "");
-            }
         }
     }
 }

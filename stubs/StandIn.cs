@@ -53,6 +53,15 @@ namespace Stubs
             return port;
         }
 
+        /// <summary>The upper-case hex HMAC-SHA256 of the text, keyed with the key as UTF-8: the secure hash the services check.</summary>
+        protected static string HmacSha256(string data, string key)
+        {
+            using (var hmac = new System.Security.Cryptography.HMACSHA256(Encoding.UTF8.GetBytes(key)))
+            {
+                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(data))).Replace("-", "");
+            }
+        }
+
         /// <summary>scheme://host:port/ of a URL.</summary>
         protected static string Root(string url)
         {

@@ -6,8 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using Newtonsoft.Json.Linq;
 
 namespace Stubs
@@ -62,10 +60,7 @@ namespace Stubs
 
         private string Sign(string data)
         {
-            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key)))
-            {
-                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(data))).Replace("-", "").ToUpperInvariant();
-            }
+            return HmacSha256(data, key);
         }
 
         private static string Mask(string pan)

@@ -1,10 +1,7 @@
 // Stand-in for Vodafone's SMS service (VodafoneServiceUrl): takes a SubmitSMSRequest in XML, checks the account, the
 // password and the secure hash (HMAC-SHA256 of the request's fields under the account's secret key) and answers a
 // SubmitSMSResponse: ResultStatus SUCCESS when it sends the message, INVALID_ACCOUNT or INVALID_SECURE_HASH when not.
-using System;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Xml.Linq;
 
 namespace Stubs
@@ -19,10 +16,9 @@ namespace Stubs
         {
             var request = XElement.Parse(call.Body).Descendants().Where(e => !e.HasElements).ToDictionary(e => e.Name.LocalName, e => e.Value);
             string signed = string.Join("&", Signed.Where(n => !string.IsNullOrWhiteSpace(request[n])).Select(n => n + "=" + request[n]));
-            var hash = new HMACSHA256(Encoding.UTF8.GetBytes(Parameter("VodafoneSecretKey"))).ComputeHash(Encoding.UTF8.GetBytes(signed));
 
             string result = !Accepts(request, "AccountId", "Password", "VodafoneSMSAccountId", "VodafoneSMSPassword") ? "INVALID_ACCOUNT"
-                : BitConverter.ToString(hash).Replace("-", "") != request["SecureHash"] ? "INVALID_SECURE_HASH" : "SUCCESS";
+                : HmacSha256(signed, Parameter("VodafoneSecretKey")) != request["SecureHash"] ? "INVALID_SECURE_HASH" : "SUCCESS";
             if (result == "SUCCESS")
             {
                 Keep(request["ReceiverMSISDN"], request["SMSText"], request["SenderName"]);

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using Common.Constants;
 using Common.Message.IntegrationMessages;
 using Common.Message.IntegrationMessages.Invoice;
@@ -59,11 +57,7 @@ namespace PBL.HostsCommunicatorEngine
         public string GetOrderStatusHmac(OrderStatusInqExReq request)
         {
             string key = Framework.Manager.SysConfigurationManager.GetConfParameterValue("InvoiceCloudSecretKey") ?? string.Empty;
-            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key)))
-            {
-                byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(request.OrderId + request.TxnDateTime));
-                return System.BitConverter.ToString(hash).Replace("-", "");
-            }
+            return PBL.Security.SecureHash.GenerateSecureHash(request.OrderId + request.TxnDateTime, key);
         }
     }
 
