@@ -186,7 +186,7 @@ namespace Stubs
             {
                 return "95";
             }
-            foreach (var operation in open)
+            foreach (var operation in sales.Concat(refunds))
             {
                 operation.Settled = true;
             }

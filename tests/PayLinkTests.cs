@@ -258,12 +258,10 @@ namespace Backend.Tests
             }
         }
 
-        /// <summary>The data with InvoiceCloud's stand-in started on a free port, and a Benefit payment of its order 600.</summary>
+        /// <summary>The data with InvoiceCloud's stand-in started on a free port.</summary>
         static InvoiceCloudStandIn StartInvoiceCloud(JObject data, bool start = true)
         {
             data["ConfigurationParameter"].First(p => (int)p["Id"] == 600)["ParamValue"] = "http://127.0.0.1:" + StandIn.FreePort() + "/";
-            ((JArray)data["Transaction"]).Add(new JObject { ["ID"] = 600, ["Date"] = "2026-12-10T10:30:00", ["Amount"] = 2500, ["MerchantId"] = 1000401, ["MerchantRefId"] = 401,
-                ["TerminalId"] = 50000401, ["TerminalNodeId"] = 401, ["CurrencyId"] = 818, ["ResponseCode"] = 0, ["ExtraInformation"] = "BNF-600", ["OrderId"] = "600" });
             var invoiceCloud = new InvoiceCloudStandIn();
             invoiceCloud.Start(invoiceCloud.UrlFrom(data));
             if (start)

@@ -27,7 +27,7 @@ namespace Framework.Core
                 if (shadowBalance.TransactionLimitStatus == 0)
                     responseParameter.MWMessage = MwServerConstants.MerchantMaxBalanceLimitExceeded;
                 else
-                    responseParameter.MWMessage = GetErrorMessage(ErrorMessagesEnum.InsufficientBalance, CUBELang.EN);
+                    responseParameter.MWMessage = GetErrorMessage(ErrorMessagesEnum.InsufficientBalance);
             }
             else
             {

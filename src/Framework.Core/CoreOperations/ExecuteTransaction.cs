@@ -285,7 +285,7 @@ namespace Framework.Core
                 OriginalTxnId = originalTxnId.HasValue ? originalTxnId.Value.ToString() : string.Empty
             };
 
-            return SendNotificationToMerchant.Notifiy(notifyPaymentReq, merchantOrAggNotifyURL, secretKey, transactionMerchant.MerchantRefId, (int?)transactionTerminal.NodeId);
+            return SendNotificationToMerchant.Notifiy(notifyPaymentReq, merchantOrAggNotifyURL, secretKey, transactionMerchant.MerchantRefId, transactionTerminal.NodeId);
         }
 
         private void AddNotificationAndPushNotificationForUser(T requestParameter, string CardNo)

@@ -88,7 +88,7 @@ namespace Framework.Core
                 }
                 transaction.MerchantId = Convert.ToDecimal(posModel.CardAcceptorIDcode);
                 transaction.MerchantRefId = transactionMerchant.MerchantRefId;
-                transaction.TerminalId = Convert.ToInt64(posModel.CardAcceptorTerminalID);
+                transaction.TerminalId = Convert.ToDecimal(posModel.CardAcceptorTerminalID);
                 transaction.TerminalNodeId = transactionTerminal.NodeId;
 
                 var mt = TerminalMerchantDBHelper.GetTerminalMerchantByNodeId(transactionTerminal.NodeId).FirstOrDefault();

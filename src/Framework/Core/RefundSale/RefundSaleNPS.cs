@@ -375,7 +375,7 @@ namespace Framework.Core
                         Common.Message.IntegrationMessages.NotifyPaymentReq requestmsg = new Common.Message.IntegrationMessages.NotifyPaymentReq
                         {
                             MerchantId = Math.Floor(merchant.MerchantId).ToString(),
-                            TerminalId = Math.Floor((decimal)terminal.TerminalId).ToString(),
+                            TerminalId = Math.Floor(terminal.TerminalId).ToString(),
                             DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmss")
                         };
                         requestmsg.AuthorizationDateTime = currenTransaction.Date.GetValueOrDefault().ToString("yyyyMMddHHmmss");
@@ -396,7 +396,7 @@ namespace Framework.Core
                         requestmsg.Status = "Success";
                         requestmsg.OriginalTxnId = currenTransaction.OriginalTxnId == null ? string.Empty : currenTransaction.OriginalTxnId.Value.ToString();
 
-                        noitifyStatusCode = SendNotificationToMerchant.Notifiy(requestmsg, merchantChannelres.NotifyURL, secretKey, merchant.MerchantRefId, (int?)terminal.NodeId, false);
+                        noitifyStatusCode = SendNotificationToMerchant.Notifiy(requestmsg, merchantChannelres.NotifyURL, secretKey, merchant.MerchantRefId, terminal.NodeId, false);
 
                     }
                     if (!string.IsNullOrWhiteSpace(merchantChannelres.AggNotifyURL))
@@ -418,7 +418,7 @@ namespace Framework.Core
                         Common.Message.IntegrationMessages.NotifyPaymentReq aggRequestmsg = new Common.Message.IntegrationMessages.NotifyPaymentReq
                         {
                             MerchantId = Math.Floor(merchant.MerchantId).ToString(),
-                            TerminalId = Math.Floor((decimal)terminal.TerminalId).ToString(),
+                            TerminalId = Math.Floor(terminal.TerminalId).ToString(),
                             DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmss")
                         };
                         aggRequestmsg.AuthorizationDateTime = currenTransaction.Date.GetValueOrDefault().ToString("yyyyMMddHHmmss");
@@ -439,7 +439,7 @@ namespace Framework.Core
                         aggRequestmsg.Status = "Success";
                         aggRequestmsg.OriginalTxnId = currenTransaction.OriginalTxnId == null ? string.Empty : currenTransaction.OriginalTxnId.Value.ToString();
 
-                        aggNoitifyStatusCode = SendNotificationToMerchant.Notifiy(aggRequestmsg, merchantChannelres.NotifyURL, aggSecretKey, merchant.MerchantRefId, (int?)terminal.NodeId, false);
+                        aggNoitifyStatusCode = SendNotificationToMerchant.Notifiy(aggRequestmsg, merchantChannelres.NotifyURL, aggSecretKey, merchant.MerchantRefId, terminal.NodeId, false);
 
                     }
 

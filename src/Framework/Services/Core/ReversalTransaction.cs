@@ -163,7 +163,7 @@ namespace Framework.Core
                     string encRequest = LogList.Count > i ? RC5DataEncryption.EncryptData(LogList.ElementAt(i).Key) : null;
                     string encResponse = LogList.Count > i + 1 ? RC5DataEncryption.EncryptData(LogList.ElementAt(i + 1).Key) : null;
                     Int64 retryCount = 0;
-                    int? NodeId = (int?)request.CurrentTerminal.NodeId;
+                    int? NodeId = request.CurrentTerminal.NodeId;
                     int? MerchantRefId = request.CurrentMerchant.MerchantRefId;
                     string LogDate = request.DateTimeLocalTrxn;
                     int? messageFormat = dstHost == null ? null : (int?)dstHost.MessageFormat;

@@ -229,7 +229,7 @@ namespace Framework.Core
                         var notifyResponce = new Common.Message.IntegrationMessages.NotifyPaymentReq()
                         {
                             MerchantId = Math.Floor(merchant.MerchantId).ToString(),
-                            TerminalId = Math.Floor((decimal)terminal.TerminalId).ToString(),
+                            TerminalId = Math.Floor(terminal.TerminalId).ToString(),
                             DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmss"),
                             AuthorizationDateTime = currenTransaction.Date.GetValueOrDefault().ToString("yyyyMMddHHmmss"),
                             TxnType = (TransactionTypeLookup)currenTransaction.TxnTypeId,
@@ -249,7 +249,7 @@ namespace Framework.Core
                             Status = "Success",
                             OriginalTxnId = currenTransaction.OriginalTxnId == null ? string.Empty : currenTransaction.OriginalTxnId.Value.ToString()
                         };
-                        notifyUrlStatus = SendNotificationToMerchant.Notifiy(notifyResponce, merchantChannels.NotifyURL, notifySecretKey, merchant.MerchantRefId, (int?)terminal.NodeId, false);
+                        notifyUrlStatus = SendNotificationToMerchant.Notifiy(notifyResponce, merchantChannels.NotifyURL, notifySecretKey, merchant.MerchantRefId, terminal.NodeId, false);
                     }
                     if (!string.IsNullOrWhiteSpace(merchantChannels.AggNotifyURL))
                     {
@@ -268,7 +268,7 @@ namespace Framework.Core
                         var notifyResponce = new Common.Message.IntegrationMessages.NotifyPaymentReq()
                         {
                             MerchantId = Math.Floor(merchant.MerchantId).ToString(),
-                            TerminalId = Math.Floor((decimal)terminal.TerminalId).ToString(),
+                            TerminalId = Math.Floor(terminal.TerminalId).ToString(),
 
                             DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmss"),
                             AuthorizationDateTime = currenTransaction.Date.GetValueOrDefault().ToString("yyyyMMddHHmmss"),
@@ -289,7 +289,7 @@ namespace Framework.Core
                             Status = "Success",
                             OriginalTxnId = currenTransaction.OriginalTxnId == null ? string.Empty : currenTransaction.OriginalTxnId.Value.ToString()
                         };
-                        notifyAggUrlStatus = SendNotificationToMerchant.Notifiy(notifyResponce, merchantChannels.NotifyURL, notifySecretKey, merchant.MerchantRefId, (int?)terminal.NodeId, false);
+                        notifyAggUrlStatus = SendNotificationToMerchant.Notifiy(notifyResponce, merchantChannels.NotifyURL, notifySecretKey, merchant.MerchantRefId, terminal.NodeId, false);
                     }
                     currenTransaction.Reported = (notifyUrlStatus >= notifyAggUrlStatus) ? notifyUrlStatus : notifyAggUrlStatus;
                     TransactionDBHelper.SaveTransaction(currenTransaction);
