@@ -2,7 +2,9 @@
 // the order's secure hash with the channel's secret key), keeps it with its status, and answers the EMV QR payload
 // that a wallet pays it by. A wallet's payment (action Pay: the transfer, the payer's number, name and scheme) marks the
 // transfer paid; a status inquiry (GetTransactionStatus, signed like the order) answers from the transfer it holds; a
-// refund (RefundRequest, signed like the order) pays a paid transfer's amount, or less, back to its payer.
+// refund (RefundRequest, signed like the order) pays a paid transfer's amount, or less, back to its payer. A request to
+// pay (SendRequestToPay, signed over the wallet's number, the transfer and the channel) is kept on the transfer it names
+// and answered with the name and scheme of the wallet it goes to, one of the data file's PWMSWallet wallets.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,6 +31,15 @@ namespace Stubs
             public string SenderName { get; set; }
             public string SenderScheme { get; set; }
             public decimal Refunded { get; set; }
+            /// <summary>The wallet number that a request to pay asked to pay this transfer.</summary>
+            public string RequestedFrom { get; set; }
+        }
+
+        public class Wallet
+        {
+            public string Number { get; set; }
+            public string Name { get; set; }
+            public string Scheme { get; set; }
         }
 
         private string secretKey;
@@ -36,10 +47,16 @@ namespace Stubs
         /// <summary>The merchant transfers opened, in order.</summary>
         public List<MerchantTransfer> Transfers { get; } = new List<MerchantTransfer>();
 
+        public List<Wallet> Wallets { get; } = new List<Wallet>();
+
         public override string UrlFrom(JObject data)
         {
             var parameters = (data["ConfigurationParameter"] as JArray)?.ToDictionary(p => (string)p["ParamName"], p => (string)p["ParamValue"]);
             string url = null;
+            if (data["PWMSWallet"] is JArray wallets)
+            {
+                Wallets.AddRange(wallets.ToObject<List<Wallet>>());
+            }
             parameters?.TryGetValue("CubePwmsSecretKey", out secretKey);
             parameters?.TryGetValue("PWMSServiceUrl", out url);
             return url;
@@ -56,6 +73,8 @@ namespace Stubs
                     return (200, GetTransactionStatus(request).ToString());
                 case "Pay":
                     return (200, Pay(request).ToString());
+                case "SendRequestToPay":
+                    return (200, SendRequestToPay(request).ToString());
                 case "RefundRequest":
                     return (200, Refund(request, call.Headers.TryGetValue("Accept-Language", out string language) ? new CultureInfo(language) : CultureInfo.InvariantCulture).ToString());
                 default:
@@ -125,6 +144,23 @@ namespace Stubs
                     ["TxnDate"] = DateTime.Now.ToString("yyMMddHHmmss")
                 };
             }
+        }
+
+        private JObject SendRequestToPay(JObject request)
+        {
+            string data = "ChannelId=" + request["ChannelId"] + "&InitiatedTransactionId=" + request["MobileTransactionId"] + "&MobileNumber=" + request["To"];
+            if (!string.Equals(HmacSha256(data, secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            {
+                return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
+            }
+            var transfer = Find(request["MobileTransactionId"]);
+            var wallet = Wallets.FirstOrDefault(w => w.Number == (string)request["To"]);
+            if (transfer == null || transfer.Status != "Pending" || wallet == null)
+            {
+                return new JObject { ["Success"] = false, ["Message"] = transfer == null || transfer.Status != "Pending" ? "No pending transfer." : "Wallet not found." };
+            }
+            transfer.RequestedFrom = wallet.Number;
+            return new JObject { ["Success"] = true, ["Message"] = "Request to pay sent.", ["ReceiverName"] = wallet.Name, ["ReceiverScheme"] = wallet.Scheme };
         }
 
         /// <summary>A wallet pays a pending transfer.</summary>

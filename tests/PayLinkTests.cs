@@ -79,6 +79,47 @@ namespace Backend.Tests
             }
         }
 
+        /// <summary>A Tahweel request to pay from the cafe's digital-QR terminal to the wallet of the number.</summary>
+        static JObject RequestToPay(string number) =>
+            Api.Post("R2PService", new { IsMoMoPay = false, MerchantId = "1000401", TerminalId = "50000401", Amount = 33m, Currency = 818, MobileNumber = number, MerchantReference = "r2p-1" }).Body;
+
+        [Fact]
+        public void TahweelRequestToPayIsAnsweredWithTheWalletAndReadsPaidOnceItPays()
+        {
+            var pwms = StartWithPWMS();
+            try
+            {
+                var res = RequestToPay("201000000777");
+                Assert.Equal(1, (int)res["Success"]);
+                Assert.Equal("Hoda Samir", (string)res["ReceiverName"]);
+
+                new System.Net.WebClient().UploadString(pwms.Url + "Pay", new JObject { ["TxnId"] = pwms.Transfers.Single().TxnId, ["SenderNumber"] = "201000000777", ["SenderName"] = "Hoda Samir" }.ToString());
+                var (_, status) = Api.Post("CheckTxnStatusService", Signed(new JObject { ["TxnId"] = res["TxnId"] }));
+                Assert.True((bool)status["IsPaid"] && (bool)status["IsTahweelPaid"]);
+                Assert.Equal("201000000777", (string)status["Payer"]);
+            }
+            finally
+            {
+                pwms.Stop();
+            }
+        }
+
+        [Fact]
+        public void TahweelRequestToPayToAnUnknownWalletFails()
+        {
+            var pwms = StartWithPWMS();
+            try
+            {
+                var res = RequestToPay("201000000999");
+                Assert.Equal(0, (int)res["Success"]);
+                Assert.Equal("Wallet not found.", (string)res["Message"]);
+            }
+            finally
+            {
+                pwms.Stop();
+            }
+        }
+
         [Fact]
         public void QRForTheCafesDigitalTerminalParsesBackToMerchantTerminalAndAmount()
         {
