@@ -113,7 +113,9 @@ namespace Backend.Tests
         [Fact]
         public void SaleUnderAnAggregatorStoresBothAMSRowsAndMovesBothBalances()
         {
-            Api.Start();
+            var data = Api.Data();
+            data["Merchant"].First(m => (int)m["MerchantRefId"] == 2)["IsMoMoPay"] = false;   // a card sale's AMS, not a MoMoPay sale's
+            Api.Start(data);
             var cafe = PBL.DBHelper.MerchantDBHelper.GetMerchant(2, false);   // 1% MDR, settled by aggregator 1 (1.5%)
             var txnId = new Sale().Store(10000, cafe, PBL.DBHelper.TerminalDBHelper.GetTerminalByTerminalId(50000011));
 

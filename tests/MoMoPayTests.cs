@@ -85,6 +85,34 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void RequestToPayStatusIsPaidForTheTillsApiTokenOnly()
+        {
+            var identity = new IdentityStandIn();
+            identity.UrlFrom(Api.Data());
+            identity.Start("http://127.0.0.1:" + StandIn.FreePort() + "/");
+            Stubs.Store.Table<ConfigurationParameter>().Single(p => p.ParamName == "IdentityServiceUrl").ParamValue = identity.Url;
+            try
+            {
+                string reference = RequestToPay("201011111111", 2500);
+                object Status() => new { MerchantId = "1000002", TerminalId = "50000011", DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), MoMoPayR2PRef = reference };
+
+                Api.Authorization = "Bearer cafe-till-api-token";
+                var (status, res) = Api.Post("CheckTxnStatusService", Status());
+                Assert.Equal(200, status);
+                Assert.True((bool)res["IsPaid"] && (bool)res["IsMoMoPayPaid"], (string)res["Message"]);
+                Assert.Equal(CallBackRequest(reference).TransactionId, (long)res["CubeTxnId"]);
+
+                Api.Authorization = "Bearer not-the-tills-token";
+                Assert.Equal(401, Api.Post("CheckTxnStatusService", Status()).Status);
+            }
+            finally
+            {
+                Api.Authorization = null;
+                identity.Stop();
+            }
+        }
+
+        [Fact]
         public void RequestToPayAPayerWhoCannotPayFailsWithoutATransaction()
         {
             int transactions = Stubs.Store.Table<Transaction>().Count;

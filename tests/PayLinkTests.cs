@@ -361,6 +361,30 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void RequestOfAChannelIsServedWhenSignedWithTheChannelsKey()
+        {
+            var pwms = StartWithPWMS();
+            try
+            {
+                JObject ChannelRequest(string key)
+                {
+                    var request = Cafe(new JObject { ["Amount"] = 45.5m, ["Currency"] = "818", ["TahweelQR"] = true, ["ClientId"] = 1 });
+                    request["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("ClientId=1&DateTimeLocalTrxn=" + request["DateTimeLocalTrxn"] + "&MerchantId=1000401&TerminalId=50000401", key);
+                    return request;
+                }
+                var (status, res) = Api.Post("GenerateQRService", ChannelRequest("partner-channel-key"));
+                Assert.Equal(200, status);
+                Assert.True((bool)res["Success"], (string)res["Message"]);
+
+                Assert.Equal(401, Api.Post("GenerateQRService", ChannelRequest("not-the-channel-key")).Status);
+            }
+            finally
+            {
+                pwms.Stop();
+            }
+        }
+
+        [Fact]
         public void RequestWithoutCredentialsIsRefusedWith401()
         {
             Api.Start();
