@@ -27,7 +27,7 @@ namespace Stubs
             {
                 Tokens.AddRange(tokens.ToObject<List<ApiToken>>());
             }
-            return (string)(data["ConfigurationParameter"] as JArray)?.FirstOrDefault(p => (string)p["ParamName"] == "IdentityServiceUrl")?["ParamValue"];
+            return Parameter(data, "IdentityServiceUrl");
         }
 
         protected override (int Status, string Body) Handle(Call call)

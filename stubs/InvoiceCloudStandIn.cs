@@ -30,7 +30,7 @@ namespace Stubs
             {
                 Orders.AddRange(orders.ToObject<List<Order>>());
             }
-            return (string)(data["ConfigurationParameter"] as JArray)?.FirstOrDefault(p => (string)p["ParamName"] == "InvoiceCloudServiceUrl")?["ParamValue"];
+            return Parameter(data, "InvoiceCloudServiceUrl");
         }
 
         protected override (int Status, string Body) Handle(Call call)

@@ -14,7 +14,7 @@ namespace Stubs
         public override string UrlFrom(JObject data)
         {
             base.UrlFrom(data);
-            return (data["ConfigurationParameter"] as JArray)?.Where(p => (string)p["ParamName"] == UrlParameter).Select(p => (string)p["ParamValue"]).FirstOrDefault();
+            return Parameter(data, UrlParameter);
         }
 
         protected override JObject RequestOf(JObject body)

@@ -51,15 +51,12 @@ namespace Stubs
 
         public override string UrlFrom(JObject data)
         {
-            var parameters = (data["ConfigurationParameter"] as JArray)?.ToDictionary(p => (string)p["ParamName"], p => (string)p["ParamValue"]);
-            string url = null;
             if (data["PWMSWallet"] is JArray wallets)
             {
                 Wallets.AddRange(wallets.ToObject<List<Wallet>>());
             }
-            parameters?.TryGetValue("CubePwmsSecretKey", out secretKey);
-            parameters?.TryGetValue("PWMSServiceUrl", out url);
-            return url;
+            secretKey = Parameter(data, "CubePwmsSecretKey");
+            return Parameter(data, "PWMSServiceUrl");
         }
 
         protected override (int Status, string Body) Handle(Call call)
@@ -82,6 +79,12 @@ namespace Stubs
             }
         }
 
+        /// <summary>Whether the request's SecureHash is the HMAC of the data keyed with the channel's secret key.</summary>
+        private bool Signed(JObject request, string data)
+        {
+            return string.Equals(HmacSha256(data, secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase);
+        }
+
         private MerchantTransfer Find(JToken txnId)
         {
             lock (Transfers)
@@ -92,7 +95,7 @@ namespace Stubs
 
         private JObject GetTransactionStatus(JObject request)
         {
-            if (!string.Equals(HmacSha256("ChannelId=" + request["ChannelId"] + "&transactionId=" + request["TxnId"], secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            if (!Signed(request, "ChannelId=" + request["ChannelId"] + "&transactionId=" + request["TxnId"]))
             {
                 return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
             }
@@ -117,7 +120,7 @@ namespace Stubs
         {
             decimal amount = (decimal)request["Amount"];
             string data = "Amount=" + amount.ToString("N2", culture) + "&ChannelId=" + request["ChannelId"] + "&MID=" + request["MID"];
-            if (!string.Equals(HmacSha256(data, secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            if (!Signed(request, data))
             {
                 return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
             }
@@ -149,15 +152,19 @@ namespace Stubs
         private JObject SendRequestToPay(JObject request)
         {
             string data = "ChannelId=" + request["ChannelId"] + "&InitiatedTransactionId=" + request["MobileTransactionId"] + "&MobileNumber=" + request["To"];
-            if (!string.Equals(HmacSha256(data, secretKey ?? ""), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            if (!Signed(request, data))
             {
                 return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
             }
             var transfer = Find(request["MobileTransactionId"]);
-            var wallet = Wallets.FirstOrDefault(w => w.Number == (string)request["To"]);
-            if (transfer == null || transfer.Status != "Pending" || wallet == null)
+            if (transfer == null || transfer.Status != "Pending")
             {
-                return new JObject { ["Success"] = false, ["Message"] = transfer == null || transfer.Status != "Pending" ? "No pending transfer." : "Wallet not found." };
+                return new JObject { ["Success"] = false, ["Message"] = "No pending transfer." };
+            }
+            var wallet = Wallets.FirstOrDefault(w => w.Number == (string)request["To"]);
+            if (wallet == null)
+            {
+                return new JObject { ["Success"] = false, ["Message"] = "Wallet not found." };
             }
             transfer.RequestedFrom = wallet.Number;
             return new JObject { ["Success"] = true, ["Message"] = "Request to pay sent.", ["ReceiverName"] = wallet.Name, ["ReceiverScheme"] = wallet.Scheme };
@@ -184,7 +191,7 @@ namespace Stubs
             decimal amount = (decimal)request["Amount"];
             // The caller hashes the amount as its culture (the request's language) writes it.
             string data = "Amount=" + amount.ToString("N2", new CultureInfo(language)) + "&ChannelId=" + request["ChannelId"] + "&MID=" + request["MID"];
-            if (secretKey == null || !string.Equals(HmacSha256(data, secretKey), (string)request["SecureHash"], StringComparison.OrdinalIgnoreCase))
+            if (secretKey == null || !Signed(request, data))
             {
                 return new JObject { ["Success"] = false, ["Message"] = "Invalid secure hash." };
             }

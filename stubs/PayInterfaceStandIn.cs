@@ -21,7 +21,7 @@ namespace Stubs
 
         public override string UrlFrom(JObject data)
         {
-            return (string)(data["ConfigurationParameter"] as JArray)?.FirstOrDefault(p => (string)p["ParamName"] == "PayInterfaceServiceUrl")?["ParamValue"];
+            return Parameter(data, "PayInterfaceServiceUrl");
         }
 
         protected override (int Status, string Body) Handle(Call call)

@@ -22,7 +22,7 @@ namespace Stubs
 
         public override string UrlFrom(JObject data)
         {
-            return (string)(data["ConfigurationParameter"] as JArray)?.FirstOrDefault(p => (string)p["ParamName"] == "PushNotificationServiceUrl")?["ParamValue"];
+            return Parameter(data, "PushNotificationServiceUrl");
         }
 
         protected override (int Status, string Body) Handle(Call call)

@@ -28,8 +28,7 @@ namespace Stubs
 
         public override string UrlFrom(JObject data)
         {
-            string Parameter(string name) => (string)(data["ConfigurationParameter"] as JArray)?.FirstOrDefault(p => (string)p["ParamName"] == name)?["ParamValue"];
-            string host = Parameter("SendEmailSMTPHost"), port = Parameter("SendEmailSMTPPort");
+            string host = Parameter(data, "SendEmailSMTPHost"), port = Parameter(data, "SendEmailSMTPPort");
             return host == null || port == null ? null : "smtp://" + host + ":" + port;
         }
 

@@ -62,6 +62,12 @@ namespace Stubs
             }
         }
 
+        /// <summary>The value of the data file's configuration parameter of that name; null when it has none.</summary>
+        protected static string Parameter(JObject data, string name)
+        {
+            return (string)(data["ConfigurationParameter"] as JArray)?.FirstOrDefault(p => (string)p["ParamName"] == name)?["ParamValue"];
+        }
+
         /// <summary>scheme://host:port/ of a URL.</summary>
         protected static string Root(string url)
         {

@@ -19,13 +19,12 @@ namespace Stubs
 
         public override string UrlFrom(JObject data)
         {
-            var parameters = data["ConfigurationParameter"] as JArray ?? new JArray();
-            key = parameters.Where(p => (string)p["ParamName"] == "TokenizationSecretKey").Select(p => (string)p["ParamValue"]).FirstOrDefault();
+            key = Parameter(data, "TokenizationSecretKey");
             foreach (JObject card in data["PaymentToken"] as JArray ?? new JArray())
             {
                 Tokens[(string)card["Token"]] = card;
             }
-            return parameters.Where(p => (string)p["ParamName"] == "TokenizationServiceUrl").Select(p => (string)p["ParamValue"]).FirstOrDefault();
+            return Parameter(data, "TokenizationServiceUrl");
         }
 
         protected override (int Status, string Body) Handle(Call call)
