@@ -126,8 +126,15 @@ namespace Framework.Core.SMS
                                 {
                                     adapter.TransactionTypeId = 1;
 
-                                    var merchant = MerchantDBHelper.GetMerchantByMerchantId(decimal.Parse(bankNotificationModel.MerchantId));
-                                    var country = CountryDBHelper.GetCountry(merchant.CountryId);
+                                    decimal merchantIdValue;
+                                    if (decimal.TryParse(bankNotificationModel.MerchantId, out merchantIdValue))
+                                    {
+                                        var merchant = MerchantDBHelper.GetMerchantByMerchantId(merchantIdValue);
+                                        if (merchant != null)
+                                        {
+                                            var country = CountryDBHelper.GetCountry(merchant.CountryId);
+                                        }
+                                    }
 
                                     communicatorCnfig = new MOMOPayNotificationConfigurations()
                                     {
