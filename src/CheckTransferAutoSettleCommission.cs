@@ -62,7 +62,7 @@ namespace Framework.core
                         {
                             getCallbackRequestQ.ResponseStr = momoPayExtRes?.ResponseStr;
                             getCallbackRequestQ.IsProcessing = false;
-                            if (momoPayExtRes != null && (momoPayExtRes.ResponseCode == System.Net.HttpStatusCode.InternalServerError || momoPayExtRes.ResponseCode == System.Net.HttpStatusCode.BadRequest || momoPayExtRes.ResponseCode == System.Net.HttpStatusCode.NotFound))
+                            if ((momoPayExtRes != null && (momoPayExtRes.ResponseCode == System.Net.HttpStatusCode.InternalServerError || momoPayExtRes.ResponseCode == System.Net.HttpStatusCode.BadRequest || momoPayExtRes.ResponseCode == System.Net.HttpStatusCode.NotFound)) || (getTransferStatusRes != null && (getTransferStatusRes.status == "FAILED" || getTransferStatusRes.status == "REJECTED")))
                             {
                                 getCallbackRequestQ.CallBackStatus = (int)MomoPayCallBackRequestStatuses.Failed;
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(getCallbackRequestQ);
