@@ -126,7 +126,7 @@ namespace Framework.Core
                             requestForUploadBatch.ActionCode = (item.ResponseCode ?? 0).ToString();
                             requestForUploadBatch.AmountTrxn = item.Amount.GetValueOrDefault().ToString("0");
                             requestForUploadBatch.RetrievalRefNr = item.ExternalReceiptNo;
-                            requestForUploadBatch.DateTimeLocalTrxn = item.Date.GetValueOrDefault().ToString("yyMMddhhmmss");
+                            requestForUploadBatch.DateTimeLocalTrxn = item.Date.GetValueOrDefault().ToString("yyMMddHHmmss");
                             requestForUploadBatch.CurrencyCodeTrxn = item.CurrencyId.ToString();
                             requestForUploadBatch.CardAcceptorTerminalID = transactionTerminal.TerminalId.ToString("0");
                             requestForUploadBatch.SystemTraceNr = item.STAN;
