@@ -46,6 +46,20 @@ namespace Common.Message.IntegrationMessages
         public string B63 { get; set; }
 
         public override Type ResponseType => typeof(CardHostRes);
+
+        /// <summary>The message as JSON for the communication log, with card data blanked out.</summary>
+        public override string ToString()
+        {
+            var masked = (CardHostReq)MemberwiseClone();
+            masked.PAN = Mask(PAN);
+            masked.Track2Data = Mask(Track2Data);
+            masked.cvv2 = Mask(cvv2);
+            masked.PinBlock = Mask(PinBlock);
+            return JsonConvert.SerializeObject(masked);
+        }
+
+        private static string Mask(string value) =>
+            string.IsNullOrEmpty(value) ? value : new string('*', value.Length);
     }
 
     /// <summary>A card host's answer: the ISO action code, the authorisation id and the retrieval reference.</summary>

@@ -13,6 +13,16 @@ namespace Common.Message.IntegrationMessages.CyberSource
         public CyberSourceProcessingInformation processingInformation { get; set; }
 
         public override Type ResponseType => typeof(CyberSourceRes);
+
+        /// <summary>The request as JSON for the communication log, without the card's number and security code.</summary>
+        public override string ToString()
+        {
+            var json = Newtonsoft.Json.Linq.JObject.FromObject(this);
+            var card = json.SelectToken("paymentInformation.card") as Newtonsoft.Json.Linq.JObject;
+            card?.Remove("number");
+            card?.Remove("securityCode");
+            return json.ToString(Newtonsoft.Json.Formatting.None);
+        }
     }
 
     public partial class CyberSourcePaymentInformation

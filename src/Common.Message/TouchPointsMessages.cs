@@ -6,6 +6,14 @@ namespace Common.Message.IntegrationMessages.ADCBTouchPoints
         public CardHostReq Card { get; set; }
 
         public override System.Type ResponseType => typeof(SharedRes<object>);
+
+        /// <summary>The request as JSON for the communication log, its card as the card's own log form.</summary>
+        public override string ToString()
+        {
+            var json = Newtonsoft.Json.Linq.JObject.FromObject(this);
+            if (Card != null) json["Card"] = Newtonsoft.Json.Linq.JObject.Parse(Card.ToString());
+            return json.ToString(Newtonsoft.Json.Formatting.None);
+        }
     }
 
     /// <summary>The TouchPoints host's answer: its JSON as it came.</summary>
