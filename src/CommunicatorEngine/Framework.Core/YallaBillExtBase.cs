@@ -115,7 +115,7 @@ namespace Framework.Core
                     Execute(request, response);
                     AfterExecute(request, response);
                 }
-                else if (profile == null || (profile.UserType != SystemUserType.Master.ToString() && profile.UserType != SystemUserType.Super.ToString()))
+                else
                 {
 
                     if (DataAuditChangeList != null && DataAuditChangeList.Any())
@@ -925,13 +925,18 @@ namespace Framework.Core
                            || retrieveString == DataAuditFields.Merchant_MerchantSecureKey.ToString()
                         )
                     {
+                        bool isSecretField = retrieveString == DataAuditFields.MerchantMiGSAccount_AMAPassword.ToString()
+                           || retrieveString == DataAuditFields.MerchantMiGSAccount_AMAAccessCode.ToString()
+                           || retrieveString == DataAuditFields.MerchantMiGSAccount_AMASecretHashKey.ToString()
+                           || retrieveString == DataAuditFields.MerchantMPGSAccount_Password.ToString()
+                           || retrieveString == DataAuditFields.Merchant_MerchantSecureKey.ToString();
                         if (!string.IsNullOrWhiteSpace(item.FieldNewValue))
                         {
-                            item.FieldNewValue = RC4DataEncryption.DecryptData(item.FieldNewValue);
+                            item.FieldNewValue = isSecretField ? "********" : RC4DataEncryption.DecryptData(item.FieldNewValue);
                         }
                         if (!string.IsNullOrWhiteSpace(item.FieldOldValue))
                         {
-                            item.FieldOldValue = RC4DataEncryption.DecryptData(item.FieldOldValue);
+                            item.FieldOldValue = isSecretField ? "********" : RC4DataEncryption.DecryptData(item.FieldOldValue);
                         }
                     }
                     else if (retrieveString == DataAuditFields.Merchant_TermsAndConditions.ToString())
