@@ -52,7 +52,9 @@ namespace Framework.Core
                         MOMOPayConfigurations mOMOPayConfigurations = new MOMOPayConfigurations
                         {
                             TransactionType = MOMOPayConstants.MOMOPayTransactionType.ChkTransferStatus,
-                            RequestReferenceId = requestParameter.ReferenceId.ToString()
+                            RequestReferenceId = requestParameter.ReferenceId.ToString(),
+                            MomoPayApiUser = callBackRequest.MomoPayApiUser,
+                            MomoPayApiPassword = callBackRequest.MomoPayApiPassword
                         };
                         ExternalRequest = JsonConvert.SerializeObject(mOMOPayConfigurations);
 

@@ -20,20 +20,21 @@ namespace Framework.Core.BackgroundJobs
 {
     public class MomoPayTransferAfterDeliveryBgJob
     {
+        [field: ThreadStatic]
         private static List<ExceptionDetails> ListExceptionDetails { get; set; } = new List<ExceptionDetails>();
 
-        private static string _InternalRequest;
-        private static string _InternalResponse;
-        private static string _ExternalRequest;
-        private static string _ExternalResponse;
+        [ThreadStatic] private static string _InternalRequest;
+        [ThreadStatic] private static string _InternalResponse;
+        [ThreadStatic] private static string _ExternalRequest;
+        [ThreadStatic] private static string _ExternalResponse;
         protected static string InternalRequest { get { return _InternalRequest; } set { InternalRequestLogDateTime = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt"); _InternalRequest = value; } }
         protected static string InternalResponse { get { return _InternalResponse; } set { InternalResponseLogDateTime = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt"); _InternalResponse = value; } }
         protected static string ExternalRequest { get { return _ExternalRequest; } set { ExternalRequestLogDateTime = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt"); _ExternalRequest = value; } }
         protected static string ExternalResponse { get { return _ExternalResponse; } set { ExternalResponseLogDateTime = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt"); _ExternalResponse = value; } }
-        private static string InternalRequestLogDateTime { get; set; }
-        private static string InternalResponseLogDateTime { get; set; }
-        private static string ExternalRequestLogDateTime { get; set; }
-        private static string ExternalResponseLogDateTime { get; set; }
+        [field: ThreadStatic] private static string InternalRequestLogDateTime { get; set; }
+        [field: ThreadStatic] private static string InternalResponseLogDateTime { get; set; }
+        [field: ThreadStatic] private static string ExternalRequestLogDateTime { get; set; }
+        [field: ThreadStatic] private static string ExternalResponseLogDateTime { get; set; }
         private static string clientIpAddress
         {
             get
@@ -45,9 +46,9 @@ namespace Framework.Core.BackgroundJobs
                 }
             }
         }
-        private static int MessageTypeId { get; set; }
-        private static int MessageFormatId { get; set; }
-        private static long currCommunicationLog = 0;
+        [field: ThreadStatic] private static int MessageTypeId { get; set; }
+        [field: ThreadStatic] private static int MessageFormatId { get; set; }
+        [ThreadStatic] private static long currCommunicationLog = 0;
 
 
         public static void SettleTransaction()
@@ -68,7 +69,7 @@ namespace Framework.Core.BackgroundJobs
                             enqueue = true;
                     }
 
-                    if (item.TransferDateTime != null && ((item.TransferDateTime.Value.Date == DateTime.Now.Date && DateTime.Now.Hour == item.TransferDateTime.Value.Hour && item.TransferDateTime.Value.AddMinutes(10).Minute < DateTime.Now.Minute) || DateTime.Now.Hour > item.TransferDateTime.Value.Hour))
+                    if (item.TransferDateTime != null && item.TransferDateTime.Value.AddMinutes(10) < DateTime.Now)
                         enqueue = true;
 
                     if (enqueue)
@@ -80,6 +81,9 @@ namespace Framework.Core.BackgroundJobs
 
         public static void Transfer(MomoPayTransferAfterDeliveryStatus item)
         {
+            ListExceptionDetails = new List<ExceptionDetails>();
+            _InternalRequest = _InternalResponse = _ExternalRequest = _ExternalResponse = null;
+            MessageTypeId = MessageFormatId = 0;
             item.Status = MomoPayTransferAfterDeliveryStatusEum.Stuck;
             MomoPayTransferAfterDeliveryStatusDbHelper.SaveMomoPayTransfetAfterDeliveryStatus(item);
 
@@ -135,8 +139,8 @@ namespace Framework.Core.BackgroundJobs
                     var accountCredentials = MomoPayAccountDbHelper.GetMomoPayAccount(childMerchant.MomoPayAccountId.Value);
                     if (!string.IsNullOrWhiteSpace(accountCredentials?.APIUserId) && !string.IsNullOrWhiteSpace(accountCredentials?.APIUserPassword))
                     {
-                        additionalConfiguration.MomoPayApiUser = host.APIUserId = accountCredentials.APIUserId;
-                        additionalConfiguration.MomoPayApiPassword = host.APIUserPassword = accountCredentials.APIUserPassword;
+                        additionalConfiguration.MomoPayApiUser = accountCredentials.APIUserId;
+                        additionalConfiguration.MomoPayApiPassword = accountCredentials.APIUserPassword;
                     }
                 }
                 var integrationMessage = host.SendMessage(request, additionalConfiguration);
@@ -160,8 +164,8 @@ namespace Framework.Core.BackgroundJobs
                     HostRefId = host.HostRefId,
                     TransactionAmount = (long)item.NetAmount - (long)item.RefundAmount,
                     TransactionDeliveryAmount = momoPaySettlementAfterDelivery.DeliveryAmount > 0 ? (momoPaySettlementAfterDelivery.DeliveryAmount - (long)item.RefundDeliveryAmount) : 0,
-                    MomoPayApiUser = host.APIUserId,
-                    MomoPayApiPassword = host.APIUserPassword
+                    MomoPayApiUser = additionalConfiguration.MomoPayApiUser ?? host.APIUserId,
+                    MomoPayApiPassword = additionalConfiguration.MomoPayApiPassword ?? host.APIUserPassword
                 });
 
                 MoMoPayCallBackManager.PendingRequests.TryAdd(requestReferenceId, new PendingRequest
@@ -175,8 +179,8 @@ namespace Framework.Core.BackgroundJobs
                     TerminalNodeId = (long)terminal.NodeId,
                     TransactionAmount = (long)item.NetAmount - (long)item.RefundAmount,
                     TransactionDeliveryAmount = momoPaySettlementAfterDelivery.DeliveryAmount > 0 ? (momoPaySettlementAfterDelivery.DeliveryAmount - (long)item.RefundDeliveryAmount) : 0,
-                    MomoPayApiUser = host.APIUserId,
-                    MomoPayApiPassword = host.APIUserPassword,
+                    MomoPayApiUser = additionalConfiguration.MomoPayApiUser ?? host.APIUserId,
+                    MomoPayApiPassword = additionalConfiguration.MomoPayApiPassword ?? host.APIUserPassword,
                     MasterTransactionId = MasterTransaction
                 });
 
@@ -237,7 +241,11 @@ namespace Framework.Core.BackgroundJobs
                                 !string.IsNullOrWhiteSpace(ExternalRequest) ? ExternalRequestLogDateTime : null,
                                 !string.IsNullOrWhiteSpace(ExternalResponse) ? ExternalResponseLogDateTime : null
                                 );
-                Task.Run(() => LogException(typeof(MomoPayTransferAfterDeliveryBgJob).Name, ListExceptionDetails, obj, curCommunicationLogId, clientIpAddress, MessageTypeId, MessageFormatId));
+                var exceptionDetails = ListExceptionDetails;
+                var messageTypeId = MessageTypeId;
+                var messageFormatId = MessageFormatId;
+                var ipAddress = clientIpAddress;
+                Task.Run(() => LogException(typeof(MomoPayTransferAfterDeliveryBgJob).Name, exceptionDetails, obj, curCommunicationLogId, ipAddress, messageTypeId, messageFormatId));
             }
         }
 
