@@ -101,7 +101,8 @@ namespace Framework.Core
                             bool isFinalFailure = mOMOPayExternalRes != null
                                 && (mOMOPayExternalRes.ResponseCode == HttpStatusCode.InternalServerError
                                     || mOMOPayExternalRes.ResponseCode == HttpStatusCode.BadRequest
-                                    || mOMOPayExternalRes.ResponseCode == HttpStatusCode.NotFound);
+                                    || mOMOPayExternalRes.ResponseCode == HttpStatusCode.NotFound
+                                    || getTransferStatusRes?.status == "FAILED" || getTransferStatusRes?.status == "REJECTED");
                             if (isFinalFailure)
                             {
                                 callBackRequest.CallBackStatus = (int)Constants.CallBackRequestStatus.Failed;
@@ -187,6 +188,7 @@ namespace Framework.Core
 
                         momoPayRefundTxnDetails.Status = (int)MomoPayConstants.MomoPayRefundTxnStatus.Success;
                         MomoPayRefundTxnDetailsDbHelper.SaveMomoPayRefundTxnDetails(momoPayRefundTxnDetails);
+                        response.Success = SuccessEnum.Success;
                         callBackRequest.CallBackStatus = (int)Constants.CallBackRequestStatus.Success;
                         callBackRequest.ResponseStr = mOMOPayExternalRes.ResponseStr;
                         MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
@@ -228,7 +230,7 @@ namespace Framework.Core
                     }
                     List <MomoPaySettelmentAfterDelivery >momoPaySettelmentAfterDeliveries = MomoPaySettelmentAfterDeliveryDbHelper
                      .GetAllMasterTransactionSubMerchantsData(callBackRequest.MasterTransactionId.GetValueOrDefault());
-                    if (momoPaySettelmentAfterDeliveries?.Any() == true)
+                    if (host != null && momoPaySettelmentAfterDeliveries?.Any() == true)
                     {
                         var totalAmountForOriginalIdNotNullAndDeliveryIdNotNull = momoPaySettelmentAfterDeliveries.Where(x => x.DeliveryOriginalId.HasValue).ToList();
                         var totalAmountForOriginalIdNotNullAndDeliveryIdIsNull = momoPaySettelmentAfterDeliveries.Where(x => x.OriginalId.HasValue).ToList();
@@ -237,7 +239,7 @@ namespace Framework.Core
                             var orignalTransaction = TransactionDBHelper.GetTransaction(callBackRequest.MasterTransactionId.GetValueOrDefault());
                             var merchant = MerchantDBHelper.GetMerchant(orignalTransaction.MerchantRefId.GetValueOrDefault());
                             var terminal = TerminalDBHelper.GetTerminal(orignalTransaction.TerminalNodeId.GetValueOrDefault());
-                            Transaction _amsTransaction = StoreTransaction(merchant, terminal, long.Parse(orignalTransaction.Amount.GetValueOrDefault().ToString()), orignalTransaction.CurrencyId.GetValueOrDefault(), orignalTransaction.URN,host);
+                            Transaction _amsTransaction = StoreTransaction(merchant, terminal, Convert.ToInt64(orignalTransaction.Amount.GetValueOrDefault()), orignalTransaction.CurrencyId.GetValueOrDefault(), orignalTransaction.URN,host);
                             StoreAMSTransaction(merchant, terminal, _amsTransaction, Convert.ToInt64(_amsTransaction.Amount.GetValueOrDefault()), orignalTransaction.Amount.GetValueOrDefault());
                         }
                     }
