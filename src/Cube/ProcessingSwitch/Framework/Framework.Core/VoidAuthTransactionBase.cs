@@ -62,7 +62,7 @@ namespace Framework.Core
 
                 ExecuteTransactionReq voidTxnMessage = new Common.Message.CubeMessages.ExecuteTransactionReq
                 {
-                    DateTimeLocalTrxn = DateTime.Now.ToString("yyMMddhhmmss"),
+                    DateTimeLocalTrxn = DateTime.Now.ToString("yyMMddHHmmss"),
                     AmountTrxn = Convert.ToInt64(txn.Amount).ToString(),
                     CardAcceptorTerminalID = Convert.ToString(txn.TerminalId),
                     CardAcceptorIDcode = Convert.ToString(txn.MerchantId),
