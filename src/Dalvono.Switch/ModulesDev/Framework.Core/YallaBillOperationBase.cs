@@ -132,7 +132,7 @@ namespace Framework.Core
 
                 if(IsAllowAudit && !isApprover && profile != null)
                 {
-                    SaveAuditLogData(request, profile, retVal.PipelineId);
+                    SaveAuditLogData(request, profile, retVal.PipelineId, isApprover);
                 }
             }
             catch (PBLNotAuthorizedException ex)
