@@ -63,7 +63,7 @@ namespace Framework.Core
                         if (originalTrxn != null && (originalTrxn.TxnTypeId == (int)OperationEnum.PreAuthorization || originalTrxn.TxnTypeId == (int)OperationEnum.Refund))
                         {
                             transactionVoid = TransactionDBHelper.GetVoidTransactionByStan(Convert.ToInt32(transaction.BatchID),
-                                transactionTerminal.NodeId, transactionMerchant.MerchantRefId, transaction.SystemTraceNr);
+                                transactionTerminal.NodeId, transactionMerchant.MerchantRefId, originalStan);
                         }
 
                         if (transaction.MessageTypeID == MessageTypeConstants.MT0400)
