@@ -52,8 +52,8 @@ namespace Framework.Core
                     host = MWServer.Instance?.HostsFactory?.HostsList?.Where(s => s.MessageFormat == MessageFormat.IBFT)?.Where(s => s.BankId == requestParameter.BankId).FirstOrDefault();
                 }
 
-                MessageTypeId = Convert.ToInt32(host.MessageType);
-                MessageFormatId = Convert.ToInt32(host.MessageFormat);
+                MessageTypeId = Convert.ToInt32(host?.MessageType);
+                MessageFormatId = Convert.ToInt32(host?.MessageFormat);
                 decimalFraction = CurrencyManagement.GetDecimalFraction(requestParameter.CurrencyCodeId);
 
                 masterDeliveryCommissionLogisticMomoPayAccounts = MomoPayAccountDbHelper.solranex_GetIsMasterOrIsDeliveryOrIsLogisticFeesMerchantsInBank(requestParameter.BankId);
