@@ -121,7 +121,7 @@ namespace Framework.Core
                     PAN = requestParameter.PAN,
                     cvv2 = requestParameter.CVV2,
                     DateExpiration = requestParameter.ExpiryDate,
-                    DateTimeLocalTrxn = DateTime.Now.ToString("yyMMddhhmmss"),
+                    DateTimeLocalTrxn = DateTime.Now.ToString("yyMMddHHmmss"),
                     AmountTrxn = Convert.ToInt64(requestParameter.Amount).ToString(),
                     CardAcceptorTerminalID = Convert.ToString(txn.TerminalId),
                     CardAcceptorIDcode = Convert.ToString(txn.MerchantId),
@@ -190,7 +190,7 @@ namespace Framework.Core
                         try
                         {
                             GetPaymentTokenReq request = new GetPaymentTokenReq();
-                            string DateTimeLocalTrxn = DateTime.Now.ToString("yyMMddhhmmss");
+                            string DateTimeLocalTrxn = DateTime.Now.ToString("yyMMddHHmmss");
                             Dictionary<string, string> parameters = new Dictionary<string, string>();
                             parameters.Add(MwServerConstants.MessageTypeID, MiGSConstants.MTID);
                             parameters.Add(MwServerConstants.DateTimeLocalTrxn, DateTimeLocalTrxn);
