@@ -82,7 +82,8 @@ namespace Framework.Core
                             if (fesReconciliationPaymentCallBackExternalRes is not null &&
                                 (fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.BadRequest
                                 || fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.NotFound
-                                || fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.InternalServerError))
+                                || fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.InternalServerError
+                                || getTransferStatusRes?.status == "FAILED" || getTransferStatusRes?.status == "REJECTED"))
                             {
                                 callBackRequest.CallBackStatus = (int)MomoPayRequestStatus.Failed;
                                 callBackRequest.ResponseStr = fesReconciliationPaymentCallBackExternalRes?.ResponseStr;
@@ -91,7 +92,7 @@ namespace Framework.Core
                                 MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest d);
 
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
-                                if (fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.InternalServerError && (getTransferStatusRes?.reason == "INTERNAL_PROCESSING_ERROR" || getTransferStatusRes?.reason == "NOT_ENOUGH_FUNDS"))
+                                if ((fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.InternalServerError || getTransferStatusRes?.status == "FAILED") && (getTransferStatusRes?.reason == "INTERNAL_PROCESSING_ERROR" || getTransferStatusRes?.reason == "NOT_ENOUGH_FUNDS"))
                                 {
                                     transfer.Status = MomoPayTransferAfterDeliveryStatusEum.Pending;
                                 }
@@ -115,6 +116,12 @@ namespace Framework.Core
                         var amsTransaction = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(requestParameter.TransactionId);
                         if (amsTransaction.IsSettled)
                         {
+                            callBackRequest.CallBackStatus = (int)MomoPayRequestStatus.Successed;
+                            callBackRequest.ResponseStr = fesReconciliationPaymentCallBackExternalRes.ResponseStr;
+                            callBackRequest.TransactionId = requestParameter.TransactionId;
+                            callBackRequest.IsProcessing = false;
+                            MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
+                            MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest settled);
                             InternalResponse = JsonConvert.SerializeObject(response);
                             SaveCommunicationLogsAndExceptionLogs(FillCommunicationLogObj(requestParameter), out currCommunicationLog);
                             return response;
@@ -394,32 +401,34 @@ namespace Framework.Core
                         if (IsAllSubAndChildsTxnsAreSettle)
                         {
                             var amsTransaction = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(subMerchantReq.MasterTransactionId);
-
-                            amsTransaction.IsSettled = true;
-                            amsTransaction.UpdateDateTime = DateTime.Now;
-                            AMSTransactionsDBHelper.SaveAMSTransaction(amsTransaction);
-
-                            var braritoTransfer = new Common.DbPropertyLayer.AMSTransactions
+                            if (!amsTransaction.IsSettled)
                             {
-                                TxnId = (long?)subMerchantReq.MasterTransactionId,
-                                TransactionTypeId = 999,
-                                Amount = amsTransaction.Amount,
-                                CRDRType = 0,
-                                MDRCalcValue = 0,
-                                ConvFees = 0,
-                                Tips = 0,
-                                AcqFees = 0,
-                                NetAmount = amsTransaction.NetAmount * -1,
-                                CreateDateTime = DateTime.Now,
-                                UpdateDateTime = DateTime.Now,
-                                ConsumerAmount = 0,
-                                MerchantRefID = amsTransaction?.MerchantRefID,
-                                IsSettled = true,
-                                IsWithdrawal = true,
-                                IsSuspect = false
-                            };
+                                amsTransaction.IsSettled = true;
+                                amsTransaction.UpdateDateTime = DateTime.Now;
+                                AMSTransactionsDBHelper.SaveAMSTransaction(amsTransaction);
 
-                            var braritowithdrawalTransaction = AMSTransactionsDBHelper.SaveAMSTransaction(braritoTransfer);
+                                var braritoTransfer = new Common.DbPropertyLayer.AMSTransactions
+                                {
+                                    TxnId = (long?)subMerchantReq.MasterTransactionId,
+                                    TransactionTypeId = 999,
+                                    Amount = amsTransaction.Amount,
+                                    CRDRType = 0,
+                                    MDRCalcValue = 0,
+                                    ConvFees = 0,
+                                    Tips = 0,
+                                    AcqFees = 0,
+                                    NetAmount = amsTransaction.NetAmount * -1,
+                                    CreateDateTime = DateTime.Now,
+                                    UpdateDateTime = DateTime.Now,
+                                    ConsumerAmount = 0,
+                                    MerchantRefID = amsTransaction?.MerchantRefID,
+                                    IsSettled = true,
+                                    IsWithdrawal = true,
+                                    IsSuspect = false
+                                };
+
+                                var braritowithdrawalTransaction = AMSTransactionsDBHelper.SaveAMSTransaction(braritoTransfer);
+                            }
                         }
                     }
                     else
@@ -713,7 +722,7 @@ namespace Framework.Core
         private CommunicationLog FillDeliveryOrCommissionCommunicationLogObj(MomoPaySettelmentAfterDelivery subMerchantReq)
         {
             var merchant = MerchantDBHelper.GetMerchant(subMerchantReq.MerchantRefId);
-            var terminal = TerminalDBHelper.GetOneDefaultTerminalByMerchantRefId(merchant.MerchantRefId);
+            var terminal = merchant == null ? null : TerminalDBHelper.GetOneDefaultTerminalByMerchantRefId(merchant.MerchantRefId);
 
             var CommunicationLog = new CommunicationLog
             {
