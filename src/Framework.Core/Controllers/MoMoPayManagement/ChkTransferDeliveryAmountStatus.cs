@@ -57,7 +57,8 @@ namespace Framework.Core
                             callBackRequest.ResponseStr = signOnRes?.ResponseStr;
                             if (signOnRes != null && (signOnRes.ResponseCode == HttpStatusCode.InternalServerError
                                 || signOnRes.ResponseCode == HttpStatusCode.BadRequest
-                                || signOnRes.ResponseCode == HttpStatusCode.NotFound))
+                                || signOnRes.ResponseCode == HttpStatusCode.NotFound
+                                || getBalanceResp?.status == "FAILED" || getBalanceResp?.status == "REJECTED"))
                             {
                                 callBackRequest.CallBackStatus = (int)MomoPayCallbackStatues.Failed;
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
@@ -89,6 +90,14 @@ namespace Framework.Core
                         
                         if (amsDetails.IsSettled)
                         {
+                            callBackRequest.CallBackStatus = (int)MomoPayCallbackStatues.Completed;
+                            callBackRequest.ResponseStr = signOnRes.ResponseStr;
+                            callBackRequest.TransactionId = requestParameter.TransactionId;
+                            callBackRequest.IsProcessing = false;
+                            MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
+                            MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest removedSettled);
+                            InternalResponse = JsonConvert.SerializeObject(response);
+                            this.SaveCommunicationLogsAndExceptionLogs(this.FillCommunicationLogObj(requestParameter), out currCommunicationLogId);
                             return response;
                         }
                         amsDetails.IsSettled = true;
