@@ -38,7 +38,7 @@ namespace Framework.Core
 
                 //Create Transaction Settlement
                 var merchant = MerchantDBHelper.GetMerchant(requestParameter.MerchantRefId);
-                var momoPayAccount = MomoPayAccountDbHelper.GetMomoPayAccount(merchant.MomoPayAccountId.Value);
+                var momoPayAccount = merchant?.MomoPayAccountId != null ? MomoPayAccountDbHelper.GetMomoPayAccount(merchant.MomoPayAccountId.Value) : null;
                 if (momoPayAccount != null && !momoPayAccount.IsMaster && merchant.BankId.HasValue && merchant.CategoryCodeId.HasValue)
                 {
                     var group = GroupCategoryCodeDbHelper.GetGroupByBankIdAndCategoryCodeId(merchant.BankId.Value, merchant.CategoryCodeId.Value);
