@@ -103,7 +103,7 @@ namespace Framework.Core
                 }
             }
 
-            responseParameter.Success = true;
+            responseParameter.Success = res.Success;
             responseParameter.Message = res.Message;
             responseParameter.MName = res.MName;
             responseParameter.Validity = result.Validity.ToString();
