@@ -149,7 +149,8 @@ namespace Framework.Core
                             else
                             {
                                 callbackrequest.IsProcessing = false;
-                                if ((responseStr != null && (responseStr.ResponseCode == HttpStatusCode.InternalServerError || responseStr.ResponseCode == HttpStatusCode.BadRequest || responseStr.ResponseCode == HttpStatusCode.NotFound)))
+                                if ((responseStr != null && (responseStr.ResponseCode == HttpStatusCode.InternalServerError || responseStr.ResponseCode == HttpStatusCode.BadRequest || responseStr.ResponseCode == HttpStatusCode.NotFound))
+                                    || (responseStr != null && responseStr.ResponseCode == HttpStatusCode.OK && statusResponse != null && (statusResponse.status == "FAILED" || statusResponse.status == "REJECTED")))
                                 {
                                     callbackrequest.CallBackStatus = (int)MOMOPayCallBackStatus.Failed;
                                     callbackrequest.ResponseStr = responseStr?.ResponseStr;
@@ -291,7 +292,7 @@ namespace Framework.Core
                 var statusOfResponse = externalResultReturned?.ResponseCode;
                 if (!(statusOfResponse == HttpStatusCode.Accepted))
                 {
-                    return;
+                    throw new PBLBusinessException(MwServerConstants.HostError);
                 }
                 var callbackrequest = new MomoPayCallBackRequest
                 {
