@@ -1403,14 +1403,15 @@ namespace Framework.Core
                     }
                     else if (localized == DataAuditFields.MerchantmVisaAccount_AccountId.ToString() || localized == DataAuditFields.MerchantmVisaAccount_MerchantAccountId.ToString() || localized == DataAuditFields.MerchantSettlementData_SettBankAccNumber.ToString() || localized == DataAuditFields.MerchantMiGSAccount_AMAMerchantId.ToString() || localized == DataAuditFields.MerchantMiGSAccount_AMAUser.ToString() || localized == DataAuditFields.MerchantMiGSAccount_AMAPassword.ToString() || localized == DataAuditFields.MerchantMiGSAccount_AMAAccessCode.ToString() || localized == DataAuditFields.MerchantMiGSAccount_AMASecretHashKey.ToString() || localized == DataAuditFields.MerchantMPGSAccount_UserName.ToString() || localized == DataAuditFields.MerchantMPGSAccount_Password.ToString() || localized == DataAuditFields.MerchantMPGSAccount_URL.ToString() || localized == DataAuditFields.MerchantMPGSAccount_MerchantName.ToString() || localized == DataAuditFields.Merchant_MerchantSecureKey.ToString() || localized == DataAuditFields.CyberSourceAccount_KeyId.ToString() || localized == DataAuditFields.CyberSourceAccount_MerchantId.ToString() || localized == DataAuditFields.CyberSourceAccount_SecretKey.ToString())
                     {
+                        bool isSecretField = localized == DataAuditFields.MerchantMiGSAccount_AMAPassword.ToString() || localized == DataAuditFields.MerchantMiGSAccount_AMAAccessCode.ToString() || localized == DataAuditFields.MerchantMiGSAccount_AMASecretHashKey.ToString() || localized == DataAuditFields.MerchantMPGSAccount_Password.ToString() || localized == DataAuditFields.Merchant_MerchantSecureKey.ToString() || localized == DataAuditFields.CyberSourceAccount_SecretKey.ToString();
                         if (!string.IsNullOrWhiteSpace(item.FieldNewValue))
                         {
-                            item.FieldNewValue = RC4DataEncryption.DecryptData(item.FieldNewValue);
+                            item.FieldNewValue = isSecretField ? "********" : RC4DataEncryption.DecryptData(item.FieldNewValue);
                         }
 
                         if (!string.IsNullOrWhiteSpace(item.FieldOldValue))
                         {
-                            item.FieldOldValue = RC4DataEncryption.DecryptData(item.FieldOldValue);
+                            item.FieldOldValue = isSecretField ? "********" : RC4DataEncryption.DecryptData(item.FieldOldValue);
                         }
                     }
                     else if (localized == DataAuditFields.Merchant_TermsAndConditions.ToString())
@@ -1440,14 +1441,15 @@ namespace Framework.Core
 
                         if (fieldSensitive.Contains(field))
                         {
+                            bool isSecretField = field == "AMAPassword" || field == "AMAAccessCode" || field == "AMASecretHashKey";
                             if (!string.IsNullOrWhiteSpace(item.FieldNewValue))
                             {
-                                item.FieldNewValue = RC4DataEncryption.DecryptData(item.FieldNewValue);
+                                item.FieldNewValue = isSecretField ? "********" : RC4DataEncryption.DecryptData(item.FieldNewValue);
                             }
 
                             if (!string.IsNullOrWhiteSpace(item.FieldOldValue))
                             {
-                                item.FieldOldValue = RC4DataEncryption.DecryptData(item.FieldOldValue);
+                                item.FieldOldValue = isSecretField ? "********" : RC4DataEncryption.DecryptData(item.FieldOldValue);
                             }
                         }
                     }
@@ -1466,12 +1468,12 @@ namespace Framework.Core
                         {
                             if (!string.IsNullOrWhiteSpace(item.FieldNewValue))
                             {
-                                item.FieldNewValue = RC4DataEncryption.DecryptData(item.FieldNewValue);
+                                item.FieldNewValue = field == "Password" ? "********" : RC4DataEncryption.DecryptData(item.FieldNewValue);
                             }
 
                             if (!string.IsNullOrWhiteSpace(item.FieldOldValue))
                             {
-                                item.FieldOldValue = RC4DataEncryption.DecryptData(item.FieldOldValue);
+                                item.FieldOldValue = field == "Password" ? "********" : RC4DataEncryption.DecryptData(item.FieldOldValue);
                             }
                         }
                     }
@@ -1999,6 +2001,8 @@ namespace Framework.Core
 
         private static bool _willSendFromBankApi = false;
 
+        private static readonly object _smsLock = new object();
+
         public static void ActivateSmsApi(SMSAPIType apiToActivate)
         {
             switch (apiToActivate)
@@ -2120,10 +2124,13 @@ namespace Framework.Core
         {
             try
             {
-                _instance = null;
-                BankId = bankId;
-                _willSendFromBankApi = WillSendFromBankApi(bankId);
-                return Instance.SendSms(toMobileNumber, smsMessage, logMessage, communicationLogId, bankId, bankNotificationModel);
+                lock (_smsLock)
+                {
+                    _instance = null;
+                    BankId = bankId;
+                    _willSendFromBankApi = WillSendFromBankApi(bankId);
+                    return Instance.SendSms(toMobileNumber, smsMessage, logMessage, communicationLogId, bankId, bankNotificationModel);
+                }
             }
             catch (Exception ex)
             {
