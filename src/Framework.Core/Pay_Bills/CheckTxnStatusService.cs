@@ -52,7 +52,7 @@ namespace Framework.Core
 
             if (!resMessage.IsPaid && !string.IsNullOrEmpty(resMessage.MerchantReference))
             {
-                var q = PBL.DBHelper.QROrderDBHelper.GetQROrder(long.Parse(resMessage.MerchantReference));
+                var q = long.TryParse(resMessage.MerchantReference, out long orderQRId) ? PBL.DBHelper.QROrderDBHelper.GetQROrder(orderQRId) : null;
 
                 if (q != null)
                 {
@@ -202,15 +202,14 @@ namespace Framework.Core
                             if (transaction != null)
                             {
                                 responseParameter.Date = transaction.Date;
-                            }
-
-                            responseParameter.TxnDate = Convert.ToString(transaction.Date.Value.ToString("yyMMddHHmmss"));
-                            responseParameter.AmountTrxn = Convert.ToInt32(transaction.Amount) + Convert.ToInt32(transaction.FeeAmount.GetValueOrDefault()) + Convert.ToInt32(transaction.TipAmount.GetValueOrDefault());
-                            responseParameter.SystemTxnId = Convert.ToString(transaction.ID);
-                            responseParameter.SystemReference = transaction.ID;
-                            if (string.IsNullOrWhiteSpace(responseParameter.ExternalTxnId))
-                            {
-                                responseParameter.ExternalTxnId = transaction.RRN.ToString();
+                                responseParameter.TxnDate = Convert.ToString(transaction.Date.Value.ToString("yyMMddHHmmss"));
+                                responseParameter.AmountTrxn = Convert.ToInt32(transaction.Amount) + Convert.ToInt32(transaction.FeeAmount.GetValueOrDefault()) + Convert.ToInt32(transaction.TipAmount.GetValueOrDefault());
+                                responseParameter.SystemTxnId = Convert.ToString(transaction.ID);
+                                responseParameter.SystemReference = transaction.ID;
+                                if (string.IsNullOrWhiteSpace(responseParameter.ExternalTxnId))
+                                {
+                                    responseParameter.ExternalTxnId = transaction.RRN.ToString();
+                                }
                             }
                         }
                     }
