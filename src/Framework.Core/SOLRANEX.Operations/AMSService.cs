@@ -40,6 +40,7 @@ namespace Framework.Core
             {
                 var amsTransaction = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(requestParameter.OriginalTrxnId);
                 bool IsAMSTransactionSettled = amsTransaction != null && amsTransaction.IsSettled;
+                var existingAMSTransaction = amsTransaction;
 
                 if (!IsAMSTransactionSettled && requestParameter.IsUpdate && !requestParameter.IsWithdrawalTransaction)
                 {
@@ -82,7 +83,7 @@ namespace Framework.Core
                     }
                 }
 
-                if (!requestParameter.IsUpdate || requestParameter.IsWithdrawalTransaction)
+                if ((!requestParameter.IsUpdate && amsTransaction != existingAMSTransaction) || requestParameter.IsWithdrawalTransaction)
                 {
                     decimal netAmountTrxn = amsTransaction.NetAmount;
                     if (requestParameter.Merchant.AggregatorId != null)
