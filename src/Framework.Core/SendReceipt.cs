@@ -25,7 +25,7 @@ namespace Framework.Core
         {
             R response = new R();
 
-            Regex regex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$");
+            Regex regex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$");
             Match match = regex.Match(requestParameter.EmailTo);
             
             //Send Receipt with email
