@@ -52,6 +52,7 @@ namespace Framework.Core
                         var getTokenResponse = host.SendMessage(null, additionalConfigurationsReqGetToken);
                         ExternalResponse = JsonConvert.SerializeObject(getTokenResponse);
 
+                        var tokenObtained = false;
                         if (getTokenResponse != null)
                         {
                             var resGetToken = (MOMOPayExternalRes)getTokenResponse;
@@ -61,6 +62,7 @@ namespace Framework.Core
                                 var getTokenRes = JsonConvert.DeserializeObject<oAuthTokenRes>(resGetToken.ResponseStr);
                                 if (getTokenRes != null && !string.IsNullOrWhiteSpace(getTokenRes.access_token))
                                 {
+                                    tokenObtained = true;
                                     requestCB.CallBackStatus = (short)MoMoPayCallBackStatus.Expired;
                                     MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(requestCB);
                                     var requestId = Guid.NewGuid();
@@ -178,7 +180,7 @@ namespace Framework.Core
                                 }
                             }
                         }
-                        else
+                        if (!tokenObtained)
                         {
                             var requestRTxnDetail = new MomoPayRefundTxnDetails
                             {
