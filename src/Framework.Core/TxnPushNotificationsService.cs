@@ -108,6 +108,7 @@ namespace Framework.Core
                         if (transaction.ResponseCode == 0 && updatedShadowBalanceLimit)
                         {
                             ShadowBalanceSucess(transaction, requestMerchant, 0, requestParameter.Tip);
+                            updatedShadowBalanceLimit = false;
                             AddNotificationAndPushNotificationForUser(requestParameter, resTransaction);
                         }
                         if (requestParameter.PaidThrough == "Card" && orderDetails != null)
