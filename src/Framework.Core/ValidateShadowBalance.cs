@@ -229,7 +229,7 @@ namespace Framework.Core
                 }
             }
 
-            if (string.IsNullOrEmpty(result.ErrorMessage))
+            if (updateShadowResult.IsValid && string.IsNullOrEmpty(result.ErrorMessage))
             {
                 result.IsShadowUpdated = true;
                 result.Success = true;
