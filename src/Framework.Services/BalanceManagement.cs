@@ -29,7 +29,7 @@ namespace Framework.Core
                 else
                     responseParameter.MWMessage = GetErrorMessage(ErrorMessagesEnum.InsufficientBalance);
             }
-            else
+            else if (shadowBalance != null)
             {
                 responseParameter.IsValid = true;
                 responseParameter.CurrentRunningDR = shadowBalance.NewRunningDR;
