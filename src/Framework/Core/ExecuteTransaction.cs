@@ -18,6 +18,7 @@ namespace Framework.Core
             rrn = null;
             externalReceiptNo = null;
             long dccTransactionId = 0;
+            string plainCvv2 = posModel.cvv2;
 
             try
             {
@@ -44,6 +45,7 @@ namespace Framework.Core
                     maskedCardNo = posModel.PAN.MaskCard();
                 }
                 posModel.PAN = maskedCardNo;
+                posModel.cvv2 = null;
 
                 string email = null;
                 if (!string.IsNullOrWhiteSpace(posModel.email) && posModel.email != "0")
@@ -212,7 +214,7 @@ namespace Framework.Core
 
                 try
                 {
-                    transaction.RRN = response.TransactionNo == null ? null : (decimal?)Convert.ToDecimal(response.TransactionNo);
+                    transaction.RRN = decimal.TryParse(response.TransactionNo, out decimal parsedRrn) ? (decimal?)parsedRrn : null;
                     rrn = transaction.RRN;
                     transaction.URN = !string.IsNullOrWhiteSpace(response.UniqueReferenceNumber) ? response.UniqueReferenceNumber : posModel.UniqueReferenceNumber;
                     if (hostsCommunicator != null && (hostsCommunicator.MessageFormat == Constants.MessageFormat.CupVelteno || hostsCommunicator.MessageFormat == Constants.MessageFormat.Paymaya ||
@@ -325,6 +327,10 @@ namespace Framework.Core
             catch (Exception ex)
             {
                 ListExceptionDetails.Add(new ExceptionDetails(ex));
+            }
+            finally
+            {
+                posModel.cvv2 = plainCvv2;
             }
             return transactionId;
         }

@@ -283,6 +283,7 @@ namespace Framework.Core
                             }
 
                             // Convert to background job async
+                            requestParameter.cvv2 = null;
                             BackgroundJob.Enqueue(() => Notify(requestParameter, responseParameter, braroNiaRefNo, transactionDateTime, TxnTypeId, maskedCardNo,
                                 transactionMerchant, transactionTerminal, merchantChannel.NotifyURL, merchantChannel.NotifySecretKey,
                                 merchantChannel.AggNotifyURL, merchantChannel.AggNotifySecretKey, null));
