@@ -228,8 +228,7 @@ namespace Framework.Core
                     UpdateResponeForExportFile(request, response);
 
                 }
-                else if(profile == null || (profile.UserType != SystemUserType.SwitchOfflineUser.ToString() &&
-                    profile.UserType != SystemUserType.MerchantApp.ToString()))
+                else
                 {
                     ExecuteForPipeline(request, response);
 
@@ -462,7 +461,7 @@ namespace Framework.Core
             {
                 if (DataAuditChangeList.Any())
                 {
-                    foreach (var item in DataAuditChangeList.Where(s => !s.FieldName.ToString().StartsWith("Merchant Documents")).Where(s => !s.FieldName.ToString().EndsWith("FilePath")))
+                    foreach (var item in DataAuditChangeList.Where(s => s.FieldName.ToString().StartsWith("Merchant Documents")).Where(s => s.FieldName.ToString().EndsWith("FilePath")))
                     {
                         var logFieldName = item.FieldName;
                         if (!string.IsNullOrWhiteSpace(item.FieldName))
@@ -653,7 +652,7 @@ namespace Framework.Core
             {
                 bool.TryParse(SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.SendSMSWithPassword, bankId), out isSendSMS);
             }
-            else if ((NotificationMethod.HasValue && NotificationMethod.Value == (int)Common.EnumeratorTypes.BankNotificationMethod.SMS) || (NotificationMethod.HasValue && NotificationMethod.Value == (int)Common.EnumeratorTypes.BankNotificationMethod.DeliveryMethod))
+            else if ((NotificationMethod.HasValue && NotificationMethod.Value == (int)Common.EnumeratorTypes.BankNotificationMethod.SMS) || (NotificationMethod.HasValue && NotificationMethod.Value == (int)Common.EnumeratorTypes.BankNotificationMethod.Both) || (NotificationMethod.HasValue && NotificationMethod.Value == (int)Common.EnumeratorTypes.BankNotificationMethod.DeliveryMethod))
             {
                 isSendSMS = true;
             }
@@ -817,8 +816,8 @@ namespace Framework.Core
             {
                 LogManager.LogException(ex);
             }
-            var isDirectory = Directory.Exists(path);
-            if (!isDirectory)
+            var isSaved = File.Exists(path);
+            if (isSaved)
             {
                 (request as SaveMerchantReq).Merchant.Logo = null;
                 (request as SaveMerchantReq).LogoPath = path;
