@@ -98,7 +98,12 @@ namespace Framework.Core
             }
 
             long customErrorMessageLogID = 0;
-            string request = PBL.Security.RC5DataEncryption.EncryptData(Newtonsoft.Json.JsonConvert.SerializeObject(requestParameter));
+            Newtonsoft.Json.Linq.JObject logParameter = Newtonsoft.Json.Linq.JObject.FromObject(requestParameter);
+            logParameter.Remove("PAN");
+            logParameter.Remove("CVV");
+            logParameter.Remove("PinBlock");
+            logParameter.Remove("Track2Data");
+            string request = PBL.Security.RC5DataEncryption.EncryptData(Newtonsoft.Json.JsonConvert.SerializeObject(logParameter));
 
             customErrorMessageLogID = SaveCommunicationLogs(customErrorMessageLogID, 6, 19, request);
 
@@ -310,7 +315,8 @@ namespace Framework.Core
             responseParameter.ExternalTxnId = trxnId.ToString();
             responseParameter.Success = SuccessEnum.Success;
 
-            Hangfire.BackgroundJob.Enqueue(() => NotificationHandling(requestParameter, trxnId, txnTypeId, decimalFraction, merchant, terminal, currenTransaction, null));
+            T notificationRequest = new T { Amount = requestParameter.Amount, Transaction = requestParameter.Transaction };
+            Hangfire.BackgroundJob.Enqueue(() => NotificationHandling(notificationRequest, trxnId, txnTypeId, decimalFraction, merchant, terminal, currenTransaction, null));
         }
 
         public void NotificationHandling(T requestParameter, long trxnId, int txnTypeId, int decimalFraction, Common.DbPropertyLayer.Merchant merchant, Common.DbPropertyLayer.Terminal terminal, Common.DbPropertyLayer.Transaction currenTransaction, Hangfire.Server.PerformContext context)
@@ -583,8 +589,11 @@ namespace Framework.Core
             id = transaction.ID;
             currentTransaction = transaction;
             ////mark the original transaction is refunded
-            originalTransaction.IsRefunded = true;
-            PBL.DBHelper.TransactionDBHelper.SaveTransaction(originalTransaction);
+            if (response.isOfflinePinValid || response.ActionCode == "00")
+            {
+                originalTransaction.IsRefunded = true;
+                PBL.DBHelper.TransactionDBHelper.SaveTransaction(originalTransaction);
+            }
 
             //Add NPSRefund transaction details
             if (!string.IsNullOrWhiteSpace(encryptedCardNo))// encryption PAN as required
