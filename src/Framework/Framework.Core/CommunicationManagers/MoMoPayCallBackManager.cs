@@ -486,9 +486,18 @@ namespace Framework.Core
                         }
                         catch (Exception ex)
                         {
-                            ListExceptionDetails.Add(new ExceptionDetails(ex, null));
-                            SaveCommunicationLogsAndExceptionLogs(FillPendingRequestCommunicationLogObj(item.Value), out currCommunicationLog);
-                            throw;
+                            lock (ListExceptionDetails)
+                            {
+                                ListExceptionDetails.Add(new ExceptionDetails(ex, null));
+                            }
+                            try
+                            {
+                                SaveCommunicationLogsAndExceptionLogs(FillPendingRequestCommunicationLogObj(item.Value), out currCommunicationLog);
+                            }
+                            catch (Exception)
+                            {
+                            }
+                            continue;
                         }
                     }
                 }
@@ -540,7 +549,10 @@ namespace Framework.Core
             }
             catch (Exception ex)
             {
-                ListExceptionDetails.Add(new ExceptionDetails(ex, null));
+                lock (ListExceptionDetails)
+                {
+                    ListExceptionDetails.Add(new ExceptionDetails(ex, null));
+                }
                 SaveCommunicationLogsAndExceptionLogs(FillMomoPayCallBackReqCommunicationLogObj(request), out currCommunicationLog);
                 Response = ex.Message;
                 throw;
@@ -604,11 +616,20 @@ namespace Framework.Core
 
                 communicationLogId = communicationLogId1;
 
-                if (ListExceptionDetails?.Any() == true)
+                List<ExceptionDetails> exceptionsToLog = null;
+                lock (ListExceptionDetails)
+                {
+                    if (ListExceptionDetails?.Any() == true)
+                    {
+                        exceptionsToLog = ListExceptionDetails.ToList();
+                        ListExceptionDetails.Clear();
+                    }
+                }
+                if (exceptionsToLog != null)
                 {
                     Task.Run(() =>
                     {
-                        LogException(nameof(MoMoPayCallBackManager), ListExceptionDetails, obj, curCommunicationLogId, clientIpAddress, MessageTypeId, MessageFormatId);
+                        LogException(nameof(MoMoPayCallBackManager), exceptionsToLog, obj, curCommunicationLogId, clientIpAddress, MessageTypeId, MessageFormatId);
                     });
                 }
             }
