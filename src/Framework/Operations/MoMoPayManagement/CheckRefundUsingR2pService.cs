@@ -67,7 +67,7 @@ namespace Framework.Core
                 {
                     momoPayCallBackRequest.ResponseStr = momoPayExternalRes?.ResponseStr;
                     momoPayCallBackRequest.IsProcessing = false;
-                    if (!(momoPayExternalRes is null) && (momoPayExternalRes.ResponseCode == HttpStatusCode.InternalServerError || momoPayExternalRes.ResponseCode == HttpStatusCode.BadRequest || momoPayExternalRes.ResponseCode == HttpStatusCode.NotFound))
+                    if (!(momoPayExternalRes is null) && (momoPayExternalRes.ResponseCode == HttpStatusCode.InternalServerError || momoPayExternalRes.ResponseCode == HttpStatusCode.BadRequest || momoPayExternalRes.ResponseCode == HttpStatusCode.NotFound || r2PStatusRes?.status == "FAILED" || r2PStatusRes?.status == "REJECTED"))
                     {
                         momoPayCallBackRequest.CallBackStatus = (int)MomoPayCallBackStatus.LogicFail;
                         MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequest);
@@ -134,20 +134,14 @@ namespace Framework.Core
                     return response;
                 }
 
-                momoPayCallBackRequest.CallBackStatus = (int)MomoPayCallBackStatus.Success;
-                momoPayCallBackRequest.ResponseStr = momoPayExternalRes?.ResponseStr;
-                MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequest);
                 TransactionData refundedTransaction = null;
                 Merchant merchant = null;
+                Terminal terminal = null;
                 try
                 {
-                    Terminal terminal = null;
-
                     merchant = MerchantDBHelper.GetMerchant(momoPayCallBackRequest.MerchantRefId.GetValueOrDefault(), false);
                     terminal = TerminalDBHelper.GetTerminal((int)momoPayCallBackRequest.TerminalNodeId.GetValueOrDefault());
                     refundedTransaction = TransactionDBHelper.GetTransaction(momoPayCallBackRequest.MasterTransactionId.GetValueOrDefault());
-                    if (merchant != null && terminal != null && refundedTransaction != null)
-                        StoreRefundTransaction(merchant, terminal, (decimal)momoPayCallBackRequest.TransactionAmount, momoPayCallBackRequest.HostRefId, refundedTransaction.CurrencyId.GetValueOrDefault(), refundedTransaction.URN);
                 }
                 catch (Exception)
                 {
@@ -191,8 +185,21 @@ namespace Framework.Core
 
                 if (externalRes is null || externalRes.ResponseCode != HttpStatusCode.Accepted)
                 {
+                    MoMoPayCallBackManager.ToReRunAgain(requestParameter.ReferenceId, 10);
                     response.Success = SuccessEnum.Processing;
                     throw new PBLException(MwServerConstants.ErrorInReadingMessageFromServer);
+                }
+                momoPayCallBackRequest.CallBackStatus = (int)MomoPayCallBackStatus.Success;
+                momoPayCallBackRequest.ResponseStr = momoPayExternalRes?.ResponseStr;
+                MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequest);
+                try
+                {
+                    if (merchant != null && terminal != null && refundedTransaction != null)
+                        StoreRefundTransaction(merchant, terminal, (decimal)momoPayCallBackRequest.TransactionAmount, momoPayCallBackRequest.HostRefId, refundedTransaction.CurrencyId.GetValueOrDefault(), refundedTransaction.URN);
+                }
+                catch (Exception)
+                {
+
                 }
 
                 MomoPayCallBackRequest toggleMomoPayRequest = new MomoPayCallBackRequest
