@@ -143,9 +143,12 @@ namespace Framework.Core
                     
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Framework.Manager.LogManager.LogException(ex);
                 LogCommunicationMessage(requestParameter);
+                returnParam.Success = false;
+                return returnParam;
             }
 
             LogCommunicationMessage(requestParameter);
