@@ -48,7 +48,7 @@ namespace Framework.Core
                             return;
                         }
                     }
-                    if (requestParameter.IsMerchant && requestParameter.TerminalNodeId != null)
+                    if (requestParameter.IsMerchant && requestParameter.TerminalNodeId != null && merchant != null)
                     {
                         var mVisa = mVisaAccountDBHelper.GetmVisaAccountByMerchantRefIdAndTerminalNodeId(merchant.MerchantRefId, requestParameter.TerminalNodeId.Value);
                         if (mVisa != null
@@ -112,7 +112,7 @@ namespace Framework.Core
                             if (requestParameter.AggregatorMerchantRefId != null)
                             {
                                 var aMerchant = MerchantDBHelper.GetMerchant(requestParameter.AggregatorMerchantRefId.Value);
-                                if (aMerchant.IsSetmVisaBinRange)
+                                if (aMerchant != null && aMerchant.IsSetmVisaBinRange)
                                 {
                                     aggregatorMerchant = aMerchant;
                                 }
