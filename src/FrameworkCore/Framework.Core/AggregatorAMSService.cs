@@ -45,6 +45,7 @@ namespace Framework.Core
                 AggAMSTransaction _AMSTxn = PBL.DBHelper.AggAMSTransactionsDBHelper.GetAggAMSTransactionByTxnId(requestParameter.OriginalTrxnId);
 
                 bool isSettledTxn = _AMSTxn != null && _AMSTxn.IsSettled;
+                var existingAMSTxn = _AMSTxn;
 
                 ///not settled yet and update received
                 if (!isSettledTxn && requestParameter.IsUpdate && !requestParameter.IsWithdrawalTransaction)
@@ -99,9 +100,14 @@ namespace Framework.Core
                     }
                 }
                 ///Update in balance when settled
-                if (!requestParameter.IsUpdate || requestParameter.IsWithdrawalTransaction)
+                if ((!requestParameter.IsUpdate && _AMSTxn != existingAMSTxn) || requestParameter.IsWithdrawalTransaction)
                 {
                     decimal amsTxnNetAmount = _AMSTxn.NetAmount;
+                    if (requestParameter.IsWithdrawalTransaction)
+                    {
+                        amsBalance.AMSBalanceId = UpdateAMSBalance(amsBalance, Convert.ToInt64(amsTxnNetAmount));
+                        return;
+                    }
                     AMSTransactions amsTxn = PBL.DBHelper.AMSTransactionsDBHelper.GetAMSTransactionByTxnId(requestParameter.OriginalTrxnId);
                     var MDRValue = this.GetMDRValue(requestParameter.OriginalTrxnId, requestParameter.IsUpdate, merchantRefID) ?? 0;
                     //#19900 Do not charge MDR to merchant and bank wallet on refund
