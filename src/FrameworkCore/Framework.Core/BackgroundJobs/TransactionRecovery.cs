@@ -161,10 +161,13 @@ namespace Framework.Core.BackgroundJobs
 
                         var momoPayAccount = MomoPayAccountDbHelper.GetMomoPayAccount(merchant.MomoPayAccountId.GetValueOrDefault());
 
+                        if (momoPayAccount == null)
+                            continue;
+
                         if (!string.IsNullOrEmpty(momoPayAccount?.APIUserId) && !string.IsNullOrEmpty(momoPayAccount?.APIUserPassword))
                         {
-                            momoPayCommunicator.APIUserId = momoPayConfiguration.MomoPayApiUser = momoPayAccount.APIUserId;
-                            momoPayCommunicator.APIUserPassword = momoPayConfiguration.MomoPayApiPassword = momoPayAccount.APIUserPassword;
+                            momoPayConfiguration.MomoPayApiUser = momoPayAccount.APIUserId;
+                            momoPayConfiguration.MomoPayApiPassword = momoPayAccount.APIUserPassword;
                         }
 
                         var decimalFraction = CurrencyManagement.GetDecimalFraction(transaction.CurrencyId);
