@@ -437,8 +437,18 @@ namespace Framework.Core
                 ManualResetEvent mre = new ManualResetEvent(false);
                 Thread t = new Thread(() =>
                 {
-                    receiptImage = GetReceiptImage(htmlReceiptView, imgSize);
-                    mre.Set();
+                    try
+                    {
+                        receiptImage = GetReceiptImage(htmlReceiptView, imgSize);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogManager.LogException(ex, 0);
+                    }
+                    finally
+                    {
+                        mre.Set();
+                    }
                 });
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
