@@ -111,7 +111,7 @@ namespace Framework.Core
                 {
                     PAN = txnMaster.CardNo,
                     AmountTrxn = (requestParameter.TransactionAmount + requestParameter.TransactionDeliveryAmount.GetValueOrDefault() + requestParameter.TransactionLogisticFees.GetValueOrDefault()).ToString(),
-                    DateTimeLocalTrxn = DateTime.Now.ToString("yyMMddhhmmss"),
+                    DateTimeLocalTrxn = DateTime.Now.ToString("yyMMddHHmmss"),
                     CardAcceptorTerminalID = txnMaster.TerminalId.ToString("0"),
                     CardAcceptorIDcode = txnMaster.MerchantId.GetValueOrDefault().ToString("0"),
                     SystemTraceNr = (new Random().Next(0, 9999)).ToString("D4"),
@@ -203,7 +203,7 @@ namespace Framework.Core
                                     TransactionId = txnMaster.ID
                                 });
 
-                                var masterTransaction = StoreTransaction(txnMasterMerchant, txnMasterTerminal, long.Parse(txnMaster.Amount.GetValueOrDefault().ToString()), txnMaster.CurrencyId.GetValueOrDefault(), txnMaster.URN, hostDet.HostRefId);
+                                var masterTransaction = StoreTransaction(txnMasterMerchant, txnMasterTerminal, Convert.ToInt64(txnMaster.Amount.GetValueOrDefault()), txnMaster.CurrencyId.GetValueOrDefault(), txnMaster.URN, hostDet.HostRefId);
                                 StoreAMSTransaction(txnMasterMerchant, txnMasterTerminal, masterTransaction, Convert.ToInt64(masterTransaction.Amount.GetValueOrDefault()), txnMaster.Amount.GetValueOrDefault());
                             }
                         }
