@@ -136,9 +136,9 @@ namespace Common.DbPropertyLayer
         public long TerminalNodeId { get; set; }
         public DateTime Date { get; set; }
         public int SalesCount { get; set; }
-        public int SaleTotals { get; set; }
+        public long SaleTotals { get; set; }
         public int RefundCount { get; set; }
-        public int RefundTotals { get; set; }
+        public long RefundTotals { get; set; }
     }
 
     public partial class ConfigurationProfileParamter

@@ -170,7 +170,7 @@ namespace Framework.Core
                 // remove sales count
                 transaction.B63 = transaction.B63.Remove(0, 3);
 
-                settlement.SaleTotals = Convert.ToInt32(transaction.B63.Substring(0,12));
+                settlement.SaleTotals = Convert.ToInt64(transaction.B63.Substring(0,12));
                 // remove sales totals
                 transaction.B63 = transaction.B63.Remove(0, 12);
 
@@ -178,7 +178,7 @@ namespace Framework.Core
                 // remove refund count
                 transaction.B63 = transaction.B63.Remove(0, 3);
 
-                settlement.RefundTotals = Convert.ToInt32(transaction.B63.Substring(0, 12));
+                settlement.RefundTotals = Convert.ToInt64(transaction.B63.Substring(0, 12));
                 // remove refund totals
                 transaction.B63 = transaction.B63.Remove(0, 12);
 
@@ -461,7 +461,7 @@ namespace Framework.Core
         private List<CardTokens> FetchTokenData(List<string> tokens)
         {
             GetPaymentTokenReq getPaymentTokenReq = new GetPaymentTokenReq();
-            string dateTimeLocalTrxn = DateTime.Now.ToString("yyMMddhhmmss");
+            string dateTimeLocalTrxn = DateTime.Now.ToString("yyMMddHHmmss");
             Dictionary<string, string> dictionaryData = new Dictionary<string, string>();
             dictionaryData.Add(MwServerConstants.MessageTypeID, MiGSConstants.MTID);
             dictionaryData.Add(MwServerConstants.DateTimeLocalTrxn, dateTimeLocalTrxn);
