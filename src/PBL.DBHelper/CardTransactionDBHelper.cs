@@ -55,7 +55,8 @@ namespace PBL.DBHelper
         {
             var refundTypes = CacheManager.Instance.TransactionTypesList.Where(t => t.IsRefund).Select(t => t.TransactionTypeId).ToList();
             var approved = InBatch(merchantRefId, nodeId, batchNo).Where(t => t.ResponseCode == 0 && t.SettlementId == null && !VoidTypes.Contains(t.TxnTypeId)
-                && t.TxnTypeId != (int)PBL.Utilities.TransactionTypeLookup.Authorization).ToList();
+                && t.TxnTypeId != (int)PBL.Utilities.TransactionTypeLookup.Authorization
+                && (hostId == 0 || Stubs.Store.Table<Host>().Any(h => h.HostID == hostId && h.HostRefId == t.HostRefId))).ToList();
             var refunds = approved.Where(t => refundTypes.Contains(t.TxnTypeId)).ToList();
             var sales = approved.Except(refunds).ToList();
             return new SettlementTotals
