@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net;
 using System.Text;
 using Common.Constants;
 using Common.Message.TransactionMessages;
@@ -13,10 +14,10 @@ namespace PBL.Utilities
             var html = new StringBuilder();
             foreach (var account in payments ?? new List<AccountPaymentDetails>())
             {
-                html.AppendFormat("<p class='MsoNormal LineHeightTen' align='center' style='text-align: center'><b>{0}</b></p>", account.AccountNumber);
+                html.AppendFormat("<p class='MsoNormal LineHeightTen' align='center' style='text-align: center'><b>{0}</b></p>", WebUtility.HtmlEncode(account.AccountNumber));
                 foreach (var service in account.Services)
                 {
-                    html.AppendFormat("<p class='MsoNormal LineHeightTen' align='center' style='text-align: center'><span>{0}: {1:N2}</span></p>", service.Name, service.Amount);
+                    html.AppendFormat("<p class='MsoNormal LineHeightTen' align='center' style='text-align: center'><span>{0}: {1:N2}</span></p>", WebUtility.HtmlEncode(service.Name), service.Amount);
                 }
             }
             return html.ToString();
