@@ -187,6 +187,11 @@ namespace Framework.Core
                                 StoreAMSTransaction(currMerchant, currTerminal, txnLinked, originalTxn.Amount ?? 0, originalAMSTxn.NetAmount);
                             }
                         }
+                        requestCallBack.ResponseStr = externalResponse.ResponseStr;
+                        requestCallBack.IsProcessing = false;
+                        requestCallBack.CallBackStatus = (int)MOMOPayConstants.MOMOPayCallBackStatus.Succeed;
+                        MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(requestCallBack);
+                        MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest successPendingRequest);
 
                     }
 
