@@ -105,8 +105,8 @@ namespace Framework.Core
                 };
                 if (!string.IsNullOrEmpty(momoPayAccountCom?.APIUserId) && !string.IsNullOrEmpty(momoPayAccountCom?.APIUserPassword))
                 {
-                    host.APIUserId = momoPayConfigurations.MomoPayApiUser = momoPayAccountCom.APIUserId;
-                    host.APIUserPassword = momoPayConfigurations.MomoPayApiPassword = momoPayAccountCom.APIUserPassword;
+                    momoPayConfigurations.MomoPayApiUser = momoPayAccountCom.APIUserId;
+                    momoPayConfigurations.MomoPayApiPassword = momoPayAccountCom.APIUserPassword;
                 }
                 SendR2PReq sendR2PReq = new SendR2PReq
                 {
@@ -179,8 +179,8 @@ namespace Framework.Core
                     MomoPaySubMerchantsData = requestParameter.MomoPaySubMerchantsDataStr,
                     HostRefId = host.HostRefId,
                     MerchantReference = requestParameter.MerchantReference,
-                    MomoPayApiUser = host.APIUserId,
-                    MomoPayApiPassword = host.APIUserPassword
+                    MomoPayApiUser = momoPayConfigurations.MomoPayApiUser ?? host.APIUserId,
+                    MomoPayApiPassword = momoPayConfigurations.MomoPayApiPassword ?? host.APIUserPassword
                 });
                 MoMoPayCallBackManager.PendingRequests.TryAdd(requestMomoPayReferenceId,
                        new PendingRequest
@@ -191,8 +191,8 @@ namespace Framework.Core
                            HostId = host.HostID,
                            MomoPaySubMerchantsDataStr = requestParameter.MomoPaySubMerchantsDataStr,
                            MerchantReference = requestParameter.MerchantReference,
-                           MomoPayApiUser = host.APIUserId,
-                           MomoPayApiPassword = host.APIUserPassword
+                           MomoPayApiUser = momoPayConfigurations.MomoPayApiUser ?? host.APIUserId,
+                           MomoPayApiPassword = momoPayConfigurations.MomoPayApiPassword ?? host.APIUserPassword
                        });
 
                 response.Success = Framework.Definitions.SuccessEnum.Completed;
