@@ -14,7 +14,9 @@ namespace Framework.Core
 {
     internal class IvasSmsManager : ISms
     {
-        private static long? BankId { get; set; }
+        [ThreadStatic]
+        private static long? _bankId;
+        private static long? BankId { get { return _bankId; } set { _bankId = value; } }
         private static string Email => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.IvasSMSEmail, BankId);
         private static string Password => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.IvasSMSpassword, BankId);
         private static string IvasServiceUrl => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.IvasServiceUrl, BankId);

@@ -14,7 +14,9 @@ namespace Framework.Core
 {
     internal class UpgSmsManager : ISms
     {
-        private static long? BankId { get; set; }
+        [ThreadStatic]
+        private static long? _bankId;
+        private static long? BankId { get { return _bankId; } set { _bankId = value; } }
         private static string UpgServiceUrl => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.UpgServiceUrl);
         private static string UpgSenderName => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.UpgSmsSenderName);
         private static bool UpgSetSenderNameByBank => Convert.ToBoolean(SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.UpgSetSenderNameByBank));
