@@ -13,7 +13,9 @@ namespace Framework.Core
 {
     internal class NPGSMSManager : ISms
     {
-        private static long? BankId { get; set; }
+        [ThreadStatic]
+        private static long? _bankId;
+        private static long? BankId { get { return _bankId; } set { _bankId = value; } }
         private static string ServiceUrl => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.NPGSMSServiceUrl, BankId);
         private static string Username => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.NPGSMSUsername, BankId);
         private static string Password => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.NPGSMSPassword, BankId);
