@@ -15,7 +15,9 @@ namespace Framework.Core
 {
     internal class SmartSMSGatewayManager : ISms
     {
-        private static long? BankId { get; set; }
+        [ThreadStatic]
+        private static long? _bankId;
+        private static long? BankId { get => _bankId; set => _bankId = value; }
         private static string ServiceUrl => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.SmartSMSGatewayServiceUrl, BankId);
         private static string Username => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.SmartSMSGatewayUsername, BankId);
         private static string Password => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.SmartSMSGatewayPassword, BankId);
@@ -37,7 +39,7 @@ namespace Framework.Core
 
                 smsLogId = LogManager.LogSMS(SMSAPIType.SmartSMSGateway, toMobileNumber, logMessage, null, 0, bankId);
 
-                string url = ServiceUrl.Trim('?') + string.Format(MwServerConstants.SmartSMSGateWayTemplate, Username, Password, SenderId, toMobileNumber, smsMessage, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                string url = ServiceUrl.Trim('?') + string.Format(MwServerConstants.SmartSMSGateWayTemplate, Uri.EscapeDataString(Username), Uri.EscapeDataString(Password), Uri.EscapeDataString(SenderId), Uri.EscapeDataString(toMobileNumber), Uri.EscapeDataString(smsMessage), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
                 var client = new RestClient(url);
                 var request = new RestRequest(Method.POST);
