@@ -2,6 +2,7 @@ using System;
 using Framework.Interfaces;
 using Framework.Manager;
 using Twilio;
+using Twilio.Clients;
 using Twilio.Rest.Api.V2010.Account;
 using Twilio.Types;
 using Framework.Definitions;
@@ -13,7 +14,9 @@ namespace Framework.Core
 {
     internal class TwilioSmsManager : ISms
     {
-        private static long? BankId { get; set; }
+        [ThreadStatic]
+        private static long? _bankId;
+        private static long? BankId { get => _bankId; set => _bankId = value; }
         private static string TwilioAccountSID => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.TwilioAccountSID, BankId);
         private static string TwilioAuthToken => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.TwilioAuthToken, BankId);
         private static string TwilioFromNumber => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.TwilioFromNumber, BankId);
@@ -36,6 +39,7 @@ namespace Framework.Core
                 toMobileNumber = string.Format((!toMobileNumber.StartsWith("01")) ? "+{0}" : "+2{0}",
                     toMobileNumber);
                 TwilioClient.Init(TwilioAccountSID, TwilioAuthToken);
+                var client = new TwilioRestClient(TwilioAccountSID, TwilioAuthToken, httpClient: TwilioClient.GetRestClient().HttpClient);
                 smsLogId = LogManager.LogSMS(SMSAPIType.Twilio, toMobileNumber, logMessage, null, 0, bankId);
                 var to = new PhoneNumber(toMobileNumber);
                 var @from = new PhoneNumber(TwilioFromNumber);
@@ -44,7 +48,8 @@ namespace Framework.Core
                 var messageResource = MessageResource.Create(
                     to: to,
                     from: @from,
-                    body: body
+                    body: body,
+                    client: client
                     );
 
                 if (messageResource != null)
