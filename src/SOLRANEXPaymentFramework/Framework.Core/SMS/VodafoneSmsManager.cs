@@ -13,7 +13,9 @@ namespace Framework.Core
 {
     internal class VodafoneSmsManager : ISms
     {
-        private static long? BankId { get; set; }
+        [ThreadStatic]
+        private static long? _bankId;
+        private static long? BankId { get { return _bankId; } set { _bankId = value; } }
         private static string AccountId => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.VodafoneSMSAccountId, BankId);
         private static string Password => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.VodafoneSMSPassword, BankId);
         private static string SenderName => SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.VodafoneSMSSenderName, BankId);
