@@ -66,7 +66,7 @@ namespace Framework.Core
                             callbackInProgress.IsProcessing = false;
                             callbackInProgress.ResponseStr = responses?.ResponseStr;
 
-                            if (responses != null && (responses.ResponseCode == HttpStatusCode.InternalServerError || responses.ResponseCode == HttpStatusCode.BadRequest || responses.ResponseCode == HttpStatusCode.NotFound))
+                            if (responses != null && (responses.ResponseCode == HttpStatusCode.InternalServerError || responses.ResponseCode == HttpStatusCode.BadRequest || responses.ResponseCode == HttpStatusCode.NotFound || transferStatusRes?.status == "FAILED" || transferStatusRes?.status == "REJECTED"))
                             {
 
                                 callbackInProgress.CallBackStatus = (int)MomoPayCallBackStatus.Failed;
@@ -100,7 +100,18 @@ namespace Framework.Core
                         //update AMS merchant txn
                         var amsTx = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(logisticRecord.TransactionId.GetValueOrDefault());
                         if (amsTx.IsSettled)
+                        {
+                            callbackInProgress.CallBackStatus = (int)MomoPayCallBackStatus.Completed;
+                            callbackInProgress.ResponseStr = responses.ResponseStr;
+                            callbackInProgress.TransactionId = requestParameter.TransactionId;
+                            callbackInProgress.IsProcessing = false;
+                            MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callbackInProgress);
+                            MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out _);
+
+                            InternalResponse = JsonConvert.SerializeObject(response);
+                            SaveCommunicationLogsAndExceptionLogs(FillCommunicationLogObj(requestParameter), out currCommunicationLogId);
                             return response;
+                        }
 
                         amsTx.IsSettled = true;
                         AMSTransactionsDBHelper.SaveAMSTransaction(amsTx);
