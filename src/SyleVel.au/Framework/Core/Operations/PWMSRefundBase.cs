@@ -54,7 +54,15 @@ namespace Framework.Core
             
             if (requestParameter.CurrentMerchant != null)
             {
-                CheckShadowBalanceLimit(requestParameter);
+                try
+                {
+                    CheckShadowBalanceLimit(requestParameter);
+                }
+                catch
+                {
+                    RefundShadowBalanceFailTahweel(requestParameter);
+                    throw;
+                }
             }
             ConfirmRefundTransferRes confirmRefundTransferRes = PBL.HostsCommunicatorEngine.PWMSCommunicator.Instance.SendRequest<ConfirmRefundTransferRes>(confirmRefundTransfer, PWMSCommunicatorActions.RefundRequest);
 
