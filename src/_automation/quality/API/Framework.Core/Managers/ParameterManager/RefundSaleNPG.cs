@@ -107,7 +107,12 @@ namespace Framework.Core
                 throw new PBLBusinessException("The Merchant isn\'t enabled for NPG");
             }
             long communicationLogsId = 0L;
-            string Request = JsonConvert.SerializeObject(requestParameter);
+            Newtonsoft.Json.Linq.JObject logParameter = Newtonsoft.Json.Linq.JObject.FromObject(requestParameter);
+            logParameter.Remove("PAN");
+            logParameter.Remove("CVV");
+            logParameter.Remove("PinBlock");
+            logParameter.Remove("Track2Data");
+            string Request = JsonConvert.SerializeObject(logParameter);
             communicationLogsId = SaveCommunicationLogs(communicationLogsId, new int?(9), new int?(33), Request, string.Empty, string.Empty, string.Empty);
             var executeTransactionRes = new Common.Message.CubeMessages.ExecuteTransactionRes();
             int txnTypeId = canVoidTransaction ? 3 : 2;
@@ -173,7 +178,8 @@ namespace Framework.Core
             responseParameter.Transaction = currenTransaction;
             responseParameter.ExternalTxnId = trxnId.ToString();
             responseParameter.Success = SuccessEnum.Success;
-            BackgroundJob.Enqueue(() => NotificationHandling(requestParameter, trxnId, txnTypeId, decimalFraction, merchant, terminal, currenTransaction, null));
+            T notificationRequest = new T { Amount = requestParameter.Amount, Transaction = requestParameter.Transaction };
+            BackgroundJob.Enqueue(() => NotificationHandling(notificationRequest, trxnId, txnTypeId, decimalFraction, merchant, terminal, currenTransaction, null));
         }
         public void NotificationHandling(T requestParameter, long trxnId, int txnTypeId, int decimalFraction, Merchant merchant, Terminal terminal, Transaction currenTransaction, Hangfire.Server.PerformContext context)
         {
