@@ -44,7 +44,9 @@ namespace Backend.Tests
         public void AMSServiceStoresTheNetAmountAndMovesTheBalance()
         {
             Api.Start();
-            Api.Post("AMSService", new { Merchant = new { MerchantRefId = 3, MerchantId = 1000003, BankId = 1 }, OriginalTrxnId = 1, TransactionTypeId = 1, TerminalID = "50000012", AmountTrxn = 10000, CurrencyID = 818 });
+            var sale = new { Merchant = new { MerchantRefId = 3, MerchantId = 1000003, BankId = 1 }, OriginalTrxnId = 1, TransactionTypeId = 1, TerminalID = "50000012", AmountTrxn = 10000, CurrencyID = 818 };
+            Api.Post("AMSService", sale);
+            Api.Post("AMSService", sale);   // the same sale again moves nothing
 
             var row = Stubs.Store.Table<AMSTransactions>().Single(a => a.TxnId == 1);
             Assert.Equal(-100m, row.MDRCalcValue);   // 1% MDR

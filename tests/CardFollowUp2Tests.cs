@@ -111,6 +111,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void NPSRefundTheSwitchDeclinesLeavesTheSaleUnrefunded()
+        {
+            var refund = JObject.FromObject(CardFollowUpTests.Refund(40m));
+            refund["PAN"] = "4012888888881881";   // a card NPS doesn't hold
+            var (_, res) = Api.Post("RefundSaleNPS", refund);
+
+            Assert.Equal(0, (int)res["Success"]);
+            Assert.False(Stubs.Store.Table<Transaction>().Single(t => t.ID == 1).IsRefunded);
+        }
+
+        [Fact]
         public void ReceiptGoesByEmailWithTheAmountAndTheMaskedCard()
         {
             var sale = Execute(Request("0200", "000000", "504", 12345, extra: Web));
@@ -124,6 +135,9 @@ namespace Backend.Tests
             Assert.Contains("411111XXXXXX1111", mail.Raw);
             Assert.Equal(500, status);
             Assert.Equal(MwServerConstants.InvalidEmailTo, (string)wrong["error"]);
+            Api.Post("SendReceipt", new { EmailTo = "reader@bank.example", TransactionId = Id(sale).ToString() });   // a longer top-level domain
+            Api.RunJobs();
+            Assert.Contains(smtp.Messages, m => m.To.Single() == "reader@bank.example");
         }
     }
 }

@@ -88,6 +88,7 @@ namespace Backend.Tests
             Assert.Equal(110000m, ShadowBalance());
             Assert.Contains(Stubs.Store.Table<AMSTransactions>(), a => a.TxnId == stored.ID);
             Assert.Contains(notify.Received, c => c.Body.Contains("411111XXXXXX1111"));
+            Assert.DoesNotContain(Stubs.Store.Table<CommunicationLog>(), l => l.ExternalRequest != null && PBL.Security.RC5DataEncryption.DecryptData(l.ExternalRequest).Contains("\"cvv2\":\"123\""));   // the host's request is logged without the card's secrets
         }
 
         [Fact]

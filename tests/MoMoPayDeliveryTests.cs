@@ -127,6 +127,18 @@ namespace Backend.Tests
             Assert.All(Shares(), s => Assert.False(s.IsSettled));
         }
 
+        [Fact]
+        public void ASubMerchantsOwnApiUserIsNotLentToTheNextTransfer()
+        {
+            var bakery = Stubs.Store.Table<MomoPayAccount>().Single(a => a.Id == 111);
+            bakery.APIUserId = "bakery-api-user";
+            bakery.APIUserPassword = "bakery-api-key";
+            Deliver();
+
+            Assert.Equal("bakery-api-user", CallBacks(CallBackType.TransferStatusAfterDeliveryStatus).Single(r => r.MerchantRefId == 111).MomoPayApiUser);
+            Assert.Equal("market-api-user", CallBacks(CallBackType.TransferStatusAfterDeliveryStatus).Single(r => r.MerchantRefId == 112).MomoPayApiUser);
+        }
+
         [Theory]
         [InlineData(CallBackType.TransferDeliveryAmount, Delivery, 50)]
         [InlineData(CallBackType.TransferCommissionAmount, Commission, 25)]

@@ -145,6 +145,8 @@ namespace Backend.Tests
             Assert.Equal(0m, momo.Balance("201000000002"));
             var details = Stubs.Store.Table<MomoPayRefundTxnDetails>();
             Assert.Contains(details, d => d.TransactionId == saleId && d.Stage == 3 && d.Status == 1);
+            Assert.Equal((int)Common.Constants.MOMOPayConstants.MOMOPayCallBackStatus.Succeed, CallBackRequest(refund.Key.ToString()).CallBackStatus);   // done: a restart doesn't book it again
+            Assert.False(MoMoPayCallBackManager.PendingRequests.ContainsKey(refund.Key));
         }
 
         [Theory]
