@@ -8,7 +8,7 @@ namespace Backend.Tests
 {
     /// <summary>The card follow-ups on hosts other than the ISO card host: a reversal through CyberSource, voids at the
     /// HyperPay and PayBy hosts, a capture at Meeza's web service with the card of the tokenization service.</summary>
-    public class CardFollowUp3Tests : IDisposable
+    public class GatewayHostFollowUpTests : IDisposable
     {
         const string Card = "4111111111111111";
         readonly JObject data = Api.Data();
@@ -18,7 +18,7 @@ namespace Backend.Tests
         readonly Stubs.MeezaWebServiceStandIn meeza = new Stubs.MeezaWebServiceStandIn();
         readonly Stubs.TokenizationStandIn tokenization = new Stubs.TokenizationStandIn();
 
-        public CardFollowUp3Tests()
+        public GatewayHostFollowUpTests()
         {
             string url = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/cybersource";
             data["Host"].First(h => (int)h["HostID"] == 800)["URL"] = url;

@@ -10,7 +10,7 @@ namespace Backend.Tests
 {
     /// <summary>Void, capture, refunds and the receipt of card transactions at the Book Shop's web terminal (50000500),
     /// against the card host stand-in.</summary>
-    public class CardFollowUp2Tests : IDisposable
+    public class WebTerminalFollowUpTests : IDisposable
     {
         const string Card = "4111111111111111";
         static readonly object Web = new { CardAcceptorTerminalID = "50000500" };
@@ -20,7 +20,7 @@ namespace Backend.Tests
         readonly Stubs.NpsStandIn nps = new Stubs.NpsStandIn();
         readonly Stubs.NpgStandIn npg = new Stubs.NpgStandIn();
 
-        public CardFollowUp2Tests()
+        public WebTerminalFollowUpTests()
         {
             string hostUrl = "http://127.0.0.1:" + Stubs.StandIn.FreePort() + "/cardhost";
             data["Host"].First(h => (int)h["HostID"] == 200)["URL"] = hostUrl;
