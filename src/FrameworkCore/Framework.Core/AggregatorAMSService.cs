@@ -110,7 +110,7 @@ namespace Framework.Core
                     }
                     AMSTransactions amsTxn = PBL.DBHelper.AMSTransactionsDBHelper.GetAMSTransactionByTxnId(requestParameter.OriginalTrxnId);
                     var MDRValue = this.GetMDRValue(requestParameter.OriginalTrxnId, requestParameter.IsUpdate, merchantRefID) ?? 0;
-                    //#19900 Do not charge MDR to merchant and bank wallet on refund
+                    //Do not charge MDR to merchant and bank wallet on refund
                     if (!this.EnableBankTakeMDRWithRefund && amsTxn.CRDRType == 0)
                         MDRValue = MDRValue > 0 ? MDRValue : - MDRValue;
                     else
@@ -170,7 +170,7 @@ namespace Framework.Core
                         _AMSTxn.AcqFees = GetAcquirerFees(requestParameter.AmountTrxn,
                             requestParameter.Merchant.MerchantRefId, requestParameter.Merchant.BankId.GetValueOrDefault(),_AMSTxn.TransactionTypeId, requestParameter.CurrencyID).GetValueOrDefault() * -1;
 
-                        //#19900 Do not charge MDR to merchant and bank wallet on refund
+                        //Do not charge MDR to merchant and bank wallet on refund
                         if (!this.EnableBankTakeMDRWithRefund && _AMSTxn.CRDRType == 0)
                         {
                             _AMSTxn.MDRCalcValue = _AMSTxn.MDRCalcValue > 0 ? _AMSTxn.MDRCalcValue : -(_AMSTxn.MDRCalcValue);
