@@ -63,15 +63,15 @@ namespace Framework.Core
                         //External Request
                         var result = host.SendMessage(null, mOMOPayConfigurations);
                         ExternalResponse = JsonConvert.SerializeObject(result);
-                        MOMOPayExternalRes fesReconciliationPaymentCallBackExternalRes = null;
+                        MOMOPayExternalRes transferStatusExternalRes = null;
 
                         GetTransferStatusRes getTransferStatusRes = null;
                         if (result != null)
                         {
-                            fesReconciliationPaymentCallBackExternalRes = ((MOMOPayExternalRes)result);
-                            if (fesReconciliationPaymentCallBackExternalRes != null && !string.IsNullOrWhiteSpace(fesReconciliationPaymentCallBackExternalRes.ResponseStr))
+                            transferStatusExternalRes = ((MOMOPayExternalRes)result);
+                            if (transferStatusExternalRes != null && !string.IsNullOrWhiteSpace(transferStatusExternalRes.ResponseStr))
                             {
-                                getTransferStatusRes = JsonConvert.DeserializeObject<GetTransferStatusRes>(fesReconciliationPaymentCallBackExternalRes.ResponseStr);
+                                getTransferStatusRes = JsonConvert.DeserializeObject<GetTransferStatusRes>(transferStatusExternalRes.ResponseStr);
                             }
                         }
 
@@ -79,20 +79,20 @@ namespace Framework.Core
                         {
                             callBackRequest.IsProcessing = false;
 
-                            if (fesReconciliationPaymentCallBackExternalRes is not null &&
-                                (fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.BadRequest
-                                || fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.NotFound
-                                || fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.InternalServerError
+                            if (transferStatusExternalRes is not null &&
+                                (transferStatusExternalRes.ResponseCode == HttpStatusCode.BadRequest
+                                || transferStatusExternalRes.ResponseCode == HttpStatusCode.NotFound
+                                || transferStatusExternalRes.ResponseCode == HttpStatusCode.InternalServerError
                                 || getTransferStatusRes?.status == "FAILED" || getTransferStatusRes?.status == "REJECTED"))
                             {
                                 callBackRequest.CallBackStatus = (int)MomoPayRequestStatus.Failed;
-                                callBackRequest.ResponseStr = fesReconciliationPaymentCallBackExternalRes?.ResponseStr;
+                                callBackRequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
                                 transfer.Status = MomoPayTransferAfterDeliveryStatusEum.Faild;
 
                                 MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest d);
 
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
-                                if ((fesReconciliationPaymentCallBackExternalRes.ResponseCode == HttpStatusCode.InternalServerError || getTransferStatusRes?.status == "FAILED") && (getTransferStatusRes?.reason == "INTERNAL_PROCESSING_ERROR" || getTransferStatusRes?.reason == "NOT_ENOUGH_FUNDS"))
+                                if ((transferStatusExternalRes.ResponseCode == HttpStatusCode.InternalServerError || getTransferStatusRes?.status == "FAILED") && (getTransferStatusRes?.reason == "INTERNAL_PROCESSING_ERROR" || getTransferStatusRes?.reason == "NOT_ENOUGH_FUNDS"))
                                 {
                                     transfer.Status = MomoPayTransferAfterDeliveryStatusEum.Pending;
                                 }
@@ -101,7 +101,7 @@ namespace Framework.Core
                             else
                             {
                                 callBackRequest.CallBackStatus = (int)MomoPayRequestStatus.RequestSend;
-                                callBackRequest.ResponseStr = fesReconciliationPaymentCallBackExternalRes?.ResponseStr;
+                                callBackRequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
                                 MoMoPayCallBackManager.ToReRunAgain(requestParameter.ReferenceId, host.ManualCheckStatus ? 1 : 10);
                             }
@@ -117,7 +117,7 @@ namespace Framework.Core
                         if (amsTransaction.IsSettled)
                         {
                             callBackRequest.CallBackStatus = (int)MomoPayRequestStatus.Successed;
-                            callBackRequest.ResponseStr = fesReconciliationPaymentCallBackExternalRes.ResponseStr;
+                            callBackRequest.ResponseStr = transferStatusExternalRes.ResponseStr;
                             callBackRequest.TransactionId = requestParameter.TransactionId;
                             callBackRequest.IsProcessing = false;
                             MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
@@ -153,7 +153,7 @@ namespace Framework.Core
                         var AMSTransactionID = AMSTransactionsDBHelper.SaveAMSTransaction(AMSTransactions);
 
                         callBackRequest.CallBackStatus = (int)MomoPayRequestStatus.Successed;
-                        callBackRequest.ResponseStr = fesReconciliationPaymentCallBackExternalRes.ResponseStr;
+                        callBackRequest.ResponseStr = transferStatusExternalRes.ResponseStr;
                         callBackRequest.TransactionId = requestParameter.TransactionId;
                         callBackRequest.IsProcessing = false;
 
@@ -329,9 +329,9 @@ namespace Framework.Core
                                     //External Request
                                     var result = host.SendMessage(req, mOMOPayConfigurations);
                                     ExternalResponse = JsonConvert.SerializeObject(result);
-                                    var fesReconciliationPaymentCallBackExternalRes = (MOMOPayExternalRes)result;
-                                    if (fesReconciliationPaymentCallBackExternalRes is null ||
-                                        (fesReconciliationPaymentCallBackExternalRes is not null && fesReconciliationPaymentCallBackExternalRes.ResponseCode != HttpStatusCode.Accepted))
+                                    var transferExternalRes = (MOMOPayExternalRes)result;
+                                    if (transferExternalRes is null ||
+                                        (transferExternalRes is not null && transferExternalRes.ResponseCode != HttpStatusCode.Accepted))
                                     {
                                         throw new PBLBusinessException(MwServerConstants.ErrorResponseCode);
                                     }
@@ -488,9 +488,9 @@ namespace Framework.Core
                                     //External Request
                                     var result = host.SendMessage(req, mOMOPayConfigurations);
                                     ExternalResponse = JsonConvert.SerializeObject(result);
-                                    var fesReconciliationPaymentCallBackExternalRes = (MOMOPayExternalRes)result;
-                                    if (fesReconciliationPaymentCallBackExternalRes is null || (fesReconciliationPaymentCallBackExternalRes is not null &&
-                                        fesReconciliationPaymentCallBackExternalRes.ResponseCode != HttpStatusCode.Accepted))
+                                    var transferExternalRes = (MOMOPayExternalRes)result;
+                                    if (transferExternalRes is null || (transferExternalRes is not null &&
+                                        transferExternalRes.ResponseCode != HttpStatusCode.Accepted))
                                     {
                                         throw new PBLBusinessException(MwServerConstants.ErrorResponseCode);
                                     }
@@ -647,9 +647,9 @@ namespace Framework.Core
                                     //External Request
                                     var result = host.SendMessage(req, mOMOPayConfigurations);
                                     ExternalResponse = JsonConvert.SerializeObject(result);
-                                    var fesReconciliationPaymentCallBackExternalRes = (MOMOPayExternalRes)result;
-                                    if (fesReconciliationPaymentCallBackExternalRes is null || (fesReconciliationPaymentCallBackExternalRes is not null &&
-                                        fesReconciliationPaymentCallBackExternalRes.ResponseCode != HttpStatusCode.Accepted))
+                                    var transferExternalRes = (MOMOPayExternalRes)result;
+                                    if (transferExternalRes is null || (transferExternalRes is not null &&
+                                        transferExternalRes.ResponseCode != HttpStatusCode.Accepted))
                                     {
                                         throw new PBLBusinessException(MwServerConstants.ErrorResponseCode);
                                     }

@@ -40,25 +40,25 @@ namespace Framework.Core
                             RequestReferenceId = requestParameter.ReferenceId.ToString()
                         };
                         this.ExternalRequest = JsonConvert.SerializeObject(additionalProperties);
-                        var signOnRes = (MOMOPay.MOMOPayExternalRes)hostCommunicator.SendMessage(null, additionalProperties);
+                        var transferStatusExternalRes = (MOMOPay.MOMOPayExternalRes)hostCommunicator.SendMessage(null, additionalProperties);
 
-                        MOMOPay.GetTransferStatusRes getBalanceResp = null;
-                        if (signOnRes != null)
+                        MOMOPay.GetTransferStatusRes transferStatusRes = null;
+                        if (transferStatusExternalRes != null)
                         {
-                            if (signOnRes != null && !string.IsNullOrWhiteSpace(signOnRes.ResponseStr))
+                            if (transferStatusExternalRes != null && !string.IsNullOrWhiteSpace(transferStatusExternalRes.ResponseStr))
                             {
-                                getBalanceResp = JsonConvert.DeserializeObject<MOMOPay.GetTransferStatusRes>(signOnRes.ResponseStr);
+                                transferStatusRes = JsonConvert.DeserializeObject<MOMOPay.GetTransferStatusRes>(transferStatusExternalRes.ResponseStr);
                             }
                         }
-                        this.ExternalResponse = JsonConvert.SerializeObject(getBalanceResp);
-                        if (signOnRes == null || signOnRes.ResponseStr == null || signOnRes.ResponseCode != HttpStatusCode.OK || getBalanceResp == null || getBalanceResp.status != "SUCCESSFUL")
+                        this.ExternalResponse = JsonConvert.SerializeObject(transferStatusRes);
+                        if (transferStatusExternalRes == null || transferStatusExternalRes.ResponseStr == null || transferStatusExternalRes.ResponseCode != HttpStatusCode.OK || transferStatusRes == null || transferStatusRes.status != "SUCCESSFUL")
                         {
                             callBackRequest.IsProcessing = false;
-                            callBackRequest.ResponseStr = signOnRes?.ResponseStr;
-                            if (signOnRes != null && (signOnRes.ResponseCode == HttpStatusCode.InternalServerError
-                                || signOnRes.ResponseCode == HttpStatusCode.BadRequest
-                                || signOnRes.ResponseCode == HttpStatusCode.NotFound
-                                || getBalanceResp?.status == "FAILED" || getBalanceResp?.status == "REJECTED"))
+                            callBackRequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
+                            if (transferStatusExternalRes != null && (transferStatusExternalRes.ResponseCode == HttpStatusCode.InternalServerError
+                                || transferStatusExternalRes.ResponseCode == HttpStatusCode.BadRequest
+                                || transferStatusExternalRes.ResponseCode == HttpStatusCode.NotFound
+                                || transferStatusRes?.status == "FAILED" || transferStatusRes?.status == "REJECTED"))
                             {
                                 callBackRequest.CallBackStatus = (int)MomoPayCallbackStatues.Failed;
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
@@ -91,7 +91,7 @@ namespace Framework.Core
                         if (amsDetails.IsSettled)
                         {
                             callBackRequest.CallBackStatus = (int)MomoPayCallbackStatues.Completed;
-                            callBackRequest.ResponseStr = signOnRes.ResponseStr;
+                            callBackRequest.ResponseStr = transferStatusExternalRes.ResponseStr;
                             callBackRequest.TransactionId = requestParameter.TransactionId;
                             callBackRequest.IsProcessing = false;
                             MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
@@ -120,7 +120,7 @@ namespace Framework.Core
                             IsSettled = true,
                             IsWithdrawal = true,
                             IsSuspect = false,
-                            ExternalReferenceId = getBalanceResp?.financialTransactionId
+                            ExternalReferenceId = transferStatusRes?.financialTransactionId
 
                         });
                         var allMasterTransactionSubMerchants = MomoPaySettelmentAfterDeliveryDbHelper.GetAllMasterTransactionSubMerchantsData(payment.MasterTransactionId).Where(x => x.IsRefund == false);
@@ -153,7 +153,7 @@ namespace Framework.Core
                         }
 
                         callBackRequest.CallBackStatus = (int)MomoPayCallbackStatues.Completed;
-                        callBackRequest.ResponseStr = signOnRes.ResponseStr;
+                        callBackRequest.ResponseStr = transferStatusExternalRes.ResponseStr;
                         callBackRequest.TransactionId = requestParameter.TransactionId;
                         callBackRequest.IsProcessing = false;
                         MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
