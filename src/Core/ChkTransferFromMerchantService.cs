@@ -55,7 +55,7 @@ namespace Framework.Core
                         };
                         ExternalRequest = JsonConvert.SerializeObject(addtionalConfigurations);
 
-                        var  momoPaySettelmentAfterDelivery = MomoPayTransferAfterDeliveryStatusDbHelper.GetByTxnId(requestParameter.TransactionId);
+                        var  transferAfterDeliveryStatus = MomoPayTransferAfterDeliveryStatusDbHelper.GetByTxnId(requestParameter.TransactionId);
 
                         var ExternalResponseMessage = host.SendMessage(null, addtionalConfigurations);
                         ExternalResponse = JsonConvert.SerializeObject(ExternalResponseMessage);
@@ -108,8 +108,8 @@ namespace Framework.Core
                                 callBackRequest.CallBackStatus = (int)Constants.CallBackRequestStatus.Failed;
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
                                 MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest pendingRequest);
-                                momoPaySettelmentAfterDelivery.Status = MomoPayTransferAfterDeliveryStatusEum.Failed;
-                                MomoPayTransferAfterDeliveryStatusDbHelper.SaveMomoPayTransfetAfterDeliveryStatus(momoPaySettelmentAfterDelivery);
+                                transferAfterDeliveryStatus.Status = MomoPayTransferAfterDeliveryStatusEum.Failed;
+                                MomoPayTransferAfterDeliveryStatusDbHelper.SaveMomoPayTransfetAfterDeliveryStatus(transferAfterDeliveryStatus);
 
                                 if (isMerchantNotify)
                                 {

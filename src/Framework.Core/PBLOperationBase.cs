@@ -696,15 +696,15 @@ namespace Framework.Core
                     dataAudit = dataAudit.Where(s => !string.IsNullOrWhiteSpace(s.FieldNewValue) || !string.IsNullOrWhiteSpace(s.FieldOldValue)).ToList();
                 }
 
-                var longitudeData = dataAudit.FirstOrDefault(s => s.FieldName == "Merchant.Lat");
+                var latData = dataAudit.FirstOrDefault(s => s.FieldName == "Merchant.Lat");
 
-                if (longitudeData != null)
+                if (latData != null)
                 {
-                    if(!string.IsNullOrWhiteSpace(longitudeData.FieldOldValue) && !string.IsNullOrWhiteSpace(longitudeData.FieldNewValue))
+                    if(!string.IsNullOrWhiteSpace(latData.FieldOldValue) && !string.IsNullOrWhiteSpace(latData.FieldNewValue))
                     {
-                        if(longitudeData.FieldNewValue.Length >= 16 && longitudeData.FieldOldValue.Contains(longitudeData.FieldNewValue))
+                        if(latData.FieldNewValue.Length >= 16 && latData.FieldOldValue.Contains(latData.FieldNewValue))
                         {
-                            dataAudit.Remove(longitudeData);
+                            dataAudit.Remove(latData);
                         }
                     }
                 }

@@ -471,25 +471,25 @@ namespace Framework.Core
 
             OrderDetailsInqExternalReq req = new OrderDetailsInqExternalReq() { OrderId = orderId, MerchantId = merchantId };
             ExternalRequest = JsonConvert.SerializeObject(req);
-            var confirmPaymentOrderExternalRes = InvoiceCloudCommunicator.Instance.SendRequest<OrderDetailsInqExternalRes>(req,
+            var orderDetails = InvoiceCloudCommunicator.Instance.SendRequest<OrderDetailsInqExternalRes>(req,
                                                                                             InvoiceCloudCommunicatorServices.OrderDetailsInqExternal, RequestLanguage, false);
 
-            if (confirmPaymentOrderExternalRes == null)
+            if (orderDetails == null)
             {
                 throw new PBLSystemException(MwServerConstants.ServerConnectionError);
             }
-            ExternalResponse = JsonConvert.SerializeObject(confirmPaymentOrderExternalRes);
-            if (!confirmPaymentOrderExternalRes.Success)
+            ExternalResponse = JsonConvert.SerializeObject(orderDetails);
+            if (!orderDetails.Success)
             {
-                throw new PBLBusinessException(confirmPaymentOrderExternalRes.Message);
+                throw new PBLBusinessException(orderDetails.Message);
             }
-            if (confirmPaymentOrderExternalRes.OrderStatus != (int)OrderStatus.Created
-                 && confirmPaymentOrderExternalRes.OrderStatus != (int)OrderStatus.Confirm
-                  && confirmPaymentOrderExternalRes.OrderStatus != (int)OrderStatus.Notified)
+            if (orderDetails.OrderStatus != (int)OrderStatus.Created
+                 && orderDetails.OrderStatus != (int)OrderStatus.Confirm
+                  && orderDetails.OrderStatus != (int)OrderStatus.Notified)
             {
                 throw new PBLBusinessException(GetErrorMessage(ErrorMessagesEnum.CannotConfirmOrder));
             }
-            return confirmPaymentOrderExternalRes;
+            return orderDetails;
         }
 
         private void UpdateOrderStatus(OrderDetailsInqExternalRes order, Transaction transaction)

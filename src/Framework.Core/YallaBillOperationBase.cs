@@ -560,26 +560,26 @@ namespace Framework.Core
                 else
                     dataChangeDeitails = dataChangeDeitails.Where(s => (!string.IsNullOrWhiteSpace(s.FieldNewValue) || !string.IsNullOrWhiteSpace(s.FieldOldValue))).ToList();
 
-                var geoCoords = dataChangeDeitails.FirstOrDefault(s => s.FieldName == "Merchant.Lat");
-                if (geoCoords != null)
+                var latData = dataChangeDeitails.FirstOrDefault(s => s.FieldName == "Merchant.Lat");
+                if (latData != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(geoCoords.FieldOldValue) && !string.IsNullOrWhiteSpace(geoCoords.FieldNewValue))
+                    if (!string.IsNullOrWhiteSpace(latData.FieldOldValue) && !string.IsNullOrWhiteSpace(latData.FieldNewValue))
                     {
-                        if (geoCoords.FieldNewValue.Length >= 16 && geoCoords.FieldOldValue.Contains(geoCoords.FieldNewValue))
+                        if (latData.FieldNewValue.Length >= 16 && latData.FieldOldValue.Contains(latData.FieldNewValue))
                         {
-                            dataChangeDeitails.Remove(geoCoords);
+                            dataChangeDeitails.Remove(latData);
                         }
                     }
                 }
 
-                var geoCoords2 = dataChangeDeitails.FirstOrDefault(s => s.FieldName == "Merchant.Lang");
-                if (geoCoords2 != null)
+                var langData = dataChangeDeitails.FirstOrDefault(s => s.FieldName == "Merchant.Lang");
+                if (langData != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(geoCoords2.FieldOldValue) && !string.IsNullOrWhiteSpace(geoCoords2.FieldNewValue))
+                    if (!string.IsNullOrWhiteSpace(langData.FieldOldValue) && !string.IsNullOrWhiteSpace(langData.FieldNewValue))
                     {
-                        if (geoCoords2.FieldNewValue.Length >= 16 && geoCoords2.FieldOldValue.Contains(geoCoords2.FieldNewValue))
+                        if (langData.FieldNewValue.Length >= 16 && langData.FieldOldValue.Contains(langData.FieldNewValue))
                         {
-                            dataChangeDeitails.Remove(geoCoords2);
+                            dataChangeDeitails.Remove(langData);
                         }
                     }
                 }

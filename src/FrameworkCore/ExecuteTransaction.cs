@@ -211,7 +211,7 @@ namespace Framework.Core
             string responseJson = string.Empty;
             try
             {
-                var confirmPaymentReq = new VoidInvoicePaymentExReq()
+                var invalidatePaymentReq = new VoidInvoicePaymentExReq()
                 {
                     MerchantId = Convert.ToInt64(transactionMerchant.MerchantId),
                     Amount = AmountConverter.ConvertFromPiaster(Convert.ToDecimal(transaction.AmountTrxn), decimalFraction),
@@ -224,8 +224,8 @@ namespace Framework.Core
                     InvoiceNumber = transaction.InvoiceNo,
                     SystemTraceNum = transaction.SystemTraceNr
                 };
-                requestJson = JsonConvert.SerializeObject(confirmPaymentReq);
-                var invalidatePaymentRes = InvoiceCloudCommunicator.Instance.SendRequest<VoidInvoicePaymentExRes>(confirmPaymentReq, InvoiceCloudCommunicatorServices.VoidInvoicePaymentEx, RequestLanguage);
+                requestJson = JsonConvert.SerializeObject(invalidatePaymentReq);
+                var invalidatePaymentRes = InvoiceCloudCommunicator.Instance.SendRequest<VoidInvoicePaymentExRes>(invalidatePaymentReq, InvoiceCloudCommunicatorServices.VoidInvoicePaymentEx, RequestLanguage);
                 if (invalidatePaymentRes != null && invalidatePaymentRes.Success)
                 {
                     TransactionData transaction_VoidInvoicePayment = TransactionDBHelper.GetTransaction(braroNiaRefNo);

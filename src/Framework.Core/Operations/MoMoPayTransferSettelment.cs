@@ -58,25 +58,25 @@ namespace Framework.Core
                             var responseFromHost = momoPayHost.SendMessage(null, momoPayConfigurations);
                             ExternalResponse = JsonConvert.SerializeObject(responseFromHost);
                             
-                            MOMOPayExternalRes responseStr = null;
-                            GetTransferStatusRes statusResponse = null;
+                            MOMOPayExternalRes transferStatusExternalRes = null;
+                            GetTransferStatusRes transferStatusRes = null;
                             if (responseFromHost !=null)
                             {
-                                responseStr = (MOMOPayExternalRes)responseFromHost;
+                                transferStatusExternalRes = (MOMOPayExternalRes)responseFromHost;
               
-                                if (responseStr != null && !string.IsNullOrWhiteSpace(responseStr.ResponseStr))
+                                if (transferStatusExternalRes != null && !string.IsNullOrWhiteSpace(transferStatusExternalRes.ResponseStr))
                                 {
-                                    statusResponse = JsonConvert.DeserializeObject<GetTransferStatusRes>(responseStr.ResponseStr);
+                                    transferStatusRes = JsonConvert.DeserializeObject<GetTransferStatusRes>(transferStatusExternalRes.ResponseStr);
 
                                 }
 
                             }
                             
-                            if (responseFromHost != null && responseStr != null && responseStr.ResponseStr != null && responseStr.ResponseCode == System.Net.HttpStatusCode.OK
-                                && statusResponse != null && statusResponse.status == "SUCCESSFUL")
+                            if (responseFromHost != null && transferStatusExternalRes != null && transferStatusExternalRes.ResponseStr != null && transferStatusExternalRes.ResponseCode == System.Net.HttpStatusCode.OK
+                                && transferStatusRes != null && transferStatusRes.status == "SUCCESSFUL")
                             {
                                 callbackrequest.CallBackStatus = (int)MOMOPayCallBackStatus.Succeed;
-                                callbackrequest.ResponseStr = responseStr?.ResponseStr;
+                                callbackrequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callbackrequest);
                                 var transaction = TransactionDBHelper.GetTransaction(requestParameter.TransactionId);
                                 var merchant = MerchantDBHelper.GetMerchant(long.Parse(transaction.MerchantRefId.GetValueOrDefault().ToString()), false);
@@ -124,11 +124,11 @@ namespace Framework.Core
                                         IsSettled = true,
                                         IsWithdrawal = true,
                                         IsSuspect = false,
-                                        ExternalReferenceId = statusResponse?.financialTransactionId
+                                        ExternalReferenceId = transferStatusRes?.financialTransactionId
                                     });
 
                                     callbackrequest.CallBackStatus = (int)MOMOPayCallBackStatus.Succeed;
-                                    callbackrequest.ResponseStr = responseStr?.ResponseStr;
+                                    callbackrequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
                                     callbackrequest.TransactionId = requestParameter.TransactionId;
                                     callbackrequest.IsProcessing = false;
                                     MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callbackrequest);
@@ -149,11 +149,11 @@ namespace Framework.Core
                             else
                             {
                                 callbackrequest.IsProcessing = false;
-                                if ((responseStr != null && (responseStr.ResponseCode == HttpStatusCode.InternalServerError || responseStr.ResponseCode == HttpStatusCode.BadRequest || responseStr.ResponseCode == HttpStatusCode.NotFound))
-                                    || (responseStr != null && responseStr.ResponseCode == HttpStatusCode.OK && statusResponse != null && (statusResponse.status == "FAILED" || statusResponse.status == "REJECTED")))
+                                if ((transferStatusExternalRes != null && (transferStatusExternalRes.ResponseCode == HttpStatusCode.InternalServerError || transferStatusExternalRes.ResponseCode == HttpStatusCode.BadRequest || transferStatusExternalRes.ResponseCode == HttpStatusCode.NotFound))
+                                    || (transferStatusExternalRes != null && transferStatusExternalRes.ResponseCode == HttpStatusCode.OK && transferStatusRes != null && (transferStatusRes.status == "FAILED" || transferStatusRes.status == "REJECTED")))
                                 {
                                     callbackrequest.CallBackStatus = (int)MOMOPayCallBackStatus.Failed;
-                                    callbackrequest.ResponseStr = responseStr?.ResponseStr;
+                                    callbackrequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
                                     PendingRequest TryPendingResult;
                                     MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out TryPendingResult);
                                     MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callbackrequest);
@@ -161,7 +161,7 @@ namespace Framework.Core
                                 else
                                 {
                                     callbackrequest.CallBackStatus = (int)MOMOPayCallBackStatus.Pending;
-                                    callbackrequest.ResponseStr = responseStr?.ResponseStr;
+                                    callbackrequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
                                     MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callbackrequest);
                                     MoMoPayCallBackManager.ToReRunAgain(requestParameter.ReferenceId, 10);
                                 }

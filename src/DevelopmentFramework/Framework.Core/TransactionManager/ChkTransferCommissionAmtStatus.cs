@@ -75,18 +75,18 @@ namespace Framework.Core
                             return response;
                         }
 
-                        var payment = MomoPaySettelmentAfterDeliveryDbHelper.GetByTxnIdAndMerchantRefId(requestParameter.TransactionId, requestParameter.MerchantRefId);
-                        payment.IsSettled = true;
-                        MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(payment);
-                        var subMemrchantAmount = MomoPaySettelmentAfterDeliveryDbHelper.GetSubMerchantDataByDeliveryOriginalId(null, payment.Id, null);
-                        if (subMemrchantAmount != null && subMemrchantAmount.IsSettled == false)
+                        var commissionRecord = MomoPaySettelmentAfterDeliveryDbHelper.GetByTxnIdAndMerchantRefId(requestParameter.TransactionId, requestParameter.MerchantRefId);
+                        commissionRecord.IsSettled = true;
+                        MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(commissionRecord);
+                        var linkedTransaction = MomoPaySettelmentAfterDeliveryDbHelper.GetSubMerchantDataByDeliveryOriginalId(null, commissionRecord.Id, null);
+                        if (linkedTransaction != null && linkedTransaction.IsSettled == false)
                         {
-                            var subMerchant = MomoPayTransferAfterDeliveryStatusDbHelper.GetByTxnId(subMemrchantAmount.TransactionId);
-                            subMerchant.IsSettled = true;
-                            MomoPayTransferAfterDeliveryStatusDbHelper.SaveMomoPayTransfetAfterDeliveryStatus(subMerchant);
+                            var linkedTransferStatus = MomoPayTransferAfterDeliveryStatusDbHelper.GetByTxnId(linkedTransaction.TransactionId);
+                            linkedTransferStatus.IsSettled = true;
+                            MomoPayTransferAfterDeliveryStatusDbHelper.SaveMomoPayTransfetAfterDeliveryStatus(linkedTransferStatus);
                         }
 
-                        var amsDetails = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(payment.TransactionId ?? 0);
+                        var amsDetails = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(commissionRecord.TransactionId ?? 0);
 
                         if (amsDetails.IsSettled)
                         {
@@ -123,9 +123,9 @@ namespace Framework.Core
                             ExternalReferenceId = transferStatusRes?.financialTransactionId
 
                         });
-                        var allMasterTransactionSubMerchants = MomoPaySettelmentAfterDeliveryDbHelper.GetAllMasterTransactionSubMerchantsData(payment.MasterTransactionId).Where(x => x.IsRefund == false);
+                        var allMasterTransactionSubMerchants = MomoPaySettelmentAfterDeliveryDbHelper.GetAllMasterTransactionSubMerchantsData(commissionRecord.MasterTransactionId).Where(x => x.IsRefund == false);
                         var isMasterTxnNeedToBeCompleted = !allMasterTransactionSubMerchants.Any(x => x.IsSettled == false);
-                        var amsMasterTxnDetail = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(payment.MasterTransactionId);
+                        var amsMasterTxnDetail = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(commissionRecord.MasterTransactionId);
                         if (isMasterTxnNeedToBeCompleted && amsMasterTxnDetail.IsSettled == false)
                         {
                             amsMasterTxnDetail.IsSettled = true;
@@ -133,7 +133,7 @@ namespace Framework.Core
                             AMSTransactionsDBHelper.SaveAMSTransaction(amsMasterTxnDetail);
                             var amsLogId = AMSTransactionsDBHelper.SaveAMSTransaction(new AMSTransactions
                             {
-                                TxnId = payment.MasterTransactionId,
+                                TxnId = commissionRecord.MasterTransactionId,
                                 TransactionTypeId = (int)HostTransactionTypes.TransferDeliveryAmount_Settlement,
                                 Amount = amsMasterTxnDetail.Amount * -1,
                                 CRDRType = 0,

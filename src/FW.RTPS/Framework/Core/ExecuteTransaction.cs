@@ -204,13 +204,13 @@ namespace Framework.Core
                 dicSecureHash.Add(MwServerConstants.ProcessingCode, transaction.ProcessingCode);
                 dicSecureHash.Add(MwServerConstants.SystemTraceNr, transaction.SystemTraceNr);
 
-                string strSecureHash = ComposeData(dicSecureHash);
+                string composedData = ComposeData(dicSecureHash);
 
                 string mySecureHash = string.Empty;
 
                 try
                 {
-                    mySecureHash = SecureHash.GenerateSecureHash(strSecureHash, MwServerConstants.TerminalSecretKey);
+                    mySecureHash = SecureHash.GenerateSecureHash(composedData, MwServerConstants.TerminalSecretKey);
                 }
                 catch (Exception ex)
                 {

@@ -178,7 +178,7 @@ namespace Framework.Core
                             StoreAMSTransaction(masterMerchant, defaultTerminal, txn, LogisticFeesAmountTxn, LogisticFeesAmountTxn);
                         }
                         
-                        MomoPaySettelmentAfterDelivery deliveryAfterSettlment = new MomoPaySettelmentAfterDelivery()
+                        MomoPaySettelmentAfterDelivery logisticFeesAfterSettlment = new MomoPaySettelmentAfterDelivery()
                         {
                             Amount = LogisticFeesAmountTxn,
                             MasterTransactionId = requestParameter.MasterTransactionId,
@@ -186,7 +186,7 @@ namespace Framework.Core
                             TerminalNodeId = defaultTerminal.NodeId,
                             TransactionId = txn?.ID,
                         };
-                        long LogisticFeesOriginalId = MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(deliveryAfterSettlment);
+                        long LogisticFeesOriginalId = MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(logisticFeesAfterSettlment);
 
                         return LogisticFeesOriginalId;
                     }

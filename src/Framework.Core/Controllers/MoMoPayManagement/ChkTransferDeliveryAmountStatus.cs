@@ -77,12 +77,12 @@ namespace Framework.Core
                         var deliveryRecord = MomoPaySettelmentAfterDeliveryDbHelper.GetByTxnIdAndMerchantRefId(requestParameter.TransactionId, requestParameter.MerchantRefId);
                         deliveryRecord.IsSettled = true;
                         MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(deliveryRecord);
-                        var subMemrchantAmount = MomoPaySettelmentAfterDeliveryDbHelper.GetSubMerchantDataByDeliveryOriginalId(deliveryRecord.Id, null, null);
-                        if (subMemrchantAmount != null)
+                        var linkedTransaction = MomoPaySettelmentAfterDeliveryDbHelper.GetSubMerchantDataByDeliveryOriginalId(deliveryRecord.Id, null, null);
+                        if (linkedTransaction != null)
                         {
-                            var subMerchant = MomoPayTransferAfterDeliveryStatusDbHelper.GetByTxnId(subMemrchantAmount.TransactionId);
-                            subMerchant.IsSettled = true;
-                            MomoPayTransferAfterDeliveryStatusDbHelper.SaveMomoPayTransfetAfterDeliveryStatus(subMerchant);
+                            var linkedTransferStatus = MomoPayTransferAfterDeliveryStatusDbHelper.GetByTxnId(linkedTransaction.TransactionId);
+                            linkedTransferStatus.IsSettled = true;
+                            MomoPayTransferAfterDeliveryStatusDbHelper.SaveMomoPayTransfetAfterDeliveryStatus(linkedTransferStatus);
                         }
                         
 

@@ -77,8 +77,8 @@ namespace Framework.Core
                                         BaseURL = requestParameter.BaseURL
                                     };
 
-                                    var count = masterTransaction.CurrencyId == null ? (int?)null : masterTransaction.CurrencyId.GetValueOrDefault();
-                                    var decimalFraction = CurrencyManagement.GetDecimalFraction(count);
+                                    var currencyId = masterTransaction.CurrencyId == null ? (int?)null : masterTransaction.CurrencyId.GetValueOrDefault();
+                                    var decimalFraction = CurrencyManagement.GetDecimalFraction(currencyId);
                                     var refundAmount = (requestParameter.TransactionAmount + requestParameter.TransactionDeliveryAmount.GetValueOrDefault())
                                         + requestParameter.TransactionLogisticFees.GetValueOrDefault();
                                     decimal convertedAmount = AmountConverter.ConvertFromPiaster(refundAmount, decimalFraction);

@@ -344,10 +344,10 @@ namespace Framework.Core
                             FillMPGSOrderIdAndMPGSTrxnId(txResponse);
                             if (txResponse.TxnResponseCode == MiGSConstants.SuccessActionCode)
                             {
-                                MPGSRes migsResponse = (MPGSRes)dtRes;
-                                if (migsResponse.transaction != null && !string.IsNullOrWhiteSpace(migsResponse.transaction.authorizationCode))
+                                MPGSRes mpgsResponse = (MPGSRes)dtRes;
+                                if (mpgsResponse.transaction != null && !string.IsNullOrWhiteSpace(mpgsResponse.transaction.authorizationCode))
                                 {
-                                    UpdateAuthCodeForMPGS(transaction, migsResponse);
+                                    UpdateAuthCodeForMPGS(transaction, mpgsResponse);
                                 }
                                 ExecuteTransaction<T, R>.CleanParameterForMPGS(txResponse);
                             }
@@ -394,28 +394,28 @@ namespace Framework.Core
                                     || coreTransactionType == "02"
                                     || coreTransactionType == "80"))
                                 {
-                                    CybersourceConfigurations configuration99 = (CybersourceConfigurations)configurations;
-                                    configuration99.TxnTypeId = CyberSourceConstants.TrasnactionType.payerAuthValidation;
+                                    CybersourceConfigurations cyberSourceSearchConfiguration = (CybersourceConfigurations)configurations;
+                                    cyberSourceSearchConfiguration.TxnTypeId = CyberSourceConstants.TrasnactionType.payerAuthValidation;
                                     adapter.IsTransactionSearch = true;
                                     transaction.TransactionNo = cyberSourceResponse?.ClientReferenceCode;
                                     message = adapter.ConvertToExternalRequest(transaction, host.MessageFormat);
                                     AdditionalExternalRequest = message.ToString();
-                                    dtRes = host.SendMessage(message, configuration99);
+                                    dtRes = host.SendMessage(message, cyberSourceSearchConfiguration);
                                     if (dtRes != null)
                                     {
                                         AdditionalExternalResponse = dtRes.ToString();
-                                        CyberSourceRes response90 = JsonConvert.DeserializeObject<CyberSourceRes>(dtRes.ToString());
-                                        if (response90 != null && response90.Response != null)
+                                        CyberSourceRes cyberSourceSearchRes = JsonConvert.DeserializeObject<CyberSourceRes>(dtRes.ToString());
+                                        if (cyberSourceSearchRes != null && cyberSourceSearchRes.Response != null)
                                         {
-                                            if (!string.IsNullOrWhiteSpace(response90.Response))
+                                            if (!string.IsNullOrWhiteSpace(cyberSourceSearchRes.Response))
                                             {
-                                                ValidateAuthenticationRes logicRes = JsonConvert.DeserializeObject<ValidateAuthenticationRes>(response90.Response);
-                                                if (logicRes != null && logicRes._embedded != null && logicRes._embedded.transactionSummaries != null)
+                                                ValidateAuthenticationRes transactionSearchRes = JsonConvert.DeserializeObject<ValidateAuthenticationRes>(cyberSourceSearchRes.Response);
+                                                if (transactionSearchRes != null && transactionSearchRes._embedded != null && transactionSearchRes._embedded.transactionSummaries != null)
                                                 {
-                                                    TransactionSummary transactionSummary = logicRes._embedded.transactionSummaries.FirstOrDefault((TransactionSummary i) => !string.IsNullOrWhiteSpace(i.id));
+                                                    TransactionSummary transactionSummary = transactionSearchRes._embedded.transactionSummaries.FirstOrDefault((TransactionSummary i) => !string.IsNullOrWhiteSpace(i.id));
                                                     if (transactionSummary != null)
                                                     {
-                                                        configuration99.TranactionNo = transactionSummary.id;
+                                                        cyberSourceSearchConfiguration.TranactionNo = transactionSummary.id;
                                                         IsEchecked = true;
                                                     }
                                                 }

@@ -86,7 +86,7 @@ namespace Framework.Core
 
                             if (!String.IsNullOrWhiteSpace(fetchMerchantResponse.NotifyURL))
                             {
-                                string EncryptedTerminalSKey = !String.IsNullOrWhiteSpace(fetchMerchantResponse.NotifySecretKey) ? RC4DataEncryption.DecryptData(fetchMerchantResponse.NotifySecretKey) : MwServerConstants.TerminalSecretKey;
+                                string notifySecretKey = !String.IsNullOrWhiteSpace(fetchMerchantResponse.NotifySecretKey) ? RC4DataEncryption.DecryptData(fetchMerchantResponse.NotifySecretKey) : MwServerConstants.TerminalSecretKey;
                                 Merchant subMerchant = MerchantDBHelper.GetMerchant(requestParameter.MerchantRefId, false);
                                 Terminal subTerminal = TerminalDBHelper.GetTerminal((int)requestParameter.TerminalNodeId);
 
@@ -114,7 +114,7 @@ namespace Framework.Core
                                 SendNotificationToMerchant.NotifiyWithTrails(
                                     notifyPaymentReq,
                                     fetchMerchantResponse.NotifyURL,
-                                    EncryptedTerminalSKey,
+                                    notifySecretKey,
                                     failedTransaction.MerchantRefId.GetValueOrDefault(),
                                     failedTransaction.TerminalNodeId,
                                     true);

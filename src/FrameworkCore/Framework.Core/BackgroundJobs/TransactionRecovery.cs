@@ -130,12 +130,12 @@ namespace Framework.Core.BackgroundJobs
 
                     if (item.IsRefund)
                     {
-                        var originalPurchaseTransactions = TransactionDBHelper.GetTransactionByOriginalTxnId(item.TransactionId);
+                        var refundTransactions = TransactionDBHelper.GetTransactionByOriginalTxnId(item.TransactionId);
 
-                        if (originalPurchaseTransactions != null && originalPurchaseTransactions.Any())
+                        if (refundTransactions != null && refundTransactions.Any())
                         {
-                            originalPurchaseTransactions = originalPurchaseTransactions.Where(x => x.TxnTypeId == (byte)TxnType.Refund).ToList();
-                            refundedAmount = originalPurchaseTransactions.Sum(x => x.Amount) ?? 0;
+                            refundTransactions = refundTransactions.Where(x => x.TxnTypeId == (byte)TxnType.Refund).ToList();
+                            refundedAmount = refundTransactions.Sum(x => x.Amount) ?? 0;
                         }
                     }
 

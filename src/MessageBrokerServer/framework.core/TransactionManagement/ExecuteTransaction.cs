@@ -414,11 +414,11 @@ namespace Framework.Core
                     dictionaryData.Add(MwServerConstants.MessageTypeID, requestParameter.MessageTypeID);
                     dictionaryData.Add(MwServerConstants.DateTimeLocalTrxn, requestParameter.DateTimeLocalTrxn);
 
-                    var hashedMessage = ComposeData(dictionaryData);
+                    var composedData = ComposeData(dictionaryData);
                     string secureHash = string.Empty;
                     try
                     {
-                        secureHash = SecureHash.GenerateSecureHash(hashedMessage, MwServerConstants.TokenizationSecretKey);
+                        secureHash = SecureHash.GenerateSecureHash(composedData, MwServerConstants.TokenizationSecretKey);
                     }
                     catch (Exception ex)
                     {
@@ -466,11 +466,11 @@ namespace Framework.Core
             dictionaryData.Add(MwServerConstants.MessageTypeID, MiGSConstants.MTID);
             dictionaryData.Add(MwServerConstants.DateTimeLocalTrxn, dateTimeLocalTrxn);
 
-            var hashedMessage = ComposeData(dictionaryData);
+            var composedData = ComposeData(dictionaryData);
             string secureHash = string.Empty;
             try
             {
-                secureHash = SecureHash.GenerateSecureHash(hashedMessage, MwServerConstants.TokenizationSecretKey);
+                secureHash = SecureHash.GenerateSecureHash(composedData, MwServerConstants.TokenizationSecretKey);
             }
             catch (Exception)
             {

@@ -32,8 +32,8 @@ namespace Framework.Core
                 {
                     InternalRequest = JsonConvert.SerializeObject(requestParameter);
 
-                    HostsCommunicator hostCommRequest = MWServer.Instance.HostsFactory.HostsList.FirstOrDefault(x => x.HostRefId == callbackInProgress.HostRefId);
-                    if (hostCommRequest != null)
+                    HostsCommunicator host = MWServer.Instance.HostsFactory.HostsList.FirstOrDefault(x => x.HostRefId == callbackInProgress.HostRefId);
+                    if (host != null)
                     {
                         //send request to third party
                         MOMOPayConfigurations addintionalConfigs = new MOMOPayConfigurations()
@@ -43,30 +43,30 @@ namespace Framework.Core
                         };
                         ExternalRequest = JsonConvert.SerializeObject(addintionalConfigs);
 
-                        var results = hostCommRequest.SendMessage(null, addintionalConfigs);
+                        var externalResponse = host.SendMessage(null, addintionalConfigs);
 
-                        MOMOPayExternalRes responses = null;
+                        MOMOPayExternalRes transferStatusExternalRes = null;
                         GetTransferStatusRes transferStatusRes = null;
 
-                        if (results != null)
+                        if (externalResponse != null)
                         {
-                            responses = (MOMOPayExternalRes)results;
+                            transferStatusExternalRes = (MOMOPayExternalRes)externalResponse;
 
-                            if (responses != null && !string.IsNullOrWhiteSpace(responses.ResponseStr))
+                            if (transferStatusExternalRes != null && !string.IsNullOrWhiteSpace(transferStatusExternalRes.ResponseStr))
                             {
-                                transferStatusRes = JsonConvert.DeserializeObject<GetTransferStatusRes>(responses.ResponseStr);
+                                transferStatusRes = JsonConvert.DeserializeObject<GetTransferStatusRes>(transferStatusExternalRes.ResponseStr);
                             }
                         }
 
                         ExternalResponse = JsonConvert.SerializeObject(transferStatusRes);
 
                         //transaction not settled yet, let's wait for the next retry
-                        if (results == null || responses == null || responses.ResponseStr == null || responses.ResponseCode != HttpStatusCode.OK || transferStatusRes == null || transferStatusRes.status != "SUCCESSFUL")
+                        if (externalResponse == null || transferStatusExternalRes == null || transferStatusExternalRes.ResponseStr == null || transferStatusExternalRes.ResponseCode != HttpStatusCode.OK || transferStatusRes == null || transferStatusRes.status != "SUCCESSFUL")
                         {
                             callbackInProgress.IsProcessing = false;
-                            callbackInProgress.ResponseStr = responses?.ResponseStr;
+                            callbackInProgress.ResponseStr = transferStatusExternalRes?.ResponseStr;
 
-                            if (responses != null && (responses.ResponseCode == HttpStatusCode.InternalServerError || responses.ResponseCode == HttpStatusCode.BadRequest || responses.ResponseCode == HttpStatusCode.NotFound || transferStatusRes?.status == "FAILED" || transferStatusRes?.status == "REJECTED"))
+                            if (transferStatusExternalRes != null && (transferStatusExternalRes.ResponseCode == HttpStatusCode.InternalServerError || transferStatusExternalRes.ResponseCode == HttpStatusCode.BadRequest || transferStatusExternalRes.ResponseCode == HttpStatusCode.NotFound || transferStatusRes?.status == "FAILED" || transferStatusRes?.status == "REJECTED"))
                             {
 
                                 callbackInProgress.CallBackStatus = (int)MomoPayCallBackStatus.Failed;
@@ -102,7 +102,7 @@ namespace Framework.Core
                         if (amsTx.IsSettled)
                         {
                             callbackInProgress.CallBackStatus = (int)MomoPayCallBackStatus.Completed;
-                            callbackInProgress.ResponseStr = responses.ResponseStr;
+                            callbackInProgress.ResponseStr = transferStatusExternalRes.ResponseStr;
                             callbackInProgress.TransactionId = requestParameter.TransactionId;
                             callbackInProgress.IsProcessing = false;
                             MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callbackInProgress);
@@ -146,7 +146,7 @@ namespace Framework.Core
 
                         if (momoPaySettelmentAfterDeliveryMasterTxn != null)
                         {
-                            var bankCommissionMerch = MerchantDBHelper.GetBankCommissionMerchant(hostCommRequest.BankId.GetValueOrDefault());
+                            var bankCommissionMerch = MerchantDBHelper.GetBankCommissionMerchant(host.BankId.GetValueOrDefault());
                             var trnsfrMomopayAcc = MomoPayAccountDbHelper.GetMomoPayAccount(bankCommissionMerch.MomoPayAccountId.GetValueOrDefault());
                             if (!trnsfrMomopayAcc.AllowTransferCommissionAmount)
                             {
@@ -187,7 +187,7 @@ namespace Framework.Core
 
 
                         callbackInProgress.CallBackStatus = (int)MomoPayCallBackStatus.Completed;
-                        callbackInProgress.ResponseStr = responses.ResponseStr;
+                        callbackInProgress.ResponseStr = transferStatusExternalRes.ResponseStr;
                         callbackInProgress.TransactionId = requestParameter.TransactionId;
                         callbackInProgress.IsProcessing = false;
                         MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callbackInProgress);
