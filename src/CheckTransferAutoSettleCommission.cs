@@ -35,43 +35,43 @@ namespace Framework.core
             try
             {
                 InternalRequest = JsonConvert.SerializeObject(requestParameter);
-                var getCallbackRequestQ = MomoPayCallBackRequestDBHelper.GetMomoPayCallBackRequest(requestParameter.ReferenceId);
-                if(getCallbackRequestQ != null && getCallbackRequestQ.CallBackType==(int)MomoPayCallBackRequestTypes.TransferToBankCommission && getCallbackRequestQ.CallBackStatus== (int)MomoPayCallBackRequestStatuses.WaitingResponse)
+                var callBackRequest = MomoPayCallBackRequestDBHelper.GetMomoPayCallBackRequest(requestParameter.ReferenceId);
+                if(callBackRequest != null && callBackRequest.CallBackType==(int)MomoPayCallBackRequestTypes.TransferToBankCommission && callBackRequest.CallBackStatus== (int)MomoPayCallBackRequestStatuses.WaitingResponse)
                 {
-                    var hc = MWServer.Instance.HostsFactory.HostsList.FirstOrDefault(x => x.HostRefId == getCallbackRequestQ.HostRefId);
-                    if (hc!=null)
+                    var host = MWServer.Instance.HostsFactory.HostsList.FirstOrDefault(x => x.HostRefId == callBackRequest.HostRefId);
+                    if (host!=null)
                     {
-                        MessageFormatId = (int)hc.MessageFormat;
-                        MessageTypeId = (int)hc.MessageType;
+                        MessageFormatId = (int)host.MessageFormat;
+                        MessageTypeId = (int)host.MessageType;
                         MOMOPayConfigurations momoAdditionalConfig = new MOMOPayConfigurations() { TransactionType = Common.Constants.MOMOPayConstants.MOMOPayTransactionType.CheckTransferToBankStatusRequest, RequestReferenceId = requestParameter.ReferenceId.ToString() };
                         ExternalRequest = JsonConvert.SerializeObject(momoAdditionalConfig);
-                        var hostResponseObj = hc.SendMessage(null, momoAdditionalConfig);
+                        var externalResponse = host.SendMessage(null, momoAdditionalConfig);
 
-                        MOMOPayExternalRes momoPayExtRes = null;
+                        MOMOPayExternalRes transferStatusExternalRes = null;
                         GetTransferStatusRes getTransferStatusRes = null;
-                        if (hostResponseObj != null)
+                        if (externalResponse != null)
                         {
-                            momoPayExtRes = (MOMOPayExternalRes)hostResponseObj;
-                            if (momoPayExtRes != null && !String.IsNullOrWhiteSpace(momoPayExtRes.ResponseStr))
+                            transferStatusExternalRes = (MOMOPayExternalRes)externalResponse;
+                            if (transferStatusExternalRes != null && !String.IsNullOrWhiteSpace(transferStatusExternalRes.ResponseStr))
                             {
-                                getTransferStatusRes = JsonConvert.DeserializeObject<GetTransferStatusRes>(momoPayExtRes.ResponseStr);
+                                getTransferStatusRes = JsonConvert.DeserializeObject<GetTransferStatusRes>(transferStatusExternalRes.ResponseStr);
                             }
                         }
                         ExternalResponse = JsonConvert.SerializeObject(getTransferStatusRes);
-                        if (hostResponseObj == null || momoPayExtRes == null || momoPayExtRes.ResponseStr == null || momoPayExtRes.ResponseCode != System.Net.HttpStatusCode.OK || getTransferStatusRes == null || getTransferStatusRes.status != "SUCCESSFUL")
+                        if (externalResponse == null || transferStatusExternalRes == null || transferStatusExternalRes.ResponseStr == null || transferStatusExternalRes.ResponseCode != System.Net.HttpStatusCode.OK || getTransferStatusRes == null || getTransferStatusRes.status != "SUCCESSFUL")
                         {
-                            getCallbackRequestQ.ResponseStr = momoPayExtRes?.ResponseStr;
-                            getCallbackRequestQ.IsProcessing = false;
-                            if ((momoPayExtRes != null && (momoPayExtRes.ResponseCode == System.Net.HttpStatusCode.InternalServerError || momoPayExtRes.ResponseCode == System.Net.HttpStatusCode.BadRequest || momoPayExtRes.ResponseCode == System.Net.HttpStatusCode.NotFound)) || (getTransferStatusRes != null && (getTransferStatusRes.status == "FAILED" || getTransferStatusRes.status == "REJECTED")))
+                            callBackRequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
+                            callBackRequest.IsProcessing = false;
+                            if ((transferStatusExternalRes != null && (transferStatusExternalRes.ResponseCode == System.Net.HttpStatusCode.InternalServerError || transferStatusExternalRes.ResponseCode == System.Net.HttpStatusCode.BadRequest || transferStatusExternalRes.ResponseCode == System.Net.HttpStatusCode.NotFound)) || (getTransferStatusRes != null && (getTransferStatusRes.status == "FAILED" || getTransferStatusRes.status == "REJECTED")))
                             {
-                                getCallbackRequestQ.CallBackStatus = (int)MomoPayCallBackRequestStatuses.Failed;
-                                MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(getCallbackRequestQ);
+                                callBackRequest.CallBackStatus = (int)MomoPayCallBackRequestStatuses.Failed;
+                                MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
                                 MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest p);
                             }
                             else
                             {
-                                getCallbackRequestQ.CallBackStatus = (int)MomoPayCallBackRequestStatuses.WaitingResponse;
-                                MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(getCallbackRequestQ);
+                                callBackRequest.CallBackStatus = (int)MomoPayCallBackRequestStatuses.WaitingResponse;
+                                MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
 
                                 MoMoPayCallBackManager.ToReRunAgain(requestParameter.ReferenceId, (int)MOMOPayConstants.MOMOPayTransactionType.CheckTransferToBankStatusRequest);
                             }
@@ -82,20 +82,20 @@ namespace Framework.core
                         }
                         else
                         {
-                            var autoSettleQueueQ = MomoPayAutoSettelmentTransactionsDbHelper.GetDueDateTransactions(DateTime.Now, requestParameter.TransactionId).FirstOrDefault();
-                            autoSettleQueueQ.IsSettled = true;
-                            MomoPayAutoSettelmentTransactionsDbHelper.SaveAutoSettelmentTransactions(autoSettleQueueQ);
+                            var autoSettlementTransaction = MomoPayAutoSettelmentTransactionsDbHelper.GetDueDateTransactions(DateTime.Now, requestParameter.TransactionId).FirstOrDefault();
+                            autoSettlementTransaction.IsSettled = true;
+                            MomoPayAutoSettelmentTransactionsDbHelper.SaveAutoSettelmentTransactions(autoSettlementTransaction);
 
-                            var orgTransQ = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(requestParameter.TransactionId);
-                            orgTransQ.IsSettled = true;
-                            AMSTransactionsDBHelper.SaveAMSTransaction(orgTransQ);
+                            var amsTransaction = AMSTransactionsDBHelper.GetAMSTransactionByTxnId(requestParameter.TransactionId);
+                            amsTransaction.IsSettled = true;
+                            AMSTransactionsDBHelper.SaveAMSTransaction(amsTransaction);
 
-                            var settleTransObj = AMSTransactionsDBHelper.SaveAMSTransaction(new AMSTransactions { TxnId = orgTransQ.TxnId, TransactionTypeId = (int)MOMOPayConstants.MOMOPayCallBackMethods.TransferToBankCommission, Amount = orgTransQ.Amount * -1, CRDRType = 0, MDRCalcValue = 0, ConvFees = 0, Tips = 0, AcqFees = 0, NetAmount = orgTransQ.NetAmount * -1, CreateDateTime = DateTime.Now, UpdateDateTime = DateTime.Now, ConsumerAmount = 0, MerchantRefID = orgTransQ.MerchantRefID, IsSettled = true, IsWithdrawal = true, IsSuspect = false, ExternalReferenceId = getTransferStatusRes?.financialTransactionId });
-                            getCallbackRequestQ.CallBackStatus = (int)MomoPayCallBackRequestStatuses.Successful;
-                            getCallbackRequestQ.ResponseStr = momoPayExtRes?.ResponseStr;
-                            getCallbackRequestQ.TransactionId =(long?) requestParameter.TransactionId;
-                            getCallbackRequestQ.IsProcessing = false;
-                            MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(getCallbackRequestQ);
+                            AMSTransactionsDBHelper.SaveAMSTransaction(new AMSTransactions { TxnId = amsTransaction.TxnId, TransactionTypeId = (int)MOMOPayConstants.MOMOPayCallBackMethods.TransferToBankCommission, Amount = amsTransaction.Amount * -1, CRDRType = 0, MDRCalcValue = 0, ConvFees = 0, Tips = 0, AcqFees = 0, NetAmount = amsTransaction.NetAmount * -1, CreateDateTime = DateTime.Now, UpdateDateTime = DateTime.Now, ConsumerAmount = 0, MerchantRefID = amsTransaction.MerchantRefID, IsSettled = true, IsWithdrawal = true, IsSuspect = false, ExternalReferenceId = getTransferStatusRes?.financialTransactionId });
+                            callBackRequest.CallBackStatus = (int)MomoPayCallBackRequestStatuses.Successful;
+                            callBackRequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
+                            callBackRequest.TransactionId =(long?) requestParameter.TransactionId;
+                            callBackRequest.IsProcessing = false;
+                            MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
                             MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest p);
                         }
                     }

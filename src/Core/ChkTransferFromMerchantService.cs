@@ -232,9 +232,9 @@ namespace Framework.Core
                      .GetAllMasterTransactionSubMerchantsData(callBackRequest.MasterTransactionId.GetValueOrDefault());
                     if (host != null && momoPaySettelmentAfterDeliveries?.Any() == true)
                     {
-                        var totalAmountForOriginalIdNotNullAndDeliveryIdNotNull = momoPaySettelmentAfterDeliveries.Where(x => x.DeliveryOriginalId.HasValue).ToList();
-                        var totalAmountForOriginalIdNotNullAndDeliveryIdIsNull = momoPaySettelmentAfterDeliveries.Where(x => x.OriginalId.HasValue).ToList();
-                        if (totalAmountForOriginalIdNotNullAndDeliveryIdNotNull.Sum(x=>x.Amount)== totalAmountForOriginalIdNotNullAndDeliveryIdIsNull.Sum(x => x.Amount))
+                        var deliveries = momoPaySettelmentAfterDeliveries.Where(x => x.DeliveryOriginalId.HasValue).ToList();
+                        var settlements = momoPaySettelmentAfterDeliveries.Where(x => x.OriginalId.HasValue).ToList();
+                        if (deliveries.Sum(x=>x.Amount)== settlements.Sum(x => x.Amount))
                         {
                             var orignalTransaction = TransactionDBHelper.GetTransaction(callBackRequest.MasterTransactionId.GetValueOrDefault());
                             var merchant = MerchantDBHelper.GetMerchant(orignalTransaction.MerchantRefId.GetValueOrDefault());

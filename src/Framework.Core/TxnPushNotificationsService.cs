@@ -185,7 +185,7 @@ namespace Framework.Core
                 {
                     txnPushNotificationDto.NotifySecretkey = MwServerConstants.TerminalSecretKey;
                 }
-                var res = new NotifyPaymentReq()
+                var notifyPaymentReq = new NotifyPaymentReq()
                 {
                     MerchantId = txnPushNotificationDto.MerchantId.GetValueOrDefault().ToString("0"),
                     TerminalId = txnPushNotificationDto.TerminalId.ToString("0"),
@@ -208,7 +208,7 @@ namespace Framework.Core
                     Status = "Success",
                     OriginalTxnId = txnPushNotificationDto.OriginalTxnId == null ? string.Empty : txnPushNotificationDto.OriginalTxnId.Value.ToString()
                 };
-                SendNotificationToMerchant.Notifiy(res, txnPushNotificationDto.NotifyURL,
+                SendNotificationToMerchant.Notifiy(notifyPaymentReq, txnPushNotificationDto.NotifyURL,
                                                            txnPushNotificationDto.NotifySecretkey,
                                                            txnPushNotificationDto.MerchantRefId,
                                                            txnPushNotificationDto.TerminalNodeId, false);

@@ -601,11 +601,11 @@ namespace Framework.Core
             if (PipelineAction == PipelineActions.Delete)
                 return new List<DataAudit>();
 
-            var getType = new ResourceManager(typeof(DataAuditFields));
+            var resourceManager = new ResourceManager(typeof(DataAuditFields));
 
             foreach (var item in model)
             {
-                var fieldName = getType.GetString(item.FieldName);
+                var fieldName = resourceManager.GetString(item.FieldName);
                 if (fieldName != null)
                 {
                     item.FieldName = fieldName;
@@ -687,10 +687,10 @@ namespace Framework.Core
                             {
                                 if (tempId > 0)
                                 {
-                                    var cachedBank = CacheManager.Instance.CountryList.FirstOrDefault(s => s.Id == tempId);
-                                    if (cachedBank != null)
+                                    var cachedCountry = CacheManager.Instance.CountryList.FirstOrDefault(s => s.Id == tempId);
+                                    if (cachedCountry != null)
                                     {
-                                        item.FieldNewValue = cachedBank.Name;
+                                        item.FieldNewValue = cachedCountry.Name;
                                     }
                                 }
                             }
@@ -702,10 +702,10 @@ namespace Framework.Core
                             {
                                 if (tempId > 0)
                                 {
-                                    var cachedBank = CacheManager.Instance.CountryList.FirstOrDefault(s => s.Id == tempId);
-                                    if (cachedBank != null)
+                                    var cachedCountry = CacheManager.Instance.CountryList.FirstOrDefault(s => s.Id == tempId);
+                                    if (cachedCountry != null)
                                     {
-                                        item.FieldOldValue = cachedBank.Name;
+                                        item.FieldOldValue = cachedCountry.Name;
                                     }
                                 }
                             }
@@ -719,10 +719,10 @@ namespace Framework.Core
                             {
                                 if (tempId > 0)
                                 {
-                                    var cachedBank = CacheManager.Instance.StateList.FirstOrDefault(s => s.Id == tempId);
-                                    if (cachedBank != null)
+                                    var cachedState = CacheManager.Instance.StateList.FirstOrDefault(s => s.Id == tempId);
+                                    if (cachedState != null)
                                     {
-                                        item.FieldNewValue = cachedBank.Name;
+                                        item.FieldNewValue = cachedState.Name;
                                     }
                                 }
                             }
@@ -734,10 +734,10 @@ namespace Framework.Core
                             {
                                 if (tempId > 0)
                                 {
-                                    var cachedBank = CacheManager.Instance.StateList.FirstOrDefault(s => s.Id == tempId);
-                                    if (cachedBank != null)
+                                    var cachedState = CacheManager.Instance.StateList.FirstOrDefault(s => s.Id == tempId);
+                                    if (cachedState != null)
                                     {
-                                        item.FieldOldValue = cachedBank.Name;
+                                        item.FieldOldValue = cachedState.Name;
                                     }
                                 }
                             }
@@ -910,10 +910,10 @@ namespace Framework.Core
                             {
                                 if (tempId > 0)
                                 {
-                                    var cachedBank = MerchantBranchDBHelper.GetMerchantBranch(tempId);
-                                    if (cachedBank != null)
+                                    var cachedBranch = MerchantBranchDBHelper.GetMerchantBranch(tempId);
+                                    if (cachedBranch != null)
                                     {
-                                        item.FieldNewValue = cachedBank.MerchantName;
+                                        item.FieldNewValue = cachedBranch.MerchantName;
                                     }
                                 }
                             }
@@ -925,10 +925,10 @@ namespace Framework.Core
                             {
                                 if (tempId > 0)
                                 {
-                                    var cachedBank = MerchantBranchDBHelper.GetMerchantBranch(tempId);
-                                    if (cachedBank != null)
+                                    var cachedBranch = MerchantBranchDBHelper.GetMerchantBranch(tempId);
+                                    if (cachedBranch != null)
                                     {
-                                        item.FieldOldValue = cachedBank.MerchantName;
+                                        item.FieldOldValue = cachedBranch.MerchantName;
                                     }
                                 }
                             }
@@ -992,10 +992,10 @@ namespace Framework.Core
                             {
                                 if (tempId > 0)
                                 {
-                                    var cachedBank = CacheManager.Instance.CountryList.FirstOrDefault(s => s.Id == tempId);
-                                    if (cachedBank != null)
+                                    var cachedCountry = CacheManager.Instance.CountryList.FirstOrDefault(s => s.Id == tempId);
+                                    if (cachedCountry != null)
                                     {
-                                        item.FieldNewValue = cachedBank.Name;
+                                        item.FieldNewValue = cachedCountry.Name;
                                     }
                                 }
                             }
@@ -1007,10 +1007,10 @@ namespace Framework.Core
                             {
                                 if (tempId > 0)
                                 {
-                                    var cachedBank = CacheManager.Instance.CountryList.FirstOrDefault(s => s.Id == tempId);
-                                    if (cachedBank != null)
+                                    var cachedCountry = CacheManager.Instance.CountryList.FirstOrDefault(s => s.Id == tempId);
+                                    if (cachedCountry != null)
                                     {
-                                        item.FieldOldValue = cachedBank.Name;
+                                        item.FieldOldValue = cachedCountry.Name;
                                     }
                                 }
                             }

@@ -52,13 +52,13 @@ namespace Framework.Core
 
             if (!resMessage.IsPaid && !string.IsNullOrEmpty(resMessage.MerchantReference))
             {
-                var q = long.TryParse(resMessage.MerchantReference, out long orderQRId) ? PBL.DBHelper.QROrderDBHelper.GetQROrder(orderQRId) : null;
+                var qrOrder = long.TryParse(resMessage.MerchantReference, out long orderQRId) ? PBL.DBHelper.QROrderDBHelper.GetQROrder(orderQRId) : null;
 
-                if (q != null)
+                if (qrOrder != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(q.OrderId))
+                    if (!string.IsNullOrWhiteSpace(qrOrder.OrderId))
                     {
-                        OrderDetailsInqExternalReq orderDetailsInqExternalReq = new OrderDetailsInqExternalReq() { POID = q.OrderId };
+                        OrderDetailsInqExternalReq orderDetailsInqExternalReq = new OrderDetailsInqExternalReq() { POID = qrOrder.OrderId };
                         var requestStr = Newtonsoft.Json.JsonConvert.SerializeObject(orderDetailsInqExternalReq);
                         OrderDetailsInqExternalRes invoiceCloudRes = InvoiceCloudCommunicator.Instance.SendRequest<OrderDetailsInqExternalRes>(orderDetailsInqExternalReq, InvoiceCloudCommunicatorServices.OrderDetailsInq, RequestLanguage);
 
@@ -328,40 +328,40 @@ namespace Framework.Core
                 responseParameter.Reference = responseParameter.CubeTxnId.ToString();
             }
 
-            GetR2PStatusRes statussRES = null;
+            GetR2PStatusRes r2pStatusRes = null;
             if (!string.IsNullOrWhiteSpace(momoPayCallbackRequest.ResponseStr))
             {
-                statussRES = Newtonsoft.Json.JsonConvert.DeserializeObject<GetR2PStatusRes>(momoPayCallbackRequest.ResponseStr);
+                r2pStatusRes = Newtonsoft.Json.JsonConvert.DeserializeObject<GetR2PStatusRes>(momoPayCallbackRequest.ResponseStr);
             }
 
-            if (statussRES != null && statussRES.status != "SUCCESSFUL" && momoPayCallbackRequest.CallBackStatus != (int)MomoPayCallBackStatusEnum.Pending)
+            if (r2pStatusRes != null && r2pStatusRes.status != "SUCCESSFUL" && momoPayCallbackRequest.CallBackStatus != (int)MomoPayCallBackStatusEnum.Pending)
             {
-                switch (statussRES.reason)
+                switch (r2pStatusRes.reason)
                 {
                     case "INTERNAL_PROCESSING_ERROR":
-                        statussRES.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_INTERNAL_PROCESSING_ERROR, CUBELang.En);
+                        r2pStatusRes.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_INTERNAL_PROCESSING_ERROR, CUBELang.En);
                         break;
                     case "COULD_NOT_PERFORM_TRANSACTION":
-                        statussRES.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_COULD_NOT_PERFORM_TRANSACTION, CUBELang.En);
+                        r2pStatusRes.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_COULD_NOT_PERFORM_TRANSACTION, CUBELang.En);
                         break;
                     case "PAYER_NOT_FOUND":
-                        statussRES.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_PAYER_NOT_FOUND, CUBELang.En);
+                        r2pStatusRes.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_PAYER_NOT_FOUND, CUBELang.En);
                         break;
                     case "PAYER_LIMIT_REACHED":
-                        statussRES.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_PAYER_LIMIT_REACHED, CUBELang.En);
+                        r2pStatusRes.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_PAYER_LIMIT_REACHED, CUBELang.En);
                         break;
                     default:
-                        statussRES.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_DEFAULT, CUBELang.En);
+                        r2pStatusRes.reason = GetErrorMessage(ErrorMessagesEnum.MomoPay_DEFAULT, CUBELang.En);
                         break;
                 }
             }
 
-            responseParameter.NetworkReference = statussRES?.financialTransactionId;
-            responseParameter.Success = responseParameter.IsPaid = statussRES?.status == "SUCCESSFUL";
+            responseParameter.NetworkReference = r2pStatusRes?.financialTransactionId;
+            responseParameter.Success = responseParameter.IsPaid = r2pStatusRes?.status == "SUCCESSFUL";
             responseParameter.IsMoMoPayPaid = true;
-            responseParameter.Message = statussRES?.status;
+            responseParameter.Message = r2pStatusRes?.status;
             responseParameter.PaidThrough = SupportChannel.PWTAHWEELQR.ToString();
-            responseParameter.Reason = statussRES?.reason;
+            responseParameter.Reason = r2pStatusRes?.reason;
         }
         protected bool CheckCardTxn(T requestParameter, R responseParameter)
         {

@@ -57,10 +57,10 @@ namespace Framework.Core
                                     MerchantToken = oAuthTokenRes.access_token
                                 };
 
-                                var getMomoPayResetPasswordResExternalResponse = host.SendMessage(null, configurations);
-                                if (getMomoPayResetPasswordResExternalResponse != null)
+                                var merchantInfoExternalResponse = host.SendMessage(null, configurations);
+                                if (merchantInfoExternalResponse != null)
                                 {
-                                    res = (MOMOPayExternalRes)getMomoPayResetPasswordResExternalResponse;
+                                    res = (MOMOPayExternalRes)merchantInfoExternalResponse;
 
                                     if (res != null && res.ResponseCode == HttpStatusCode.OK && !string.IsNullOrWhiteSpace(res.ResponseStr))
                                     {
