@@ -42,7 +42,7 @@ namespace Framework.core
                     if (host!=null)
                     {
                         MessageFormatId = (int)host.MessageFormat;
-                        MessageTypeId = (int)host.MessageType;
+                        MessageTypeId = host.MessageType;
                         MOMOPayConfigurations momoAdditionalConfig = new MOMOPayConfigurations() { TransactionType = Common.Constants.MOMOPayConstants.MOMOPayTransactionType.CheckTransferToBankStatusRequest, RequestReferenceId = requestParameter.ReferenceId.ToString() };
                         ExternalRequest = JsonConvert.SerializeObject(momoAdditionalConfig);
                         var externalResponse = host.SendMessage(null, momoAdditionalConfig);
@@ -93,7 +93,7 @@ namespace Framework.core
                             AMSTransactionsDBHelper.SaveAMSTransaction(new AMSTransactions { TxnId = amsTransaction.TxnId, TransactionTypeId = (int)MOMOPayConstants.MOMOPayCallBackMethods.TransferToBankCommission, Amount = amsTransaction.Amount * -1, CRDRType = 0, MDRCalcValue = 0, ConvFees = 0, Tips = 0, AcqFees = 0, NetAmount = amsTransaction.NetAmount * -1, CreateDateTime = DateTime.Now, UpdateDateTime = DateTime.Now, ConsumerAmount = 0, MerchantRefID = amsTransaction.MerchantRefID, IsSettled = true, IsWithdrawal = true, IsSuspect = false, ExternalReferenceId = getTransferStatusRes?.financialTransactionId });
                             callBackRequest.CallBackStatus = (int)MomoPayCallBackRequestStatuses.Successful;
                             callBackRequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
-                            callBackRequest.TransactionId =(long?) requestParameter.TransactionId;
+                            callBackRequest.TransactionId = requestParameter.TransactionId;
                             callBackRequest.IsProcessing = false;
                             MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callBackRequest);
                             MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest p);

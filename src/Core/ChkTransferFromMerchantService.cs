@@ -46,7 +46,7 @@ namespace Framework.Core
                     if (host != null)
                     {
                         this.MessageFormatId = ((int)this.host.MessageFormat);
-                        this.MessageTypeId = ((int)this.host.MessageType);
+                        this.MessageTypeId = this.host.MessageType;
 
                         MOMOPayConfigurations addtionalConfigurations = new MOMOPayConfigurations()
                         {

@@ -40,14 +40,14 @@ namespace Framework.Core
             {
                 InternalRequest = JsonConvert.SerializeObject(requestParameter);
                 var callBackRequest = MomoPayCallBackRequestDBHelper.GetMomoPayCallBackRequest(requestParameter.ReferenceId);
-                if (callBackRequest != null && (int)callBackRequest.CallBackType == (int)MomoPayCallBackRequestEnum.ChkTransferStatus && (int)callBackRequest.CallBackStatus == (int)MomoPayRequestStatus.RequestSend)
+                if (callBackRequest != null && callBackRequest.CallBackType == (int)MomoPayCallBackRequestEnum.ChkTransferStatus && callBackRequest.CallBackStatus == (int)MomoPayRequestStatus.RequestSend)
                 {
                     var host = MWServer.Instance.HostsFactory.HostsList.FirstOrDefault(x => x.HostRefId == callBackRequest.HostRefId);
 
                     if (host != null)
                     {
                         MessageFormatId = (int)host.MessageFormat;
-                        MessageTypeId = (int)host.MessageType;
+                        MessageTypeId = host.MessageType;
 
                         MOMOPayConfigurations mOMOPayConfigurations = new MOMOPayConfigurations
                         {
@@ -75,7 +75,7 @@ namespace Framework.Core
                             }
                         }
 
-                        if (result == null || (((MOMOPayExternalRes)result) != null && ((MOMOPayExternalRes)result).ResponseStr == null) || ((((MOMOPayExternalRes)result) != null) && (((MOMOPayExternalRes)result).ResponseCode != HttpStatusCode.OK || getTransferStatusRes is null || getTransferStatusRes.status != "SUCCESSFUL")))
+                        if (result == null || (transferStatusExternalRes != null && transferStatusExternalRes.ResponseStr == null) || (transferStatusExternalRes != null && (transferStatusExternalRes.ResponseCode != HttpStatusCode.OK || getTransferStatusRes is null || getTransferStatusRes.status != "SUCCESSFUL")))
                         {
                             callBackRequest.IsProcessing = false;
 
@@ -185,12 +185,12 @@ namespace Framework.Core
                         try
                         {
                             BackgroundJob.Enqueue(() =>
-                            TransferDeliveryAmount(childMerchantReq, (int)host.HostID, ((MoMoPayCheckTransferStatusAndSettleTransactionAfterDeliveryReq)requestParameter).TransactionAmount));
+                            TransferDeliveryAmount(childMerchantReq, host.HostID, requestParameter.TransactionAmount));
 
                             if (childMerchantReq.LogisticFeesAmount > 0)
                             {
                                 BackgroundJob.Enqueue(() =>
-                                TransferLogisticFees(childMerchantReq, (int)host.HostID));
+                                TransferLogisticFees(childMerchantReq, host.HostID));
                             }
 
                             var merchant = MerchantDBHelper.GetBankCommissionMerchant(host.BankId ?? 0);
@@ -199,7 +199,7 @@ namespace Framework.Core
                             if (momoPayAccount.AllowTransferCommissionAmount)
                             {
                                 BackgroundJob.Enqueue(() =>
-                                TransferCommissionAmount(childMerchantReq, (int)host.HostID));
+                                TransferCommissionAmount(childMerchantReq, host.HostID));
                             }
                         }
                         catch (Exception ex)
@@ -409,7 +409,7 @@ namespace Framework.Core
 
                                 var braritoTransfer = new Common.DbPropertyLayer.AMSTransactions
                                 {
-                                    TxnId = (long?)subMerchantReq.MasterTransactionId,
+                                    TxnId = subMerchantReq.MasterTransactionId,
                                     TransactionTypeId = 999,
                                     Amount = amsTransaction.Amount,
                                     CRDRType = 0,
@@ -450,7 +450,7 @@ namespace Framework.Core
                         if (host != null)
                         {
                             MessageFormatId = (int)host.MessageFormat;
-                            MessageTypeId = (int)host.MessageType;
+                            MessageTypeId = host.MessageType;
 
                             var existedMerchant = MerchantDBHelper.GetMerchant((long)subMerchantReq.MerchantRefId);
                             if (existedMerchant is not null && existedMerchant!.IsMoMoPay && existedMerchant.MomoPayAccountId is not null)

@@ -288,8 +288,7 @@ namespace Framework.Core
         {
             get
             {
-                var result = Framework.Manager.SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.CubePwmsSecretKey);
-                return result;
+                return Framework.Manager.SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.CubePwmsSecretKey);
             }
         }
 
@@ -1752,7 +1751,7 @@ namespace Framework.Core
                 TerminalId = terminal.TerminalId,
                 TerminalNodeId = terminal.NodeId,
                 CurrencyId = Convert.ToInt16(currencyId),
-                ResponseCode = 00,
+                ResponseCode = (int)TransactionResult.Approved,
                 Mobile = mobileNo,
                 Email = email,
                 OrderId = orderId,

@@ -98,14 +98,14 @@ namespace Framework.Core
                     bool updatedShadowBalanceLimit = false;
                     try
                     {
-                        if (transaction.ResponseCode == 0)
+                        if (transaction.ResponseCode == (int)TransactionResult.Approved)
                         {
                             updatedShadowBalanceLimit = ShadowBalanceCheckLimit(transaction, requestMerchant, requestTerminal);
                         }
 
                         ExternalRequest = JsonConvert.SerializeObject(requestParameter);
                         var resTransaction = StoreTransaction(requestParameter, transaction, requestMerchant, requestTerminal, merchantChannel, qROrder);
-                        if (transaction.ResponseCode == 0 && updatedShadowBalanceLimit)
+                        if (transaction.ResponseCode == (int)TransactionResult.Approved && updatedShadowBalanceLimit)
                         {
                             ShadowBalanceSucess(transaction, requestMerchant, 0, requestParameter.Tip);
                             updatedShadowBalanceLimit = false;
@@ -523,7 +523,7 @@ namespace Framework.Core
                 var invTxn = TransactionDBHelper.GetTransaction(transaction.ID);
                 if (invTxn != null)
                 {
-                    invTxn.Reported = 1;
+                    invTxn.Reported = (int)ReportedStates.Sent;
                     TransactionDBHelper.SaveTransaction(invTxn);
                 }
             }

@@ -76,7 +76,7 @@ namespace Framework.Core
                 BalanceManagement balanceManagement = new BalanceManagement();
                 balanceManagement.ExecuteOperation(new ShadowBalanceReq()
                 {
-                    MethodId = 2, //decrease shadow balance
+                    MethodId = (int)OperationIds.UpdateBalance, //decrease shadow balance
                     TrxnAction = txnType.IsRefund ? (int)ProcessingCode.Transaction.Refund
                                                 : (int)ProcessingCode.Transaction.Purchase,
                     TrxnAmount = txnAmount,

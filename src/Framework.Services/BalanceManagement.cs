@@ -24,7 +24,7 @@ namespace Framework.Core
                 responseParameter.IsValid = false;
                 responseParameter.MWActionCode = Convert.ToString(2);
                 responseParameter.TransactionLimitStatus = shadowBalance.TransactionLimitStatus;
-                if (shadowBalance.TransactionLimitStatus == 0)
+                if (shadowBalance.TransactionLimitStatus == (int)RemainingBalanceValidation.MerchantMaximumBalanceLimitWouldExceed)
                     responseParameter.MWMessage = MwServerConstants.MerchantMaxBalanceLimitExceeded;
                 else
                     responseParameter.MWMessage = GetErrorMessage(ErrorMessagesEnum.InsufficientBalance);

@@ -52,7 +52,7 @@ namespace Framework.Core
                 responseParameter.PaidThrough = SupportChannel.MobilePOS.ToString();
                 responseParameter.MerchantReference = paymentTransaction.URN;
                 responseParameter.NetworkReference = responseParameter.ExternalTxnId = paymentTransaction.RRN != null ? paymentTransaction.RRN.ToString() : paymentTransaction.ExternalReceiptNo;
-                responseParameter.IsPaid = paymentTransaction.ResponseCode.HasValue && paymentTransaction.ResponseCode.Value == 0;
+                responseParameter.IsPaid = paymentTransaction.ResponseCode.HasValue && paymentTransaction.ResponseCode.Value == (int)TransactionResult.Approved;
                 responseParameter.Success = true;
             }
             else

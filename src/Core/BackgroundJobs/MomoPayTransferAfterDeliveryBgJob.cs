@@ -130,7 +130,7 @@ namespace Framework.Core.BackgroundJobs
 
                 if (host != null)
                 {
-                    MessageTypeId = (int)host.MessageType;
+                    MessageTypeId = host.MessageType;
                     MessageFormatId = (int)host.MessageFormat;
                 }
 
@@ -157,7 +157,7 @@ namespace Framework.Core.BackgroundJobs
                     CallBackType = (int)MoMoPayManager.CallbackTypes.RefundAfterDelivery,
                     CallBackStatus = (int)MoMoPayManager.Status.awaitingConfirmation,
                     MerchantRefId = childMerchant.MerchantRefId,
-                    TerminalNodeId = (long)terminal.NodeId,
+                    TerminalNodeId = terminal.NodeId,
                     MobileNumber = momoPayAccount.MomoPayMobileNumber,
                     TransactionId = item.TransactionId,
                     CallBackURL = item.CallBackRequestURL,
@@ -176,7 +176,7 @@ namespace Framework.Core.BackgroundJobs
                     HostId = host.HostID,
                     TransactionId = item.TransactionId,
                     MerchantRefId = childMerchant.MerchantRefId,
-                    TerminalNodeId = (long)terminal.NodeId,
+                    TerminalNodeId = terminal.NodeId,
                     TransactionAmount = (long)item.NetAmount - (long)item.RefundAmount,
                     TransactionDeliveryAmount = momoPaySettlementAfterDelivery.DeliveryAmount > 0 ? (momoPaySettlementAfterDelivery.DeliveryAmount - (long)item.RefundDeliveryAmount) : 0,
                     MomoPayApiUser = additionalConfiguration.MomoPayApiUser ?? host.APIUserId,

@@ -402,8 +402,7 @@ namespace Framework.Core
         }
         public override CommunicationLog FillCommunicationLogObj(T request)
         {
-            CommunicationLog log = new CommunicationLog() { TransactionLogId = braroNiaRefNo, BatchId = batchId, RequestDateTime = ((ExecuteTransactionReq)request).DateTimeLocalTrxn, MerchantRefId = transactionMerchant?.MerchantRefId, TerminalNodeId = transactionTerminal?.NodeId };
-            return log;
+            return new CommunicationLog() { TransactionLogId = braroNiaRefNo, BatchId = batchId, RequestDateTime = request.DateTimeLocalTrxn, MerchantRefId = transactionMerchant?.MerchantRefId, TerminalNodeId = transactionTerminal?.NodeId };
         }
         private void SendRevesalTxn
             (ExecuteTransactionReq transaction, ExecuteTransactionRes txResponse, MessagesAdapter adapt, HostsCommunicator dstHost)

@@ -24,11 +24,11 @@ namespace Framework.Core
     {
         private void CheckMerchantForMPGS(ExecuteTransactionReq transaction, HostsCommunicator dstHost)
         {
-            if (dstHost != null && dstHost.MessageFormat == MessageFormat.MPGS && !transaction.IsWebRequest && !merchantChannel.IsAuthCaptureMPGS && (TxnTypeId == 1 || TxnTypeId == (int)TransactionTypeLookup.AuthCapturePurchase || TxnTypeId == (int)TransactionTypeLookup.PurchaseForTipAdjustment))
+            if (dstHost != null && dstHost.MessageFormat == MessageFormat.MPGS && !transaction.IsWebRequest && !merchantChannel.IsAuthCaptureMPGS && (TxnTypeId == (int)TransactionTypeLookup.Purchase || TxnTypeId == (int)TransactionTypeLookup.AuthCapturePurchase || TxnTypeId == (int)TransactionTypeLookup.PurchaseForTipAdjustment))
             {
                 throw new PBLBusinessException(MPGSConstants.MerchantNotAllowedAuthCapture);
             }
-            if (dstHost != null && dstHost.MessageFormat == MessageFormat.MPGS && transaction.IsWebRequest && merchantChannel.IsAuthCaptureMPGS && TxnTypeId == 1)
+            if (dstHost != null && dstHost.MessageFormat == MessageFormat.MPGS && transaction.IsWebRequest && merchantChannel.IsAuthCaptureMPGS && TxnTypeId == (int)TransactionTypeLookup.Purchase)
             {
                 throw new PBLBusinessException(MPGSConstants.MerchantNotAllowedPurchase);
             }
@@ -111,8 +111,8 @@ namespace Framework.Core
         }
         private TxnNotificationStatus CheckNotification(T requestParameter, R responseParameter, long transactionId, DateTime? tranactionDate, int? TxnTypeId, string maskedCardNo, Merchant transactionMerchant, Terminal transactionTerminal, string notifyURL, string notifySecretKey, string aggNotifyURL, string aggNotifySecretKey)
         {
-            int merchNotificationStatus = 1;
-            int aggNotificationStatus = 1;
+            int merchNotificationStatus = (int)TxnNotificationStatus.NoNotification;
+            int aggNotificationStatus = (int)TxnNotificationStatus.NoNotification;
 
             // Check is notification is needed for this merchant
             bool shouldSendNotification = !string.IsNullOrWhiteSpace(notifyURL) || !string.IsNullOrWhiteSpace(aggNotifyURL);
@@ -122,7 +122,7 @@ namespace Framework.Core
             {
                 if (EnableSendNotification(TxnTypeId) && !string.IsNullOrWhiteSpace(notifyURL))
                 {
-                    merchNotificationStatus = 2;
+                    merchNotificationStatus = (int)TxnNotificationStatus.Notified;
                     string retrivalRef = responseParameter.TransactionNo;
                     if (string.IsNullOrWhiteSpace(retrivalRef))
                     {
@@ -156,7 +156,7 @@ namespace Framework.Core
 
                 if (EnableSendNotification(TxnTypeId) && !string.IsNullOrWhiteSpace(aggNotifyURL))
                 {
-                    aggNotificationStatus = 2;
+                    aggNotificationStatus = (int)TxnNotificationStatus.Notified;
                     notifyURL = aggNotifyURL;
                     notifySecretKey = aggNotifySecretKey;
                     string retrivalRef = responseParameter.TransactionNo;

@@ -61,7 +61,7 @@ namespace Framework.Core
                 var receiptToken = string.Empty;
                 #endregion
                 CheckStatusForOrderOrInvoiceStatus(requestParameter);
-                TxnTypeId = (int)CacheManager.Instance.WrapTransactionLookup(int.Parse(requestParameter.MessageTypeID), int.Parse(requestParameter.ProcessingCode), requestParameter.isOfflinePinValid ?? false);
+                TxnTypeId = CacheManager.Instance.WrapTransactionLookup(int.Parse(requestParameter.MessageTypeID), int.Parse(requestParameter.ProcessingCode), requestParameter.isOfflinePinValid ?? false);
                 if (requestParameter.HostID == Common.Constants.BenefitConstants.BenefitHostId)//Handle UBPS
                 {
                     responseParameter.HostID = requestParameter.HostID;

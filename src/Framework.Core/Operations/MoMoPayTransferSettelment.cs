@@ -79,7 +79,7 @@ namespace Framework.Core
                                 callbackrequest.ResponseStr = transferStatusExternalRes?.ResponseStr;
                                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(callbackrequest);
                                 var transaction = TransactionDBHelper.GetTransaction(requestParameter.TransactionId);
-                                var merchant = MerchantDBHelper.GetMerchant(long.Parse(transaction.MerchantRefId.GetValueOrDefault().ToString()), false);
+                                var merchant = MerchantDBHelper.GetMerchant(transaction.MerchantRefId.GetValueOrDefault(), false);
                                 var commissionMerchant = MerchantDBHelper.GetBankCommissionMerchant(merchant.BankId.GetValueOrDefault());
                                 var commissionMerchantMomoPayAccount = MomoPayAccountDbHelper.GetMomoPayAccount(commissionMerchant.MomoPayAccountId.GetValueOrDefault());
 
@@ -289,8 +289,7 @@ namespace Framework.Core
 
 
 
-                var statusOfResponse = externalResultReturned?.ResponseCode;
-                if (!(statusOfResponse == HttpStatusCode.Accepted))
+                if (externalResultReturned?.ResponseCode != HttpStatusCode.Accepted)
                 {
                     throw new PBLBusinessException(MwServerConstants.HostError);
                 }
@@ -341,14 +340,13 @@ namespace Framework.Core
         }
         private CommunicationLog FillCommunicationLogCommissionObj(Merchant commissionMerchant, Transaction transaction)
         {
-            var commLogObj = new Common.DbPropertyLayer.CommunicationLog
+            return new Common.DbPropertyLayer.CommunicationLog
             {
                 RequestDateTime = DateTime.Now.ToString(),
                 MerchantRefId = commissionMerchant.MerchantRefId,
                 TerminalNodeId = transaction.TerminalNodeId,
                 TransactionLogId = transaction.ID
             };
-            return commLogObj;
         }
     }
 }

@@ -216,7 +216,7 @@ namespace Framework.Core
                 if (fetchMerchantChannelRes.IsBankActive)
                 {
                     if (fetchMerchantChannelRes.IsTerminalsActive &&
-                        requestParameter.CurrentTerminal.Status == (int)PBLConstants.TerminalActiveStatus)
+                        requestParameter.CurrentTerminal.Status == PBLConstants.TerminalActiveStatus)
                     {
                         if (requestParameter.CurrentTerminal.TerminalTypeId != (int)TerminalTypesEnum.DigiQR ||
 
@@ -230,7 +230,7 @@ namespace Framework.Core
                             if (requestParameter.CurrentTerminal.DigQRNodeId != null) //check that node is allowed to use the service
                             {
                                 Common.DbPropertyLayer.Terminal terminal = TerminalDBHelper.GetTerminal((int)requestParameter.CurrentTerminal.DigQRNodeId);
-                                if (terminal != null && terminal.Status == (int)PBLConstants.TerminalActiveStatus)
+                                if (terminal != null && terminal.Status == PBLConstants.TerminalActiveStatus)
                                 {
                                     checkActivityMerchantAndTerminalRes.IsValid = true;
                                 }

@@ -98,7 +98,7 @@ namespace Framework.Core
             responseParameter.Reference = res.Reference;
             responseParameter.Scheme = res.Scheme;
             responseParameter.Success = bool.Parse(res.Success);
-            responseParameter.SystemReference = (long)res.SystemReference;
+            responseParameter.SystemReference = res.SystemReference;
             responseParameter.SystemTxnId = res.SystemTxnId;
             responseParameter.TxnDate = res.TxnDate;
         }

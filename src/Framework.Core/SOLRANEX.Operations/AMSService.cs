@@ -296,8 +296,7 @@ namespace Framework.Core
         private long UpdateAMSBalance(AMSBalance amsBalance, long trxnNetAmount)
         {
             amsBalance.LastUpdateDate = DateTime.Now;
-            var returnAMSBalanceId = AMSBalanceDBHelper.SaveAMSBalance(amsBalance, trxnNetAmount);
-            return returnAMSBalanceId;
+            return AMSBalanceDBHelper.SaveAMSBalance(amsBalance, trxnNetAmount);
         }
 
         public void StoreAMSBalanceAudit(long amsBalanceId, AMSTransactions amsTrxn, T requestParameter, string merchantOldBalance)

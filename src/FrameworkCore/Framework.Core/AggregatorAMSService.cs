@@ -230,8 +230,7 @@ namespace Framework.Core
         private long UpdateAMSBalance(AMSBalance amsBalance, long trxnNetAmount)
         {
             amsBalance.LastUpdateDate = DateTime.Now;
-            long balanceId = PBL.DBHelper.AMSBalanceDBHelper.SaveAMSBalance(amsBalance, trxnNetAmount);
-            return balanceId;
+            return PBL.DBHelper.AMSBalanceDBHelper.SaveAMSBalance(amsBalance, trxnNetAmount);
         }
 
         public decimal? GetMDRValue(long txnId, bool isUpdate, int? AggregatorId = null)

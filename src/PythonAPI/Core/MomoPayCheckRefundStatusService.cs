@@ -37,7 +37,7 @@ namespace Framework.Core
                     if (host != null)
                     {
                         MessageFormatId = (int)host.MessageFormat;
-                        MessageTypeId = (int)host.MessageType;
+                        MessageTypeId = host.MessageType;
                         var requestPara = new MOMOPayConfigurations()
                         {
                             TransactionType = MOMOPayConstants.MOMOPayTransactionType.GetRefundStatus,
@@ -137,7 +137,7 @@ namespace Framework.Core
                                 IsRefund = true,
                                 OriginalId = settlement.Id,
                                 MasterTransactionId = settlement.MasterTransactionId,
-                                Amount = long.Parse(requestParameter.TransactionAmount.ToString()),
+                                Amount = requestParameter.TransactionAmount,
                                 LogisticFeesAmount = requestParameter.TransactionLogisticFees
 
                             };
@@ -220,20 +220,19 @@ namespace Framework.Core
         {
             var trxn = new Transaction();
             trxn.Date = DateTime.Now;
-            trxn.Amount = Convert.ToDecimal(amountTxn);
+            trxn.Amount = amountTxn;
             trxn.MerchantId = merchant.MerchantId;
             trxn.MerchantRefId = merchant.MerchantRefId;
             trxn.TerminalId = terminal.TerminalId;
             trxn.TerminalNodeId = terminal.NodeId;
             trxn.CurrencyId = (short)currencyId;
             trxn.ResponseCode = Convert.ToInt32(MiGSConstants.SuccessActionCode);
-            trxn.TxnTypeId = (int)TransactionType.Sales;
+            trxn.TxnTypeId = TransactionType.Sales;
             trxn.MerchantName = merchant.MerchantName;
             trxn.AggregatorId = merchant.AggregatorId;
             trxn.HostRefId = host.HostRefId;
             trxn.URN = urn;
-            var txnId = TransactionDBHelper.SaveTransaction(trxn);
-            return txnId;
+            return TransactionDBHelper.SaveTransaction(trxn);
         }
         private void StoreAMSTransaction(Merchant merchant, Terminal terminal, Transaction transaction,
             decimal amount, decimal netAmount, decimal mdrValue = 0)
@@ -254,7 +253,7 @@ namespace Framework.Core
                 TerminalId = terminal.TerminalId.ToString(),
                 Transaction = transaction,
                 TrxnId = transaction.ID,
-                TxnTypeId = (int)TransactionType.Sales
+                TxnTypeId = TransactionType.Sales
             });
 
             shadowBalance.ShadowBalanceSuccess(new ValidateShadowBalanceReq
@@ -267,7 +266,7 @@ namespace Framework.Core
                 TerminalId = terminal.TerminalId.ToString(),
                 Transaction = transaction,
                 TrxnId = transaction.ID,
-                TxnTypeId = (int)TransactionType.Sales
+                TxnTypeId = TransactionType.Sales
             });
         }
         public override CommunicationLog FillCommunicationLogObj(T request)
@@ -275,7 +274,7 @@ namespace Framework.Core
             CommunicationLog communicationLog = new CommunicationLog();
             communicationLog.RequestDateTime = DateTime.Now.ToString();
             communicationLog.TransactionLogId = request.IsMaster ? request.MasterTransactionId : request.TransactionId;
-            communicationLog.MerchantRefId = (int?)request.MerchantRefId;
+            communicationLog.MerchantRefId = request.MerchantRefId;
             communicationLog.TerminalNodeId = (int)request.TerminalNodeId;
             return communicationLog;
         }

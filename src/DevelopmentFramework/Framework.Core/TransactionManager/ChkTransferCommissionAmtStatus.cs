@@ -32,7 +32,7 @@ namespace Framework.Core
                     if (hostCommunicator != null)
                     {
                         this.MessageFormatId = (int)hostCommunicator.MessageFormat;
-                        this.MessageTypeId = (int)hostCommunicator.MessageType;
+                        this.MessageTypeId = hostCommunicator.MessageType;
 
                         var additionalProperties = new MOMOPayConfigurations
                         {

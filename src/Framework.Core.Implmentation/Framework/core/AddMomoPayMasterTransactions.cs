@@ -62,7 +62,7 @@ namespace Framework.Core
                 {
                     MomoPayAccount masterMerchantAccount = MomoPayAccountDbHelper.GetMomoPayAccount(requestParameter.MasterMerchantMomoPayAccountId);
 
-                    foreach (var item in ((AddMomoPayMasterTransactionsServiceReq)requestParameter).MomoPaySubMerchantsData?.SubMerchantsData)
+                    foreach (var item in request.MomoPaySubMerchantsData?.SubMerchantsData)
                     {
                         long LogisticFeesAmountTxn = (long)AmountConverter.ConvertToPiaster(item.LogisticFees, decimalFraction);
                         long commissionAmountTxn = (long)AmountConverter.ConvertToPiaster(item.CommissionAmount, decimalFraction);
@@ -186,9 +186,7 @@ namespace Framework.Core
                             TerminalNodeId = defaultTerminal.NodeId,
                             TransactionId = txn?.ID,
                         };
-                        long LogisticFeesOriginalId = MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(logisticFeesAfterSettlment);
-
-                        return LogisticFeesOriginalId;
+                        return MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(logisticFeesAfterSettlment);
                     }
                 }
             }
@@ -225,9 +223,7 @@ namespace Framework.Core
                             TerminalNodeId = defaultTerminal.NodeId,
                             TransactionId = txn?.ID,
                         };
-                        long commissionOriginalId = MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(commissionAfterSettlment);
-
-                        return commissionOriginalId;
+                        return MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(commissionAfterSettlment);
                     }
                 }
             }
@@ -265,9 +261,7 @@ namespace Framework.Core
                             TerminalNodeId = defaultTerminal.NodeId,
                             TransactionId = txn?.ID,
                         };
-                        long deliveryOriginalId = MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(deliveryAfterSettlment);
-
-                        return deliveryOriginalId;
+                        return MomoPaySettelmentAfterDeliveryDbHelper.SaveMomoPaySettelmentAfterDelivery(deliveryAfterSettlment);
                     }
                 }
             }
@@ -296,7 +290,7 @@ namespace Framework.Core
                 TerminalId = terminal.TerminalId.ToString(),
                 Transaction = transaction,
                 TrxnId = transaction.ID,
-                TxnTypeId = (int)TransactionTypes.Purchase,
+                TxnTypeId = TransactionTypes.Purchase,
             }, false, false);
 
             validateShadowBalance.ShadowBalanceSuccess(new ValidateShadowBalanceReq()
@@ -309,7 +303,7 @@ namespace Framework.Core
                 TerminalId = terminal.TerminalId.ToString(),
                 Transaction = transaction,
                 TrxnId = transaction.ID,
-                TxnTypeId = (int)TransactionTypes.Purchase,
+                TxnTypeId = TransactionTypes.Purchase,
                 IsSetNetAmount = true
             }, false);
         }
@@ -332,7 +326,7 @@ namespace Framework.Core
                 txn.TerminalNodeId = terminal.NodeId;
                 txn.CurrencyId = (short)currencyCode;
                 txn.ResponseCode = Convert.ToInt32(MiGSConstants.SuccessActionCode);
-                txn.TxnTypeId = (int)TransactionTypes.Purchase;
+                txn.TxnTypeId = TransactionTypes.Purchase;
                 txn.MerchantName = merchant.MerchantName;
                 txn.AggregatorId = merchant.AggregatorId;
                 txn.HostRefId = host.HostRefId;
@@ -422,20 +416,18 @@ namespace Framework.Core
 
         public override CommunicationLog FillCommunicationLogObj(T request)
         {
-            Merchant masterMerchant = MerchantDBHelper.GetMerchantByMoMoPayAccountId(((AddMomoPayMasterTransactionsServiceReq)request).MasterMerchantMomoPayAccountId);
+            Merchant masterMerchant = MerchantDBHelper.GetMerchantByMoMoPayAccountId(request.MasterMerchantMomoPayAccountId);
             Terminal defaultTerminal = masterMerchant != null
                 ? TerminalDBHelper.GetOneDefaultTerminalByMerchantRefId(masterMerchant.MerchantRefId)
                 : null;
 
-            CommunicationLog commLog = new CommunicationLog
+            return new CommunicationLog
             {
                 RequestDateTime = DateTime.Now.ToString(),
                 MerchantRefId = masterMerchant?.MerchantRefId,
                 TerminalNodeId = defaultTerminal?.NodeId,
-                TransactionLogId = ((AddMomoPayMasterTransactionsServiceReq)request).MasterTransactionId
+                TransactionLogId = request.MasterTransactionId
             };
-
-            return commLog;
         }
     }
 }

@@ -189,14 +189,13 @@ namespace Framework.Core
         public override CommunicationLog FillCommunicationLogObj(T request)
         {
             var terminalByMerchantRefId = TerminalDBHelper.GetOneDefaultTerminalByMerchantRefId((decimal)request.MerchantRefId);
-            var commLog = new CommunicationLog()
+            return new CommunicationLog()
             {
                 TransactionLogId = request.TransactionId,
-                MerchantRefId = (int)request.MerchantRefId,
+                MerchantRefId = request.MerchantRefId,
                 TerminalNodeId = terminalByMerchantRefId?.NodeId,
                 RequestDateTime = DateTime.Now.ToString()
             };
-            return commLog;
         }
     }
 }

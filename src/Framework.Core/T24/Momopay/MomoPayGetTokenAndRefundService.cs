@@ -38,7 +38,7 @@ namespace Framework.Core
                     if (host != null)
                     {
                         MessageFormatId = host.MessageFormat.GetHashCode();
-                        MessageTypeId = host.MessageType.GetHashCode();
+                        MessageTypeId = host.MessageType;
 
                         var additionalConfigurationsReqGetToken = new MOMOPayConfigurations
                         {

@@ -840,12 +840,11 @@ namespace Framework.Core
                 ActionType = (int)PipelineAction,
                 CreationDate = DateTime.Now,
                 OperationType = (int)PipelineOperation,
-                ParentId = ((T)request).PipelineParentId,
+                ParentId = request.PipelineParentId,
                 MagicField = PipelineMagicField,
                 OldDataUpdateSerialized = DataAuditChangeList != null ? JsonConvert.SerializeObject(this.DataAuditChangeList) : null,
             };
-            var id = ApprovalPipelineDBHelper.SaveApprovalPipeline(approvalPipeline);
-            return id;
+            return ApprovalPipelineDBHelper.SaveApprovalPipeline(approvalPipeline);
         }
 
         /// <summary>

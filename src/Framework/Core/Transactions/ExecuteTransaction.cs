@@ -172,14 +172,12 @@ namespace Framework.Core
                                 ExternalRequestBase externalRequest = adapter.ConvertToExternalRequest(transaction, host.MessageFormat);
                                 if (externalRequest != null)
                                 {
-                                    string message3 = MaskRequest(transaction, externalRequest.ToString(), host, epgConfiguration);
-                                    AdditionalExternalRequest = message3;
+                                    AdditionalExternalRequest = MaskRequest(transaction, externalRequest.ToString(), host, epgConfiguration);
                                 }
                                 ExternalResponseBase sessionResponse = host.SendMessage(externalRequest, epgConfiguration);
                                 if (sessionResponse != null)
                                 {
-                                    string message3 = MaskRequest(transaction, sessionResponse.ToString(), host);
-                                    AdditionalExternalResponse = message3;
+                                    AdditionalExternalResponse = MaskRequest(transaction, sessionResponse.ToString(), host);
                                 }
                                 epgConfiguration.EPGTransactionType = EPGConstants.TrasnactionType.SessionResult;
                                 if (sessionResponse != null)
@@ -275,8 +273,7 @@ namespace Framework.Core
                         ExternalRequestBase decisionmanagerMessage = adapter.ConvertToDCRequest(transaction, message);
                         if (decisionmanagerMessage != null)
                         {
-                            string message3 = MaskRequest(transaction, decisionmanagerMessage.ToString(), host);
-                            AdditionalExternalRequest = message3;
+                            AdditionalExternalRequest = MaskRequest(transaction, decisionmanagerMessage.ToString(), host);
                         }
                         CyberSourceConstants.TrasnactionType previousTxn = cyberSourceConfiguration.TxnTypeId;
                         cyberSourceConfiguration.TxnTypeId = CyberSourceConstants.TrasnactionType.DecisionManager;
@@ -284,8 +281,7 @@ namespace Framework.Core
                         ExternalResponseBase responseDecisionManagerMessage = host.SendMessage(decisionmanagerMessage, cyberSourceConfiguration);
                         if (responseDecisionManagerMessage != null)
                         {
-                            string message3 = MaskRequest(transaction, responseDecisionManagerMessage.ToString(), host);
-                            AdditionalExternalResponse = message3;
+                            AdditionalExternalResponse = MaskRequest(transaction, responseDecisionManagerMessage.ToString(), host);
                         }
                         if (responseDecisionManagerMessage.RoutingResult == RoutingResult.Incorrect)
                         {

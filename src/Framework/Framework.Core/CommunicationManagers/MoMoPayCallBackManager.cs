@@ -141,10 +141,10 @@ namespace Framework.Core
             if (_task == null)
             {
                 PendingRequests = new ConcurrentDictionary<Guid, PendingRequest>();
-                var lstPendingRequest = MomoPayCallBackRequestDBHelper.GetAllMomoPayCallBackRequest(1);
+                var lstPendingRequest = MomoPayCallBackRequestDBHelper.GetAllMomoPayCallBackRequest((int)Common.Framework.MomoPayCallBackStatus.Pending);
                 if (lstPendingRequest != null && lstPendingRequest != null && lstPendingRequest.Any())
                 {
-                    foreach (var item in lstPendingRequest.Where(s => s.CallBackType != 1))
+                    foreach (var item in lstPendingRequest.Where(s => s.CallBackType != (int)Common.Framework.MomoPayCallBackType.MerchantInfo))
                     {
                         PendingRequests.TryAdd(item.IdGuid, new PendingRequest()
                         {
@@ -196,7 +196,7 @@ namespace Framework.Core
                         try
                         {
                             InternalRequest = JsonConvert.SerializeObject(item);
-                            if (item.Value.CallBackType == 1)
+                            if (item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.MerchantInfo)
                             {
                                 Task.Run(() =>
                                 {
@@ -213,7 +213,7 @@ namespace Framework.Core
                                         });
                                 });
                             }
-                            else if (item.Value.CallBackType == 2)
+                            else if (item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.R2PTransaction)
                             {
                                 Task.Run(() =>
                                 {
@@ -231,7 +231,7 @@ namespace Framework.Core
                                         });
                                 });
                             }
-                            else if (item.Value.CallBackType == 3)
+                            else if (item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.ResetPassword)
                             {
                                 Task.Run(() =>
                                 {
@@ -468,7 +468,7 @@ namespace Framework.Core
                                 }
                             }
 
-                            if (item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.TransferStatusAfterDeliveryStatus || item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.TransferSettelment || item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.CheckRefund || item.Value.CallBackType == 2)
+                            if (item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.TransferStatusAfterDeliveryStatus || item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.TransferSettelment || item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.CheckRefund || item.Value.CallBackType == (int)Common.Framework.MomoPayCallBackType.R2PTransaction)
                             {
                                 var obj = PendingRequests.FirstOrDefault(s => s.Key == item.Key);
                                 if (obj.Value != null)
@@ -515,7 +515,7 @@ namespace Framework.Core
                 if (PendingRequests.TryGetValue(id, out item))
                 {
                     item.IsProcessing = false;
-                    item.CallBackStatus = 1;
+                    item.CallBackStatus = (int)Common.Framework.MomoPayCallBackStatus.Pending;
                     item.RunTime = DateTime.Now.AddMinutes(interval);
                 }
             }
@@ -686,8 +686,7 @@ namespace Framework.Core
         /// <returns></returns>
         private static CommunicationLog FillPendingRequestCommunicationLogObj(PendingRequest request)
         {
-            CommunicationLog obj =
-                  new CommunicationLog()
+            return new CommunicationLog()
                   {
                       BatchId = null,
                       RequestDateTime = DateTime.Now.ToString(),
@@ -696,7 +695,6 @@ namespace Framework.Core
                       TerminalNodeId = (int?)request.TerminalNodeId,
                       TransactionLogId = request.TransactionId
                   };
-            return obj;
         }
 
         /// <summary>
@@ -711,8 +709,7 @@ namespace Framework.Core
             {
                 var pendingReq = MomoPayCallBackRequestDBHelper.GetMomoPayCallBackRequest(guid);
 
-                CommunicationLog obj =
-                      new CommunicationLog()
+                return new CommunicationLog()
                       {
                           BatchId = null,
                           RequestDateTime = DateTime.Now.ToString(),
@@ -721,7 +718,6 @@ namespace Framework.Core
                           TerminalNodeId = (int?)(pendingReq?.TerminalNodeId).GetValueOrDefault(),
                           TransactionLogId = pendingReq?.TransactionId
                       };
-                return obj;
             }
             else
             {

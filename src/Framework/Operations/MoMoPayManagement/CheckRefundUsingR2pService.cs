@@ -270,7 +270,7 @@ namespace Framework.Core
         {
             Transaction transactionData = new Transaction();
             transactionData.Date = DateTime.Now;
-            transactionData.Amount = Convert.ToDecimal(amountTxn);
+            transactionData.Amount = amountTxn;
             transactionData.MerchantId = merchant.MerchantId;
             transactionData.MerchantRefId = merchant.MerchantRefId;
             transactionData.TerminalId = terminal.TerminalId;

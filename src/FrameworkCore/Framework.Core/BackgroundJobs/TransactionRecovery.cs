@@ -150,7 +150,7 @@ namespace Framework.Core.BackgroundJobs
                         if (momoPayCommunicator == null)
                             continue;
 
-                        MessageTypeId = (int)momoPayCommunicator.MessageType;
+                        MessageTypeId = momoPayCommunicator.MessageType;
                         MessageFormatId = (int)momoPayCommunicator.MessageFormat;
 
                         var momoPayConfiguration = new MOMOPayConfigurations

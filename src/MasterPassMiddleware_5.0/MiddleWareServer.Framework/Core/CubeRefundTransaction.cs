@@ -52,7 +52,7 @@ namespace Framework.Core
                 }
                 #region Master Merchant and Master Terminal
 
-                Merchant masterMerchant = MerchantDBHelper.GetMerchantByMerchantId((decimal)requestParameter.MerchantId, false);
+                Merchant masterMerchant = MerchantDBHelper.GetMerchantByMerchantId(requestParameter.MerchantId, false);
 
                 Terminal masterTerminal = TerminalDBHelper.GetOneDefaultTerminalByMerchantRefId(masterMerchant.MerchantRefId);
 
@@ -322,8 +322,7 @@ namespace Framework.Core
                 TxnTypeId = (int)PBLTransactionTypes.CubeRefund,
             }, false, false);
 
-            ValidateShadowBalance validateShadowBalance = validateShadowBalanceBfr;
-            validateShadowBalance.ShadowBalanceSuccess(new ValidateShadowBalanceReq
+            validateShadowBalanceBfr.ShadowBalanceSuccess(new ValidateShadowBalanceReq
             {
                 CurrencyId = (int?)transaction.CurrencyId,
                 CurrentMerchant = merchant,

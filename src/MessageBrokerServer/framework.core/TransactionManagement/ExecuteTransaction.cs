@@ -76,9 +76,7 @@ namespace Framework.Core
                 ForeignAmount =posModel.ForeignAmount.ToString(),
                 ForeignCurrency=posModel.ForeignCurrencyCode  
             };
-            var braroNiaReferenceNo = DCCTransactionDBHelper.SaveDCCTransaction(dccTransaction);
-
-            return braroNiaReferenceNo;
+            return DCCTransactionDBHelper.SaveDCCTransaction(dccTransaction);
         }
 
         private static void UpdateOriginalTransaction(ExecuteTransactionReq posModel, ExecuteTransactionRes response, Transaction transaction)

@@ -89,8 +89,8 @@ namespace Framework.Core
                     CurrentMerchant = merchant,
                     TxnAmount = requestParameter.AmountTrxn.ToString(),
                     TerminalId = requestParameter.TerminalId,
-                    TxnTypeId = 1,
-                    CurrencyId = Convert.ToInt32(requestParameter.Currency)
+                    TxnTypeId = (int)Constants.TransactionType.Sale,
+                    CurrencyId = requestParameter.Currency
                 }, false, true);
                 if (!validateTxnAmount.Success)
                 {
@@ -171,8 +171,8 @@ namespace Framework.Core
                 MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(new MomoPayCallBackRequest
                 {
                     IdGuid = requestMomoPayReferenceId,
-                    CallBackType = 2,
-                    CallBackStatus = 1,
+                    CallBackType = (int)Constants.MOMOPayCallBackType.R2PTransaction,
+                    CallBackStatus = (int)Constants.MOMOPayCallBackStatus.Active,
                     MerchantRefId = requestParameter.MerchantRefId,
                     TerminalNodeId = requestParameter.TerminalNodeId,
                     MobileNumber = requestParameter.MobileNumber,
@@ -186,7 +186,7 @@ namespace Framework.Core
                        new PendingRequest
                        {
                            RunTime = host.ManualCheckStatus ? DateTime.Now.AddMinutes(1) : DateTime.Now.AddMinutes(8),
-                           CallBackType = 2,
+                           CallBackType = (int)Constants.MOMOPayCallBackType.R2PTransaction,
                            MobileNumber = requestParameter.MobileNumber,
                            HostId = host.HostID,
                            MomoPaySubMerchantsDataStr = requestParameter.MomoPaySubMerchantsDataStr,

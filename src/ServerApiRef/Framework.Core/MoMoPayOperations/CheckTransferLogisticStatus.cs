@@ -217,7 +217,7 @@ namespace Framework.Core
             {
                 TransactionLogId = request.TransactionId,
                 TerminalNodeId = terminal?.NodeId,
-                MerchantRefId = (int)request.MerchantRefId,
+                MerchantRefId = request.MerchantRefId,
                 
                 RequestDateTime = DateTime.Now.ToString(),
             };

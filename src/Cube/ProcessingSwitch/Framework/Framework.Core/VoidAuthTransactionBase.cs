@@ -83,7 +83,7 @@ namespace Framework.Core
                 {
                     voidTxnMessage.TransactionNo = Convert.ToString(txn.ExternalReceiptNo);
 
-                    if (txn.TxnTypeId == 1 && host.CommunicationMessageFormatName == MessageFormat.HyperPay.ToString())
+                    if (txn.TxnTypeId == (int)TransactionTypeLookup.Purchase && host.CommunicationMessageFormatName == MessageFormat.HyperPay.ToString())
                     {
                         voidTxnMessage.ProcessingCode = ProcessingCodeConstants.PC020000;
                     }

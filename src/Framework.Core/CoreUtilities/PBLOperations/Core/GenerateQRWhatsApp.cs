@@ -76,7 +76,7 @@ namespace Framework.Core
 
         protected override void CallPWMSHost(T requestParameter, R responseParameter)
         {
-            var decimalFraction = CurrencyManagement.GetDecimalFraction((int?)requestParameter.CurrencyId);
+            var decimalFraction = CurrencyManagement.GetDecimalFraction(requestParameter.CurrencyId);
             var amount = requestParameter.Amount;
             var service = new GenerateQRService() { AllowAnonymous = true };
             var res = service.ExecuteOperation(new GenerateQRReq() { Amount = AmountConverter.ConvertFromPiaster(amount, decimalFraction), MerchantId = requestParameter.MerchantId, TerminalId = requestParameter.TerminalId, MerchantReference = requestParameter.MerchantReference, DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), mVisaQR = false, TahweelQR = true });

@@ -75,7 +75,7 @@ namespace Framework.Core
                 }
 
                 this.MessageFormatId = (int)host.MessageFormat;
-                this.MessageTypeId = (int)host.MessageType;
+                this.MessageTypeId = host.MessageType;
 
                 var adapter = MessagesAdapter.CreateAdapter(host.MessageType, host.MessageFormat);
 
@@ -125,8 +125,8 @@ namespace Framework.Core
                     MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(new MomoPayCallBackRequest()
                     {
                         IdGuid = requestReferenceId,
-                        CallBackType = 7,
-                        CallBackStatus = 1,
+                        CallBackType = (int)Common.Framework.MomoPayCallBackType.RefundRequest,
+                        CallBackStatus = (int)MoMoPayCallBackStatus.Sent,
                         MobileNumber = momoPayAccount.MomoPayMobileNumber,
                         TransactionId = requestParameter.TransactionId,
                         TransactionAmount = requestParameter.TransactionAmount,
@@ -144,7 +144,7 @@ namespace Framework.Core
                         new PendingRequest()
                         {
                             RunTime = DateTime.Now.AddMinutes(5),
-                            CallBackType = 7,
+                            CallBackType = (int)Common.Framework.MomoPayCallBackType.RefundRequest,
                             AuthReqId = value.UniqueReferenceNumber,
                             MobileNumber = momoPayAccount.MomoPayMobileNumber,
                             HostId = host.HostID,
@@ -152,7 +152,7 @@ namespace Framework.Core
                             TransactionAmount = requestParameter.TransactionAmount,
                             MerchantRefId = requestParameter.Merchant.MerchantRefId,
                             TerminalNodeId = requestParameter.Terminal.NodeId,
-                            CallBackStatus = 1,
+                            CallBackStatus = (int)MoMoPayCallBackStatus.Sent,
                             MasterTransactionId = requestParameter.MasterTransactionId,
                             TransactionDeliveryAmount = requestParameter.TransactionDeliveryAmount,
                             BaseURL = requestParameter.BaseURL,

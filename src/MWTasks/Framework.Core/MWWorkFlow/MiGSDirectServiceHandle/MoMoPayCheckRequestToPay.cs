@@ -331,15 +331,12 @@ namespace Framework.Core
 
         public override CommunicationLog FillCommunicationLogObj(T request)
         {
-            CommunicationLog objLog = new CommunicationLog
+            return new CommunicationLog
             {
                 RequestDateTime = DateTime.Now.ToString(),
                 MerchantRefId = request.MasterMerchantRefId,
                 TerminalNodeId = request.MasterTerminalNodeId
             };
-
-
-            return objLog;
         }
     }
 

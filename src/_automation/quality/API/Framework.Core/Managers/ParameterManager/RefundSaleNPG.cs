@@ -374,11 +374,11 @@ namespace Framework.Core
             int txnTypeId;
             if (response.MessageTypeID == MessageTypeConstants.MT1430)
             {
-                txnTypeId = 3;
+                txnTypeId = (int)Common.Constants.TransactionTypeEnum.Void;
             }
             else
             {
-                txnTypeId = 2;
+                txnTypeId = (int)Common.Constants.TransactionTypeEnum.Refund;
             }
             transaction.Date = DateTime.Now;
             transaction.Amount = Convert.ToDecimal(response.AmountTrxn);
