@@ -324,6 +324,17 @@ namespace Common.Message.NPSMessages
         public Transaction Transaction { get; set; }
         public RefundTransactionDetails RefundTransactionDetails { get; set; }
         public long CurrentCommunicationLog { get; set; }
+
+        /// <summary>The request as JSON for the communication log, without the card's number, CVV, PIN block and track data.</summary>
+        public override string ToString()
+        {
+            Newtonsoft.Json.Linq.JObject logParameter = Newtonsoft.Json.Linq.JObject.FromObject(this);
+            logParameter.Remove("PAN");
+            logParameter.Remove("CVV");
+            logParameter.Remove("PinBlock");
+            logParameter.Remove("Track2Data");
+            return Newtonsoft.Json.JsonConvert.SerializeObject(logParameter);
+        }
     }
 
     public partial class RefundSaleNPSRes : global::Framework.Definitions.Transform.TransformResponseBase

@@ -98,12 +98,7 @@ namespace Framework.Core
             }
 
             long customErrorMessageLogID = 0;
-            Newtonsoft.Json.Linq.JObject logParameter = Newtonsoft.Json.Linq.JObject.FromObject(requestParameter);
-            logParameter.Remove("PAN");
-            logParameter.Remove("CVV");
-            logParameter.Remove("PinBlock");
-            logParameter.Remove("Track2Data");
-            string request = PBL.Security.RC5DataEncryption.EncryptData(Newtonsoft.Json.JsonConvert.SerializeObject(logParameter));
+            string request = PBL.Security.RC5DataEncryption.EncryptData(requestParameter.ToString());
 
             customErrorMessageLogID = SaveCommunicationLogs(customErrorMessageLogID, 6, 19, request);
 

@@ -107,12 +107,7 @@ namespace Framework.Core
                 throw new PBLBusinessException("The Merchant isn\'t enabled for NPG");
             }
             long communicationLogsId = 0L;
-            Newtonsoft.Json.Linq.JObject logParameter = Newtonsoft.Json.Linq.JObject.FromObject(requestParameter);
-            logParameter.Remove("PAN");
-            logParameter.Remove("CVV");
-            logParameter.Remove("PinBlock");
-            logParameter.Remove("Track2Data");
-            string Request = JsonConvert.SerializeObject(logParameter);
+            string Request = requestParameter.ToString();
             communicationLogsId = SaveCommunicationLogs(communicationLogsId, new int?(9), new int?(33), Request, string.Empty, string.Empty, string.Empty);
             var executeTransactionRes = new Common.Message.CubeMessages.ExecuteTransactionRes();
             int txnTypeId = canVoidTransaction ? 3 : 2;
