@@ -43,14 +43,23 @@ namespace Stubs
             return started;
         }
 
-        /// <summary>A free loopback port, for tests that start a stand-in beside their own data.</summary>
+        private static readonly HashSet<int> givenPorts = new HashSet<int>();
+
+        /// <summary>A free loopback port, for tests that start a stand-in beside their own data; never one given before,
+        /// so that two stand-ins of one test can't be handed the same port.</summary>
         public static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                lock (givenPorts)
+                {
+                    if (givenPorts.Add(port)) return port;
+                }
+            }
         }
 
         /// <summary>The upper-case hex HMAC-SHA256 of the text, keyed with the key as UTF-8: the secure hash the services check.</summary>
