@@ -157,8 +157,9 @@ namespace Backend.Tests
             string token = (string)JObject.Parse(Post(momo.Url + "collection/token/", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("switch-api-user:switch-api-key")), ""))["access_token"];
             string authReqId = (string)JObject.Parse(Post(momo.Url + "collection/v1_0/bc-authorize", "Bearer " + token, "login_hint=ID:201000000002/MSISDN"))["auth_req_id"];
 
-            Api.Post(operation, new { Id = id, auth_req_id = authReqId, MobileNumber = "201000000002", HostId = 102 });
+            var (status, _) = Api.Post(operation, new { Id = id, auth_req_id = authReqId, MobileNumber = "201000000002", HostId = 102, CallBackURL = "http://elsewhere.example/" });
 
+            Assert.Equal(200, status);   // not sent on to an address that the stored request doesn't hold
             var request = CallBackRequest(id);
             Assert.Equal(answeredStatus, request.CallBackStatus);
             Assert.Equal("Corner Cafe", (string)JObject.Parse(request.ResponseStr)["name"]);

@@ -161,7 +161,7 @@ namespace Framework.Core
 
                         MoMoPayCallBackManager.PendingRequests.TryRemove(requestParameter.ReferenceId, out PendingRequest d2);
 
-                        if (!string.IsNullOrWhiteSpace(requestParameter.CallBackURL))
+                        if (!string.IsNullOrWhiteSpace(requestParameter.CallBackURL) && requestParameter.CallBackURL == callBackRequest.CallBackURL)
                         {
                             try
                             {

@@ -69,7 +69,7 @@ namespace Framework.Core
                                         MomoPayCallBackRequestDBHelper.SaveMomoPayCallBackRequest(momoPayCallBackRequests);
 
                                         // handle redirect scenario
-                                        if (!string.IsNullOrWhiteSpace(requestParameter.CallBackURL))
+                                        if (!string.IsNullOrWhiteSpace(requestParameter.CallBackURL) && requestParameter.CallBackURL == momoPayCallBackRequests.CallBackURL)
                                         {
                                             HttpContext.Current.Response.Redirect(requestParameter.CallBackURL);
                                         }
