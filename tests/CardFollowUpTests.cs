@@ -51,7 +51,12 @@ namespace Backend.Tests
         public void ReceiptOfASaleComesBackAsAnImage()
         {
             Api.Start();
-            var (_, res) = Api.Post("FetchCustomerReceipt", new { TransactionId = "1" });
+            var (_, res) = Api.Post("FetchCustomerReceipt", new { TransactionId = "1", MerchantId = "1000003" });
+            var (_, bare) = Api.Post("FetchCustomerReceipt", new { TransactionId = "1" });
+            var (_, other) = Api.Post("FetchCustomerReceipt", new { TransactionId = "1", MerchantId = "1000002" });
+
+            Assert.Equal(Common.Constants.MwServerConstants.TransactionNotRelatedToThisMerchant, (string)bare["Errors"][0]);
+            Assert.Equal(Common.Constants.MwServerConstants.TransactionNotRelatedToThisMerchant, (string)other["Errors"][0]);
 
             Assert.Equal(1, (int)res["Success"]);
             byte[] png = Convert.FromBase64String((string)res["Receipt"]);

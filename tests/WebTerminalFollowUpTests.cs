@@ -125,7 +125,7 @@ namespace Backend.Tests
         public void ReceiptGoesByEmailWithTheAmountAndTheMaskedCard()
         {
             var sale = Execute(Request("0200", "000000", "504", 12345, extra: Web));
-            var (_, res) = Api.Post("SendReceipt", new { EmailTo = "reader@example.com", TransactionId = Id(sale).ToString() });
+            var (_, res) = Api.Post("SendReceipt", new { EmailTo = "reader@example.com", TransactionId = Id(sale).ToString(), MerchantId = "1000003" });
             Api.RunJobs();
             var (status, wrong) = Api.Post("SendReceipt", new { EmailTo = "reader.example.com", TransactionId = Id(sale).ToString() });
 
@@ -135,7 +135,7 @@ namespace Backend.Tests
             Assert.Contains("411111XXXXXX1111", mail.Raw);
             Assert.Equal(500, status);
             Assert.Equal(MwServerConstants.InvalidEmailTo, (string)wrong["error"]);
-            Api.Post("SendReceipt", new { EmailTo = "reader@bank.example", TransactionId = Id(sale).ToString() });   // a longer top-level domain
+            Api.Post("SendReceipt", new { EmailTo = "reader@bank.example", TransactionId = Id(sale).ToString(), MerchantId = "1000003" });   // a longer top-level domain
             Api.RunJobs();
             Assert.Contains(smtp.Messages, m => m.To.Single() == "reader@bank.example");
         }

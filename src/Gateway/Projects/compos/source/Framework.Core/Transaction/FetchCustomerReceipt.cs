@@ -85,6 +85,10 @@ namespace Framework.Core
                         throw new PBLBusinessException(MwServerConstants.TransactionNotRelatedToThisMerchant);
                     }
                 }
+                else if (string.IsNullOrWhiteSpace(requestParameter.ReceiptToken))
+                {
+                    throw new PBLBusinessException(MwServerConstants.TransactionNotRelatedToThisMerchant);
+                }
                 if (CacheManager.Instance.CurrencyList == null)
                     CacheManager.Instance.Init();
                 Currency currency = CacheManager.Instance.CurrencyList.First(s => s.Describtion == receipt.Currency);
