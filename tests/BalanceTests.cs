@@ -47,6 +47,8 @@ namespace Backend.Tests
             var sale = new { Merchant = new { MerchantRefId = 3, MerchantId = 1000003, BankId = 1 }, OriginalTrxnId = 1, TransactionTypeId = 1, TerminalID = "50000012", AmountTrxn = 10000, CurrencyID = 818 };
             Api.Post("AMSService", sale);
             Api.Post("AMSService", sale);   // the same sale again moves nothing
+            var (failed, _) = Api.Post("AMSService", new { sale.Merchant, OriginalTrxnId = 2, TransactionTypeId = 999, sale.TerminalID, sale.AmountTrxn, sale.CurrencyID });   // a type that isn't there: nothing stored
+            Assert.Equal(500, failed);
 
             var row = Stubs.Store.Table<AMSTransactions>().Single(a => a.TxnId == 1);
             Assert.Equal(-100m, row.MDRCalcValue);   // 1% MDR
@@ -137,6 +139,8 @@ namespace Backend.Tests
             Assert.Equal(1, aggRow.MerchantRefID);
             Assert.Equal(9850m, aggRow.NetAmount);
             Assert.Equal(9800m, Ams(1));
+            var (failed, _) = Api.Post("AggregatorAMSService", new { Merchant = new { MerchantRefId = 1, BankId = 1 }, OriginalTrxnId = 2, TransactionTypeId = 999, AmountTrxn = 100 });
+            Assert.Equal(500, failed);   // nothing stored
         }
 
         [Fact]

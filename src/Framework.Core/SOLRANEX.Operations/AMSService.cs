@@ -113,6 +113,7 @@ namespace Framework.Core
                 };
                 AMSTransactionsAuditDBHelper.SaveAMSTransactionAudit(amsAudit);
                 LogManager.LogException(ex);
+                throw;
             }
         }
 
@@ -225,7 +226,7 @@ namespace Framework.Core
             catch (Exception ex)
             {
                 LogManager.LogException(ex);
-                return null;
+                throw;
             }
         }
 
@@ -254,7 +255,7 @@ namespace Framework.Core
             catch (Exception ex)
             {
                 LogManager.LogException(ex);
-                return null;
+                throw;
             }
         }
 

@@ -122,6 +122,7 @@ namespace Framework.Core
             catch (Exception ex)
             {
                 LogManager.LogException(ex);
+                throw;
             }
         }
 
@@ -199,7 +200,7 @@ namespace Framework.Core
             catch (Exception ex)
             {
                 LogManager.LogException(ex);
-                return null;
+                throw;
             }
         }
         private AggAMSTransaction StoreAMSTransactionInDBWithdrawal(T requestParameter)
@@ -224,7 +225,7 @@ namespace Framework.Core
             catch (Exception ex)
             {
                 LogManager.LogException(ex);
-                return null;
+                throw;
             }
         }
         private long UpdateAMSBalance(AMSBalance amsBalance, long trxnNetAmount)
