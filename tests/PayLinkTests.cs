@@ -143,6 +143,13 @@ namespace Backend.Tests
             }
         }
 
+        /// <summary>A notification signed as UPG signs it for the cafe's UPG merchant.</summary>
+        static JObject SignedByUpg(JObject notification)
+        {
+            notification["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash(string.Join("&", new[] { "Amount", "Currency", "DateTimeLocalTrxn", "MerchantId", "TerminalId" }.Select(f => f + "=" + notification[f])), "nile-cafe-upg-key");
+            return notification;
+        }
+
         /// <summary>A QR generated at the cafe, paid by a wallet at PWMS, and the payment's notification from UPG posted; the
         /// merchant's notify URL, InvoiceCloud, PWMS and the payment interface on stand-ins of the test.</summary>
         class PaidQR : IDisposable
@@ -154,6 +161,7 @@ namespace Backend.Tests
             public readonly long Order;
             public readonly string NetworkReference;
             public readonly JObject Response;
+            public readonly JObject Notification;
 
             public PaidQR()
             {
@@ -164,10 +172,9 @@ namespace Backend.Tests
                 PWMS = StartWithPWMS(data);
                 Order = GenerateQR();
                 NetworkReference = (string)JObject.Parse(new System.Net.WebClient().UploadString(PWMS.Url + "Pay", new JObject { ["TxnId"] = 1, ["SenderName"] = "Mona", ["SenderNumber"] = "201000000401" }.ToString()))["ExternalTxnId"];
-                var notification = new JObject { ["MerchantId"] = "7000401", ["TerminalId"] = "50000401", ["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), ["Amount"] = "4550", ["Tip"] = "0",
+                Notification = new JObject { ["MerchantId"] = "7000401", ["TerminalId"] = "50000401", ["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), ["Amount"] = "4550", ["Tip"] = "0",
                     ["Currency"] = "818", ["TxnType"] = 1, ["PaidThrough"] = "Tahweel", ["MerchantReference"] = Order.ToString(), ["NetworkReference"] = NetworkReference, ["ActionCode"] = "0", ["PayerName"] = "Mona" };
-                notification["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("Amount=4550&Currency=818&DateTimeLocalTrxn=" + notification["DateTimeLocalTrxn"] + "&MerchantId=7000401&TerminalId=50000401", "nile-cafe-upg-key");
-                Response = Api.Post("TxnPushNotificationsService", notification).Body;
+                Response = Api.Post("TxnPushNotificationsService", SignedByUpg(Notification)).Body;
                 Api.RunJobs();
             }
 
@@ -190,11 +197,21 @@ namespace Backend.Tests
                 Assert.True((bool)qr.Response["Success"], (string)qr.Response["Message"]);
                 Assert.Equal(qr.Stored.ID, Stubs.Store.Table<Common.DbPropertyLayer.QROrder>().Single(q => q.Id == qr.Order).TransactionId);
                 Assert.Equal(qr.Stored.ID.ToString(), (string)JObject.Parse(qr.Notify.Received.Single().Body)["SystemReference"]);
+                Assert.Equal("Success", (string)JObject.Parse(qr.Notify.Received.Single().Body)["Status"]);
                 var (_, status) = Api.Post("CheckTxnStatusService", Signed(new JObject { ["TxnId"] = qr.Order }));
                 Assert.Equal(qr.Stored.ID, (long)status["CubeTxnId"]);
                 var check = qr.PayInterface.Checks.Single();   // the payment page is told to check the paid order
                 Assert.Equal(Stubs.Store.Table<Common.DbPropertyLayer.QROrder>().Single(q => q.Id == qr.Order).OrderId, check.OrderKey);
                 Assert.Equal("CUBEGetCommunicationLog", check.Action);
+
+                var declined = (JObject)qr.Notification.DeepClone();   // a payment that the wallet's scheme declined
+                declined["ActionCode"] = "51";
+                declined["NetworkReference"] = "UPG-DECLINED";
+                declined["MerchantReference"] = "no-order";
+                declined["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff");
+                Api.Post("TxnPushNotificationsService", SignedByUpg(declined));
+                Api.RunJobs();
+                Assert.Equal("Failed", (string)JObject.Parse(qr.Notify.Received.Last().Body)["Status"]);
             }
         }
 
@@ -207,8 +224,7 @@ namespace Backend.Tests
             {
                 var notification = new JObject { ["MerchantId"] = "7000401", ["TerminalId"] = "50000401", ["DateTimeLocalTrxn"] = DateTime.Now.ToString("yyyyMMddHHmmssffffff"), ["Amount"] = "9900", ["Tip"] = "0",
                     ["Currency"] = "818", ["TxnType"] = 1, ["PaidThrough"] = "Card", ["MerchantReference"] = "601", ["NetworkReference"] = "UPG-CARD-1", ["ActionCode"] = "0", ["PayerAccount"] = "411111******1111" };
-                notification["SecureHash"] = PBL.Security.SecureHash.GenerateSecureHash("Amount=9900&Currency=818&DateTimeLocalTrxn=" + notification["DateTimeLocalTrxn"] + "&MerchantId=7000401&TerminalId=50000401", "nile-cafe-upg-key");
-                var (_, res) = Api.Post("TxnPushNotificationsService", notification);
+                var (_, res) = Api.Post("TxnPushNotificationsService", SignedByUpg(notification));
 
                 Assert.True((bool)res["Success"], (string)res["Message"]);
                 var order = invoiceCloud.Orders.Single(o => o.OrderId == 601);

@@ -205,7 +205,7 @@ namespace Framework.Core
                     ActionCode = txnPushNotificationDto.ActionCode,
                     SID = txnPushNotificationDto.SID?.ToString(),
                     Token = txnPushNotificationDto.Token,
-                    Status = "Success",
+                    Status = txnPushNotificationDto.ActionCode != null && int.Parse(txnPushNotificationDto.ActionCode) == (int)TransactionResult.Approved ? "Success" : "Failed",
                     OriginalTxnId = txnPushNotificationDto.OriginalTxnId == null ? string.Empty : txnPushNotificationDto.OriginalTxnId.Value.ToString()
                 };
                 SendNotificationToMerchant.Notifiy(notifyPaymentReq, txnPushNotificationDto.NotifyURL,
