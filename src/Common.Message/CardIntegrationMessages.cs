@@ -237,7 +237,7 @@ namespace Common.Message.IntegrationMessages.Tokenization
         public string Token { get; set; }
         public string CardNumber { get; set; }
         public string ExpDate { get; set; }
-        public int CVV { get; set; }
+        public string CVV { get; set; }
         public string Track2Data { get; set; }
         public string ICCardSystemRelatedData { get; set; }
         public string PinBlock { get; set; }

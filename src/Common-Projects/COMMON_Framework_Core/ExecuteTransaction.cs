@@ -116,7 +116,7 @@ namespace Framework.Core
                             {
                                 requestForUploadBatch.PAN = card.CardNumber;
                                 requestForUploadBatch.DateExpiration = card.ExpDate;
-                                requestForUploadBatch.cvv2 = card.CVV.ToString();
+                                requestForUploadBatch.cvv2 = card.CVV;
                                 requestForUploadBatch.Track2Data = card.Track2Data;
                                 requestForUploadBatch.ICCardSystemRelatedData = card.ICCardSystemRelatedData;
                             }

@@ -116,7 +116,7 @@ namespace Framework.Core
                                         {
                                             transaction.PAN = responseToken.CardNumber;
                                             transaction.DateExpiration = responseToken.ExpDate;
-                                            transaction.cvv2 = responseToken.CVV.ToString();
+                                            transaction.cvv2 = responseToken.CVV;
                                             transaction.Track2Data = responseToken.Track2Data;
                                             transaction.ICCardSystemRelatedData = responseToken.ICCardSystemRelatedData;
                                             transaction.PinBlock = responseToken.PinBlock;
@@ -204,7 +204,7 @@ namespace Framework.Core
                                         {
                                             transaction.PAN = responseToken.CardNumber;
                                             transaction.DateExpiration = responseToken.ExpDate;
-                                            transaction.cvv2 = responseToken.CVV.ToString();
+                                            transaction.cvv2 = responseToken.CVV;
                                             transaction.Track2Data = responseToken.Track2Data;
                                             transaction.ICCardSystemRelatedData = responseToken.ICCardSystemRelatedData;
                                             transaction.PinBlock = responseToken.PinBlock;
